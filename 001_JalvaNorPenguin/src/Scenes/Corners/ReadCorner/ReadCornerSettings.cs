@@ -1,0 +1,11 @@
+using UnityEngine;
+
+namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
+{
+	/// <summary>
+	/// Empty component; it holds no state or behaviour.
+	/// </summary>
+	public class ReadCornerSettings : MonoBehaviour
+	{
+	}
+}

@@ -1,0 +1,565 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Xml;
+using JalvaNor.Penguin.Audio;
+using JalvaNor.Penguin.Scenes.Games.Components;
+using JalvaNor.Penguin.Scenes.Games.Components.Layouts;
+using JalvaNor.Penguin.Scenes.Games.Components.Sorts;
+using JalvaNor.Penguin.Scenes.Games.Helpers;
+using JalvaNor.Penguin.Scenes.Games.View;
+using JalvaNor.Penguin.Source.Assets;
+using JalvaNor.Penguin.Source.Managers;
+using JalvaNor.Penguin.Source.Util;
+using JalvaNor.Penguin.Util;
+using JalvaNor.Platypus.Util;
+using DG.Tweening;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using Animation = JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
+
+namespace JalvaNor.Penguin.Scenes.Games
+{
+	public class MatchShadowsGame : BaseGame
+	{
+		private class DragObject
+		{
+			private const float BLACKOUT_DURATION = 0.8f;
+
+			private readonly GameObject dragObject;
+
+			private readonly GameObject circleObject;
+
+			private readonly SpriteRenderer dragImage;
+
+			public DragObject(GameObject dragObject, SpriteRenderer dragImage, GameObject circleObject)
+			{
+				this.dragObject = dragObject;
+				this.circleObject = circleObject;
+				this.dragImage = dragImage;
+			}
+
+			public void DropCircle()
+			{
+				circleObject.transform.SetParent(dragObject.transform.parent);
+			}
+
+			public void RemoveCircle()
+			{
+				AnimationHelper.PopOut(circleObject, true);
+			}
+
+			public Tween Blackout()
+			{
+				// Half of BLACKOUT_DURATION per leg; two yoyo loops darken, then restore, in 0.8
+				// seconds total.
+				return dragImage.DOColor(ShadowObject.ShadowColor, 0.8f / 2f).SetEase(Ease.InOutSine).SetLoops(2, LoopType.Yoyo);
+			}
+		}
+
+		private class ImageData
+		{
+			public bool CanBeAssignment;
+
+			public string AssetPath;
+
+			public bool FlipX;
+
+			public bool FlipY;
+
+			public int Index;
+
+			public int ShadowOf;
+
+			public override bool Equals(object obj)
+			{
+				ImageData imageData = obj as ImageData;
+				if (imageData != null)
+				{
+					return Equals(imageData);
+				}
+				return false;
+			}
+
+			private bool Equals(ImageData other)
+			{
+				if (FlipX == other.FlipX && FlipY == other.FlipY)
+				{
+					return Index == other.Index;
+				}
+				return false;
+			}
+
+			public override int GetHashCode()
+			{
+				// Uses the same fields as Equals, so equal objects hash equal in the HashSet.
+				return ((FlipX.GetHashCode() * 397) ^ FlipY.GetHashCode()) * 397 ^ Index;
+			}
+
+			public override string ToString()
+			{
+				return $"#{Index}, flip x: {FlipX}, flip y: {FlipY}, is shadow: {ShadowOf > 0}";
+			}
+		}
+
+		private const string IMAGE_ID_KEY = "matchshadows.image.id";
+
+		private const string DRAG_OBJECT_KEY = "matchshadows.image.dragobject";
+
+		private const string COMPLETED_KEY = "matchshadows.image.complete";
+
+		private const int IMAGE_ORDER = 1;
+
+		private const int IMAGE_DRAG_ORDER = 5;
+
+		private readonly DragHelper dragHelper = new DragHelper();
+
+		private int imageCount;
+
+		private int shadowCount;
+
+		private CMGroup shadowGroup;
+
+		private CMZone shadowZone;
+
+		private CMGroup imageGroup;
+
+		private CMZone imageZone;
+
+		private List<ImageData> assetData;
+
+		private List<int> correctAnswers;
+
+		public MatchShadowsGame(GameView view, GameScene scene, ContentBundle bundle, XmlDocument gameXml)
+			: base(view, scene, bundle, gameXml)
+		{
+			// Raycasts to the UI are off during a drag so overlay UI cannot swallow the drop.
+			dragHelper.OnDragStart += delegate
+			{
+				view.UIBlockRayCast(blockRayCast: false);
+			};
+			dragHelper.OnDragEnd += delegate
+			{
+				view.UIBlockRayCast(blockRayCast: true);
+			};
+		}
+
+		protected override void ReadSettings(XmlElement settingsNode)
+		{
+			imageCount = int.Parse(settingsNode.GetAttribute("images"));
+			shadowCount = int.Parse(settingsNode.GetAttribute("shadows"));
+		}
+
+		public override void ShowHint()
+		{
+			base.ShowHint();
+			StartCoroutine(HintRoutine());
+		}
+
+		private IEnumerator HintRoutine()
+		{
+			StartHintPlaying();
+			// Wrong shadows are those whose id no drag picture carries. Removing one keeps every
+			// true shadow on the board.
+			List<GameObject> list = shadowGroup.Items.FindAll((GameObject o) => !correctAnswers.Contains(o.GetComponent<CMData>().GetData("matchshadows.image.id", -1)));
+			if (list.Count > 0)
+			{
+				GameObject gameObject = list[UnityEngine.Random.Range(0, list.Count)];
+				// Removed from the group before animating so later layouts and hint searches skip
+				// it.
+				shadowGroup.Remove(gameObject);
+				if (gameObject.GetComponent<CMData>().GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
+				{
+					AudioManager.Instance.PlayAudio(Sounds.Instance.PopOut);
+					yield return shadowObject.AnimateOutAnimation().WaitForCompletion();
+				}
+				Destroy(gameObject);
+			}
+			else
+			{
+				// With no wrong shadow left, the hint flashes an unplaced picture dark instead.
+				// Dragging is blocked while it plays so the tween cannot fight a drag.
+				List<GameObject> list2 = imageGroup.Items.FindAll((GameObject o) => !o.GetComponent<CMData>().GetData("matchshadows.image.complete", defaultValue: false));
+				if (list2.Count > 0)
+				{
+					GameObject gameObject2 = list2[UnityEngine.Random.Range(0, list2.Count)];
+					CMInteractable component = gameObject2.GetComponent<CMInteractable>();
+					component.Interactable = false;
+					if (gameObject2.GetComponent<CMData>().GetData("matchshadows.image.dragobject") is DragObject dragObject)
+					{
+						yield return dragObject.Blackout().WaitForCompletion();
+					}
+					component.Interactable = true;
+				}
+			}
+			StopHintPlaying(true);
+		}
+
+		public override IEnumerator Setup()
+		{
+			GameObject gameObject = GetGameObject("shadows");
+			shadowGroup = gameObject.AddComponent<CMGroup>();
+			shadowGroup.SortBehaviour = new CMRandomSort();
+			shadowZone = LayoutHelper.SetRelativeWidth(LayoutHelper.SetFullHeight(LayoutHelper.AddZone(gameObject), 0.1f), HorizontalAnchor.Right, 0.7f, 0.025f);
+			// Two columns when shadowCount is a multiple of 4, otherwise three. Rows use integer
+			// division, so a count divisible by neither, such as 5, gets 5 / 3 = 1 row.
+			int result = ((shadowCount % 4 == 0) ? 2 : 3);
+			CMLayout value = new CMGridLayout
+			{
+				Columns = result,
+				Rows = shadowCount / result,
+				RelativeSpacing = 0.05f,
+				Rescale = true,
+				MaxRelativeSize = 0.25f
+			};
+			shadowZone.LayoutBehaviour = value;
+			GameObject gameObject2 = GetGameObject("images");
+			imageGroup = gameObject2.AddComponent<CMGroup>();
+			imageZone = LayoutHelper.SetRelativeWidth(LayoutHelper.SetFullHeight(LayoutHelper.AddZone(gameObject2), 0.1f), HorizontalAnchor.Left, 0.2f, 0.025f);
+			imageZone.LayoutBehaviour = new CMLinearLayout
+			{
+				Direction = CMLinearLayout.LinearDirection.Down,
+				Rescale = false,
+				RelativeSpacing = 0.05f,
+				FitImages = true
+			};
+			// A drop outside any shadow returns the picture without a mistake.
+			GamePieceHelper.CreateCatchAllDropTarget(Scene).OnDropped.AddListener(OnWrongDrop);
+			yield break;
+		}
+
+		protected override IEnumerator StartAssignmentRoutine()
+		{
+			XmlNodeList xmlNodeList = GetRandomAssignment()["image-list"]?.ChildNodes;
+			if (xmlNodeList == null)
+			{
+				throw new NullReferenceException("No images available");
+			}
+			assetData = new List<ImageData>(xmlNodeList.Count);
+			int num = 0;
+			foreach (XmlNode item in xmlNodeList)
+			{
+				assetData.Add(new ImageData
+				{
+					Index = item.GetIntAttribute("index", ++num),
+					AssetPath = item.InnerText,
+					FlipX = item.GetBoolAttribute("mirror-horizontal"),
+					FlipY = item.GetBoolAttribute("mirror-vertical"),
+					ShadowOf = item.GetIntAttribute("shadow-of", -1)
+				});
+			}
+			int count = assetData.FindAll((ImageData data) => data.ShadowOf < 0).Count;
+			foreach (ImageData item2 in assetData)
+			{
+				int num2 = 0;
+				ImageData imageData = item2;
+				num2 += assetData.FindAll((ImageData data) => data.ShadowOf == imageData.Index).Count;
+				if (item2.FlipX)
+				{
+					num2++;
+				}
+				if (item2.FlipY)
+				{
+					num2++;
+				}
+				num2 += count;
+				// An image qualifies as a drag picture only if it is not itself a shadow and the
+				// shadows it can supply (its own shadow-of entries, one per mirror flag, plus
+				// every non-shadow image) reach shadowCount - (imageCount - 1). Example:
+				// shadowCount 6, imageCount 3 needs at least 4.
+				item2.CanBeAssignment = item2.ShadowOf < 0 && !(num2 < shadowCount - (imageCount - 1));
+			}
+			if (assetData.FindAll((ImageData data) => data.CanBeAssignment).Count < imageCount)
+			{
+				GameFailed("Game needs more images than are provided");
+			}
+			yield break;
+		}
+
+		protected override IEnumerator StartRoundRoutine()
+		{
+			// Filled by SpawnDragImage, so it must exist before any picture is spawned.
+			correctAnswers = new List<int>(imageCount);
+			List<ImageData> list = assetData.FindAll((ImageData data) => data.CanBeAssignment);
+			if (list.Count < imageCount)
+			{
+				GameFailed("not enough assignment images");
+				yield break;
+			}
+			List<ImageData> assignmentImages = new List<ImageData>(imageCount);
+			// Draws with replacement until imageCount distinct indices are held. This ends only
+			// because list.Count >= imageCount was checked above.
+			do
+			{
+				ImageData random = list.GetRandom();
+				if (assignmentImages.Find((ImageData data) => data.Index == random.Index) == null)
+				{
+					assignmentImages.Add(random);
+				}
+			}
+			while (assignmentImages.Count < imageCount);
+			List<ImageData> shadowImages = new List<ImageData>();
+			foreach (ImageData assignmentData in assignmentImages)
+			{
+				shadowImages.AddRange(assetData.FindAll((ImageData data) => data.ShadowOf == assignmentData.Index));
+				if (assignmentData.FlipX)
+				{
+					shadowImages.Add(new ImageData
+					{
+						Index = assignmentData.Index,
+						AssetPath = assignmentData.AssetPath,
+						FlipX = true,
+						FlipY = false,
+						ShadowOf = -1
+					});
+				}
+				if (assignmentData.FlipY)
+				{
+					shadowImages.Add(new ImageData
+					{
+						Index = assignmentData.Index,
+						AssetPath = assignmentData.AssetPath,
+						FlipX = false,
+						FlipY = true,
+						ShadowOf = -1
+					});
+				}
+			}
+			// Filler shadows go through a HashSet, and ImageData equality compares Index and flips
+			// only, so picking the same image twice adds one entry.
+			HashSet<ImageData> hashSet = new HashSet<ImageData>();
+			List<ImageData> list2 = assetData.FindAll((ImageData data) => data.ShadowOf < 0 && assignmentImages.Find((ImageData otherData) => otherData.Index == data.Index) == null);
+			if (list2.Count + shadowImages.Count + assignmentImages.Count < shadowCount)
+			{
+				GameFailed($"all possible shadows ({list2.Count}), assignments ({assignmentImages.Count}) " + $"and assignment-derived images ({shadowImages.Count}) aren't enough to make a game");
+				yield break;
+			}
+			// The earlier count check keeps this loop from spinning on an empty list2. It still
+			// assumes list2 holds enough distinct indices once duplicates collapse.
+			while (hashSet.Count + shadowImages.Count + assignmentImages.Count < shadowCount)
+			{
+				ImageData value = list2[UnityEngine.Random.Range(0, list2.Count)];
+				ImageData item = new ImageData
+				{
+					Index = value.Index,
+					AssetPath = value.AssetPath,
+					CanBeAssignment = false,
+					FlipX = false,
+					FlipY = false,
+					ShadowOf = -1
+				};
+				hashSet.Add(item);
+			}
+			// Caps shadowImages at shadowCount extras over its current size; the spawn loop below
+			// reads only the first shadowCount - imageCount entries.
+			int num = shadowCount + shadowImages.Count;
+			foreach (ImageData item2 in hashSet)
+			{
+				shadowImages.Add(new ImageData
+				{
+					AssetPath = item2.AssetPath,
+					CanBeAssignment = false,
+					FlipX = false,
+					FlipY = false,
+					Index = item2.Index,
+					ShadowOf = item2.ShadowOf
+				});
+				if (shadowImages.Count >= num)
+				{
+					break;
+				}
+			}
+			// Shuffling before the spawn loop makes the subset of distractors that survives the
+			// cut random.
+			shadowImages.Shuffle();
+			int counter = 0;
+			if (shadowImages.Count + assignmentImages.Count < shadowCount)
+			{
+				PLog.Error("MatchShadowsGame - Too little round images found");
+				yield break;
+			}
+			foreach (ImageData item3 in assignmentImages)
+			{
+				AssetRequest<Sprite> assetRequest = Bundle.LoadAsset<Sprite>(item3.AssetPath);
+				yield return assetRequest;
+				Sprite asset = assetRequest.Asset;
+				// Each picture and its true shadow get the same counter value as id; OnDrop
+				// matches on that id, not on ImageData.Index.
+				imageGroup.Add(SpawnDragImage(asset, counter, flipX: false, flipY: false));
+				shadowGroup.Add(SpawnShadow(asset, counter, flipX: false, flipY: false));
+				counter++;
+			}
+			// Only the first shadowCount - imageCount extra shadows are spawned, so with
+			// imageCount true shadows the grid holds exactly shadowCount pieces.
+			for (int i = 0; i < shadowCount - imageCount; i++)
+			{
+				ImageData imageData = shadowImages[i];
+				AssetRequest<Sprite> assetRequest = Bundle.LoadAsset<Sprite>(imageData.AssetPath);
+				yield return assetRequest;
+				Sprite asset2 = assetRequest.Asset;
+				shadowGroup.Add(SpawnShadow(asset2, counter, imageData.FlipX, imageData.FlipY));
+				counter++;
+			}
+			shadowGroup.Sort();
+			shadowZone.Layout();
+			// Pictures take the laid-out shadow height so each matches its silhouette's size. This
+			// assumes at least one shadow was spawned.
+			float relativeHeight = shadowGroup.Items[0].transform.localScale.y / LayoutHelper.GetGameHeight();
+			foreach (GameObject item4 in imageGroup)
+			{
+				LayoutHelper.SetRelativeSize(item4, relativeHeight);
+			}
+			imageZone.Layout();
+			yield return DOTween.Sequence().InsertCustomAnimation(imageGroup, AnimationHelper.PlayAudioForEachPop(new PopAnimation(0f, Animation.AnimationSequence.Sequential, Animation.AnimationType.In), Sounds.Instance.PopIn, null)).AppendCustomAnimation(shadowGroup, new ShadowAnimation(0f, Animation.AnimationSequence.Sequential, Animation.AnimationType.In))
+				.WaitForCompletion();
+			// Start positions are recorded only after the zone layout and pop-in, so a bounced
+			// drop returns to the final resting spot.
+			foreach (GameObject item5 in imageGroup)
+			{
+				DragHelper.RegisterStartPosition(item5);
+				(item5.GetComponent<CMData>().GetData("matchshadows.image.dragobject") as DragObject)?.DropCircle();
+				item5.GetComponent<CMInteractable>().Interactable = true;
+			}
+			EnableHint();
+		}
+
+		protected override IEnumerator CompleteRoundRoutine()
+		{
+			yield return DOTween.Sequence().AppendCustomAnimation(shadowGroup, new ShadowAnimation(0f, Animation.AnimationSequence.Simultaneous, Animation.AnimationType.Out)).AppendCustomAnimation(imageGroup, AnimationHelper.PlayAudioForEachPop(new PopAnimation(0f, Animation.AnimationSequence.Simultaneous, Animation.AnimationType.Out), Sounds.Instance.PopOut, null)).WaitForCompletion();
+			// Pieces are destroyed only after the out animations finish, since the tweens target
+			// them.
+			imageGroup.DestroyAndClear();
+			shadowGroup.DestroyAndClear();
+			dragHelper.Clear();
+		}
+
+		private void OnDrop(CMDraggable image, CMDropTarget shadow)
+		{
+			// Blocks further drags until the drop resolves. A correct drop never re-enables it,
+			// and the completion scan relies on that.
+			image.GetComponent<CMInteractable>().Interactable = false;
+			CMData data = image.GetComponent<CMData>();
+			int data2 = data.GetData("matchshadows.image.id", -1);
+			// The shadow defaults to -2 and the image to -1, so two pieces that both lack an id
+			// never compare equal.
+			int data3 = shadow.GetComponent<CMData>().GetData("matchshadows.image.id", -2);
+			if (data2 == data3)
+			{
+				image.gameObject.DoShortMove(shadow.transform.position).OnComplete(delegate
+				{
+					ShowPositiveFeedback(image.gameObject);
+					data.SetData("matchshadows.image.complete", value: true);
+					CMData cMData = shadow.GetComponent<CMData>();
+					shadowGroup.Remove(shadow.gameObject);
+					if (!(cMData == null) && cMData.GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
+					{
+						AudioManager.Instance.PlayAudio(Sounds.Instance.SpotlightOff);
+						shadowObject.ShadowRenderer.enabled = false;
+						shadowObject.AnimateOutAnimation().OnComplete(delegate
+						{
+							Destroy(shadow.gameObject);
+						});
+						(data.GetData("matchshadows.image.dragobject") as DragObject)?.RemoveCircle();
+					}
+				});
+				// The collider and the drop target are switched off at once, not in the tween
+				// callback, so no second drop lands during the move.
+				Destroy(image.GetComponent<Collider2D>());
+				shadow.enabled = false;
+				shadow.GetComponent<Collider2D>().enabled = false;
+				// A picture still interactable counts as unplaced. With fewer than two left, no
+				// hint is needed, and with none left the round ends.
+				bool flag = true;
+				int num = 0;
+				{
+					foreach (GameObject item in imageGroup)
+					{
+						if (item.GetComponent<CMInteractable>().Interactable)
+						{
+							flag = false;
+							num++;
+						}
+					}
+					if (num < 2)
+					{
+						DisableHint();
+					}
+					if (flag)
+					{
+						CompleteRoundDelayed(2f);
+					}
+					return;
+				}
+			}
+			// A wrong drop bounces the picture back, shakes the shadow and counts a mistake.
+			// Dragging is restored only after the bounce ends.
+			DOTween.Sequence().Append(DragHelper.ReturnToStartPosition(image.gameObject)).Join(shadow.gameObject.ShowNegativeFeedback())
+				.OnComplete(delegate
+				{
+					image.GetComponent<CMInteractable>().Interactable = true;
+				});
+			RegisterMistake();
+		}
+
+		private static void OnWrongDrop(CMDraggable image, CMDropTarget backdrop)
+		{
+			DragHelper.ReturnToStartPosition(image.gameObject);
+		}
+
+		private static void OnWrongDrop(GameObject image)
+		{
+			DragHelper.ReturnToStartPosition(image);
+		}
+
+		private GameObject SpawnShadow(Sprite sprite, int index, bool flipX, bool flipY)
+		{
+			GameObject gameObject = GamePieceHelper.CreateShadow(Scene, $"shadow_{index}", sprite, IMAGE_ORDER);
+			if (gameObject.GetComponent<CMData>().GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
+			{
+				shadowObject.ShadowRenderer.flipX = flipX;
+				shadowObject.ShadowRenderer.flipY = flipY;
+			}
+			GameObject gameObject2 = gameObject;
+			gameObject2.AddComponent<CMDropTarget>().OnDropped.AddListener(OnDrop);
+			gameObject2.GetComponent<CMData>(createIfNecessary: true).SetData("matchshadows.image.id", index);
+			return gameObject;
+		}
+
+		private GameObject SpawnDragImage(Sprite sprite, int index, bool flipX, bool flipY)
+		{
+			GameObject gameObject = GetGameObject($"image_{index}");
+			SpriteRenderer spriteRenderer = gameObject.AddComponent<SpriteRenderer>();
+			spriteRenderer.sprite = Scene.Assets.CircleOutlineNarrow;
+			// The outline renderer stays hidden; it only sets the frame that the visual is
+			// letterboxed into and the collider size.
+			spriteRenderer.enabled = false;
+			// The SortingGroup keeps the circle and visual layered together against other pieces.
+			gameObject.AddComponent<SortingGroup>().sortingOrder = 2;
+			GameObject gameObject2 = GetGameObject("circle");
+			gameObject2.transform.SetParent(gameObject.transform);
+			SpriteRenderer spriteRenderer2 = gameObject2.AddComponent<SpriteRenderer>();
+			spriteRenderer2.sprite = Scene.Assets.CircleOutlineNarrow;
+			spriteRenderer2.sortingOrder = 1;
+			spriteRenderer2.color = Scene.Assets.TransparentColor;
+			GameObject gameObject3 = GetGameObject("visual");
+			gameObject3.transform.SetParent(gameObject.transform);
+			SpriteRenderer spriteRenderer3 = gameObject3.AddComponent<SpriteRenderer>();
+			spriteRenderer3.sprite = sprite;
+			spriteRenderer3.sortingOrder = 2;
+			spriteRenderer3.flipX = flipX;
+			spriteRenderer3.flipY = flipY;
+			LayoutHelper.FitImageInParentLetterBox(spriteRenderer, spriteRenderer3, 0.6f);
+			gameObject.AddComponent<BoxCollider2D>().size = spriteRenderer.bounds.size;
+			gameObject.GetComponent<CMInteractable>(createIfNecessary: true).Interactable = false;
+			gameObject.AddComponent<CMDraggable>();
+			dragHelper.AddDragItem(gameObject);
+			gameObject.AddComponent<CMButtonAudio>().PlayUp = false;
+			CMData component = gameObject.GetComponent<CMData>(createIfNecessary: true);
+			component.SetData("matchshadows.image.id", index);
+			component.SetData("matchshadows.image.dragobject", new DragObject(gameObject, spriteRenderer3, gameObject2));
+			correctAnswers.Add(index);
+			return gameObject;
+		}
+	}
+}

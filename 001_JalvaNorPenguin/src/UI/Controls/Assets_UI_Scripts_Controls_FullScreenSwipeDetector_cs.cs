@@ -1,0 +1,160 @@
+using System;
+using UnityEngine;
+using UnityEngine.Events;
+
+namespace JalvaNor.Penguin.UI.Controls
+{
+    /// <summary>
+    /// Reads raw touches each frame, independent of the EventSystem. Every active touch writes to
+    /// the same start and end fields.
+    /// </summary>
+    public class FullScreenSwipeDetector : MonoBehaviour
+    {
+        /// <summary>
+        /// The no-op default lets OnSwipe be invoked without a null check.
+        /// </summary>
+        public static event Action<SwipeData> OnSwipe = a => { return; };
+
+        [SerializeField]
+        private bool useStaticEvent = false;
+
+        [SerializeField]
+        private bool allowMultipleSwipeEvents = false;
+        [SerializeField]
+        private bool allowSameMultipleSwipeEvents = false;
+        [SerializeField]
+        private bool detectSwipeOnlyAfterRelease = false;
+
+        /// <summary>
+        /// This is a fraction of the screen: 0.1 means a tenth of the width or height.
+        /// </summary>
+        [SerializeField]
+        [Tooltip("This is in viewport space")]
+        [Range(0.05f,1f)]
+        private float minDistance = .1f;
+
+        public SwipeAction OnSwiped;
+
+        /// <summary>
+        /// Despite the names, fingerUpPosition holds the touch-begin point and fingerDownPosition
+        /// the current or end point.
+        /// </summary>
+        private Vector2 fingerDownPosition = Vector2.zero;
+        private Vector2 fingerUpPosition = Vector2.zero;
+
+        private bool swipeEventFired = false;
+        private SwipeDirection previousDirection;
+
+        void Update()
+        {
+            foreach (Touch touch in UnityEngine.Input.touches)
+            {
+                if (touch.phase == TouchPhase.Began)
+                {
+                    // Each new touch re-arms the single-fire guard.
+                    swipeEventFired = false;
+                    fingerUpPosition = touch.position;
+                    fingerDownPosition = touch.position;
+                }
+
+                //Detects Swipe while finger is still moving on screen
+                if (!detectSwipeOnlyAfterRelease)
+                {
+                    if (touch.phase == TouchPhase.Moved)
+                    {
+                        fingerDownPosition = touch.position;
+                        DetectSwipe();
+                    }
+                }
+
+                //Detects swipe after finger is released from screen
+                if (touch.phase == TouchPhase.Ended)
+                {
+                    // The end phase is checked even in live mode, so a short final move can still
+                    // fire here.
+                    fingerDownPosition = touch.position;
+                    DetectSwipe();
+                }
+            }
+        }
+
+        void DetectSwipe()
+        {
+            if (SwipeDistanceCheckMet())
+            {
+                // A tie between vertical and horizontal counts as horizontal.
+                if (IsVerticalSwipe())
+                {
+                    var direction = fingerDownPosition.y - fingerUpPosition.y > 0 ? SwipeDirection.Up : SwipeDirection.Down;
+                    SendSwipe(direction);
+                }
+                else
+                {
+                    var direction = fingerDownPosition.x - fingerUpPosition.x > 0 ? SwipeDirection.Right : SwipeDirection.Left;
+                    SendSwipe(direction);
+                }
+            }
+        }
+
+        bool IsVerticalSwipe()
+        {
+            return VerticalMovementDistance() > HorizontalMovementDistance();
+        }
+
+        bool SwipeDistanceCheckMet()
+        {
+            return VerticalMovementDistance() > minDistance ||
+                   HorizontalMovementDistance() > minDistance;
+        }
+
+        float VerticalMovementDistance()
+        {
+            // Both axes are normalised by screen size, so a 200-pixel move on a 2000-pixel-high
+            // screen is 0.1.
+            return Mathf.Abs(fingerDownPosition.y / Screen.height - fingerUpPosition.y / Screen.height);
+        }
+
+        float HorizontalMovementDistance()
+        {
+            return Mathf.Abs(fingerDownPosition.x / Screen.width - fingerUpPosition.x / Screen.width);
+        }
+
+        void SendSwipe(SwipeDirection direction)
+        {
+            // Fires once per touch unless repeats are allowed. Repeats in the same direction also
+            // need allowSameMultipleSwipeEvents.
+            if ((allowMultipleSwipeEvents && (allowSameMultipleSwipeEvents || direction != previousDirection)) ||
+                !swipeEventFired)
+            {
+                SwipeData swipeData = new SwipeData()
+                {
+                    Direction = direction,
+                    StartPosition = fingerDownPosition,
+                    EndPosition = fingerUpPosition
+                };
+                print("swipe");
+                if (useStaticEvent)
+                {
+                    OnSwipe(swipeData);
+                }
+
+                OnSwiped?.Invoke(swipeData);
+                swipeEventFired = true;
+                previousDirection = direction;
+            }
+        }
+    }
+
+    [Serializable]
+    public class SwipeData
+    {
+        public Vector2 StartPosition;
+        public Vector2 EndPosition;
+        public SwipeDirection Direction;
+    }
+
+    [Serializable]
+    public class SwipeAction : UnityEvent<SwipeData>
+    {
+    }
+}
