@@ -13,5 +13,21 @@ namespace Brivedor.Sifaka
         TagTouched = 13,
         TagRemoved = 12,
         TagPut = 11,
+
+        // The names the reader and the app read, each the member that means the same.
+        ReaderWithTag = TagPut,
+        ReaderWithoutTags = TagRemoved,
+        Terminating = Error,
+
+        Connected = ReaderConnected,
+        Disconnected = ReaderDisconnected,
+        Detected = TagPut,
+        Timeout = TagRemoved,
+        READ_TAG = TagPut,
+
+        /// <summary>
+        /// No change since the last status.
+        /// </summary>
+        Unchanged = 0,
     }
 }
