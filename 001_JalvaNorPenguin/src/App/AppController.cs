@@ -263,8 +263,8 @@ namespace JalvaNor.Penguin.App
             coroutineSlave = coroutineSlaveGo.AddComponent<CoroutineSlave>();
             
             //set wapiti host for the app
-            ServiceManager.Host = (AppConstants.SERVICES_DEFAULT_HOST);
-            ServiceManager.Protocol = (AppConstants.SERVICES_DEFAULT_PROTOCOL);
+            ServiceManager.Host = SettingsManager.Instance.GetStringSetting("settings_services_host", AppConstants.SERVICES_DEFAULT_HOST);
+            ServiceManager.Protocol = SettingsManager.Instance.GetStringSetting("settings_services_protocol", AppConstants.SERVICES_DEFAULT_PROTOCOL);
             ServiceManager.Version = AppConstants.SERVICES_VERSION;
             favorites.Initialize();
             DOTween.Init();

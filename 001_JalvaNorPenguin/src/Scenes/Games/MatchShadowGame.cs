@@ -13,7 +13,6 @@ using JalvaNor.Penguin.Source.Util;
 using JalvaNor.Platypus.Util;
 using DG.Tweening;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 
 namespace JalvaNor.Penguin.Scenes.Games

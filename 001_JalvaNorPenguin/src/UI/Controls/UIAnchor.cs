@@ -1,7 +1,6 @@
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.Util;
 using UnityEngine;
-using UnityEngine.Assertions;
 
 namespace JalvaNor.Penguin.UI.Controls
 {

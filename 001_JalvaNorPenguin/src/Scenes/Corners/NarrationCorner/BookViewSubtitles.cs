@@ -7,7 +7,6 @@ using JalvaNor.Penguin.Model.Bundle;
 using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using TMPro;
 using UnityEngine;
-using UnityEngine.SocialPlatforms;
 
 namespace JalvaNor.Penguin.Scenes.Corners.NarrationCorner
 {

@@ -19,7 +19,6 @@ using JalvaNor.Platypus.Event;
 using JalvaNor.Platypus.Source.Util.Logger;
 using JalvaNor.Platypus.Util;
 using JalvaNor.Platypus.View;
-using UnityEngine.Assertions;
 using UnityEngine.EventSystems;
 using Action = System.Action;
 

@@ -18,7 +18,6 @@ using JalvaNor.Platypus.Localisation;
 using JalvaNor.Penguin.UI.Controls.Anchors;
 using TMPro;
 using UnityEngine.Purchasing;
-using UnityEngine.UI.Extensions.TextCorrecters;
 using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Util;
 using SimpleTransition = JalvaNor.Penguin.Scenes.General.Guide.SimpleTransition;

@@ -19,7 +19,6 @@ using System.Linq;
 using System.Text;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Assertions;
 using UnityEngine.UI;
 
 namespace JalvaNor.Penguin.Scenes.General.Scan
