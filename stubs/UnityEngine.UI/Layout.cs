@@ -7,6 +7,10 @@ namespace UnityEngine.UI
 	[RequireComponent(typeof(RectTransform))]
 	public abstract class LayoutGroup : UIBehaviour
 	{
+		[SerializeField] protected RectOffset m_Padding = new RectOffset();
+
+		public RectOffset padding { get => m_Padding; set => m_Padding = value; }
+
 		/// <summary>Min or preferred size along an axis, from the children (see LayoutUtility).</summary>
 		internal abstract float CalculateSize(int axis, bool preferred);
 	}
@@ -33,7 +37,8 @@ namespace UnityEngine.UI
 				count++;
 			}
 			bool along = (axis == 1) == isVertical;
-			return along ? total + spacing * Mathf.Max(0, count - 1) : largest;
+			float pad = axis == 0 ? padding.horizontal : padding.vertical;
+			return pad + (along ? total + spacing * Mathf.Max(0, count - 1) : largest);
 		}
 	}
 

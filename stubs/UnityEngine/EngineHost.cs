@@ -51,6 +51,7 @@ namespace UnityEngine
 			Coroutines.Clear();
 			Exceptions.Clear();
 			MainThreadId = Thread.CurrentThread.ManagedThreadId;
+			SynchronizationContext.SetSynchronizationContext(s_Context);
 			DataFolder = Path.GetFullPath(dataFolder);
 			Application.Configure(DataFolder);
 			PlayerPrefs.Reload();
@@ -93,6 +94,7 @@ namespace UnityEngine
 				Time.Advance(dt);
 
 				SceneManager.ProcessPending();
+				s_Context.RunPosted();
 				foreach (var op in s_Operations.ToList()) if (op.Poll()) s_Operations.Remove(op);
 				foreach (var t in s_Tickers.ToList()) Guard(t);
 
@@ -108,6 +110,25 @@ namespace UnityEngine
 				Input.KeysDown.Clear(); Input.KeysUp.Clear();
 			}
 			finally { InFrame = false; }
+		}
+
+		static readonly MainThreadContext s_Context = new MainThreadContext();
+
+		/// <summary>The main thread's context, as Unity's: an await on the main thread resumes there, in a later frame.</summary>
+		sealed class MainThreadContext : SynchronizationContext
+		{
+			readonly Queue<(SendOrPostCallback d, object state)> posted = new Queue<(SendOrPostCallback, object)>();
+			public override void Post(SendOrPostCallback d, object state) { lock (posted) posted.Enqueue((d, state)); }
+			public override void Send(SendOrPostCallback d, object state) { if (Thread.CurrentThread.ManagedThreadId == MainThreadId) d(state); else Post(d, state); }
+			public void RunPosted()
+			{
+				while (true)
+				{
+					(SendOrPostCallback d, object state) next;
+					lock (posted) { if (posted.Count == 0) return; next = posted.Dequeue(); }
+					Guard(() => next.d(next.state));
+				}
+			}
 		}
 
 		static void Guard(Action a) { try { a(); } catch (Exception e) { Debug.LogException(e); } }

@@ -397,4 +397,14 @@ namespace UnityEngine
 		public static float value => (float)rng.NextDouble();
 		public static Vector2 insideUnitCircle { get { double a = rng.NextDouble() * Math.PI * 2, r = Math.Sqrt(rng.NextDouble()); return new Vector2((float)(Math.Cos(a) * r), (float)(Math.Sin(a) * r)); } }
 	}
+
+	/// <summary>Offsets of a rectangle's edges, as a layout group's padding.</summary>
+	[Serializable]
+	public class RectOffset
+	{
+		public int left, right, top, bottom;
+
+		public int horizontal => left + right;
+		public int vertical => top + bottom;
+	}
 }
