@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.App
+{
+    /// <summary>The engine and the app's singletons are process-wide: every app test runs in this one collection.</summary>
+    [CollectionDefinition("Engine")]
+    public class EngineCollection { }
+
+    /// <summary>
+    /// Gives each test a fresh data folder and a freshly started app: the engine is reset there and the app's
+    /// singletons (static fields holding an instance of their own class) are dropped, as on a new start.
+    /// </summary>
+    [Collection("Engine")]
+    public abstract class AppTestBase : IDisposable
+    {
+        protected readonly string DataFolder;
+
+        protected AppTestBase()
+        {
+            DataFolder = Path.Combine(Path.GetTempPath(), "program-tests", Guid.NewGuid().ToString("N"));
+            Restart();
+        }
+
+        /// <summary>A new start of the app on the same data folder.</summary>
+        protected void Restart()
+        {
+            EngineHost.Reset(DataFolder);
+            foreach (Type type in typeof(JalvaNor.Penguin.Source.Managers.SettingsManager).Assembly.GetTypes())
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                             .Where(f => f.FieldType == type && !f.IsLiteral && !f.IsInitOnly))
+                {
+                    field.SetValue(null, null);
+                }
+            }
+        }
+
+        protected static void RunUntil(Func<bool> condition, float seconds = 10)
+        {
+            Assert.True(EngineHost.RunUntil(condition, seconds), "timed out");
+        }
+
+        public virtual void Dispose()
+        {
+            EngineHost.Reset(Path.Combine(Path.GetTempPath(), "program-tests", "idle"));
+            try { Directory.Delete(DataFolder, true); } catch (IOException) { }
+        }
+    }
+}
