@@ -1,4 +1,3 @@
-using JalvaNor.Penguin.Interfaces;
 using JalvaNor.Penguin.Model.Bundle;
 using JalvaNor.Penguin.Source.Managers;
 

@@ -1,4 +1,5 @@
 using JalvaNor.Penguin.UI.Animation;
+using JalvaNor.Penguin.UI.Colors;
 using JalvaNor.Platypus.Util;
 using TMPro;
 using UnityEngine;

@@ -1,8 +1,6 @@
 using UnityEngine;
 using UnityEngine.UI;
 using JalvaNor.Penguin.UI.Controls;
-using JalvaNor.Platypus.Service;
-using JalvaNor.Platypus.Service.HTTP;
 
     public class WebViewTest : MonoBehaviour {
         [SerializeField]

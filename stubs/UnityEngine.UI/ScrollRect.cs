@@ -8,10 +8,10 @@ namespace UnityEngine.UI
 	/// <summary>
 	/// Moves content inside a viewport. Bounds are the content's world corners in the viewport's local space,
 	/// as in Unity; LateUpdate applies inertia and the movement type, then raises onValueChanged on a change.
-	/// Dragging by pointer is not simulated.
+	/// Dragging follows the pointer positions handed in through the drag handlers.
 	/// </summary>
 	[RequireComponent(typeof(RectTransform))]
-	public class ScrollRect : UIBehaviour
+	public class ScrollRect : UIBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
 	{
 		public enum MovementType { Unrestricted, Elastic, Clamped }
 
@@ -77,9 +77,35 @@ namespace UnityEngine.UI
 			}
 		}
 
+		private bool m_Dragging;
+		private Vector2 m_DragStartContent;
+
+		/// <summary>A drag moves the content with the pointer; on release, inertia and the elastic return take over.</summary>
+		public virtual void OnBeginDrag(PointerEventData eventData)
+		{
+			if (m_Content == null || !IsActive()) return;
+			m_Velocity = Vector2.zero;
+			m_Dragging = true;
+			m_DragStartContent = m_Content.anchoredPosition - eventData.position;
+		}
+
+		public virtual void OnDrag(PointerEventData eventData)
+		{
+			if (!m_Dragging) return;
+			Vector2 previous = m_Content.anchoredPosition;
+			SetContentAnchoredPosition(m_DragStartContent + eventData.position);
+			if (Time.unscaledDeltaTime > 0) m_Velocity = (m_Content.anchoredPosition - previous) / Time.unscaledDeltaTime;
+		}
+
+		public virtual void OnEndDrag(PointerEventData eventData)
+		{
+			m_Dragging = false;
+		}
+
 		protected virtual void LateUpdate()
 		{
 			if (m_Content == null) return;
+			if (m_Dragging) { UpdateBounds(); return; }
 			UpdateBounds();
 			float deltaTime = Time.unscaledDeltaTime;
 			Vector2 offset = CalculateOffset(Vector2.zero);

@@ -229,7 +229,7 @@ namespace JalvaNor.Penguin.App
             ShowMessageDialog("Evrovo 3.0", "Not yet implemented.");
         }
 
-        public void ShowExceptionDialog(Exception e)
+        public void ShowExceptionDialog(Exception e = null)
         {
             PopupView.ShowExceptionDialog(e);
         }

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Model.Wapiti;
-using JalvaNor.Penguin.Model.XmlStorageManager;
 using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Util;
@@ -303,12 +302,12 @@ namespace JalvaNor.Penguin.Managers
 
 		public int GetFreeBorrowedCount()
 		{
-			return activationsDefault.GetBorrowedCount(validated: false);
+			return activationsDefault.GetBorrowedCount(onlyStillValid: false);
 		}
 
 		public int GetFreeValidBorrowedCount()
 		{
-			return activationsDefault.GetBorrowedCount(validated: true);
+			return activationsDefault.GetBorrowedCount(onlyStillValid: true);
 		}
 
 		/// <summary>

@@ -13,7 +13,6 @@ using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.Util;
-using JalvaNor.Penguin.Tracker;
 using JalvaNor.Penguin.Model.Wapiti;
 
 namespace JalvaNor.Penguin.Managers {
@@ -642,7 +641,7 @@ namespace JalvaNor.Penguin.Managers {
             // add the open catalog-items
             foreach (WapitiProduct wapitiProduct in wapitiProductList) {
                 // filter the productType
-                if (wapitiProduct.ProductType != WapitiProduct.WapitiProductType.B) {
+                if (wapitiProduct.ProductType != WapitiProduct.WapitiProductType.Book) {
                     continue;
                 }
                 if (AlreadyInList(wapitiProduct)) {
@@ -658,7 +657,7 @@ namespace JalvaNor.Penguin.Managers {
 
             // add activated rights
             foreach (var product in ActivationsManager.Instance.GetAllProducts()) {
-                if (product.ProductType != WapitiProduct.WapitiProductType.B)
+                if (product.ProductType != WapitiProduct.WapitiProductType.Book)
                 {
                     continue;
                 }
@@ -677,7 +676,7 @@ namespace JalvaNor.Penguin.Managers {
 
             // add licenses
             foreach (var product in LicensesManager.Instance.GetAllProducts()) {
-                if (product.ProductType != WapitiProduct.WapitiProductType.B)
+                if (product.ProductType != WapitiProduct.WapitiProductType.Book)
                 {
                     continue;
                 }

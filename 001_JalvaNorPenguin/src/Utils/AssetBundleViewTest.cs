@@ -3,8 +3,6 @@ using System.Collections;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Model.Bundle;
 using JalvaNor.Penguin.UI.Views;
-using JalvaNor.Penguin.UI.Views.MenuView.Scripts;
-using JalvaNor.Penguin.UI.Views.SwipePageView.Scripts;
 using JalvaNor.Penguin.Util;
 using UnityEngine;
 

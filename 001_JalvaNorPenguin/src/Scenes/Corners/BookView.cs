@@ -11,6 +11,7 @@ using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Util;
+using JalvaNor.Platypus.Util;
 
 namespace JalvaNor.Penguin.Scenes.Corners
 {

@@ -7,7 +7,7 @@ using JalvaNor.Penguin.Scenes.Games.Components;
 using JalvaNor.Penguin.Scenes.Games.Components.Layouts;
 using JalvaNor.Penguin.Scenes.Games.Components.Sorts;
 using JalvaNor.Penguin.Scenes.Games.Helpers;
-using JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
+using static JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
 using JalvaNor.Penguin.Scenes.Games.View;
 using JalvaNor.Penguin.Source.Assets;
 using JalvaNor.Penguin.Source.Util;
@@ -66,7 +66,7 @@ namespace JalvaNor.Penguin.Scenes.Games {
 
 			buttonZone = LayoutHelper.AddZone(buttons
 				).SetFullWidth(0.05f
-				).SetRelativeHeight(anchor: VerticalAnchor.Bottom, margin: 0.05f, size: 0.5f + 0.125f);
+				).SetRelativeHeight(verticalAnchor: VerticalAnchor.Bottom, relativeMargin: 0.05f, relativeHeight: 0.5f + 0.125f);
 
 			buttonZone.LayoutBehaviour = new CMLinearLayout() {
 				Center = true,

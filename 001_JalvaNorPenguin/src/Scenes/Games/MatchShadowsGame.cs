@@ -137,11 +137,11 @@ namespace JalvaNor.Penguin.Scenes.Games
 			// Raycasts to the UI are off during a drag so overlay UI cannot swallow the drop.
 			dragHelper.OnDragStart += delegate
 			{
-				view.UIBlockRayCast(blockRayCast: false);
+				view.UIBlockRayCast(blocking: false);
 			};
 			dragHelper.OnDragEnd += delegate
 			{
-				view.UIBlockRayCast(blockRayCast: true);
+				view.UIBlockRayCast(blocking: true);
 			};
 		}
 

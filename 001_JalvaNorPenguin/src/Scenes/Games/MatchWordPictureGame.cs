@@ -5,7 +5,7 @@ namespace JalvaNor.Penguin.Scenes.Games {
     using Audio;
     using DG.Tweening;
     using Helpers;
-    using Helpers.Animation;
+    using static Helpers.Animation;
     using Platypus.Util;
     using Source.Assets;
     using Source.Managers;

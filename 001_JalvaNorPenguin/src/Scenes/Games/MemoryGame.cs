@@ -2,13 +2,14 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Xml;
+using DG.Tweening;
 using UnityEngine;
 
 using JalvaNor.Penguin.Scenes.Games.Components;
 using JalvaNor.Penguin.Scenes.Games.Components.Layouts;
 using JalvaNor.Penguin.Scenes.Games.Components.Sorts;
 using JalvaNor.Penguin.Scenes.Games.Helpers;
-using JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
+using static JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
 using JalvaNor.Penguin.Scenes.Games.View;
 using JalvaNor.Penguin.Source.Assets;
 using JalvaNor.Platypus.Util;

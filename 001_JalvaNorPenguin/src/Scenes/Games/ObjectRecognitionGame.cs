@@ -7,7 +7,7 @@ using JalvaNor.Penguin.Scenes.Games.Components;
 using JalvaNor.Penguin.Scenes.Games.Components.Layouts;
 using JalvaNor.Penguin.Scenes.Games.Components.Sorts;
 using JalvaNor.Penguin.Scenes.Games.Helpers;
-using JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
+using static JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
 using JalvaNor.Penguin.Scenes.Games.View;
 using JalvaNor.Penguin.Source.Assets;
 using JalvaNor.Penguin.Source.Util;
@@ -131,13 +131,13 @@ namespace JalvaNor.Penguin.Scenes.Games {
             // The random sort shuffles the cards, so the correct card is not always placed first.
             cardGroup.Sort();
             cardZone.Layout();
-            bigCard.transform.position = LayoutHelper.GetRelativePosition(HorizontalAnchor.CenterLeft, VerticalAnchor.CenterBottom, y: .2f);
+            bigCard.transform.position = LayoutHelper.GetRelativePosition(HorizontalAnchor.CenterLeft, VerticalAnchor.CenterBottom, 0f, .2f);
             // The big card goes first so the sequential deal brings it in before the answer cards.
             var cards = new List<GameObject>(cardGroup.Items.Count + 1) {bigCard};
             foreach (GameObject card in cardGroup) {
                 cards.Add(card);
             }
-            var dealAnim = new DealAnimation(startDelay: 0, sequence: AnimationSequence.Sequential, offsetFrom: LayoutHelper.GetRelativePosition(0.5f, -0.5f), mode: AnimationType.In);
+            var dealAnim = new DealAnimation(delay: 0, sequence: AnimationSequence.Sequential, dealPosition: LayoutHelper.GetRelativePosition(0.5f, -0.5f), animationType: AnimationType.In);
             yield return AnimationHelper.AppendCustomAnimation(DOTween.Sequence(), cards, dealAnim).WaitForCompletion();
             // The big card is shown face up for showDuration (3 seconds), then turned face down as
             // the answer cards turn face up.
@@ -167,7 +167,7 @@ namespace JalvaNor.Penguin.Scenes.Games {
             foreach (GameObject card in cardGroup) {
                 cards.Add(card);
             }
-            var shrinkAnim = new MoveAnimation(mode: MoveAnimation.MoveMode.To, delay: 0, offset: Vector2.down * LayoutHelper.GetGameSize());
+            var shrinkAnim = new MoveAnimation(mode: MoveAnimation.MoveMode.To, delay: 0, sequence: AnimationSequence.Simultaneous, positionOffset: Vector2.down * LayoutHelper.GetGameSize());
             yield return AnimationHelper.AppendCustomAnimation(DOTween.Sequence(), cards, shrinkAnim).WaitForCompletion();
             Destroy(bigCard);
             cardGroup.DestroyAndClear();

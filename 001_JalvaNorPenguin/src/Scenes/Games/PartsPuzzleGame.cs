@@ -5,7 +5,7 @@ using JalvaNor.Penguin.Scenes.Games.Components;
 using JalvaNor.Penguin.Scenes.Games.Components.Layouts;
 using JalvaNor.Penguin.Scenes.Games.Components.Sorts;
 using JalvaNor.Penguin.Scenes.Games.Helpers;
-using JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
+using static JalvaNor.Penguin.Scenes.Games.Helpers.Animation;
 using JalvaNor.Penguin.Scenes.Games.View;
 using JalvaNor.Penguin.Source.Assets;
 using JalvaNor.Penguin.Source.Managers;

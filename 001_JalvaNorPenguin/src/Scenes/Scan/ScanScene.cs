@@ -1,11 +1,8 @@
 using System;
 using JalvaNor.Penguin.Model;
-using JalvaNor.Penguin.Scenes.General.Cover;
 using JalvaNor.Penguin.Scenes.General.Popup;
-using JalvaNor.Penguin.Services.Calls;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.UI.Views;
-using JalvaNor.Penguin.Useful;
 using JalvaNor.Penguin.Util;
 using JalvaNor.Penguin.Scenes.General.Scan;
 using UnityEngine;

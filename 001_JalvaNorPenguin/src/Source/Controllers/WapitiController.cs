@@ -38,7 +38,7 @@ namespace JalvaNor.Penguin.Source.Controllers
         ///     Calls application_info repeatedly until the host and protocol match.
         /// </summary>
         /// <param name="callback">If the call succeeded ServiceException will be null.</param>
-        public static IEnumerator GetApplicationInfo(UnityAction<ServiceException> callback)
+        public static IEnumerator GetApplicationInfo(UnityAction<ServiceException> callback = null)
         {
             // Holds the last call's result, so after the loop it reflects either the failing call
             // or the final successful one.
@@ -281,7 +281,7 @@ namespace JalvaNor.Penguin.Source.Controllers
                         // Only media products have a catalog item whose activation is updated
                         // here; other products just refresh activations.
                         if (wapitiProduct != null && wapitiProduct.ProductType ==
-                            WapitiProduct.WapitiProductType.MEDIA)
+                            WapitiProduct.WapitiProductType.Book)
                         {
                             var item = CatalogManager.Instance.GetCatalogItem(wapitiProduct.UpdateKey);
                             if (item != null)

@@ -4,6 +4,7 @@ using System.Xml;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Source.Util;
+using JalvaNor.Penguin.Util;
 using UnityEngine;
 
 namespace JalvaNor.Penguin.Source.Managers

@@ -319,7 +319,7 @@ namespace JalvaNor.Penguin.Source.Managers
         }
 
         // Return total number of credits for a subscription
-        public int GetMaxCredits(WapitiProduct.WapitiProductBookType bookType, bool periodSpecific)
+        public int GetMaxCredits(WapitiProduct.WapitiProductBookType bookType, bool periodSpecific = false)
         {
             return GetConstraintValue(bookType, periodSpecific, "max_activations");
         }
@@ -349,7 +349,7 @@ namespace JalvaNor.Penguin.Source.Managers
         }
         
         // Return valid until date for a subscription
-        public DateTime GetValidUntil(WapitiProduct.WapitiProductBookType bookType, bool periodSpecific)
+        public DateTime GetValidUntil(WapitiProduct.WapitiProductBookType bookType, bool periodSpecific = false)
         {
             switch (bookType)
             {

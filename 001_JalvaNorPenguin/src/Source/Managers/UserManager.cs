@@ -53,7 +53,7 @@ namespace JalvaNor.Penguin.Source.Managers
         /// Login a user via username and password
         /// </summary>
         /// <param name="returnConnectionExceptions">If true, any connection issues encountered while logging in is returned.  If false null is given for onComplete.</param>
-        public void LoginUser(string email, string password, Action<ServiceException> onComplete, bool returnConnectionExceptions)
+        public void LoginUser(string email, string password, Action<ServiceException> onComplete, bool returnConnectionExceptions = true)
         {
             var serviceCall = ServiceManager.CreateFindUser(email, password);
             AppController.Instance.CoroutineSlave.StartCoroutine(internalLoginUser(serviceCall, onComplete, returnConnectionExceptions, "proprietary"));
@@ -65,7 +65,7 @@ namespace JalvaNor.Penguin.Source.Managers
             AppController.Instance.CoroutineSlave.StartCoroutine(internalLoginUser(serviceCall, onComplete, returnConnectionExceptions, "proprietary"));
         }
 
-        public void LoginSelmerexUser(string token, Action<ServiceException> onComplete, bool returnConnectionExceptions)
+        public void LoginSelmerexUser(string token, Action<ServiceException> onComplete, bool returnConnectionExceptions = true)
         {
             var serviceCall = ServiceManager.CreateFindSelmerexUser(token);
             AppController.Instance.CoroutineSlave.StartCoroutine(internalLoginUser(serviceCall, onComplete, returnConnectionExceptions, "selmerex"));
@@ -121,7 +121,7 @@ namespace JalvaNor.Penguin.Source.Managers
                 string eventKey = "login";
                 System.Collections.Generic.Dictionary<string, object> eventArgs = new System.Collections.Generic.Dictionary<string, object>();
                 eventArgs.Add("account_type", accountType);
-                Util.PenguinAnalytics.Custom(eventKey, eventArgs);
+                PenguinAnalytics.Custom(eventKey, eventArgs);
             }
         }
 

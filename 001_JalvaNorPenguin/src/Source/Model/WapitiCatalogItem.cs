@@ -399,7 +399,7 @@ namespace JalvaNor.Penguin.Source.Model
                         case WapitiLicense.WapitiLicenseType.Demo: 
                             analyticsData.Add("mode", "demo");
                             break;
-                        case WapitiLicense.WapitiLicenseType.Owned:
+                        case WapitiLicense.WapitiLicenseType.Purchased:
                             // An owned licence from a store type not listed here is still
                             // reported, but without a "mode" entry.
                             switch (specificLicense.StoreType)

@@ -26,7 +26,7 @@ namespace JalvaNor.Penguin.Source.Util
         private bool isSuccess;
         private Exception exception;
 
-        public Downloader(string url, string savePath, UnityAction<float> progressCallback)
+        public Downloader(string url, string savePath, UnityAction<float> progressCallback = null)
         {
             if (savePath == null)
             {

@@ -11,7 +11,7 @@ namespace JalvaNor.Penguin.Source.Util
 		/// <summary>
 		/// A missing attribute or unparsable text gives defaultValue.
 		/// </summary>
-		public static bool GetBoolAttribute(this XmlNode node, string attributeName, bool defaultValue)
+		public static bool GetBoolAttribute(this XmlNode node, string attributeName, bool defaultValue = false)
 		{
 			var xmlNode = node.SelectSingleNode("@" + attributeName);
 			if (!bool.TryParse(xmlNode?.Value, out var value))
@@ -39,7 +39,7 @@ namespace JalvaNor.Penguin.Source.Util
 			return value;
 		}
 		
-		public static string GetStringAttribute(this XmlNode node, string attributeName, string defaultValue)
+		public static string GetStringAttribute(this XmlNode node, string attributeName, string defaultValue = null)
 		{
 			var xmlNode = node.SelectSingleNode("@" + attributeName);
 			return xmlNode?.Value ?? defaultValue;

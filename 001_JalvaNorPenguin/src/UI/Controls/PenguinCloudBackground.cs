@@ -1,4 +1,3 @@
-using JalvaNor.Penguin.Scenes.Games.Data;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Platypus.Util;
 using UnityEngine;

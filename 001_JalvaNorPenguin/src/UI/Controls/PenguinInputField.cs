@@ -1,5 +1,5 @@
 using JalvaNor.Penguin.UI.Controls.Styles;
-using JalvaNor.Penguin.UI.Scripts.KeyboardUtil;
+using static JalvaNor.Penguin.UI.Scripts.KeyboardUtil;
 using TMPro;
 
 using UnityEngine;

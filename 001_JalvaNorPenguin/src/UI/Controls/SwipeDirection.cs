@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using JalvaNor.Penguin.Scene.Games;
 using JalvaNor.Penguin.UI.Scripts;
 using UnityEngine;
 using UnityEngine.EventSystems;

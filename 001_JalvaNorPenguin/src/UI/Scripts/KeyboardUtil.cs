@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using JalvaNor.Penguin.App;
-using JalvaNor.Penguin.App.AppSettings;
 using UnityEngine;
 
 namespace JalvaNor.Penguin.UI.Scripts

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using JalvaNor.Penguin.PlayerManager;
 using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Source.Util;

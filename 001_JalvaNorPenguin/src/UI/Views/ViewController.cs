@@ -60,7 +60,7 @@ namespace JalvaNor.Penguin.UI.Views
             public readonly System.Type ViewType;
             public readonly ViewData Data;
 
-            public HistoryEntry(System.Type viewType, ViewData data)
+            public HistoryEntry(System.Type viewType, ViewData data = null)
             {
                 ViewType = viewType;
                 Data = data;
@@ -114,7 +114,7 @@ namespace JalvaNor.Penguin.UI.Views
             StackViewOnTop(viewInstance, viewData);
         }
 
-        public void OpenView<T>(ViewData viewData) where T : View
+        public void OpenView<T>(ViewData viewData = null) where T : View
         {
             T viewInstance = GetViewInstance<T>();
             StackViewOnTop(viewInstance, viewData);

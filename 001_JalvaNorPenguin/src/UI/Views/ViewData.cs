@@ -11,7 +11,7 @@ namespace JalvaNor.Penguin.UI.Views
     {
         public Hashtable Metadata { get; } = new Hashtable();
 
-        public T GetMeta<T>(object key, T fallback)
+        public T GetMeta<T>(object key, T fallback = default)
         {
             // The cast throws an InvalidCastException if the stored value is of another type; a
             // stored null with a value type T throws as well.

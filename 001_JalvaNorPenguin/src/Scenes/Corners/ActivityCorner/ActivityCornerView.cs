@@ -32,7 +32,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.ActivityCorner
 				AppController.Instance.ShowExceptionDialog(ex);
 			}
 			// Runs after success or failure, so the loading state never stays on.
-			ShowLoadingState(isLoading: false);
+			ShowLoadingState(loading: false);
 		}
 
 		public void ShowCornerSelectMenu()

@@ -475,8 +475,8 @@ namespace JalvaNor.Penguin.Scenes.Corners.DrawCorner
 
             // The blank page has no overlay or regions, only a transparent white square thumbnail
             // of IconSize.x pixels.
-            var thumbnailTexture = CreateTexture(emptyPlate.PageConfig.IconSize.x, new Color32(255, 255, 255, 0));
-            emptyPlate.Thumbnail = thumbnailTexture;
+            var emptyThumbnailTexture = CreateTexture(emptyPlate.PageConfig.IconSize.x, new Color32(255, 255, 255, 0));
+            emptyPlate.Thumbnail = emptyThumbnailTexture;
 
             this.colorplates.Add(emptyPlate);
         }

@@ -2,9 +2,9 @@ using System;
 using System.Collections;
 using System.Xml;
 using JalvaNor.Penguin.Audio;
-using JalvaNor.Penguin.Model.Sound;
 using JalvaNor.Penguin.Scenes.Corners.Shared;
 using JalvaNor.Penguin.UI.Animation;
+using JalvaNor.Penguin.UI.Colors;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
 using JalvaNor.Penguin.UI.Views;
@@ -51,7 +51,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.GameCorner {
         [SerializeField] private PenguinImageButton gameButtonPrefab;
         [SerializeField] private GameButtonCollection gameButtonCollection;
 
-        private Games games;
+        private Model.Bundle.Games games;
         private int currentDifficulty;
         /// <summary>
         /// These placeholders are distinct and match no real level until Load reads the bundle's
@@ -164,7 +164,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.GameCorner {
                 XmlDocument doc = new XmlDocument();
                 doc.LoadXml(indexFile.text);
 
-                games = new Games();
+                games = new Model.Bundle.Games();
                 games.Load(doc.DocumentElement);
 
                 var diffs = games.GetDifficultyList();

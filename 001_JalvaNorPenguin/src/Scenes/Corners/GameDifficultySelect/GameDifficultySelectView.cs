@@ -176,7 +176,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.GameDifficultySelect {
             TextAsset indexFile = indexRequest.asset as TextAsset;
             XmlDocument doc = new XmlDocument();
             doc.LoadXml(indexFile.text);
-            Games games = new Games();
+            Model.Bundle.Games games = new Model.Bundle.Games();
             games.Load(doc);
 
             Game game = games.GetGame(difficulty, gameType);

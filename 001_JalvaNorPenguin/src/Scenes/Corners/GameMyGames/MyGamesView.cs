@@ -43,7 +43,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.GameMyGames {
                 Destroy(grid.transform.GetChild(i).gameObject);
             }
 
-            string[] gameTypes = CatalogView.GetAvailableGameTypes();
+            var gameTypes = CatalogView.GetAvailableGameTypes();
             foreach (string gameType in gameTypes) {
                 AddGameButton(gameType);
             }

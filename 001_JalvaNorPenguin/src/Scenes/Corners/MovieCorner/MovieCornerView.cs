@@ -13,7 +13,6 @@ using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
 using JalvaNor.Penguin.UI.Controls.Styles;
-using JalvaNor.Penguin.UI.Dialogs;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Util;
 using TMPro;

@@ -9,7 +9,6 @@ using JalvaNor.Penguin.Util;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using BookViewSettings = JalvaNor.Penguin.Scenes.Corners.NarrationCorner.BookViewSettings;
 
 namespace JalvaNor.Penguin.Scenes.Corners.NarrationCorner
 {

@@ -24,7 +24,8 @@ namespace JalvaNor.Penguin.Scenes.Corners.NarrationCorner
         {
             Narrate,
             DIYWithHelp,
-            DIY
+            DIY,
+            DIYNoHelp = DIY
         }
 
         [SerializeField] private BookViewText textComponent;

@@ -10,7 +10,6 @@ using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
 using JalvaNor.Penguin.UI.Scripts.Components;
-using JalvaNor.Penguin.UI.Services;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Util;
 using UnityEngine;

@@ -96,10 +96,10 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
         {
             PopupView.Show(
             title: LanguageManager.Instance.GetLocalisedString("theatre.saved.delete.title"), 
-            description: LanguageManager.Instance.GetLocalisedString("theatre.saved.delete.description"),
-            buttonTextLeft: LanguageManager.Instance.GetLocalisedString("popup.no"), action1: null,
-            buttonTextRight: LanguageManager.Instance.GetLocalisedString("popup.yes"),
-            action2: () =>
+            message: LanguageManager.Instance.GetLocalisedString("theatre.saved.delete.description"),
+            leftButton: LanguageManager.Instance.GetLocalisedString("popup.no"), onLeftButton: null,
+            rightButton: LanguageManager.Instance.GetLocalisedString("popup.yes"),
+            onRightButton: () =>
             {
                 OnDelete?.Invoke(this);
 

@@ -1,11 +1,9 @@
 using JalvaNor.Penguin.App;
-using JalvaNor.Penguin.Source.Data.WebServices.Clovers;
 using JalvaNor.Penguin.Util;
 using JalvaNor.Platypus.Util;
 using System;
 using UnityEngine;
 using UnityEngine.UI;
-using static JalvaNor.Penguin.Util.AnalyticsCommandHandler;
 
 namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
 {

@@ -1,12 +1,10 @@
 using JalvaNor.Penguin.App;
-using JalvaNor.Penguin.Source.Data.WebServices.Clovers;
 using JalvaNor.Penguin.Util;
 using JalvaNor.Platypus.Util;
 using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using UnityEngine.UI;
-using static JalvaNor.Penguin.Util.AnalyticsCommandHandler;
 
 namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
 {

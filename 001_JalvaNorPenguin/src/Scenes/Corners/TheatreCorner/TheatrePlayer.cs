@@ -2,13 +2,11 @@ using DG.Tweening;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using JalvaNor.Penguin.Scenes.Corners.TheatreCorner.Scripts.Enum;
 using JalvaNor.Penguin.Util;
 using JalvaNor.Platypus.Util;
 using UnityEngine;
 using UnityEngine.Networking;
 using Random = UnityEngine.Random;
-using Brivedor.Sifaka.Runtime;
 
 namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
 {

@@ -1,8 +1,5 @@
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Audio;
-using JalvaNor.Penguin.DataStructures;
-using JalvaNor.Penguin.Platypi.DataPlatypi;
-using JalvaNor.Penguin.Platypi.DataPlatypi.Data.CommandHandlers;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Util;
 using JalvaNor.Platypus.Util;

@@ -6,7 +6,6 @@ using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Audio;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.UI.Animation;
-using JalvaNor.Penguin.UI.Buttons;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Util;

@@ -149,12 +149,12 @@ namespace JalvaNor.Penguin.Scenes.Games.Components
             }
         }
 
-        IEnumerator<GameObject> IEnumerable<GameObject>.GetEnumerator()
+        public IEnumerator<GameObject> GetEnumerator()
         {
             return items.GetEnumerator();
         }
 
-        public IEnumerator GetEnumerator()
+        IEnumerator IEnumerable.GetEnumerator()
         {
             return items.GetEnumerator();
         }

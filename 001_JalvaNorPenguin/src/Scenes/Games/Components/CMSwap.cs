@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
-using JalvaNor.Penguin.Scenes.Games.Script.Components.Triggers;
 using UnityEngine;
 using UnityEngine.Events;
 

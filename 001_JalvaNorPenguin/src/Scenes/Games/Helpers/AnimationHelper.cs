@@ -1,4 +1,3 @@
-using JalvaNor.Penguin.Measurement;
 using DG.Tweening;
 using UnityEngine;
 using JalvaNor.Penguin.Source.Managers;
@@ -156,7 +155,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         /// Shows negative feedback on the given GameObject. This can be tweened using OnComplete/Kill etc.
         /// </summary>
         [NotNull]
-        public static Tween ShowNegativeFeedback([NotNull] GameObject target) {
+        public static Tween ShowNegativeFeedback([NotNull] this GameObject target) {
             AudioManager.Instance.PlayAudio(Sounds.Instance.GameFeedbackNegative);
             
             var o = target.transform;
@@ -164,7 +163,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         }
 
         [NotNull]
-        public static Tween Pop([NotNull] GameObject target) {
+        public static Tween Pop([NotNull] this GameObject target) {
             // Six yoyo loops of 1/12s each give three grow-and-shrink beats over 0.5s, ending back
             // at the starting scale because the count is even.
             return target
@@ -174,7 +173,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         }
 
         [NotNull]
-        public static Tween StartRise([NotNull] GameObject target) {
+        public static Tween StartRise([NotNull] this GameObject target) {
             return target
                    .transform.DOScale(target.transform.localScale * 1.2f, .25f)
                    .SetEase(Ease.OutBack)
@@ -182,7 +181,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         }
 
         [NotNull]
-        public static Tween StopRise([NotNull] GameObject target, Vector3 originalScale) {
+        public static Tween StopRise([NotNull] this GameObject target, Vector3 originalScale) {
             // 5/6/5 is about 0.167s.
             return target
                    .transform.DOScale(originalScale, 5f / 6 / 5)
@@ -194,7 +193,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         /// Calling this twice on the same object stacks two loops under the same id, and the second
         /// one grows from the already enlarged scale.
         /// </summary>
-        public static void StartPulsate([NotNull] GameObject target) {
+        public static void StartPulsate([NotNull] this GameObject target) {
             target
                     .transform.DOScale(target.transform.localScale * 1.2f, 5f / 6 / 5)
                     .SetId($"{target.GetInstanceID()}-pulsate")
@@ -202,7 +201,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
                     .SetLoops(-1, LoopType.Yoyo);
         }
 
-        public static void StopPulsate([NotNull] GameObject target) {
+        public static void StopPulsate([NotNull] this GameObject target) {
             // Passing true completes the tween before killing it. With an even number of loops
             // done, that leaves the item at its starting scale.
             DOTween.Kill($"{target.GetInstanceID()}-pulsate", true);
@@ -232,8 +231,8 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         public static Tween DoMove(
                 [NotNull] this GameObject item,
                 Vector3 targetPosition,
-                float duration,
-                [CanBeNull] AudioClip clip) {
+                float duration = DefaultAnimationDuration,
+                [CanBeNull] AudioClip clip = null) {
             // The distance is taken when the tween is built, not when it starts. Moves with a
             // squared distance of 0.2 or less play no sound.
             var distSqr = (targetPosition - item.transform.position).sqrMagnitude;
@@ -250,7 +249,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         }
 
         [NotNull]
-        public static Tween PopIn([NotNull] GameObject item, bool playAudio = true) {
+        public static Tween PopIn([NotNull] this GameObject item, bool playAudio = true) {
             // From() makes the item grow from zero up to its current scale.
             var tween = item
                         .transform.DOScale(UnityEngine.Vector3.zero, ShortAnimationDuration)
@@ -264,7 +263,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         }
 
         [NotNull]
-        public static Tween PopOut([NotNull] GameObject item, bool playAudio = true) {
+        public static Tween PopOut([NotNull] this GameObject item, bool playAudio = true) {
             var tween = item
                         .transform.DOScale(UnityEngine.Vector3.zero, ShortAnimationDuration)
                         .SetEase(Ease.InBack);
@@ -308,7 +307,8 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         protected readonly float InsertTime;
 
         private float sequentialOffset = 0;
-        private readonly AnimationSequence sequence;
+        private AnimationSequence sequence;
+        public AnimationSequence Sequence { get => sequence; set => sequence = value; }
 
         public float ExtraOffset = 0f;
 
@@ -350,13 +350,14 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
     }
 
     public class PopAnimation : Animation {
-        private readonly AnimationType type;
+        private AnimationType type;
+        public AnimationType Type { get => type; set => type = value; }
         [CanBeNull] internal AudioClip Clip;
         [CanBeNull, ItemNotNull] internal List<GameObject> IgnoreList;
         public Action OnPlay;
 
         public PopAnimation(
-                float delay, AnimationSequence sequence, AnimationType type)
+                float delay = 0f, AnimationSequence sequence = AnimationSequence.Sequential, AnimationType type = AnimationType.In)
                 : base(delay, sequence) {
             this.type = type;
         }

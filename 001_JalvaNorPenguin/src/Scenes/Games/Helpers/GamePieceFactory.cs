@@ -1,6 +1,5 @@
 using JalvaNor.Penguin.Scenes.Games.Components;
 using JalvaNor.Penguin.Scenes.Games.Components.Visual;
-using JalvaNor.Penguin.Scenes.Games.Models;
 using JalvaNor.Platypus.Util;
 using System;
 using UnityEngine;
@@ -112,6 +111,11 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
 
     public static class GamePieceFactoryBaseExtensions
     {
+        public static GamePieceFactory Create(this GameScene scene, string name)
+        {
+            return GamePieceFactory.Create(scene, name);
+        }
+
         public static GamePieceFactory AddImage(this GamePieceFactory gamePiece, Sprite sprite, int sortingOrder, Action<SpriteRenderer> editCallback = null)
         {
             var spriteRenderer = gamePiece.GetComponent<SpriteRenderer>();
@@ -123,6 +127,14 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
             return gamePiece;
         }
         
+        /// <summary>
+        /// Without a sorting order the image takes the card's order, between shadow and visual.
+        /// </summary>
+        public static GamePieceFactory AddImage(this GamePieceFactory gamePiece, ContentFlags flags, Action<SpriteRenderer> editCallback = null)
+        {
+            return gamePiece.AddImage(flags, GamePieceConstants.CardOrder, editCallback);
+        }
+
         /// <summary>
         /// Flags accumulate across calls, so shape and size flags from earlier calls also decide
         /// the sprite here.
@@ -386,7 +398,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
             return gamePiece;
         }
         
-        public static GamePieceFactory MakeButton(this GamePieceFactory gamePiece, Action<CMInteractable> editCallback, bool useAudio = true)
+        public static GamePieceFactory MakeButton(this GamePieceFactory gamePiece, Action<CMInteractable> editCallback = null, bool useAudio = true)
         {
             // The collider is sized from the sprite's bounds at this moment, so the image and its
             // final size must be set first.

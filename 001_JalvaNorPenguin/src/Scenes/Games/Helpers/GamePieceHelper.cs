@@ -352,7 +352,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
             return go;
         }
 
-        public static GameObject CreateLetterVisual(GameScene scene, string name, char value, Color color, int sortingOrder = 2, Font font = Font.Label)
+        public static GameObject CreateLetterVisual(this GameScene scene, string name, char value, Color color, int sortingOrder = 2, Font font = Font.Label)
         {
             var container = GetGameObject(scene, name);
             container.transform.SetParent(scene.transform);
@@ -439,7 +439,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
             return word;
         }
 
-        public static CMDropTarget CreateCatchAllDropTarget(GameScene scene)
+        public static CMDropTarget CreateCatchAllDropTarget(this GameScene scene)
         {
             var gameObject = GetGameObject(scene, "catchZone");
             gameObject.transform.SetParent(scene.transform);
@@ -516,12 +516,12 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
             return button;
         }
 
-        public static GameObject AddCheckToParent(GameScene scene, GameObject parent, Action<GameObject> onCreateComplete = null)
+        public static GameObject AddCheckToParent(this GameScene scene, GameObject parent, Action<GameObject> onCreateComplete = null)
         {
             return AddIconToParent(scene, parent, scene.Assets.IconCheck, scene.Assets.CheckColor, onCreateComplete);
         }
 
-        public static GameObject AddCrossToParent(GameScene scene, GameObject parent, Action<GameObject> onCreateComplete = null)
+        public static GameObject AddCrossToParent(this GameScene scene, GameObject parent, Action<GameObject> onCreateComplete = null)
         {
             return AddIconToParent(scene, parent, scene.Assets.IconCross, scene.Assets.CrossColor, onCreateComplete);
         }

@@ -16,7 +16,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
         /// Scales the child uniformly so that it fits inside the parent's bounds and then shrinks
         /// it by factor; for example, factor 0.8 leaves a 20% margin on the tighter axis.
         /// </summary>
-        public static void FitImageInParentLetterBox(Renderer parent, Renderer child, float factor)
+        public static void FitImageInParentLetterBox(Renderer parent, Renderer child, float factor = ImageFitFactor)
         {
             child.transform.localScale =
                 Vector3.one * GetImageFitSizeLetterBox(child, parent.bounds.size) * factor;
@@ -50,7 +50,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
         /// Per-axis scale that stretches the image to exactly size, ignoring its aspect. Only
         /// localScale.y is used as the base, so a non-uniform starting scale gives skewed results.
         /// </summary>
-        public static Vector3 GetImageFitSize(Renderer image, Vector2 size)
+        public static Vector3 GetImageFitSize(this Renderer image, Vector2 size)
         {
             var ox = size.x / image.bounds.size.x;
             var oy = size.y / image.bounds.size.y;
@@ -110,7 +110,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
         /// bottom-left. Example: with aspect 16/9 the width is 16, so (0.5,0.5) becomes (0,-0.5)
         /// and (0,0) becomes (-8,-4.5).
         /// </summary>
-        public static Vector3 GetRelativePosition(float x, float y)
+        public static Vector3 GetRelativePosition(float x, float y = .5f)
         {
             return GetGameCenter() + (Vector3)(Vector2.Scale(GetGameSize(), (Vector3)new Vector3(x, y)) - GetGameSize() * .5f);
         }
@@ -246,7 +246,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
         /// Fits the sprite inside a box of width×height fractions of the play area, keeping its
         /// aspect. Objects without a SpriteRenderer are left unchanged.
         /// </summary>
-        public static void SetRelativeSize(GameObject item, float width, float height)
+        public static void SetRelativeSize(this GameObject item, float width, float height)
         {
             var sprite = item.GetComponent<SpriteRenderer>();
             if (sprite == null)

@@ -26,6 +26,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
     {
         NumberImages,
         Digits,
+        Grayscale = Digits,
     }
 
     public enum HorizontalAnchor

@@ -15,10 +15,7 @@ using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Util;
-using JalvaNor.Platypus.Event;
-using JalvaNor.Platypus.Source.Util.Logger;
 using JalvaNor.Platypus.Util;
-using JalvaNor.Platypus.View;
 using UnityEngine.EventSystems;
 using Action = System.Action;
 

@@ -1,5 +1,4 @@
 using JalvaNor.Penguin.UI.Controls.Anchors;
-using JalvaNor.Penguin.UI.Controls.Buttons;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using JalvaNor.Penguin.UI.Controls.Anchors;
-using JalvaNor.Penguin.UI.Controls.Data;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Platypus.Localisation;
 using JalvaNor.Platypus.Util;

@@ -662,7 +662,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog
 					else
 					{
 						// Buy or borrow
-						var wapitiProductBookType = isAvi ? WapitiProduct.WapitiProductBookType.Avi : WapitiProduct.WapitiProductBookType.Ted;
+						var wapitiProductBookType = isAvi ? WapitiProduct.WapitiProductBookType.Avi : WapitiProduct.WapitiProductBookType.Picture;
 						var remainingSelmerexCredits = SelmerexManager.Instance.GetRemainingCredits(wapitiProductBookType);
 						if(remainingSelmerexCredits > 0) 
 						{

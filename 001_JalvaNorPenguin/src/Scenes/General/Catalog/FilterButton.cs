@@ -1,5 +1,4 @@
 using JalvaNor.Platypus.Util;
-using JalvaNor.Platypus.Util.EventSystem;
 using System;
 using System.Collections.Generic;
 using JalvaNor.Penguin.Util;

@@ -1,6 +1,5 @@
 using System;
 using JalvaNor.Penguin.App;
-using JalvaNor.Penguin.Model.Account;
 using JalvaNor.Penguin.Model.Wapiti;
 using JalvaNor.Penguin.Scenes.Selmerex.Status;
 using JalvaNor.Penguin.Scenes.General.BackFlip.Holidays;

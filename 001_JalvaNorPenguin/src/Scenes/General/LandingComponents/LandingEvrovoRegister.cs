@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Services;
-using JalvaNor.Penguin.Source.Algorithms;
-using JalvaNor.Penguin.Source.ErrorHandling;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;

@@ -1,5 +1,4 @@
 using System;
-using JalvaNor.Penguin.Source.ErrorHandling;
 using JalvaNor.Penguin.UI.Animation;
 using UnityEngine;
 using UnityEngine.UI;

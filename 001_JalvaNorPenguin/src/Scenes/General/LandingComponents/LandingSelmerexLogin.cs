@@ -2,7 +2,6 @@ using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Scenes.General.Alert;
 using JalvaNor.Penguin.Scenes.General.Popup;
 using JalvaNor.Penguin.Source.Managers;
-using JalvaNor.Penguin.Source.Models.UserModels;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Platypus.Localisation;
 using System;

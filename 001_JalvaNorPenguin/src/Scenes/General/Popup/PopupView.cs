@@ -1,26 +1,18 @@
 using System;
-using JalvaNor.Penguin.Core.GameBridge;
-using JalvaNor.Penguin.Core.GameBridge.Messages;
-using JalvaNor.Penguin.Platform.Android;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.Serialization;
 using UnityEngine.UI;
 using System.Collections;
 using JalvaNor.Penguin.Audio;
-using JalvaNor.Penguin.Scenes.General.Guide;
 using JalvaNor.Penguin.Source.Managers;
-using JalvaNor.Penguin.UI.Controls.Buttons;
-using JalvaNor.Penguin.UI.Interfaces;
 using JalvaNor.Penguin.UI.Views;
-using JalvaNor.Platypus.DiContainer;
 using JalvaNor.Platypus.Localisation;
 using JalvaNor.Penguin.UI.Controls.Anchors;
 using TMPro;
 using UnityEngine.Purchasing;
 using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Util;
-using SimpleTransition = JalvaNor.Penguin.Scenes.General.Guide.SimpleTransition;
 
 namespace JalvaNor.Penguin.Scenes.General.Popup
 {
@@ -155,7 +147,7 @@ namespace JalvaNor.Penguin.Scenes.General.Popup
         /// A single-button popup that back can dismiss. The texts are passed as given and are not
         /// looked up as localisation keys.
         /// </summary>
-        public static void Show(string title, string description, string dismissText, Action onDismiss = null)
+        public static void Show(string title, string description, string dismissText = null, Action onDismiss = null)
         {
             ViewData viewData = new ViewData();
             viewData.Metadata[KEY_TITLE] = title;
@@ -188,7 +180,7 @@ namespace JalvaNor.Penguin.Scenes.General.Popup
         /// <summary>
         /// A two-button popup. Back is refused, so the user must pick a button.
         /// </summary>
-        public static void Show(string title, string message, string leftButton, Action onLeftButton, string rightButton, Action onRightButton)
+        public static void Show(string title, string message, string leftButton, Action onLeftButton, string rightButton, Action onRightButton = null)
         {
             ViewData viewData = new ViewData();
             viewData.Metadata[KEY_TITLE] = title;

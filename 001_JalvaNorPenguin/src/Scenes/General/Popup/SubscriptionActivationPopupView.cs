@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Model.Wapiti;
 using JalvaNor.Penguin.Services;
-using JalvaNor.Penguin.Source.Configuration.WapitiAPI;
 using JalvaNor.Penguin.Source.Controllers;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.UI.Animation;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using easyar;
-using JalvaNor.Penguin.Helpers.Log;
 using UnityEngine;
 using UnityEngine.Events;
 

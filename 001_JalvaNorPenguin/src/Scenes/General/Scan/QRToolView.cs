@@ -337,7 +337,7 @@ namespace JalvaNor.Penguin.Scenes.General.Scan
                 yield break;
             }
 
-            if (item.BookType == WapitiProduct.WapitiProductBookType.Picprint && pictureSub == null)
+            if (item.BookType == WapitiProduct.WapitiProductBookType.Picture && pictureSub == null)
             {
                 // We don't have an active picture subscription
                 PLog.Error(Tag, "There's no picture subscription active on this account");

@@ -1,9 +1,7 @@
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Scenes.General.SettingsComponents;
-using JalvaNor.Penguin.UI.Assets;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
-using JalvaNor.Penguin.UI.Util;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Util;
 using JalvaNor.Platypus.Util;

@@ -5,7 +5,6 @@ using JalvaNor.Platypus.Localisation;
 using JalvaNor.Penguin.Source.Controllers;
 using UnityEngine.UI;
 using UnityEngine.Events;
-using JalvaNor.Penguin.Util._3rdparty;
 using JalvaNor.Penguin.Scenes.General.Popup;
 using System;
 using JalvaNor.Penguin.Source.Model;
@@ -136,7 +135,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents {
 
 						// Purchased items are shown only when the product type is Free. Other
 						// purchased items get no view.
-						if (product.ProductType == WapitiProduct.WapitiProductType.Free) {
+						if (product.ProductType == WapitiProduct.WapitiProductType.Book) {
 							instance = this.purchased.Create();
 						}
 

@@ -133,7 +133,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
                     // A purchased item gets a view only when its product is a Parent; any other
                     // purchased product ends up in "other".
                     case Model.Wapiti.WapitiLicense.WapitiLicenseType.Purchased:
-                        if (productType.ProductType == Model.Wapiti.WapitiProduct.WapitiProductType.Parent)
+                        if (productType.ProductType == Model.Wapiti.WapitiProduct.WapitiProductType.Book)
                         {
                             categoryView = purchased.Create();
                         }

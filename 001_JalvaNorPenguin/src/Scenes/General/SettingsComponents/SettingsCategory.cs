@@ -1,5 +1,4 @@
 using JalvaNor.Penguin.Scenes.General.Settings;
-using JalvaNor.Penguin.Scenes.Startup.AccountView;
 using UnityEngine;
 
 namespace JalvaNor.Penguin.Scenes.General.SettingsComponents

@@ -7,7 +7,6 @@ using JalvaNor.Penguin.Scenes.General.Landing;
 using JalvaNor.Penguin.Scenes.General.Parental;
 using JalvaNor.Penguin.Scenes.General.Scan;
 using JalvaNor.Penguin.Source.Managers;
-using JalvaNor.Penguin.UI.Screen;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Platypus.Localisation;
 using TMPro;

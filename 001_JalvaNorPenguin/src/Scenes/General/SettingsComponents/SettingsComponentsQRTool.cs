@@ -3,7 +3,6 @@ using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Scenes.General.Scan;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
-using JalvaNor.Penguin.UI.Screen;
 using JalvaNor.Penguin.UI.Views;
 using UnityEngine;
 using UnityEngine.UI;

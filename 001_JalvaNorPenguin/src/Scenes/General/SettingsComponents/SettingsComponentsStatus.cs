@@ -8,6 +8,7 @@ using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Source.Controllers;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Source.Tasks;
+using JalvaNor.Penguin.UI.Colors;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Scripts.Components;
 using JalvaNor.Penguin.UI.Views;
@@ -163,7 +164,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
             ViewData viewData = new ViewData();
             // The "view-only" meta opens the terms view for reading only.
             viewData.SetMeta("view-only", true);
-            ViewController.Instance.OpenView<TermsConditionsView.TermsConditionsView>(viewData);
+            ViewController.Instance.OpenView<Startup.TermsConditionsView.TermsConditionsView>(viewData);
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Util;
-using JalvaNor.Platypus.Assets;
 using JalvaNor.Platypus.Localisation;
 using JalvaNor.Platypus.Util;
 using TMPro;

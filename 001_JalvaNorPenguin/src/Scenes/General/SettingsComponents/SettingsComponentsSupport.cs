@@ -1,7 +1,6 @@
 using System;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Scenes.General.Popup;
-using JalvaNor.Penguin.Security;
 using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.UI.Animation;
@@ -10,7 +9,6 @@ using JalvaNor.Penguin.UI.Controls.Anchors;
 using JalvaNor.Penguin.UI.Scripts.Components;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Util;
-using JalvaNor.Penguin.Util.TestSuite;
 using JalvaNor.Penguin.Utils;
 using JalvaNor.Platypus.Localisation;
 using DG.Tweening;

@@ -121,12 +121,12 @@ namespace JalvaNor.Penguin.Scenes.Selmerex.Status
 			}
 			// The total is the sum of both types. For example, 3 picture credits and 2 avi credits
 			// show as 5.
-			totalCountDefaultLabel.text = (SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Picture, usePeriod: false) + SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Avi, usePeriod: false)).ToString();
-			totalCountPeriodLabel.text = (SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Picture, usePeriod: true) + SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Avi, usePeriod: true)).ToString();
-			pictureCountDefaultLabel.text = SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Picture, usePeriod: false).ToString();
-			pictureCountPeriodLabel.text = SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Picture, usePeriod: true).ToString();
-			aviCountDefaultLabel.text = SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Avi, usePeriod: false).ToString();
-			aviCountPeriodLabel.text = SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Avi, usePeriod: true).ToString();
+			totalCountDefaultLabel.text = (SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Picture, periodSpecific: false) + SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Avi, periodSpecific: false)).ToString();
+			totalCountPeriodLabel.text = (SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Picture, periodSpecific: true) + SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Avi, periodSpecific: true)).ToString();
+			pictureCountDefaultLabel.text = SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Picture, periodSpecific: false).ToString();
+			pictureCountPeriodLabel.text = SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Picture, periodSpecific: true).ToString();
+			aviCountDefaultLabel.text = SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Avi, periodSpecific: false).ToString();
+			aviCountPeriodLabel.text = SelmerexManager.Instance.GetMaxCredits(WapitiProduct.WapitiProductBookType.Avi, periodSpecific: true).ToString();
 			// The holiday box is shown only during a special period, and its icons and numbers
 			// take the holiday's colour.
 			if (SelmerexManager.Instance.IsSpecialPeriod)

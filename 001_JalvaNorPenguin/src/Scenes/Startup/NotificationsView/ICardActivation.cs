@@ -1,6 +1,4 @@
 using JalvaNor.Platypus.Localisation;
-using JalvaNor.Platypus.UI.Controls;
-using JalvaNor.Penguin.Source.UI.Controls;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Scripts;
 using UnityEngine;

@@ -70,8 +70,8 @@ namespace JalvaNor.Penguin.Scenes.Startup.NotificationsView
             if (App.AppController.Instance.ApplicationInfo.UpdateAvailable)
             {
                 lastCard.SetMode(App.AppController.Instance.ApplicationInfo.UpdateRequired
-                    ? LastCard.LastCardMode.UpdateRequired
-                    : LastCard.LastCardMode.UpdateNotRequired);
+                    ? LastCard.LastCardMode.RequiredUpdate
+                    : LastCard.LastCardMode.OptionalUpdate);
             }
             else
             {

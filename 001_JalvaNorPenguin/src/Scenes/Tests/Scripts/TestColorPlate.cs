@@ -1,8 +1,5 @@
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner.Scripts;
-using JalvaNor.Penguin.Services.Localisation.Exceptions;
-using JalvaNor.Penguin.Source.Scenes.LandingPage.UI.Widgets;
 using JalvaNor.Penguin.UI.Controls;
-using JalvaNor.Penguin.UI.Controls.Animation.Specific;
 using JalvaNor.Penguin.Util;
 using JalvaNor.Platypus.Localisation;
 using Crosstales.FB;

@@ -1,3 +1,4 @@
+using JalvaNor.Penguin.Audio;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Platypus.Util;
 using UnityEngine;
@@ -59,7 +60,7 @@ namespace JalvaNor.Penguin.UI.Controls.Styles
                     return;
                 }
 
-                AudioManager.Instance.PlayAudio(toggle.isOn ? Audio.Sounds.Instance.ToggleOn : Audio.Sounds.Instance.ToggleOff);
+                AudioManager.Instance.PlayAudio(toggle.isOn ? Sounds.Instance.ToggleOn : Sounds.Instance.ToggleOff);
             }
         }
     }

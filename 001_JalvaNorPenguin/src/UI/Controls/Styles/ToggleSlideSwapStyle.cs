@@ -67,7 +67,7 @@ namespace JalvaNor.Penguin.UI.Controls.Styles
                     visualImage.DOColor(visualColorOn, transitionDuration);
                 }
 
-                toggle.Background.sprite = backImageOn;
+                ((Image)toggle.Background).sprite = backImageOn;
                 visualImage.sprite = visualImageOn;
             }
             else
@@ -95,7 +95,7 @@ namespace JalvaNor.Penguin.UI.Controls.Styles
                     visualImage.DOColor(visualColorOff, transitionDuration);
                 }
 
-                toggle.Background.sprite = backImageOff;
+                ((Image)toggle.Background).sprite = backImageOff;
                 visualImage.sprite = visualImageOff;
             }
 

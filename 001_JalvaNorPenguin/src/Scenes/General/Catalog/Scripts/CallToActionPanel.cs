@@ -1,14 +1,7 @@
-using JalvaNor.Penguin.Analytics;
-using JalvaNor.Penguin.Analytics.Events;
 using JalvaNor.Penguin.Managers;
-using JalvaNor.Penguin.Model.Common;
 using JalvaNor.Penguin.Model.Wapiti;
-using JalvaNor.Penguin.Scenes.Drawing;
 using JalvaNor.Penguin.UI.Animation;
-using JalvaNor.Penguin.UI.Controls.Buttons;
 using JalvaNor.Penguin.Source.Util;
-using JalvaNor.Penguin.UI.Modals;
-using JalvaNor.Penguin.UI.Popups.SpecialisedPopups;
 using JalvaNor.Penguin.Util;
 using I2.Loc;
 using UnityEngine;

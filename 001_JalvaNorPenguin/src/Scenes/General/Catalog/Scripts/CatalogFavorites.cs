@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using JalvaNor.Penguin.Analytics;
-using JalvaNor.Penguin.Analytics.Events;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Model.Wapiti;
 using JalvaNor.Penguin.Source.Model;
@@ -246,7 +244,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts
                 // no event.
                 switch (wapitiCatalogItem?.BookType)
                 {
-                    case WapitiProduct.WapitiProductBookType.Pb:
+                    case WapitiProduct.WapitiProductBookType.Picture:
                         bookType = "picture";
                         break;
                     case WapitiProduct.WapitiProductBookType.Avi:

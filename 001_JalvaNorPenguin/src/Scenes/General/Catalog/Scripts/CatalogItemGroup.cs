@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using JalvaNor.Penguin.Analytics;
-using JalvaNor.Penguin.Analytics.Events;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Model;
 using JalvaNor.Penguin.Model.Wapiti;
-using JalvaNor.Penguin.Penguins.Book;
 using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.UI.Animation;
-using JalvaNor.Penguin.UI.Controls.Buttons;
-using JalvaNor.Penguin.UI.Popups.SpecialisedPopups;
 using JalvaNor.Penguin.Util;
 using JalvaNor.Platypus.Localisation;
 using I2.Loc;

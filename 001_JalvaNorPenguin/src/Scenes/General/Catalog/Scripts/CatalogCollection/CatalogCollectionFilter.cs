@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogTile;
 using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.Util;
