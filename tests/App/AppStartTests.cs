@@ -1,0 +1,38 @@
+using System;
+using System.IO;
+using ContentServerStandIn;
+using JalvaNor.Penguin.App;
+using JalvaNor.Penguin.Managers;
+using JalvaNor.Penguin.Scenes.General.Landing;
+using JalvaNor.Penguin.Source.Managers;
+using JalvaNor.Penguin.UI.Views;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests.App
+{
+    public class AppStartTests : AppTestBase
+    {
+        [Fact]
+        public void TheStartRunsTheInitChainToItsEndWithAppInfoUserAndCatalog()
+        {
+            ContentServer server = new ContentServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
+            int port = server.Start(0);
+            try
+            {
+                View opened = AppHost.Program.Run("127.0.0.1:" + port, DataFolder, 60);
+
+                Assert.IsType<LandingView>(opened);
+                Assert.True(AppInitChain.InitComplete);
+                Assert.Equal("127.0.0.1:" + port, AppController.Instance.ApplicationInfo.WapitiHost);
+                Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
+                Assert.NotEmpty(CatalogManager.Instance.CatalogItems);
+                Assert.Empty(EngineHost.Exceptions);
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+    }
+}
