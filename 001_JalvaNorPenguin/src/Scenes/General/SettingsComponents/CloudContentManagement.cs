@@ -133,7 +133,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents {
 
 					case WapitiLicense.WapitiLicenseType.Purchased:
 
-						// Purchased items are shown only when the product type is Free. Other
+						// Purchased items are shown only when the product type is Book. Other
 						// purchased items get no view.
 						if (product.ProductType == WapitiProduct.WapitiProductType.Book) {
 							instance = this.purchased.Create();

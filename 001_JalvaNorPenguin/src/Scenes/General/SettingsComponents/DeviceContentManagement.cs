@@ -130,7 +130,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
             {
                 switch (license.Type)
                 {
-                    // A purchased item gets a view only when its product is a Parent; any other
+                    // A purchased item gets a view only when its product is a Book; any other
                     // purchased product ends up in "other".
                     case Model.Wapiti.WapitiLicense.WapitiLicenseType.Purchased:
                         if (productType.ProductType == Model.Wapiti.WapitiProduct.WapitiProductType.Book)

@@ -240,7 +240,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts
                 var wapitiCatalogItem = catalogItem as WapitiCatalogItem;
 
                 string bookType = null;
-                // Only Pb and Avi books are logged; any other book type, or a null book type, logs
+                // Only Picture and Avi books are logged; any other book type, or a null book type, logs
                 // no event.
                 switch (wapitiCatalogItem?.BookType)
                 {
