@@ -195,7 +195,7 @@ namespace JalvaNor.Penguin.Source.Managers
 
         private static WapitiUser GetDefaultUser()
         {
-            return new WapitiUser() { Key = "00000000-0000-0000-0000-000000000000" };
+            return new WapitiUser() { Key = "2d21b220-543b-11df-8afd-0026551e65fa" };
         }
 
         public static UserManager Instance

@@ -1,0 +1,216 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using JalvaNor.Penguin.App;
+using JalvaNor.Penguin.Managers;
+using JalvaNor.Penguin.Model.Wapiti;
+using JalvaNor.Penguin.Services;
+using JalvaNor.Penguin.Source.App.InitSteps;
+using JalvaNor.Penguin.Source.Controllers;
+using JalvaNor.Penguin.Source.Download;
+using JalvaNor.Penguin.Source.Managers;
+using Xunit;
+
+namespace Program.Tests.App
+{
+    /// <summary>The app's service jobs, each through the app's own classes, against the content-server stand-in.</summary>
+    public class ServiceJobTests : ContentServerFixture
+    {
+        [Fact]
+        public void AppInfoAtStartSettlesOnTheServerAndKeepsItsTime()
+        {
+            var step = new AppInfoStep();
+            ServiceException error = null;
+            Wait<bool>(done =>
+            {
+                step.OnComplete += () => done(true);
+                step.OnError += e => { error = e; done(false); };
+                step.Start();
+            });
+
+            Assert.Null(error);
+            Assert.Equal("127.0.0.1:" + Server.Port, ServiceManager.Host);
+            Assert.Equal("http", ServiceManager.Protocol);
+            Assert.False(AppController.Instance.OfflineModus);
+            Assert.Equal(Server.BaseUrl + "files/libraries.txt", AppController.Instance.ApplicationInfo.LibraryListUrl);
+            Assert.InRange((DateTime.UtcNow - AppDataManager.Instance.LastServerTime.ToUniversalTime()).TotalMinutes, -1, 1);
+        }
+
+        [Fact]
+        public void LogInStoresTheUserAndLogOutForgetsIt()
+        {
+            Assert.Null(LogIn(DemoEmail, DemoPassword));
+
+            Assert.False(UserManager.Instance.CurrentUser.IsDefaultUser);
+            Assert.True(UserManager.Instance.CurrentUser.Authenticated);
+            Assert.Equal("nl_be", UserManager.Instance.CurrentUser.Locale.ToString());
+            Assert.NotNull(StorageManager.Instance.LoadUserData());
+
+            UserManager.Instance.Logout();
+
+            Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
+            Assert.Null(StorageManager.Instance.LoadUserData());
+        }
+
+        [Fact]
+        public void AWrongPasswordOrAnUnknownEmailIsRefusedWithTheCodeTheLoginShows()
+        {
+            Assert.Equal(ServiceError.USER_NOT_AUTHENTICATED, LogIn(DemoEmail, "wrong-password").Error);
+            Assert.Equal(ServiceError.USER_NOT_FOUND, LogIn("nobody@example.com", DemoPassword).Error);
+
+            Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
+            Assert.Null(StorageManager.Instance.LoadUserData());
+        }
+
+        [Fact]
+        public void AStoredUserIsLoggedInAgainAtTheNextStartWithItsToken()
+        {
+            Assert.Null(LogIn(DemoEmail, DemoPassword));
+            string key = UserManager.Instance.CurrentUser.Key;
+
+            RestartApp();
+            var step = new LoginStep();
+            ServiceException error = null;
+            Wait<bool>(done =>
+            {
+                step.OnComplete += () => done(true);
+                step.OnError += e => { error = e; done(false); };
+                step.Start();
+            });
+
+            Assert.Null(error);
+            Assert.Equal(key, UserManager.Instance.CurrentUser.Key);
+        }
+
+        [Fact]
+        public void ARegisteredUserCanLogInAndTheSameEmailCannotRegisterAgain()
+        {
+            Func<ServiceResult> register = () => Call(ServiceManager.CreateRegisterUser("Piet", "Pinguïn", "piet@example.com", "nl_be", "ijsberg1"));
+
+            Assert.Null(register().ServiceException);
+            Assert.Null(LogIn("piet@example.com", "ijsberg1"));
+            Assert.Equal("Piet", UserManager.Instance.CurrentUser.DisplayName);
+
+            Assert.Equal(ServiceError.USER_DUPLICATE_EMAIL, register().ServiceException.Error);
+        }
+
+        [Fact]
+        public void ForgotPasswordIsAcceptedForAKnownEmailAndRefusedForAnUnknownOne()
+        {
+            ServiceResult known = Call(ServiceManager.CreateForgotPassword(DemoEmail));
+            ServiceResult unknown = Call(ServiceManager.CreateForgotPassword("nobody@example.com"));
+
+            Assert.Null(known.ServiceException);
+            Assert.Contains(DemoEmail, known.Result);
+            Assert.Equal(ServiceError.USER_NOT_FOUND, unknown.ServiceException.Error);
+        }
+
+        [Fact]
+        public void LibraryLoginGivesALibraryUserWithTheLibrarysCredits()
+        {
+            // What the login page's web view does: the library's form answers with the app's callback scheme.
+            var request = (HttpWebRequest)WebRequest.Create(ServiceManager.GetSelmerexLoginUrl() + "?username=library-reader&password=" + DemoPassword);
+            request.AllowAutoRedirect = false;
+            string location;
+            using (var response = (HttpWebResponse)request.GetResponse())
+            {
+                location = response.Headers["Location"];
+            }
+            Assert.StartsWith("evrovo://access/", location);
+
+            Assert.Null(Wait<ServiceException>(done => UserManager.Instance.LoginSelmerexUser(location.Replace("evrovo://access/", ""), done)));
+
+            Assert.True(UserManager.Instance.HasSelmerexAccount());
+            Assert.True(SelmerexManager.Instance.HasPictureSubscription);
+            Assert.Equal(3, SelmerexManager.Instance.GetRemainingCredits(WapitiProduct.WapitiProductBookType.Picture));
+            Assert.Equal(2, SelmerexManager.Instance.GetRemainingCredits(WapitiProduct.WapitiProductBookType.Avi));
+        }
+
+        [Fact]
+        public void TheCatalogLoadsTheBooksOfTheUsersLocaleAndIsCached()
+        {
+            Assert.Null(LogIn(DemoEmail, DemoPassword));
+            var step = new LoadCatalogStep();
+            ServiceException error = null;
+            Wait<bool>(done =>
+            {
+                step.OnComplete += () => done(true);
+                step.OnError += e => { error = e; done(false); };
+                step.Start();
+            });
+            CatalogManager.Instance.UpdateCatalogItems();
+
+            Assert.Null(error);
+            Assert.True(CatalogManager.Instance.CatalogLoaded);
+            Assert.Equal(new[] { "pingo-ijs-nl-be", "pingo-leest-nl-be" }, CatalogManager.Instance.CatalogItems.Select(i => i.ProductKey).OrderBy(k => k));
+            Assert.Equal("Prentenboeken", CatalogManager.Instance.GetPictureProductGroup().Title);
+            Assert.NotNull(StorageManager.Instance.LoadCatalogCache());
+        }
+
+        [Fact]
+        public void ADownloadedProductsBundlesAreUnpackedAndLoadAsABook()
+        {
+            Assert.Null(LogIn(DemoEmail, DemoPassword));
+            var download = new ProductDownload(UserManager.Instance.CurrentUser.Key, "pingo-ijs-nl-be", null);
+
+            ServiceException error = Wait<ServiceException>(done =>
+            {
+                download.Complete += (sender, e) => done(e);
+                download.DownloadFileAsync();
+            });
+
+            Assert.Null(error);
+            Assert.True(File.Exists(Path.Combine(download.BundlePath, "metadata")));
+            Assert.True(File.Exists(Path.Combine(download.BundlePath, "read")));
+            Wait<bool>(done => CatalogManager.Instance.ReloadLocalBundles(() => done(true)));
+            Assert.Equal("Pingo op het ijs", CatalogManager.Instance.GetBundle("pingo-ijs-nl").Meta.Title);
+        }
+
+        [Fact]
+        public void DownloadingAnUnknownProductReportsTheServersRefusal()
+        {
+            var download = new ProductDownload(UserManager.Instance.CurrentUser.Key, "no-such-product", null);
+
+            ServiceException error = Wait<ServiceException>(done =>
+            {
+                download.Complete += (sender, e) => done(e);
+                download.DownloadFileAsync();
+            });
+
+            Assert.Equal(ServiceError.UNEXPECTED_ERROR, error.Error);
+            Assert.False(Directory.Exists(download.BundlePath));
+        }
+
+        [Fact]
+        public void TheUsersUnreadMessagesAreReadAtStart()
+        {
+            Assert.Null(LogIn(DemoEmail, DemoPassword));
+            var step = new GetMessagesStep();
+            ServiceException error = null;
+            Wait<bool>(done =>
+            {
+                step.OnComplete += () => done(true);
+                step.OnError += e => { error = e; done(false); };
+                step.Start();
+            });
+
+            Assert.Null(error);
+            Assert.Equal(2, NotificationManager.Instance.StartupNotifications.Count);
+            Assert.Contains(NotificationManager.Instance.StartupNotifications, n => n.Title == "Welkom, Demo!");
+            Assert.Equal(2, NotificationManager.Instance.UnreadNotificationCount);
+        }
+
+        [Fact]
+        public void ActivatingALicenceIsRefusedAndTheRefusalReachesTheCaller()
+        {
+            Assert.Null(LogIn(DemoEmail, DemoPassword));
+
+            ServiceException error = Wait<ServiceException>(done =>
+                WapitiController.ActivateLicense("licence-1", UserManager.Instance.CurrentUser.Key, "serial", "ABC-123", e => done(e)));
+
+            Assert.Equal(ServiceError.TOKEN_CONSTRAINT_VIOLATED, error.Error);
+            Assert.Empty(ActivationsManager.Instance.GetAllActivations());
+        }
+    }
+}
