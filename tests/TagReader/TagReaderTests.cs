@@ -40,6 +40,11 @@ namespace Program.Tests.TagReader
             Assert.Equal(count, Count());
         }
 
+        private bool Logged(string message)
+        {
+            lock (logger.Exceptions) return logger.Exceptions.Contains(message);
+        }
+
         private int Count()
         {
             lock (events) return events.Count;
@@ -111,10 +116,10 @@ namespace Program.Tests.TagReader
         public void APcScFailureBeforeTheReaderWasSeenIsOnlyLogged()
         {
             manager.StartReading(100);
-            Thread.Sleep(400);
+            for (int i = 0; i < 200 && !Logged("Exception while monitoring"); i++) Thread.Sleep(25);
 
+            Assert.True(Logged("Exception while monitoring"));
             Assert.Equal(0, Count());
-            Assert.Contains("Exception while monitoring", logger.Exceptions);
         }
 
         private class RecordingLogger : ILogger
