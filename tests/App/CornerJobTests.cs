@@ -3,9 +3,18 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Collections.Generic;
+using System.Xml;
+using JalvaNor.Penguin.Model.Bundle;
+using JalvaNor.Penguin.Scenes.Corners;
+using JalvaNor.Penguin.Scenes.Corners.NarrationCorner;
+using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
+using JalvaNor.Penguin.UI.Animation;
+using JalvaNor.Penguin.UI.Views;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Program.Tests.App
@@ -72,6 +81,74 @@ namespace Program.Tests.App
             RunUntil(() => ended);
             Assert.InRange(ball.localPosition.x, 1.95f, 2.05f);
             Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TheReadCornerNarratesAPageWithItsSubtitleThenTurnsToTheNextAndShowsItsSubtitle()
+        {
+            BookViewSettings.Read.AutoNarrate = true;
+            BookViewSettings.Read.AutoPageFlip = true;
+            BookViewSettings.Read.DisplaySubtitles = true;
+            var index = new XmlDocument();
+            index.LoadXml("<book><language locale=\"nl_BE\"><audio>audio/nl.wav</audio><subtitle>subtitles/nl.xml</subtitle></language></book>");
+            BookViewSettings.Read.CurrentLanguage = Language.ParseFromXmlNode(index.SelectSingleNode("//language"));
+            AssetBundle bundle = Bundle(("audio/nl.wav", WavUtility.FromAudioClip(AudioClip.Create("nl", 8000 * 4, 1, 8000, false))),
+                ("subtitles/nl.xml", System.Text.Encoding.UTF8.GetBytes("<subtitles>" +
+                    "<subtitle><start>00:00:00</start><end>00:00:01</end><page>0</page><text>Pingo wakes up.</text></subtitle>" +
+                    "<subtitle><start>00:00:01</start><end>00:00:02</end><page>2</page><text>Pingo goes skating.</text></subtitle></subtitles>")));
+            var (book, audio, subtitles, label) = BookViewWithNarration();
+            var pages = Enumerable.Range(0, 6).Select(_ => book.CreateEmptyPage().GetComponent<BookPage>()).ToList();
+            book.Initialize(new ViewData());
+            audio.Initialize();
+            subtitles.Initialize();
+
+            bool loaded = false;
+            book.StartCoroutine(Then(LoadBook(book, audio, subtitles, bundle, pages, index), () => loaded = true));
+            RunUntil(() => loaded);
+            RunUntil(() => label.gameObject.activeInHierarchy);
+
+            Assert.Equal("Pingo wakes up.", label.text);
+            Assert.True(audio.Source.isPlaying);
+            Assert.Equal(0, book.BookPro.CurrentPaper);
+            RunUntil(() => book.CurrentPage == 3);
+            Assert.False(label.gameObject.activeInHierarchy);
+            RunUntil(() => label.gameObject.activeInHierarchy);
+            Assert.Equal("Pingo goes skating.", label.text);
+            Assert.Equal(1, book.BookPro.CurrentPaper);
+            Assert.True(pages[1].gameObject.activeSelf && pages[2].gameObject.activeSelf && !pages[0].gameObject.activeSelf);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        /// <summary>The read corner's load order: narration audio, pages, then subtitles.</summary>
+        private static IEnumerator LoadBook(BookView book, BookViewAudio audio, BookViewSubtitles subtitles, AssetBundle bundle, List<BookPage> pages, XmlDocument index)
+        {
+            yield return audio.Load(bundle, index);
+            yield return book.SetPages(pages, 0, 0, 2);
+            yield return subtitles.Load(bundle, index);
+        }
+
+        /// <summary>The read corner's book view: BookView, BookPro, narration audio and subtitles on one object, pages made from the page prefab.</summary>
+        private static (BookView, BookViewAudio, BookViewSubtitles, TextMeshProUGUI) BookViewWithNarration()
+        {
+            var root = new GameObject("BookView", typeof(RectTransform));
+            root.SetActive(false);
+            var container = Child(root, "container").gameObject.AddComponent<RectTransform>();
+            var bookPro = Child(root, "book").gameObject.AddComponent<BookPro>();
+            var pagePrefab = EngineHost.CreatePrefab("page", typeof(RectTransform), typeof(Image), typeof(BookPage)).GetComponent<BookPage>();
+            Wire(pagePrefab, ("img", pagePrefab.GetComponent<Image>()));
+            var book = root.AddComponent<BookView>();
+            Wire(book, ("bookContainer", container), ("bookPro", bookPro), ("bookPagePrefab", pagePrefab), ("graphicRaycaster", root.AddComponent<GraphicRaycaster>()));
+            var audio = root.AddComponent<BookViewAudio>();
+            var playButton = Child(root, "play").gameObject;
+            Wire(playButton.AddComponent<UiItem>(), ("target", playButton.GetComponent<RectTransform>()));
+            Wire(audio, ("bookViewComponent", book), ("btnPausePlay", playButton.AddComponent<Button>()), ("icoPausePlay", Child(root, "icon").gameObject.AddComponent<Image>()),
+                ("audioSource", root.AddComponent<AudioSource>()));
+            var subtitles = root.AddComponent<BookViewSubtitles>();
+            var subtitleContainer = Child(root, "subtitle").gameObject.AddComponent<RectTransform>();
+            var label = Child(subtitleContainer.gameObject, "label").gameObject.AddComponent<TextMeshProUGUI>();
+            Wire(subtitles, ("bookViewComponent", book), ("audioComponent", audio), ("subtitleContainer", subtitleContainer), ("lblSubtitle", label));
+            root.SetActive(true);
+            return (book, audio, subtitles, label);
         }
 
         /// <summary>The theatre stage prefab: recorder and player share the stage's Animation and its "objects", "audio" and "weather effects" children.</summary>
