@@ -6,14 +6,21 @@ using System.Reflection;
 using System.Collections.Generic;
 using System.Xml;
 using JalvaNor.Penguin.Model.Bundle;
+using JalvaNor.Penguin.Managers;
+using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Scenes.Corners;
+using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
+using JalvaNor.Penguin.Scenes.Corners.DrawCorner.Scripts;
 using JalvaNor.Penguin.Scenes.Corners.NarrationCorner;
 using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Views;
 using TMPro;
+using PaintCraft.Controllers;
+using PaintCraft.Tools;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -24,6 +31,17 @@ namespace Program.Tests.App
     {
         public CornerJobTests()
         {
+            NewStart();
+        }
+
+        /// <summary>
+        /// A new start of the app, with a fixed frame time. A new process also starts with AudioManager's
+        /// shutting-down flag clear: the engine sets it when it destroys the manager at quit, as Reset does.
+        /// </summary>
+        private void NewStart()
+        {
+            Restart();
+            typeof(AudioManager).GetField("sShuttingDown", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             EngineHost.FixedDeltaTime = 0.05f;
         }
 
@@ -55,8 +73,7 @@ namespace Program.Tests.App
             RunUntil(() => saved != null);
 
             Assert.Equal(TheatreRecorder.State.Finished, stage.Recorder.RecordingState);
-            Restart();
-            EngineHost.FixedDeltaTime = 0.05f;
+            NewStart();
             TheatreSaveFile listed = Assert.Single(TheatreSaveFiles.GetTheatreSaveFiles());
             Assert.Equal(saved.SaveId, listed.SaveId);
             Assert.False(listed.Temp);
@@ -117,6 +134,91 @@ namespace Program.Tests.App
             Assert.Equal(1, book.BookPro.CurrentPaper);
             Assert.True(pages[1].gameObject.activeSelf && pages[2].gameObject.activeSelf && !pages[0].gameObject.activeSelf);
             Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void APageWordsArePlacedFromTheCentreOfTheirReferenceSizeWithTheirNarrationFlags()
+        {
+            var page = new XmlDocument();
+            page.LoadXml("<page><words narrate=\"1\" ref-width=\"1000\" ref-height=\"500\">" +
+                "<word index=\"0\" narrate=\"1\" x=\"250\" y=\"125\" rotation=\"5\" color=\"#FF0000\" font-size=\"30\"><value>Pingo</value></word><!-- note -->" +
+                "<word index=\"1\" narrate=\"0\" x=\"500\" y=\"250\" rotation=\"tilted\"><value>!</value></word></words></page>");
+            var unsized = new XmlDocument();
+            unsized.LoadXml("<page><words narrate=\"0\" ref-height=\"500\"><word x=\"500\" y=\"250\"><value>a</value></word></words></page>");
+
+            var data = new PageData(page);
+            var fallback = new PageData(unsized);
+
+            Assert.True(data.Narrate);
+            Assert.Equal(2, data.WordDatas.Count);
+            WordData pingo = data.WordDatas[0], mark = data.WordDatas[1];
+            Assert.Equal(new Vector2(-0.25f, 0.25f), pingo.RelativePosition);
+            Assert.Equal((5f, 30f, Color.red, true, true), (pingo.Rotation, pingo.FontSize, pingo.Color, pingo.Narrate, pingo.IsLetterOrDigit));
+            Assert.Equal(Vector2.zero, mark.RelativePosition);
+            Assert.Equal((0f, Color.white, false, false), (mark.Rotation, mark.Color, mark.Narrate, mark.IsLetterOrDigit));
+            Assert.False(fallback.Narrate);
+            Assert.Equal(new Vector2(1000, 500), fallback.Size);
+            Assert.Equal(Vector2.zero, fallback.WordDatas[0].RelativePosition);
+        }
+
+        [Fact]
+        public void ADrawnLineIsSavedWithTheColorplateAndComesBackAfterANewStart()
+        {
+            var (canvas, input, raycaster) = PaintCraftPrefab();
+            canvas.SetActivePageConfig(Colorplate());
+            var line = raycaster.GetComponent<LineConfig>();
+            line.color.Color = Color.red;
+            line.brush = ScriptableObject.CreateInstance<Brush>();
+            line.brush.Size = 4;
+
+            var pointer = new PointerEventData(null) { pointerId = 0, pointerEnter = canvas.transform.Find("collider").gameObject };
+            foreach (int x in new[] { 4, 10, 16, 22, 28 })
+            {
+                pointer.pointerCurrentRaycast = new RaycastResult { module = raycaster, worldPosition = canvas.transform.position + new Vector3(x - 16, 0, 0) };
+                if (x == 4) input.OnBeginDrag(pointer);
+                else if (x == 28) input.OnEndDrag(pointer);
+                else input.OnDrag(pointer);
+            }
+            EngineHost.RunFrames(2);
+
+            var config = Colorplate();
+            Assert.True(config.UserTexturePath.Exists);
+            Assert.True(config.IconSavePath.Exists);
+            NewStart();
+            (canvas, _, _) = PaintCraftPrefab();
+            canvas.SetActivePageConfig(Colorplate());
+            Color32[] drawing = canvas.ExportResultImage().GetPixels32();
+            Assert.Equal((Color32)Color.red, drawing[16 * 32 + 16]);
+            Assert.Equal((Color32)Color.red, drawing[16 * 32 + 5]);
+            Assert.Equal((Color32)Color.white, drawing[24 * 32 + 16]);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        /// <summary>One colouring plate as the draw corner makes it from the bundle: a see-through outline and one region, 32 pixels square.</summary>
+        private static PenguinPageConfig Colorplate()
+        {
+            var config = ScriptableObject.CreateInstance<PenguinPageConfig>();
+            config.UniqueId = "plate-1";
+            config.UpdateKey = "pingo-ijs-nl";
+            var outline = new Texture2D(32, 32);
+            outline.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 0), 32 * 32).ToArray());
+            config.OutlineTexture = outline;
+            config.RegionTexture = new Texture2D(32, 32);
+            config.Size = new Vector2Int(32, 32);
+            return config;
+        }
+
+        /// <summary>The PaintCraft prefab the draw corner instantiates: the canvas with its input controller, and the camera whose raycaster carries the line settings.</summary>
+        private static (CanvasController, PenguinPhysicsTargetInputController, PhysicsRaycaster) PaintCraftPrefab()
+        {
+            var root = new GameObject("PaintCraft");
+            root.transform.position = Vector3.left * 2048;
+            var canvas = Child(root, "canvas").gameObject;
+            var input = canvas.AddComponent<PenguinPhysicsTargetInputController>();
+            var camera = Child(root, "camera").gameObject;
+            camera.AddComponent<ScreenCameraController>();
+            camera.AddComponent<LineConfig>();
+            return (canvas.GetComponent<CanvasController>(), input, camera.AddComponent<PhysicsRaycaster>());
         }
 
         /// <summary>The read corner's load order: narration audio, pages, then subtitles.</summary>
