@@ -1,13 +1,12 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Collections.Generic;
 using System.Xml;
-using JalvaNor.Penguin.Model.Bundle;
 using JalvaNor.Penguin.Managers;
-using JalvaNor.Penguin.Source.Managers;
+using JalvaNor.Penguin.Model.Bundle;
 using JalvaNor.Penguin.Scenes.Corners;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner.Scripts;
@@ -16,17 +15,22 @@ using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts;
+using JalvaNor.Penguin.Scenes.General.Parental;
+using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Source.Model;
-using JalvaNor.Penguin.Utils;
 using JalvaNor.Penguin.UI.Animation;
+using JalvaNor.Penguin.UI.Controls;
+using JalvaNor.Penguin.UI.Controls.Anchors;
 using JalvaNor.Penguin.UI.Views;
-using TMPro;
+using JalvaNor.Penguin.Utils;
 using PaintCraft.Controllers;
 using PaintCraft.Tools;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using LocalisableTextMeshProUGUI = JalvaNor.Platypus.Localisation.LocalisableTextMeshProUGUI;
 
 namespace Program.Tests.App
 {
@@ -58,11 +62,7 @@ namespace Program.Tests.App
         [Fact]
         public void ATheatreRecordingIsSavedAndPlaysBackAfterANewStart()
         {
-            TheatreStage stage = TheatreStagePrefab();
-            stage.BackgroundRenderer.Data = new TheatreBackground { BackgroundPath = "backgrounds/forest.png", Background = new Texture2D(8, 8) };
-            var prop = new GameObject("ball");
-            prop.transform.SetParent(stage.Recordables);
-            prop.AddComponent<TheatreRecordable>().Data = new TheatreObject { ObjectPath = "props/ball.png" };
+            var (stage, prop) = StageWithProp();
             TheatreSaveFile saved = null;
             stage.Recorder.OnRecordingSaved += file => saved = file;
 
@@ -83,11 +83,7 @@ namespace Program.Tests.App
             Assert.False(listed.Temp);
             Assert.True(File.Exists(Path.Combine(TheatreSaveFiles.TheatreDirectory, listed.ThumbnailPath)));
 
-            TheatreStage player = TheatreStagePrefab();
-            AssetBundle bundle = Bundle(("backgrounds/forest.png", new Texture2D(8, 8).EncodeToPNG()), ("props/ball.png", new Texture2D(4, 4).EncodeToPNG()));
-            bool loaded = false;
-            player.StartCoroutine(Then(player.Player.Load(bundle, listed), () => loaded = true));
-            RunUntil(() => loaded);
+            TheatreStage player = LoadedPlayer(listed);
             bool ended = false;
             player.Player.OnLoopPointReached += () => ended = true;
             player.Player.PrepareRecord();
@@ -102,6 +98,65 @@ namespace Program.Tests.App
             RunUntil(() => ended);
             Assert.InRange(ball.localPosition.x, 1.95f, 2.05f);
             Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TheRecorderTakesCommandsOnlyInTurnAndAShowRecordedWithSavingOffIsKeptApartAsTemporary()
+        {
+            SettingsManager.Instance.SetBooleanSetting("settings_settings_theatre_save", false);
+            var (stage, prop) = StageWithProp();
+            TheatreRecorder recorder = stage.Recorder;
+            int countdowns = 0;
+            TheatreSaveFile saved = null;
+            recorder.OnPrepareRecording += () => countdowns++;
+            recorder.OnRecordingSaved += file => saved = file;
+
+            recorder.StopRecord();
+            recorder.ResetState();
+            Assert.Equal(TheatreRecorder.State.Ready, recorder.RecordingState);
+            recorder.StartRecord();
+            recorder.StartRecord();
+            recorder.StopRecord();
+            recorder.ClearStage(true);
+            Assert.Equal((TheatreRecorder.State.Prepared, 1), (recorder.RecordingState, countdowns));
+            RunUntil(() => recorder.RecordingState == TheatreRecorder.State.Recording);
+            Assert.True(prop != null);
+            recorder.ResetState();
+            Assert.Equal(TheatreRecorder.State.Recording, recorder.RecordingState);
+            EngineHost.RunFrames(5);
+            recorder.StopRecord();
+            RunUntil(() => saved != null);
+            recorder.StartRecord();
+            Assert.Equal(TheatreRecorder.State.Finished, recorder.RecordingState);
+
+            Assert.True(saved.Temp);
+            Assert.Empty(TheatreSaveFiles.GetTheatreSaveFiles());
+            Assert.NotNull(LoadedPlayer(saved).GetComponent<AudioSource>().clip);
+            recorder.ResetState();
+            Assert.Equal(TheatreRecorder.State.Ready, recorder.RecordingState);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        /// <summary>The stage as the recording view leaves it: a background chosen and one prop dragged on.</summary>
+        private static (TheatreStage, GameObject) StageWithProp()
+        {
+            TheatreStage stage = TheatreStagePrefab();
+            stage.BackgroundRenderer.Data = new TheatreBackground { BackgroundPath = "backgrounds/forest.png", Background = new Texture2D(8, 8) };
+            var prop = new GameObject("ball");
+            prop.transform.SetParent(stage.Recordables);
+            prop.AddComponent<TheatreRecordable>().Data = new TheatreObject { ObjectPath = "props/ball.png" };
+            return (stage, prop);
+        }
+
+        /// <summary>A fresh stage whose player has loaded the show, as the player view does, from the corner's bundle.</summary>
+        private TheatreStage LoadedPlayer(TheatreSaveFile show)
+        {
+            TheatreStage player = TheatreStagePrefab();
+            AssetBundle bundle = Bundle(("backgrounds/forest.png", new Texture2D(8, 8).EncodeToPNG()), ("props/ball.png", new Texture2D(4, 4).EncodeToPNG()));
+            bool loaded = false;
+            player.StartCoroutine(Then(player.Player.Load(bundle, show), () => loaded = true));
+            RunUntil(() => loaded);
+            return player;
         }
 
         [Fact]
@@ -273,6 +328,112 @@ namespace Program.Tests.App
             string.Concat(groups.Split('|').Select(g => $"<product-group-ref ref=\"group-{g}\"/>")) + "</product-group-ref-list><meta>" +
             string.Concat(new[] { ("product_type", "Book"), ("book_type", bookType), (level, levelValue), ("locale", locale), ("languages", locale), ("keywords", keywords), ("index", "1"), ("title", key) }
                 .Select(m => $"<meta-property name=\"{m.Item1}\">{m.Item2}</meta-property>")) + "</meta></product>";
+
+        [Fact]
+        public void TheParentalLockViewLetsThroughOnTheRightCodeAndRefusesAWrongOne()
+        {
+            Assert.True(ParentalLock.Lock("4321"));
+            ViewController views = ViewControllerWith(ParentalLockViewPrefab());
+            bool granted = false;
+            var data = new ViewData();
+            data.SetMeta(ParentalLockView.ARG_ON_ACCESS_GRANTED, (Action)(() => granted = true));
+            views.OpenView<ParentalLockView>(data);
+            EngineHost.Step();
+            View view = views.GetTopView();
+            var code = view.GetComponentInChildren<TMP_InputField>();
+            var unlock = view.transform.Find("unlock").GetComponentInChildren<PenguinButton>();
+            var fourthDigit = view.transform.Find("numbers/4").GetComponent<TextMeshProUGUI>();
+
+            TypeCode(code, "1234");
+            Assert.Equal("4", fourthDigit.text);
+            Tap(unlock);
+            Assert.False(granted);
+            Assert.Equal("", code.text);
+            Assert.Equal("", fourthDigit.text);
+            Assert.Same(view, views.GetTopView());
+
+            TypeCode(code, "4321");
+            Tap(unlock);
+            EngineHost.Step();
+            Assert.True(granted);
+            Assert.Null(views.GetTopView());
+            Assert.True(ParentalLock.IsLocked);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TheParentalCodeIsKeptAcrossStartsAndOnlyTheRightCodeRemovesIt()
+        {
+            Assert.False(ParentalLock.Lock(""));
+            Assert.True(ParentalLock.Lock("1111"));
+            Assert.False(ParentalLock.Lock("2222"));
+            NewStart();
+
+            Assert.True(ParentalLock.IsLocked);
+            Assert.False(ParentalLock.AccessGranted("2222"));
+            Assert.False(ParentalLock.Unlock("2222"));
+            Assert.True(ParentalLock.AccessGranted("1111"));
+            Assert.True(ParentalLock.IsLocked);
+            Assert.True(ParentalLock.Unlock("1111"));
+            NewStart();
+            Assert.False(ParentalLock.IsLocked);
+            Assert.True(ParentalLock.AccessGranted("anything"));
+        }
+
+        private static void TypeCode(TMP_InputField field, string code)
+        {
+            foreach (char digit in code) field.text += digit;
+        }
+
+        /// <summary>The scene's view controller, its view containers holding the given view prefabs.</summary>
+        private static ViewController ViewControllerWith(params View[] prefabs)
+        {
+            var go = new GameObject("ViewController");
+            go.SetActive(false);
+            var controller = go.AddComponent<ViewController>();
+            var container = ScriptableObject.CreateInstance<ViewContainer>();
+            container.Prefabs = prefabs.ToList();
+            Wire(controller, ("tabletViewContainer", container), ("phoneViewContainer", container), ("desktopViewContainer", container));
+            go.SetActive(true);
+            return controller;
+        }
+
+        /// <summary>The parental lock view prefab: title, description, four digit labels, the code field and its three text buttons.</summary>
+        private static ParentalLockView ParentalLockViewPrefab()
+        {
+            var root = EngineHost.CreatePrefab("ParentalLockView", typeof(RectTransform), typeof(Canvas));
+            var view = root.AddComponent<ParentalLockView>();
+            var numbers = Child(root, "numbers").gameObject.AddComponent<RectTransform>();
+            TextMeshProUGUI Digit(int n) => Child(numbers.gameObject, n.ToString()).gameObject.AddComponent<TextMeshProUGUI>();
+            UiItem Animation(string name)
+            {
+                var item = Child(root, name).gameObject.AddComponent<UiItem>();
+                Wire(item, ("target", item.GetComponent<RectTransform>()));
+                return item;
+            }
+            Wire(view, ("title", Child(root, "title").gameObject.AddComponent<LocalisableTextMeshProUGUI>()),
+                ("desc", Child(root, "desc").gameObject.AddComponent<LocalisableTextMeshProUGUI>()), ("numbersContainer", numbers),
+                ("firstDigit", Digit(1)), ("secondDigit", Digit(2)), ("thirdDigit", Digit(3)), ("fourthDigit", Digit(4)),
+                ("icon", Child(root, "icon").gameObject.AddComponent<Image>()),
+                ("btnCancelAnchor", TextButton(root, "cancel")), ("btnSetAnchor", TextButton(root, "set")), ("btnUnlockAnchor", TextButton(root, "unlock")),
+                ("setAnimation", Animation("setAnimation")), ("unlockAnimation", Animation("unlockAnimation")),
+                ("codeInput", Child(root, "code").gameObject.AddComponent<TMP_InputField>()));
+            return view;
+        }
+
+        /// <summary>An anchor spawning the text button prefab (a PenguinButton with its label).</summary>
+        private static UIPenguinTextButtonAnchor TextButton(GameObject parent, string name)
+        {
+            var button = EngineHost.CreatePrefab("PenguinTextButton", typeof(RectTransform), typeof(PenguinButton), typeof(PenguinTextButton));
+            var label = EngineHost.CreatePrefab("label", typeof(RectTransform), typeof(TextMeshProUGUI));
+            label.transform.SetParent(button.transform, false);
+            Wire(button.GetComponent<PenguinTextButton>(), ("penguinButton", button.GetComponent<PenguinButton>()), ("label", label.GetComponent<TextMeshProUGUI>()));
+            var anchorObject = Child(parent, name).gameObject;
+            anchorObject.AddComponent<RectTransform>();
+            var anchor = anchorObject.AddComponent<UIPenguinTextButtonAnchor>();
+            Wire(anchor, ("prefab", button.GetComponent<RectTransform>()), ("key", "parental.button." + name));
+            return anchor;
+        }
 
         /// <summary>One colouring plate as the draw corner makes it from the bundle: a see-through outline and one region, 32 pixels square.</summary>
         private static PenguinPageConfig Colorplate()
