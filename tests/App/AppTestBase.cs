@@ -38,6 +38,8 @@ namespace Program.Tests.App
                     field.SetValue(null, null);
                 }
             }
+            // A new process starts with AudioManager's shutting-down flag clear; destroying the manager, as Reset does, sets it.
+            typeof(JalvaNor.Penguin.Source.Managers.AudioManager).GetField("sShuttingDown", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         }
 
         protected static void RunUntil(Func<bool> condition, float seconds = 10)

@@ -42,14 +42,10 @@ namespace Program.Tests.App
             NewStart();
         }
 
-        /// <summary>
-        /// A new start of the app, with a fixed frame time. A new process also starts with AudioManager's
-        /// shutting-down flag clear: the engine sets it when it destroys the manager at quit, as Reset does.
-        /// </summary>
+        /// <summary>A new start of the app, with a fixed frame time.</summary>
         private void NewStart()
         {
             Restart();
-            typeof(AudioManager).GetField("sShuttingDown", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
             EngineHost.FixedDeltaTime = 0.05f;
         }
 
