@@ -38,6 +38,8 @@ namespace Program.Tests.App
                     field.SetValue(null, null);
                 }
             }
+            // Destroying the old run's AudioManager marked it as shutting down (Instance then gives null); a new start has it clear.
+            typeof(JalvaNor.Penguin.Source.Managers.AudioManager).GetField("sShuttingDown", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         }
 
         protected static void RunUntil(Func<bool> condition, float seconds = 10)

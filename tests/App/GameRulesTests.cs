@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Xml;
+using JalvaNor.Penguin.Scenes.Games;
+using JalvaNor.Penguin.Scenes.Games.Components;
+using JalvaNor.Penguin.Scenes.Games.Helpers;
+using JalvaNor.Penguin.Scenes.Games.View;
+using JalvaNor.Penguin.Source.Assets;
+using JalvaNor.Penguin.UI.Animation;
+using JalvaNor.Penguin.UI.Controls;
+using JalvaNor.Platypus.Util;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Program.Tests.App
+{
+    /// <summary>
+    /// The games' rules, each game built as GameView.Load builds it: a GameView (its UI wired as its prefab would),
+    /// the GameScene it creates, the game XML and an asset bundle of blank images. Input is sent to the pieces
+    /// through the EventSystems handlers, as the event system sends it to the object under the pointer.
+    /// </summary>
+    public class GameRulesTests : AppTestBase
+    {
+        private GameView view;
+        private GameScene scene;
+        private RectTransform progressBar;
+        private readonly List<string> failures = new List<string>();
+
+        public GameRulesTests()
+        {
+            EngineHost.FixedDeltaTime = 0.05f;
+        }
+
+        public override void Dispose()
+        {
+            EngineHost.FixedDeltaTime = 0;
+            base.Dispose();
+        }
+
+        [Fact]
+        public void MemoryPairsFoundStayOpenAndTheLastPairCompletesTheRound()
+        {
+            MemoryGame game = PlayMemory();
+            List<GameObject> cards = GameObject.Find("Group").GetComponent<CMGroup>().Items;
+            Assert.Equal(new[] { "a", "a", "b", "b" }, cards.Select(c => c.name).OrderBy(n => n));
+
+            foreach (string pair in new[] { "a", "b" })
+            {
+                GameObject[] two = cards.Where(c => c.name == pair).ToArray();
+                Tap(two[0]);
+                Tap(two[1]);
+                RunFor(1.5f);
+                Assert.All(two, c => Assert.True(c.GetComponent<CMSwapCard>().IsFront));
+                Assert.All(two, c => Assert.False(c.GetComponent<CMInteractable>().Interactable));
+            }
+
+            RunUntil(() => game.CurrentRound == 1);
+            RunFor(1.5f);
+            Assert.InRange(progressBar.anchorMax.x, 0.45f, 0.5f); // the bar eases towards 1 of 2 rounds
+            Assert.Empty(failures);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void AMemoryMismatchTurnsBothCardsBackAndAThirdCardCannotBeOpenedMeanwhile()
+        {
+            PlayMemory();
+            List<GameObject> cards = GameObject.Find("Group").GetComponent<CMGroup>().Items;
+            GameObject a = cards.First(c => c.name == "a"), b = cards.First(c => c.name == "b"), third = cards.Last(c => c.name == "a");
+
+            Tap(a);
+            Tap(b);
+            Tap(third);
+            RunFor(0.5f);
+            Assert.True(a.GetComponent<CMSwapCard>().IsFront);
+            Assert.True(b.GetComponent<CMSwapCard>().IsFront);
+            Assert.False(third.GetComponent<CMSwapCard>().IsFront);
+
+            RunFor(2.5f);
+            Assert.All(cards, c => Assert.False(c.GetComponent<CMSwapCard>().IsFront));
+            Assert.All(cards, c => Assert.True(c.GetComponent<CMInteractable>().Interactable));
+            Assert.True(HintVisible());
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        private MemoryGame PlayMemory() => Play((v, s, b, x) => new MemoryGame(v, s, b, x),
+            "<game type='memory' difficulty='1' version='1.0'><settings rounds='2' cards='4'/>" +
+            "<assignment-list><assignment><image-list><image>a.png</image><image>b.png</image></image-list></assignment></assignment-list></game>",
+            "a.png", "b.png");
+
+        // ---- the game screen, as GameView.Awake and GameView.Load set it up ----
+
+        private T Play<T>(Func<GameView, GameScene, ContentBundle, XmlDocument, T> create, string xml, params string[] images) where T : BaseGame
+        {
+            BuildView();
+            var doc = new XmlDocument { XmlResolver = null };
+            doc.LoadXml(xml);
+            T game = create(view, scene, new AssetBundleContentBundle(Bundle(images)), doc);
+            game.OnGameFailed += failures.Add;
+            bool setUp = false;
+            scene.StartCoroutine(SetUp(game, () => setUp = true));
+            RunUntil(() => setUp);
+            game.StartAssignment();
+            RunUntil(HintVisible);
+            return game;
+        }
+
+        private static System.Collections.IEnumerator SetUp(BaseGame game, Action done)
+        {
+            yield return game.Setup();
+            done();
+        }
+
+        private void BuildView()
+        {
+            new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+
+            GameAssetCollection assets = ScriptableObject.CreateInstance<GameAssetCollection>();
+            foreach (FieldInfo field in typeof(GameAssetCollection).GetFields())
+            {
+                if (field.FieldType == typeof(Sprite)) field.SetValue(assets, Blank(field.Name));
+                else if (field.FieldType == typeof(ColorReference)) field.SetValue(assets, new ColorReference { ConstantValue = Color.white });
+            }
+            GameObject particles = EngineHost.CreatePrefab("particles", typeof(ParticleSystem), typeof(ParticleSystemRenderer), typeof(ParticlePlayer));
+            assets.PositiveParticlePrefab = particles.GetComponent<ParticlePlayer>();
+            Assign(assets.PositiveParticlePrefab, "particleSystem", particles.GetComponent<ParticleSystem>());
+
+            GameObject root = new GameObject("GameView", typeof(RectTransform));
+            root.SetActive(false);
+            root.AddComponent<GraphicRaycaster>();
+            view = root.AddComponent<GameView>();
+            foreach (string item in new[] { "mainUi", "infoButton", "hintButton", "progressIndicator", "feedbackView", "backButton" })
+            {
+                GameObject child = new GameObject(item, typeof(RectTransform));
+                child.transform.SetParent(root.transform);
+                UiItem uiItem = child.AddComponent<UiItem>();
+                Assign(uiItem, "target", child.GetComponent<RectTransform>());
+                Assign(view, item, uiItem);
+            }
+            ((UiItem)Field(view, "backButton")).gameObject.AddComponent<PenguinButton>();
+            progressBar = new GameObject("progressBar", typeof(RectTransform)).GetComponent<RectTransform>();
+            Assign(view, "progressBar", progressBar);
+            Assign(view, "hintImage", new GameObject("hintImage", typeof(RectTransform)).AddComponent<Image>());
+            Assign(view, "hintBackImage", new GameObject("hintBackImage", typeof(RectTransform)).AddComponent<Image>());
+            Assign(view, "assets", assets);
+            root.SetActive(true);
+            scene = GameObject.Find("GameScene").GetComponent<GameScene>();
+            EngineHost.Step();
+        }
+
+        private static void RunFor(float seconds) => EngineHost.RunFrames((int)Math.Ceiling(seconds / EngineHost.FixedDeltaTime));
+
+        private bool HintVisible() => ((UiItem)Field(view, "hintButton")).Visible;
+
+        /// <summary>An asset bundle holding one blank image per path.</summary>
+        private static AssetBundle Bundle(string[] paths)
+        {
+            var stream = new MemoryStream();
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
+            {
+                foreach (string path in paths) using (Stream entry = zip.CreateEntry(path).Open()) entry.WriteByte(0);
+            }
+            return AssetBundle.LoadFromMemory(stream.ToArray());
+        }
+
+        private static Sprite Blank(string name)
+        {
+            Sprite sprite = Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
+            sprite.name = name;
+            return sprite;
+        }
+
+        // ---- input, as the event system sends it to the object under the pointer ----
+
+        private static void Tap(GameObject target)
+        {
+            var data = new PointerEventData(null) { pointerCurrentRaycast = new RaycastResult { worldPosition = target.transform.position } };
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+        }
+
+        private static void Assign(object target, string field, object value) =>
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+
+        private static object Field(object target, string field) =>
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+    }
+}
