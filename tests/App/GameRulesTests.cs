@@ -8,6 +8,7 @@ using System.Xml;
 using JalvaNor.Penguin.Scenes.Games;
 using JalvaNor.Penguin.Scenes.Games.Components;
 using JalvaNor.Penguin.Scenes.Games.Helpers;
+using JalvaNor.Penguin.Scenes.Games.SpotDifferences;
 using JalvaNor.Penguin.Scenes.Games.View;
 using JalvaNor.Penguin.Source.Assets;
 using JalvaNor.Penguin.UI.Animation;
@@ -89,6 +90,98 @@ namespace Program.Tests.App
             Assert.Empty(EngineHost.Exceptions);
         }
 
+        [Fact]
+        public void APictureDroppedOnItsShadowTakesItsPlaceAndTheLastMatchCompletesTheRound()
+        {
+            MatchShadowsGame game = PlayMatchShadows();
+
+            foreach (string id in new[] { "0", "1" })
+            {
+                GameObject picture = GameObject.Find("image_" + id), shadow = GameObject.Find("shadow_" + id);
+                Vector3 place = shadow.transform.position;
+                Drag(picture, shadow);
+                RunFor(1.5f);
+                Assert.Equal(place, picture.transform.position);
+                Assert.False(shadow, "the matched shadow is gone");
+                Assert.False(picture.GetComponent<CMInteractable>().Interactable);
+            }
+
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(failures);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void APictureDroppedOnAnotherShadowGoesBackAndCanBeDraggedAgain()
+        {
+            PlayMatchShadows();
+            GameObject picture = GameObject.Find("image_0"), shadow = GameObject.Find("shadow_1");
+            Vector3 start = picture.transform.position;
+
+            Drag(picture, shadow);
+            Assert.True(Vector2.Distance(picture.transform.position, shadow.transform.position) < 0.01f, "dragged along with the pointer");
+            RunFor(1.5f);
+
+            Assert.Equal(start, picture.transform.position);
+            Assert.True(picture.GetComponent<CMInteractable>().Interactable);
+            Assert.True(shadow && shadow.GetComponent<CMDropTarget>().enabled);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TappingTheRightShadowCompletesTheRoundAndAWrongOneDoesNot()
+        {
+            MatchShadowGame game = Play((v, s, b, x) => new MatchShadowGame(v, s, b, x),
+                "<game type='match-shadow' difficulty='1' version='1.0'><settings rounds='2' shadows='3'/>" +
+                "<assignment-list><assignment><image-list><image>a.png</image><image>b.png</image><image>c.png</image></image-list></assignment></assignment-list></game>",
+                "a.png", "b.png", "c.png");
+            GameObject wrong = GameObject.Find("shadow2"), right = GameObject.Find("shadow0");
+
+            Tap(wrong);
+            RunFor(3);
+            Assert.Equal(0, game.CurrentRound);
+            Assert.True(right.GetComponent<CMInteractable>().Interactable);
+
+            Tap(right);
+            Assert.False(wrong.GetComponent<CMInteractable>().Interactable);
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void ADifferenceSpottedOnEitherPictureCountsOnceAndTheLastCompletesTheRound()
+        {
+            SpotDifferencesGame game = Play((v, s, b, x) => new SpotDifferencesGame(v, s, b, x),
+                "<game type='spot-differences' difficulty='1' version='1.0'><settings rounds='2'/><assignment-list><assignment>" +
+                "<correct>left.png</correct><wrong>right.png</wrong><area-list reference-width='100' reference-height='100'>" +
+                "<area x='10' y='10' w='20' h='20'/><area x='60' y='60' w='20' h='20'/></area-list></assignment></assignment-list></game>",
+                "left.png", "right.png");
+            List<GameObject> left = GameObject.Find("leftDifferences").GetComponent<CMGroup>().Items;
+            List<GameObject> right = GameObject.Find("rightDifferences").GetComponent<CMGroup>().Items;
+            Transform checks = GameObject.Find("container").transform;
+            Assert.Equal(2, checks.childCount);
+
+            Tap(left[0]);
+            RunFor(1.5f);
+            Assert.True(left[0].transform.GetChild(0).gameObject.activeSelf && right[0].transform.GetChild(0).gameObject.activeSelf);
+            Tap(right[0]);
+            Tap(GameObject.Find("catchZone"));
+            Assert.NotNull(GameObject.Find("wrong"));
+            RunFor(1.5f);
+            Assert.Equal(1, Enumerable.Range(0, 2).Count(i => checks.GetChild(i).childCount > 0));
+            Assert.Equal(0, game.CurrentRound);
+
+            Tap(right[1]);
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(failures);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        private MatchShadowsGame PlayMatchShadows() => Play((v, s, b, x) => new MatchShadowsGame(v, s, b, x),
+            "<game type='match-shadows' difficulty='1' version='1.0'><settings rounds='2' images='2' shadows='3'/>" +
+            "<assignment-list><assignment><image-list><image>a.png</image><image>b.png</image><image>c.png</image></image-list></assignment></assignment-list></game>",
+            "a.png", "b.png", "c.png");
+
         private MemoryGame PlayMemory() => Play((v, s, b, x) => new MemoryGame(v, s, b, x),
             "<game type='memory' difficulty='1' version='1.0'><settings rounds='2' cards='4'/>" +
             "<assignment-list><assignment><image-list><image>a.png</image><image>b.png</image></image-list></assignment></assignment-list></game>",
@@ -131,6 +224,9 @@ namespace Program.Tests.App
             assets.PositiveParticlePrefab = particles.GetComponent<ParticlePlayer>();
             Assign(assets.PositiveParticlePrefab, "particleSystem", particles.GetComponent<ParticleSystem>());
 
+            assets.CircleParticles = EngineHost.CreatePrefab("circles", typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+            assets.SpotDifferencesProgressPrefab = ProgressPrefab();
+
             GameObject root = new GameObject("GameView", typeof(RectTransform));
             root.SetActive(false);
             root.AddComponent<GraphicRaycaster>();
@@ -155,6 +251,21 @@ namespace Program.Tests.App
         }
 
         private static void RunFor(float seconds) => EngineHost.RunFrames((int)Math.Ceiling(seconds / EngineHost.FixedDeltaTime));
+
+        /// <summary>The spot-differences progress row: a UI item holding a container of slots.</summary>
+        private static SpotDifferencesProgress ProgressPrefab()
+        {
+            GameObject prefab = EngineHost.CreatePrefab("progress", typeof(RectTransform), typeof(UiItem), typeof(SpotDifferencesProgress));
+            GameObject container = EngineHost.CreatePrefab("container", typeof(RectTransform));
+            container.transform.SetParent(prefab.transform);
+            SpotDifferencesProgress progress = prefab.GetComponent<SpotDifferencesProgress>();
+            Assign(prefab.GetComponent<UiItem>(), "target", prefab.GetComponent<RectTransform>());
+            Assign(progress, "ui", prefab.GetComponent<UiItem>());
+            Assign(progress, "container", container.GetComponent<RectTransform>());
+            Assign(progress, "emptyPrefab", EngineHost.CreatePrefab("slot", typeof(RectTransform)));
+            Assign(progress, "checkPrefab", EngineHost.CreatePrefab("check", typeof(RectTransform)));
+            return progress;
+        }
 
         private bool HintVisible() => ((UiItem)Field(view, "hintButton")).Visible;
 
@@ -184,6 +295,22 @@ namespace Program.Tests.App
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
             ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+        }
+
+        /// <summary>Presses on the piece, moves the pointer onto the target and releases it there.</summary>
+        private static void Drag(GameObject piece, GameObject target)
+        {
+            Camera camera = Camera.main;
+            var data = new PointerEventData(null) { pointerDrag = piece, position = Input.mousePosition = camera.WorldToScreenPoint(piece.transform.position) };
+            ExecuteEvents.Execute(piece, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(piece, data, ExecuteEvents.beginDragHandler);
+            EngineHost.Step();
+            data.position = Input.mousePosition = camera.WorldToScreenPoint(target.transform.position);
+            ExecuteEvents.Execute(piece, data, ExecuteEvents.dragHandler);
+            EngineHost.Step();
+            ExecuteEvents.Execute(piece, data, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.dropHandler);
+            ExecuteEvents.Execute(piece, data, ExecuteEvents.endDragHandler);
         }
 
         private static void Assign(object target, string field, object value) =>
