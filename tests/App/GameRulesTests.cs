@@ -22,9 +22,10 @@ using Xunit;
 namespace Program.Tests.App
 {
     /// <summary>
-    /// The games' rules, each game built as GameView.Load builds it: a GameView (its UI wired as its prefab would),
-    /// the GameScene it creates, the game XML and an asset bundle of blank images. Input is sent to the pieces
-    /// through the EventSystems handlers, as the event system sends it to the object under the pointer.
+    /// The games' rules, each game built as GameView.Load builds it (Load itself also needs the view controller and its
+    /// loading view): a GameView with its UI wired as its prefab would be, the GameScene it creates, the game XML and
+    /// an asset bundle of blank images. Input goes to the pieces through the EventSystems handlers, as the event
+    /// system sends it to the object under the pointer.
     /// </summary>
     public class GameRulesTests : AppTestBase
     {
@@ -91,6 +92,40 @@ namespace Program.Tests.App
         }
 
         [Fact]
+        public void FinishingTheLastRoundShowsTheFeedbackAndDealsANewAssignment()
+        {
+            MemoryGame game = PlayMemory(rounds: 1);
+            List<GameObject> cards = GameObject.Find("Group").GetComponent<CMGroup>().Items;
+            var feedback = (UiItem)Field(view, "feedbackView");
+
+            foreach (IGrouping<string, GameObject> pair in cards.GroupBy(c => c.name).ToList())
+            {
+                Tap(pair.First());
+                Tap(pair.Last());
+                RunFor(1.5f);
+            }
+            RunUntil(() => feedback.Visible);
+            Assert.Equal(0, game.CurrentAssignment);
+
+            RunUntil(() => game.CurrentAssignment == 1);
+            Assert.False(feedback.Visible);
+            RunUntil(HintVisible);
+            Assert.Equal(4, cards.Count);
+            Assert.All(cards, c => Assert.False(c.GetComponent<CMSwapCard>().IsFront));
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void AGameWithTooFewImagesReportsTheFailureInsteadOfDealing()
+        {
+            PlayMemory(cards: 6);
+
+            Assert.Contains("Game needs more images than are provided", failures);
+            Assert.Empty(GameObject.Find("Group").GetComponent<CMGroup>().Items);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
         public void APictureDroppedOnItsShadowTakesItsPlaceAndTheLastMatchCompletesTheRound()
         {
             MatchShadowsGame game = PlayMatchShadows();
@@ -101,7 +136,7 @@ namespace Program.Tests.App
                 Vector3 place = shadow.transform.position;
                 Drag(picture, shadow);
                 RunFor(1.5f);
-                Assert.Equal(place, picture.transform.position);
+                AssertAt(place, picture);
                 Assert.False(shadow, "the matched shadow is gone");
                 Assert.False(picture.GetComponent<CMInteractable>().Interactable);
             }
@@ -119,10 +154,10 @@ namespace Program.Tests.App
             Vector3 start = picture.transform.position;
 
             Drag(picture, shadow);
-            Assert.True(Vector2.Distance(picture.transform.position, shadow.transform.position) < 0.01f, "dragged along with the pointer");
+            AssertAt(shadow.transform.position, picture); // dragged along with the pointer
             RunFor(1.5f);
 
-            Assert.Equal(start, picture.transform.position);
+            AssertAt(start, picture);
             Assert.True(picture.GetComponent<CMInteractable>().Interactable);
             Assert.True(shadow && shadow.GetComponent<CMDropTarget>().enabled);
             Assert.Empty(EngineHost.Exceptions);
@@ -177,13 +212,71 @@ namespace Program.Tests.App
             Assert.Empty(EngineHost.Exceptions);
         }
 
+        [Fact]
+        public void APuzzlePieceDroppedOnItsPlaceSettlesThereAndTheLastPieceCompletesTheRound()
+        {
+            PuzzleGame game = Play((v, s, b, x) => new PuzzleGame(v, s, b, x),
+                "<game type='puzzle' difficulty='1' version='1.0'><settings rounds='2' dimensions='2'/>" +
+                "<assignment-list><assignment><image-list><image>a.png</image></image-list></assignment></assignment-list></game>",
+                "a.png");
+            List<GameObject> places = GameObject.Find("puzzle(Clone)").GetComponent<CMGroup>().Items;
+            GameObject first = GameObject.Find("piece 0");
+            Vector3 start = first.transform.position;
+
+            Drag(first, places[1]);
+            RunFor(1.5f);
+            AssertAt(start, first);
+            Assert.Equal(0, places[1].transform.childCount);
+
+            for (int i = 0; i < 4; i++)
+            {
+                GameObject piece = GameObject.Find("piece " + i);
+                Drag(piece, places[i]);
+                RunFor(1.5f);
+                Assert.Same(places[i].transform, piece.transform.parent);
+                AssertAt(places[i].transform.position, piece);
+                Assert.False(piece.GetComponent<CMInteractable>().Interactable);
+            }
+
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TwoHalvesOfAPictureDroppedTogetherJoinAndHalvesOfDifferentPicturesDoNot()
+        {
+            PartsPuzzleGame game = Play((v, s, b, x) => new PartsPuzzleGame(v, s, b, x),
+                "<game type='parts-puzzle' difficulty='1' version='1.0'><settings rounds='2' puzzle-count='2'/><assignment-list><assignment><puzzle-list>" +
+                "<puzzle><image>a.png</image></puzzle><puzzle direction='vertical'><image>b.png</image></puzzle></puzzle-list></assignment></assignment-list></game>",
+                "a.png", "b.png");
+            GameObject aOne = GameObject.Find("a one");
+            Vector3 start = aOne.transform.position;
+
+            Drag(aOne, GameObject.Find("b two").transform.Find("target").gameObject);
+            RunFor(1.5f);
+            AssertAt(start, aOne);
+            Assert.True(aOne.GetComponent<CMInteractable>().Interactable);
+
+            foreach (string picture in new[] { "a", "b" })
+            {
+                GameObject one = GameObject.Find(picture + " one"), two = GameObject.Find(picture + " two");
+                Drag(one, two.transform.Find("target").gameObject);
+                RunFor(2);
+                Assert.Equal("combination", one.transform.parent.name);
+                Assert.Same(one.transform.parent, two.transform.parent);
+            }
+
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
         private MatchShadowsGame PlayMatchShadows() => Play((v, s, b, x) => new MatchShadowsGame(v, s, b, x),
             "<game type='match-shadows' difficulty='1' version='1.0'><settings rounds='2' images='2' shadows='3'/>" +
             "<assignment-list><assignment><image-list><image>a.png</image><image>b.png</image><image>c.png</image></image-list></assignment></assignment-list></game>",
             "a.png", "b.png", "c.png");
 
-        private MemoryGame PlayMemory() => Play((v, s, b, x) => new MemoryGame(v, s, b, x),
-            "<game type='memory' difficulty='1' version='1.0'><settings rounds='2' cards='4'/>" +
+        private MemoryGame PlayMemory(int rounds = 2, int cards = 4) => Play((v, s, b, x) => new MemoryGame(v, s, b, x),
+            $"<game type='memory' difficulty='1' version='1.0'><settings rounds='{rounds}' cards='{cards}'/>" +
             "<assignment-list><assignment><image-list><image>a.png</image><image>b.png</image></image-list></assignment></assignment-list></game>",
             "a.png", "b.png");
 
@@ -200,7 +293,7 @@ namespace Program.Tests.App
             scene.StartCoroutine(SetUp(game, () => setUp = true));
             RunUntil(() => setUp);
             game.StartAssignment();
-            RunUntil(HintVisible);
+            RunUntil(() => HintVisible() || failures.Count > 0);
             return game;
         }
 
@@ -226,6 +319,7 @@ namespace Program.Tests.App
 
             assets.CircleParticles = EngineHost.CreatePrefab("circles", typeof(ParticleSystem)).GetComponent<ParticleSystem>();
             assets.SpotDifferencesProgressPrefab = ProgressPrefab();
+            assets.PuzzleAssets = new PuzzleGame.PuzzleAssets { PuzzlePrefab4 = PuzzlePrefab(), PuzzleMaterial = new Material(Shader.Find("Standard")) };
 
             GameObject root = new GameObject("GameView", typeof(RectTransform));
             root.SetActive(false);
@@ -265,6 +359,23 @@ namespace Program.Tests.App
             Assign(progress, "emptyPrefab", EngineHost.CreatePrefab("slot", typeof(RectTransform)));
             Assign(progress, "checkPrefab", EngineHost.CreatePrefab("check", typeof(RectTransform)));
             return progress;
+        }
+
+        /// <summary>A 2 by 2 puzzle: square pieces, each a collider with its mesh as a child, in a grouped zone.</summary>
+        private static GameObject PuzzlePrefab()
+        {
+            GameObject prefab = EngineHost.CreatePrefab("puzzle", typeof(CMGroup), typeof(CMZone));
+            Assign(prefab.GetComponent<CMZone>(), "size", new Vector2(2, 2));
+            for (int i = 0; i < 4; i++)
+            {
+                GameObject piece = EngineHost.CreatePrefab("piece " + i, typeof(BoxCollider2D));
+                piece.transform.SetParent(prefab.transform);
+                piece.transform.localPosition = new Vector3(i % 2 - 0.5f, i / 2 - 0.5f);
+                GameObject mesh = EngineHost.CreatePrefab("mesh", typeof(MeshFilter), typeof(MeshRenderer));
+                mesh.transform.SetParent(piece.transform, false);
+                mesh.GetComponent<MeshFilter>().mesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one) };
+            }
+            return prefab;
         }
 
         private bool HintVisible() => ((UiItem)Field(view, "hintButton")).Visible;
@@ -312,6 +423,10 @@ namespace Program.Tests.App
             ExecuteEvents.Execute(target, data, ExecuteEvents.dropHandler);
             ExecuteEvents.Execute(piece, data, ExecuteEvents.endDragHandler);
         }
+
+        /// <summary>Where a piece is on the board; its depth follows the drawing order and is left out.</summary>
+        private static void AssertAt(Vector2 expected, GameObject piece) =>
+            Assert.True(Vector2.Distance(expected, piece.transform.position) < 0.001f, $"{piece.name} at {piece.transform.position}, expected {expected}");
 
         private static void Assign(object target, string field, object value) =>
             target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
