@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Services;
+using JalvaNor.Penguin.Source.App.InitSteps;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Utils;
@@ -65,6 +66,19 @@ namespace Program.Tests.App
             start(value => { result = value; done = true; });
             RunUntil(() => done);
             return result;
+        }
+
+        /// <summary>Runs one of the app's init steps to its end; its error, or null.</summary>
+        protected static ServiceException RunStep(IStep step)
+        {
+            ServiceException error = null;
+            Wait<bool>(done =>
+            {
+                step.OnComplete += () => done(true);
+                step.OnError += e => { error = e; done(false); };
+                step.Start();
+            });
+            return error;
         }
 
         /// <summary>Runs a coroutine of the app on the app's main-thread object to its end.</summary>

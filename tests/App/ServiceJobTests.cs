@@ -20,14 +20,7 @@ namespace Program.Tests.App
         [Fact]
         public void AppInfoAtStartSettlesOnTheServerAndKeepsItsTime()
         {
-            var step = new AppInfoStep();
-            ServiceException error = null;
-            Wait<bool>(done =>
-            {
-                step.OnComplete += () => done(true);
-                step.OnError += e => { error = e; done(false); };
-                step.Start();
-            });
+            ServiceException error = RunStep(new AppInfoStep());
 
             Assert.Null(error);
             Assert.Equal("127.0.0.1:" + Server.Port, ServiceManager.Host);
@@ -70,14 +63,7 @@ namespace Program.Tests.App
             string key = UserManager.Instance.CurrentUser.Key;
 
             RestartApp();
-            var step = new LoginStep();
-            ServiceException error = null;
-            Wait<bool>(done =>
-            {
-                step.OnComplete += () => done(true);
-                step.OnError += e => { error = e; done(false); };
-                step.Start();
-            });
+            ServiceException error = RunStep(new LoginStep());
 
             Assert.Null(error);
             Assert.Equal(key, UserManager.Instance.CurrentUser.Key);
@@ -131,14 +117,7 @@ namespace Program.Tests.App
         public void TheCatalogLoadsTheBooksOfTheUsersLocaleAndIsCached()
         {
             Assert.Null(LogIn(DemoEmail, DemoPassword));
-            var step = new LoadCatalogStep();
-            ServiceException error = null;
-            Wait<bool>(done =>
-            {
-                step.OnComplete += () => done(true);
-                step.OnError += e => { error = e; done(false); };
-                step.Start();
-            });
+            ServiceException error = RunStep(new LoadCatalogStep());
             CatalogManager.Instance.UpdateCatalogItems();
 
             Assert.Null(error);
@@ -186,14 +165,7 @@ namespace Program.Tests.App
         public void TheUsersUnreadMessagesAreReadAtStart()
         {
             Assert.Null(LogIn(DemoEmail, DemoPassword));
-            var step = new GetMessagesStep();
-            ServiceException error = null;
-            Wait<bool>(done =>
-            {
-                step.OnComplete += () => done(true);
-                step.OnError += e => { error = e; done(false); };
-                step.Start();
-            });
+            ServiceException error = RunStep(new GetMessagesStep());
 
             Assert.Null(error);
             Assert.Equal(2, NotificationManager.Instance.StartupNotifications.Count);
