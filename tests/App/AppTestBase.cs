@@ -42,6 +42,19 @@ namespace Program.Tests.App
             typeof(JalvaNor.Penguin.Source.Managers.AudioManager).GetField("sShuttingDown", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
         }
 
+        /// <summary>Sets serialized fields as the scene or prefab holds them.</summary>
+        protected static void Wire(object component, params (string field, object value)[] fields)
+        {
+            foreach (var (field, value) in fields)
+            {
+                FieldInfo info = null;
+                for (Type type = component.GetType(); info == null && type != null; type = type.BaseType)
+                    info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                Assert.True(info != null, field);
+                info.SetValue(component, value);
+            }
+        }
+
         protected static void RunUntil(Func<bool> condition, float seconds = 10)
         {
             Assert.True(EngineHost.RunUntil(condition, seconds), "timed out");

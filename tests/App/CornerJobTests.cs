@@ -520,19 +520,6 @@ namespace Program.Tests.App
             return child.transform;
         }
 
-        /// <summary>Sets serialized fields as the scene or prefab holds them.</summary>
-        private static void Wire(object component, params (string field, object value)[] fields)
-        {
-            foreach (var (field, value) in fields)
-            {
-                FieldInfo info = null;
-                for (Type type = component.GetType(); info == null && type != null; type = type.BaseType)
-                    info = type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-                Assert.True(info != null, field);
-                info.SetValue(component, value);
-            }
-        }
-
         /// <summary>An asset bundle holding the given files, as a downloaded product bundle (zipped by the app's zip library).</summary>
         private AssetBundle Bundle(params (string path, byte[] data)[] files)
         {

@@ -315,7 +315,7 @@ namespace Program.Tests.App
             }
             GameObject particles = EngineHost.CreatePrefab("particles", typeof(ParticleSystem), typeof(ParticleSystemRenderer), typeof(ParticlePlayer));
             assets.PositiveParticlePrefab = particles.GetComponent<ParticlePlayer>();
-            Assign(assets.PositiveParticlePrefab, "particleSystem", particles.GetComponent<ParticleSystem>());
+            Wire(assets.PositiveParticlePrefab, ("particleSystem", particles.GetComponent<ParticleSystem>()));
 
             assets.CircleParticles = EngineHost.CreatePrefab("circles", typeof(ParticleSystem)).GetComponent<ParticleSystem>();
             assets.SpotDifferencesProgressPrefab = ProgressPrefab();
@@ -330,15 +330,15 @@ namespace Program.Tests.App
                 GameObject child = new GameObject(item, typeof(RectTransform));
                 child.transform.SetParent(root.transform);
                 UiItem uiItem = child.AddComponent<UiItem>();
-                Assign(uiItem, "target", child.GetComponent<RectTransform>());
-                Assign(view, item, uiItem);
+                Wire(uiItem, ("target", child.GetComponent<RectTransform>()));
+                Wire(view, (item, uiItem));
             }
             ((UiItem)Field(view, "backButton")).gameObject.AddComponent<PenguinButton>();
             progressBar = new GameObject("progressBar", typeof(RectTransform)).GetComponent<RectTransform>();
-            Assign(view, "progressBar", progressBar);
-            Assign(view, "hintImage", new GameObject("hintImage", typeof(RectTransform)).AddComponent<Image>());
-            Assign(view, "hintBackImage", new GameObject("hintBackImage", typeof(RectTransform)).AddComponent<Image>());
-            Assign(view, "assets", assets);
+            Wire(view, ("progressBar", progressBar));
+            Wire(view, ("hintImage", new GameObject("hintImage", typeof(RectTransform)).AddComponent<Image>()));
+            Wire(view, ("hintBackImage", new GameObject("hintBackImage", typeof(RectTransform)).AddComponent<Image>()));
+            Wire(view, ("assets", assets));
             root.SetActive(true);
             scene = GameObject.Find("GameScene").GetComponent<GameScene>();
             EngineHost.Step();
@@ -353,11 +353,11 @@ namespace Program.Tests.App
             GameObject container = EngineHost.CreatePrefab("container", typeof(RectTransform));
             container.transform.SetParent(prefab.transform);
             SpotDifferencesProgress progress = prefab.GetComponent<SpotDifferencesProgress>();
-            Assign(prefab.GetComponent<UiItem>(), "target", prefab.GetComponent<RectTransform>());
-            Assign(progress, "ui", prefab.GetComponent<UiItem>());
-            Assign(progress, "container", container.GetComponent<RectTransform>());
-            Assign(progress, "emptyPrefab", EngineHost.CreatePrefab("slot", typeof(RectTransform)));
-            Assign(progress, "checkPrefab", EngineHost.CreatePrefab("check", typeof(RectTransform)));
+            Wire(prefab.GetComponent<UiItem>(), ("target", prefab.GetComponent<RectTransform>()));
+            Wire(progress, ("ui", prefab.GetComponent<UiItem>()));
+            Wire(progress, ("container", container.GetComponent<RectTransform>()));
+            Wire(progress, ("emptyPrefab", EngineHost.CreatePrefab("slot", typeof(RectTransform))));
+            Wire(progress, ("checkPrefab", EngineHost.CreatePrefab("check", typeof(RectTransform))));
             return progress;
         }
 
@@ -365,7 +365,7 @@ namespace Program.Tests.App
         private static GameObject PuzzlePrefab()
         {
             GameObject prefab = EngineHost.CreatePrefab("puzzle", typeof(CMGroup), typeof(CMZone));
-            Assign(prefab.GetComponent<CMZone>(), "size", new Vector2(2, 2));
+            Wire(prefab.GetComponent<CMZone>(), ("size", new Vector2(2, 2)));
             for (int i = 0; i < 4; i++)
             {
                 GameObject piece = EngineHost.CreatePrefab("piece " + i, typeof(BoxCollider2D));
@@ -427,9 +427,6 @@ namespace Program.Tests.App
         /// <summary>Where a piece is on the board; its depth follows the drawing order and is left out.</summary>
         private static void AssertAt(Vector2 expected, GameObject piece) =>
             Assert.True(Vector2.Distance(expected, piece.transform.position) < 0.001f, $"{piece.name} at {piece.transform.position}, expected {expected}");
-
-        private static void Assign(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
 
         private static object Field(object target, string field) =>
             target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);

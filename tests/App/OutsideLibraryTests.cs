@@ -53,7 +53,7 @@ namespace Program.Tests.App
             readerObject.SetActive(false);
             readerObject.transform.SetParent(session.transform);
             var reader = readerObject.AddComponent<QrReader>();
-            Serialize(reader, "arSession", session);
+            Wire(reader, ("arSession", session));
             readerObject.SetActive(true);
             string found = null;
             reader.OnQrCodeFound += code => found = code;
@@ -141,12 +141,6 @@ namespace Program.Tests.App
             Assert.True(temp.Temp);
             Assert.Single(TheatreSaveFiles.GetTheatreSaveFiles());
             Assert.Equal(800, WavUtility.ToAudioClip(Path.Combine(TheatreSaveFiles.TheatreTempDirectory, temp.AudioPath)).samples);
-        }
-
-        /// <summary>Sets a [SerializeField] as the scene would before Awake.</summary>
-        private static void Serialize(object component, string field, object value)
-        {
-            component.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(component, value);
         }
 
         /// <summary>The code drawn by ZXing's writer, as camera pixels (rows bottom-up, as Texture2D.GetPixels32).</summary>
