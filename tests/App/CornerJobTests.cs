@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Model.Bundle;
