@@ -25,7 +25,7 @@ namespace TagReaderExample
                 manager.StatusChanged += (sender, args) =>
                 {
                     lock (events) { events.Add(args); }
-                    Console.WriteLine(args.Status + " " + (args.Serial ?? "-"));
+                    Console.WriteLine(Name(args.Status) + " " + (args.Serial ?? "-"));
                 };
                 Console.WriteLine("readers: " + string.Join(", ", reader.ConnectedReaders));
                 manager.StartReading(200);
@@ -36,6 +36,20 @@ namespace TagReaderExample
                 manager.StopReading();
                 Console.WriteLine(ok ? "done" : "timed out");
                 return ok ? 0 : 1;
+            }
+        }
+
+        /// <summary>The reader's own name of a status (several names share a value, so ToString may pick another).</summary>
+        private static string Name(TagReaderStatus status)
+        {
+            switch (status)
+            {
+                case TagReaderStatus.ReaderConnected: return "ReaderConnected";
+                case TagReaderStatus.ReaderWithTag: return "ReaderWithTag";
+                case TagReaderStatus.ReaderWithoutTags: return "ReaderWithoutTags";
+                case TagReaderStatus.ReaderDisconnected: return "ReaderDisconnected";
+                case TagReaderStatus.Terminating: return "Terminating";
+                default: return status.ToString();
             }
         }
 
