@@ -21,7 +21,8 @@ namespace AppHost
     /// Plays the engine's part for the app: registers its two scenes (the splash, and the base scene whose
     /// BaseSceneScript starts the app), points the app at a content server, loads scene 0 and runs frames
     /// until the init chain completes. Scenes and art are not written: each scene's few objects are built
-    /// here, and a view's prefab is a GameObject with the view's component and its Canvas.
+    /// here (the base scene: the view controller with its view containers, BaseSceneScript and the XXXApp
+    /// object), and a view's prefab is a GameObject with the view's component and its Canvas.
     /// </summary>
     public static class Program
     {
@@ -87,6 +88,7 @@ namespace AppHost
             views.SetActive(true);
 
             new GameObject("Base").AddComponent<BaseSceneScript>();
+            new GameObject("CustomApp").AddComponent<XXXApp>();
         }
 
         private static View ViewPrefab(Type type)

@@ -24,6 +24,7 @@ namespace Program.Tests.App
 
                 Assert.IsType<LandingView>(opened);
                 Assert.True(AppInitChain.InitComplete);
+                Assert.Equal(XXXApp.State.Running, XXXApp.Instance.CurrentState);
                 Assert.Equal("127.0.0.1:" + port, AppController.Instance.ApplicationInfo.WapitiHost);
                 Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
                 Assert.NotEmpty(CatalogManager.Instance.CatalogItems);
