@@ -10,8 +10,7 @@ namespace JalvaNor.Platypus.Util
 		/// </summary>
 		public static string ToHex(this Color color)
 		{
-			Color32 color32 = color;
-			return color32.r.ToString("X2") + color32.g.ToString("X2") + color32.b.ToString("X2");
+			return ColorUtility.ToHtmlStringRGB(color);
 		}
 	}
 }
