@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -9,6 +10,7 @@ using JalvaNor.Penguin.Scenes.Startup.Base;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.UI.Animation;
+using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Platypus.Util;
 using JalvaNor.Platypus.Localisation;
@@ -26,6 +28,8 @@ namespace AppHost
     /// </summary>
     public static class Program
     {
+        private static readonly Assembly App = typeof(View).Assembly;
+
         public static int Main(string[] args)
         {
             if (args.Length < 1)
@@ -95,72 +99,90 @@ namespace AppHost
         {
             GameObject prefab = EngineHost.CreatePrefab(type.Name, typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), type);
             View view = (View)prefab.GetComponent(type);
-            Fill(view, 3);
-            if (type == typeof(LoadingView))
-            {
-                // The loading view's button carries its show/hide animation item; its background cycles through colours.
-                Field<GameObject>(view, "button").AddComponent<UiItemChildren>();
-                Field<List<ColorReference>>(view, "colorSequence").Add(new ColorReference());
-            }
+            Fill(view, 6);
             return view;
         }
 
         /// <summary>
-        /// Stands in for the prefab's authored content: every serialized reference left empty gets a child object
-        /// holding that component (its own references filled in turn), every asset a blank placeholder, and
-        /// lists, arrays, strings and plain serializable values their empty serialized form.
+        /// Stands in for the prefab's authored content: every serialized reference left empty gets a placeholder
+        /// holding what the code takes from it (see Placeholder), every asset a blank placeholder, and lists, arrays,
+        /// strings and plain serializable values their serialized form with one blank item in a list.
         /// </summary>
-        private static void Fill(Component owner, int depth)
+        private static void Fill(object owner, int depth)
         {
-            for (Type type = owner.GetType(); type != null && type.Assembly == typeof(View).Assembly; type = type.BaseType)
+            for (Type type = owner.GetType(); type != null && type.Assembly != typeof(GameObject).Assembly && type.Assembly != typeof(object).Assembly; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if ((field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && !field.IsDefined(typeof(NonSerializedAttribute), false)
-                        && (field.GetValue(owner) == null || field.GetValue(owner) is List<Sprite> sprites && sprites.Count == 0))
+                        && field.GetValue(owner) == null && field.Name != "prefabInstance")
                     {
-                        object value = Placeholder(field.FieldType, owner, field.Name, depth);
+                        List<Type> asked = CodeAsks.Of(field);
+                        if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).ToList();
+                        object value = Placeholder(field.FieldType, owner as Component, field.Name, asked, depth);
                         if (value != null) field.SetValue(owner, value);
                     }
                 }
             }
         }
 
-        private static object Placeholder(Type type, Component owner, string name, int depth)
+        /// <summary>
+        /// A placeholder for one serialized value. A GameObject or component gets an object holding the components
+        /// that the code takes from it (asked): a child of its owner, or, for a prefab field (prefab…, …Prefab), an
+        /// object outside the scene; a component's own references are filled in turn, and Reset runs first, as the
+        /// editor runs it when a component is added. An anchor's prefab carries what GetPrefabObject&lt;T&gt; asks for.
+        /// </summary>
+        private static object Placeholder(Type type, Component owner, string name, List<Type> asked, int depth)
         {
-            if (type == typeof(List<Sprite>)) return new List<Sprite> { (Sprite)Placeholder(typeof(Sprite), owner, name, depth) };
             if (type == typeof(string)) return "";
-            if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
-            if (type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null) return Activator.CreateInstance(type);
+            Type item = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
+            if (item != null)
+            {
+                IList list = type.IsArray ? Array.CreateInstance(item, 1) : (IList)Activator.CreateInstance(type);
+                object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, name, asked, depth);
+                if (one == null) return type.IsArray ? Array.CreateInstance(item, 0) : list;
+                if (type.IsArray) list[0] = one; else list.Add(one);
+                return list;
+            }
+            if (type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null)
+            {
+                object value = Activator.CreateInstance(type);
+                if (depth > 0) Fill(value, depth - 1);
+                return value;
+            }
             if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
             if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4);
-            if (type == typeof(GameObject))
+            if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {
-                // A prefab field named after the component its prefab carries (prefabLandingMain) gets that component.
-                GameObject placeholder = Child(owner, name).gameObject;
-                Type carried = name.StartsWith("prefab") ? typeof(View).Assembly.GetTypes().FirstOrDefault(t => t.Name == name.Substring(6) && typeof(Component).IsAssignableFrom(t)) : null;
-                if (carried != null && depth > 0) Fill(placeholder.AddComponent(carried), depth - 1);
-                return placeholder;
+                ScriptableObject asset = ScriptableObject.CreateInstance(type);
+                if (type.Assembly == App && depth > 0) Fill(asset, depth - 1);
+                return asset;
             }
-            if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract) return ScriptableObject.CreateInstance(type);
-            if (!typeof(Component).IsAssignableFrom(type) || depth == 0) return null;
-            Type concrete = type == typeof(UiItemBase) ? typeof(UiItemChildren) : type.IsAbstract || type.IsInterface
-                ? typeof(View).Assembly.GetTypes().FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract && !typeof(View).IsAssignableFrom(t))
-                : type;
-            if (concrete == null) return null;
-            Transform child = Child(owner, name);
-            if (concrete == typeof(UiAnimationSkeleton)) child.gameObject.AddComponent<UiItem>();
-            Component component = concrete == typeof(RectTransform) || concrete == typeof(Transform) ? child : child.gameObject.AddComponent(concrete);
-            if (concrete.Assembly == typeof(View).Assembly) Fill(component, depth - 1);
-            return component;
+            if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type) || depth == 0) return null;
+            Type concrete = type == typeof(GameObject) || type == typeof(Transform) || type == typeof(RectTransform) ? null : Concrete(type, asked, owner);
+            if (concrete == null && type != typeof(GameObject) && !typeof(Transform).IsAssignableFrom(type)) return null;
+            bool prefab = name.StartsWith("prefab") || name.EndsWith("Prefab") || owner == null;
+            GameObject holder = prefab ? EngineHost.CreatePrefab(name, typeof(RectTransform)) : new GameObject(name, typeof(RectTransform));
+            if (!prefab) holder.transform.SetParent(owner.transform, false);
+            if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
+            Component result = null;
+            foreach (Type carried in new[] { concrete }.Concat(asked.Select(t => Concrete(t, asked, owner))).Where(t => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t)).Distinct())
+            {
+                Component component = holder.GetComponent(carried) ?? holder.AddComponent(carried);
+                if (carried.Assembly == App) carried.GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
+                Fill(component, depth - 1);
+                if (carried == concrete) result = component;
+            }
+            return type == typeof(GameObject) ? holder : result ?? (object)holder.transform;
         }
 
-        private static Transform Child(Component owner, string name)
+        /// <summary>The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.</summary>
+        private static Type Concrete(Type type, List<Type> asked, Component owner)
         {
-            GameObject child = new GameObject(name, typeof(RectTransform));
-            child.transform.SetParent(owner.transform, false);
-            return child.transform;
+            if (!type.IsAbstract && !type.IsInterface) return type;
+            if (type == typeof(UiItemBase)) return asked.FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? typeof(UiItemChildren);
+            return asked.Concat((owner != null ? owner.GetType().Assembly : App).GetTypes()).Concat(App.GetTypes())
+                .FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract && !typeof(View).IsAssignableFrom(t));
         }
 
         private static T Field<T>(object target, string field)

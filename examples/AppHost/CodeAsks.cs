@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
+using JalvaNor.Penguin.UI.Views;
+
+namespace AppHost
+{
+    /// <summary>
+    /// What the app's code takes from an object, read from its compiled methods: the T of each GetComponent&lt;T&gt;,
+    /// GetComponentInChildren&lt;T&gt; or GetPrefabObject&lt;T&gt; call, keyed by the serialized field whose value the
+    /// call starts from (also through a local that holds it), or by the type that calls GetPrefabObject&lt;T&gt; on itself.
+    /// This is what an authored prefab holds for that field, so the host's placeholders carry it.
+    /// </summary>
+    public static class CodeAsks
+    {
+        private static readonly string[] Getters = { "GetComponent", "GetComponentInChildren", "GetComponentInParent", "GetPrefabObject" };
+        private static readonly Dictionary<short, OpCode> Codes = typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static)
+            .Select(f => (OpCode)f.GetValue(null)).ToDictionary(o => o.Value);
+        private static readonly Dictionary<string, List<Type>> Asked = new Dictionary<string, List<Type>>();
+
+        static CodeAsks()
+        {
+            const BindingFlags all = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
+            foreach (Type type in typeof(View).Assembly.GetTypes())
+            {
+                Type owner = type;
+                while (owner.IsNested && owner.Name.StartsWith("<")) owner = owner.DeclaringType;
+                foreach (MethodBase method in type.GetMethods(all).Cast<MethodBase>().Concat(type.GetConstructors(all)))
+                    Scan(method, owner);
+            }
+        }
+
+        public static List<Type> Of(FieldInfo field) => Get(field.DeclaringType.FullName + "." + field.Name);
+
+        public static List<Type> Of(Type self) => Get(self.FullName);
+
+        private static List<Type> Get(string key) => Asked.TryGetValue(key, out List<Type> types) ? types : new List<Type>();
+
+        private static void Scan(MethodBase method, Type owner)
+        {
+            byte[] il;
+            try { il = method.GetMethodBody()?.GetILAsByteArray(); } catch (Exception) { return; }
+            if (il == null) return;
+            string start = null;
+            var locals = new Dictionary<int, string>();
+            for (int i = 0; i < il.Length;)
+            {
+                short value = il[i++];
+                if (value == 0xFE) value = unchecked((short)(0xFE00 | il[i++]));
+                OpCode op = Codes[value];
+                int size = op.OperandType == OperandType.InlineNone ? 0
+                    : op.OperandType == OperandType.ShortInlineBrTarget || op.OperandType == OperandType.ShortInlineI || op.OperandType == OperandType.ShortInlineVar ? 1
+                    : op.OperandType == OperandType.InlineVar ? 2
+                    : op.OperandType == OperandType.InlineI8 || op.OperandType == OperandType.InlineR ? 8
+                    : op.OperandType == OperandType.InlineSwitch ? 4 + 4 * BitConverter.ToInt32(il, i) : 4;
+                int operand = size == 1 ? il[i] : size == 2 ? BitConverter.ToUInt16(il, i) : size == 4 ? BitConverter.ToInt32(il, i) : 0;
+                i += size;
+                string name = op.Name;
+                if (op == OpCodes.Ldfld)
+                {
+                    FieldInfo field = Resolve(() => method.Module.ResolveField(operand, Generic(method.DeclaringType), null));
+                    if (start == null && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
+                        start = field.DeclaringType.FullName + "." + field.Name;
+                }
+                else if (op == OpCodes.Call || op == OpCodes.Callvirt)
+                {
+                    MethodInfo called = Resolve(() => method.Module.ResolveMethod(operand, Generic(method.DeclaringType), null)) as MethodInfo;
+                    if (called != null && called.IsGenericMethod && Getters.Contains(called.Name) && !called.ContainsGenericParameters)
+                    {
+                        string key = start ?? (called.Name == "GetPrefabObject" ? owner.FullName : null);
+                        if (key != null)
+                        {
+                            if (!Asked.TryGetValue(key, out List<Type> types)) Asked[key] = types = new List<Type>();
+                            if (!types.Contains(called.GetGenericArguments()[0])) types.Add(called.GetGenericArguments()[0]);
+                        }
+                        start = null;
+                    }
+                }
+                else if (name.StartsWith("stloc"))
+                {
+                    locals[Local(name, operand)] = start;
+                    start = null;
+                }
+                else if (name.StartsWith("ldloc") && !name.StartsWith("ldloca"))
+                {
+                    if (start == null) locals.TryGetValue(Local(name, operand), out start);
+                }
+                else if (!(name.StartsWith("ldarg") || name.StartsWith("ldc") || name == "ldnull" || name == "ldstr" || name == "dup"
+                           || name == "castclass" || name == "isinst" || name == "ldsfld" || name == "newobj" || name == "box"))
+                {
+                    start = null;
+                }
+            }
+        }
+
+        private static int Local(string name, int operand) => char.IsDigit(name[name.Length - 1]) ? name[name.Length - 1] - '0' : operand;
+
+        private static Type[] Generic(Type type) => type != null && type.IsGenericType ? type.GetGenericArguments() : null;
+
+        private static T Resolve<T>(Func<T> resolve) where T : class
+        {
+            try { return resolve(); } catch (Exception) { return null; }
+        }
+    }
+}
