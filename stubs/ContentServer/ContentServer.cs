@@ -20,7 +20,7 @@ namespace ContentServerStandIn
         private static readonly Dictionary<string, string> Codes = new Dictionary<string, string>
         {
             { "INTERNAL_ERROR", "E95382" }, { "UNEXPECTED_ERROR", "E45370" },
-            { "USER_NOT_FOUND", "E12308" }, { "USER_NOT_AUTHENTICATED", "E53370" },
+            { "USER_NOT_FOUND", "E12308" }, { "USER_NOT_AUTHENTICATED", "E53370" }, { "USER_NOT_VERIFIED", "E22905" },
             { "USER_DUPLICATE_EMAIL", "E82931" }, { "PASSWORD_NOT_COMPLIANT", "E76677" },
             { "TOKEN_CONSTRAINT_VIOLATED", "E68249" }, { "TOKEN_EVROVO_QR_UNKNOWN", "E24308" },
             { "SELMEREX_USER_NOT_FOUND", "E25221" }, { "SELMEREX_USER_NOT_AUTHENTICATED", "E49229" },
@@ -202,7 +202,8 @@ namespace ContentServerStandIn
                 Send(response, 404, "text/plain; charset=utf-8", "Not found\n");
                 return;
             }
-            Send(response, 200, path.EndsWith(".txt") ? "text/plain; charset=utf-8" : "application/octet-stream", File.ReadAllBytes(path));
+            var type = path.EndsWith(".txt") ? "text/plain; charset=utf-8" : path.EndsWith(".xml") ? "text/xml; charset=utf-8" : path.EndsWith(".png") ? "image/png" : "application/octet-stream";
+            Send(response, 200, type, File.ReadAllBytes(path));
         }
 
         private static void Send(HttpListenerResponse response, int status, string contentType, string body)

@@ -19,6 +19,7 @@ namespace ContentServerStandIn
             public string Key, Email, Password, FirstName, LastName, Locale, AccessToken, Stamp;
             public string LibraryUsername, External, Nickname;
             public int PictureCredits, AviCredits;
+            public bool Verified;
             public readonly List<Note> Notes = new List<Note>();
         }
 
@@ -51,6 +52,7 @@ namespace ContentServerStandIn
                     Locale = (string)u.Attribute("locale"), LibraryUsername = (string)u.Attribute("username"),
                     External = (string)u.Attribute("external"), Nickname = (string)u.Attribute("nickname"),
                     PictureCredits = (int?)u.Attribute("picture-credits") ?? 0, AviCredits = (int?)u.Attribute("avi-credits") ?? 0,
+                    Verified = (bool?)u.Attribute("verified") ?? true,
                 });
             }
         }
@@ -98,6 +100,14 @@ namespace ContentServerStandIn
             Add("wapiti_datetime", Now());
             if (File.Exists(Path.Combine(dataFolder, "files", "libraries.txt"))) Add("library_list", BaseUrl + "files/libraries.txt");
             if (File.Exists(Path.Combine(dataFolder, "files", "school-libraries.txt"))) Add("school_library_list", BaseUrl + "files/school-libraries.txt");
+            if (File.Exists(Path.Combine(dataFolder, "files", "locales.txt"))) Add("locale_list", BaseUrl + "files/locales.txt");
+            // The terms document: its version is the root's version attribute, its text is fetched from legal_text.
+            var terms = Path.Combine(dataFolder, "files", "terms.xml");
+            if (File.Exists(terms))
+            {
+                Add("legal_version", (string)XDocument.Load(terms).Root.Attribute("version"));
+                Add("legal_text", BaseUrl + "files/terms.xml");
+            }
             return new XElement("application-info", list);
         }
 
@@ -137,7 +147,7 @@ namespace ContentServerStandIn
             if (password.Length < 6)
                 throw new ServiceFault("PASSWORD_NOT_COMPLIANT", "A password needs at least 6 characters.");
             // The stand-in sends no mail, so a new account counts as validated at once.
-            var user = AddUser(new User { Email = email, Password = password, FirstName = firstName, LastName = lastName, Locale = locale });
+            var user = AddUser(new User { Email = email, Password = password, FirstName = firstName, LastName = lastName, Locale = locale, Verified = true });
             return X("register-user-result", UserXml(user, false));
         }
 
@@ -157,6 +167,8 @@ namespace ContentServerStandIn
                 user = FindByEmail(email) ?? throw new ServiceFault("USER_NOT_FOUND", $"No user with e-mail '{email}'.");
                 if (user.Password != password)
                     throw new ServiceFault("USER_NOT_AUTHENTICATED", "Wrong password.");
+                if (!user.Verified)
+                    throw new ServiceFault("USER_NOT_VERIFIED", $"E-mail '{user.Email}' is not validated yet.");
             }
             user.Stamp = Now();
             return X("find-user-result", UserXml(user, true));
@@ -217,8 +229,8 @@ namespace ContentServerStandIn
             var account = user.External == null
                 ? X("account", X("key", user.Key + "-proprietary"), X("type", "proprietary"), X("username", user.Email), X("enabled", "true"),
                     X("authenticated", X("stamp", user.Stamp)),
-                    X("contact-list", X("contact", X("type", "email"), X("value", user.Email), X("verified", "true"))),
-                    X("data-list", Data("locale", user.Locale)))
+                    X("contact-list", X("contact", X("type", "email"), X("value", user.Email), X("verified", user.Verified ? "true" : "false"))),
+                    X("data-list", Data("firstname", user.FirstName), Data("lastname", user.LastName), Data("locale", user.Locale)))
                 : X("account", X("key", user.Key + "-selmerex"), X("type", "selmerex"), X("external", user.External),
                     X("username", user.LibraryUsername), X("enabled", "true"), X("authenticated", X("stamp", user.Stamp)),
                     X("data-list", Data("nickname", user.Nickname), Data("locale", user.Locale)));
@@ -267,8 +279,17 @@ namespace ContentServerStandIn
                 X("abstract-key", (string)p.Attribute("abstract-key")), X("version", (string)p.Attribute("version")),
                 X("product-group-ref-list", GroupsOf(p).Select(k => X("product-group-ref", new XAttribute("ref", "group-" + k)))),
                 X("meta", p.Attributes().Where(a => !fixedFields.Contains(a.Name.LocalName)).Select(a => Meta(a.Name.LocalName, a.Value)),
+                    CoverMeta((string)p.Attribute("key")),
                     Meta("index", (products.IndexOf(p) + 1).ToString()), Meta("file_size", ProductZip(p).Length.ToString())))));
             return X("list-products-result", groupList, productList);
+        }
+
+        /// <summary>The product's images in files/covers/: {key}.png (cover and catalog cover), {key}-scan.png, {key}-background.png; absent files give no property.</summary>
+        private IEnumerable<XElement> CoverMeta(string key)
+        {
+            string Url(string file) => File.Exists(Path.Combine(dataFolder, "files", "covers", file)) ? BaseUrl + "files/covers/" + file : null;
+            var covers = new[] { ("cover", Url(key + ".png")), ("cover_catalog", Url(key + ".png")), ("cover_scan", Url(key + "-scan.png")), ("backflip_background", Url(key + "-background.png")) };
+            return covers.Where(c => c.Item2 != null).Select(c => Meta(c.Item1, c.Item2));
         }
 
         private static IEnumerable<string> GroupsOf(XElement product)

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
+using System.Xml;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Model.Wapiti;
@@ -90,6 +92,47 @@ namespace Program.Tests.App
             Assert.Null(known.ServiceException);
             Assert.Contains(DemoEmail, known.Result);
             Assert.Equal(ServiceError.USER_NOT_FOUND, unknown.ServiceException.Error);
+        }
+
+        [Fact]
+        public void AnUnverifiedAccountIsRefusedAsNotVerifiedAndItsValidationMailIsSentAgain()
+        {
+            Assert.Equal(ServiceError.USER_NOT_VERIFIED, LogIn(UnverifiedEmail, DemoPassword).Error);
+            Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
+
+            ServiceResult resend = Call(ServiceManager.CreateResendValidationMail(UnverifiedEmail));
+
+            Assert.Null(resend.ServiceException);
+            Assert.Contains(UnverifiedEmail, resend.Result);
+        }
+
+        [Fact]
+        public void TheServersTermsAreDueOnANewInstallationAndNotAtTheNextStartOnceAccepted()
+        {
+            bool due = false;
+            Func<ServiceException> start = () =>
+            {
+                due = false;
+                var step = new InitCatalogStep();
+                step.OnShowTermsAndConditions += () => due = true;
+                return RunStep(step);
+            };
+
+            Assert.Null(start());
+            ApplicationInfo info = AppController.Instance.ApplicationInfo;
+            var terms = new XmlDocument { XmlResolver = null };
+            terms.LoadXml(new WebClient { Encoding = Encoding.UTF8 }.DownloadString(info.LegalUrl));
+            Assert.True(due);
+            Assert.Equal(new Version(1, 0), info.LegalVersion);
+            Assert.NotEmpty(terms.DocumentElement.ChildNodes);
+
+            // What TermsConditionsView's accept handler stores.
+            AppDataManager.Instance.AcceptedLegalVersion = info.LegalVersion;
+            AppDataManager.Instance.Save();
+            RestartApp();
+
+            Assert.Null(start());
+            Assert.False(due);
         }
 
         [Fact]
