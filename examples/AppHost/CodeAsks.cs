@@ -3,13 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Xml;
 using JalvaNor.Penguin.UI.Views;
 
 namespace AppHost
 {
     /// <summary>
     /// What the app's code takes from an object, read from its compiled methods: the T of each GetComponent&lt;T&gt;,
-    /// GetComponentInChildren&lt;T&gt; or GetPrefabObject&lt;T&gt; call, keyed by the serialized field whose value the
+    /// GetComponentInChildren&lt;T&gt; or GetPrefabObject&lt;T&gt; call (XmlDocument for a text it parses as XML), keyed by the serialized field whose value the
     /// call starts from (also through a local that holds it), or by the type that calls GetPrefabObject&lt;T&gt; on itself.
     /// This is what an authored prefab holds for that field, so the host's placeholders carry it.
     /// </summary>
@@ -67,13 +68,15 @@ namespace AppHost
                 else if (op == OpCodes.Call || op == OpCodes.Callvirt)
                 {
                     MethodInfo called = Resolve(() => method.Module.ResolveMethod(operand, Generic(method.DeclaringType), null)) as MethodInfo;
-                    if (called != null && called.IsGenericMethod && Getters.Contains(called.Name) && !called.ContainsGenericParameters)
+                    bool getter = called != null && called.IsGenericMethod && Getters.Contains(called.Name) && !called.ContainsGenericParameters;
+                    if (getter || called != null && called.DeclaringType == typeof(XmlDocument) && called.Name == "LoadXml")
                     {
                         string key = start ?? (called.Name == "GetPrefabObject" ? owner.FullName : null);
                         if (key != null)
                         {
                             if (!Asked.TryGetValue(key, out List<Type> types)) Asked[key] = types = new List<Type>();
-                            if (!types.Contains(called.GetGenericArguments()[0])) types.Add(called.GetGenericArguments()[0]);
+                            Type asked = getter ? called.GetGenericArguments()[0] : typeof(XmlDocument);
+                            if (!types.Contains(asked)) types.Add(asked);
                         }
                         start = null;
                     }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Xml;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Scenes.Splash;
 using JalvaNor.Penguin.Scenes.Startup.Base;
@@ -16,6 +17,7 @@ using JalvaNor.Platypus.Util;
 using JalvaNor.Platypus.Localisation;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 
 namespace AppHost
 {
@@ -134,7 +136,8 @@ namespace AppHost
         /// </summary>
         private static object Placeholder(Type type, Component owner, string name, List<Type> asked, int depth)
         {
-            if (type == typeof(string)) return "";
+            if (type == typeof(string)) return asked.Contains(typeof(XmlDocument)) ? "<doc/>" : "";
+            if (type == typeof(ToggleGroup)) return null; // shared by the scene's toggles, not one per toggle
             Type item = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
             if (item != null)
             {
