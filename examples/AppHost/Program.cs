@@ -44,8 +44,7 @@ namespace AppHost
         public static View Run(string servicesHost, string dataFolder, float seconds)
         {
             EngineHost.Reset(dataFolder);
-            // What the project's localisation settings asset holds.
-            LanguageManagerSettings.DefaultLocale = AppConstants.LOCALE_DEFAULT.ToString();
+            LoadLocalisationSettings();
             SettingsManager.Instance.SetStringSetting("settings_services_host", servicesHost);
             SettingsManager.Instance.SetStringSetting("settings_services_protocol", "http");
             SettingsManager.Instance.Save();
@@ -56,6 +55,14 @@ namespace AppHost
 
             bool done = EngineHost.RunUntil(() => AppInitChain.InitComplete && TopView() != null && !TopView().InTransition, seconds);
             return done ? TopView() : null;
+        }
+
+        /// <summary>What the project's localisation settings asset holds: the default locale and its string table.</summary>
+        public static void LoadLocalisationSettings()
+        {
+            LanguageManagerSettings.DefaultLocale = AppConstants.LOCALE_DEFAULT.ToString();
+            string table = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Localisation", LanguageManagerSettings.DefaultLocale + ".json");
+            LanguageManagerSettings.AddTextAsset(new TextAsset(File.ReadAllText(table)));
         }
 
         private static View TopView()

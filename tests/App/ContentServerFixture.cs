@@ -15,8 +15,8 @@ namespace Program.Tests.App
 {
     /// <summary>
     /// App tests against the content-server stand-in: the stand-in runs on a free loopback port, the app's services
-    /// host setting points at it and the app is started as its first scene starts it (a ViewController in the scene,
-    /// then AppController.Initialize).
+    /// host setting points at it and the app is started as its first scene starts it (its localisation settings as the
+    /// host loads them, a ViewController in the scene, then AppController.Initialize).
     /// </summary>
     public abstract class ContentServerFixture : AppTestBase
     {
@@ -52,6 +52,7 @@ namespace Program.Tests.App
 
         private void StartApp()
         {
+            AppHost.Program.LoadLocalisationSettings();
             new GameObject("ViewController").AddComponent<ViewController>();
             var initialize = AppController.Instance.Initialize();
             RunUntil(() => initialize.IsCompleted);

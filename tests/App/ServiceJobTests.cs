@@ -49,8 +49,14 @@ namespace Program.Tests.App
         [Fact]
         public void AWrongPasswordOrAnUnknownEmailIsRefusedWithTheCodeTheLoginShows()
         {
-            Assert.Equal(ServiceError.USER_NOT_AUTHENTICATED, LogIn(DemoEmail, "wrong-password").Error);
-            Assert.Equal(ServiceError.USER_NOT_FOUND, LogIn("nobody@example.com", DemoPassword).Error);
+            ServiceError wrongPassword = LogIn(DemoEmail, "wrong-password").Error;
+            ServiceError unknownEmail = LogIn("nobody@example.com", DemoPassword).Error;
+
+            Assert.Equal(ServiceError.USER_NOT_AUTHENTICATED, wrongPassword);
+            Assert.Equal(ServiceError.USER_NOT_FOUND, unknownEmail);
+            // The text the login's error label shows, from the app's string table.
+            Assert.Equal("Het e-mailadres of het wachtwoord klopt niet.\n\n(code E53370)", wrongPassword.GetLocalizedErrorMessage());
+            Assert.Equal("We kennen geen account met dit e-mailadres.\n\n(code E12308)", unknownEmail.GetLocalizedErrorMessage());
 
             Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
             Assert.Null(StorageManager.Instance.LoadUserData());
