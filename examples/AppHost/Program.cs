@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Xml;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Scenes.Splash;
+using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Scenes.Startup.Base;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Scenes.General.Loading;
@@ -43,7 +44,12 @@ namespace AppHost
             float seconds = args.Length > 2 ? float.Parse(args[2]) : 120f;
             View opened = Run(args[0], dataFolder, seconds);
             Console.WriteLine(opened != null ? "Init chain complete; opened view: " + opened.GetType().Name : "Init chain did not complete");
-            return opened != null ? 0 : 1;
+            if (opened == null) return 1;
+            // Runs on as an engine would; a script exception (other than a refusal the app logs) fails the start.
+            EngineHost.RunUntil(() => false, 3);
+            List<Exception> thrown = ScriptExceptions();
+            thrown.ForEach(e => Console.WriteLine("Script exception: " + e));
+            return thrown.Count == 0 ? 0 : 1;
         }
 
         /// <summary>Starts the app against the services host; returns the view on top when the init chain completed, else null.</summary>
@@ -69,6 +75,12 @@ namespace AppHost
             LanguageManagerSettings.DefaultLocale = AppConstants.LOCALE_DEFAULT.ToString();
             string table = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Localisation", LanguageManagerSettings.DefaultLocale + ".json");
             LanguageManagerSettings.AddTextAsset(new TextAsset(File.ReadAllText(table)));
+        }
+
+        /// <summary>The exceptions that scripts threw so far; refusals that the app logs as ServiceExceptions are not among them.</summary>
+        public static List<Exception> ScriptExceptions()
+        {
+            return EngineHost.Exceptions.Where(e => !(e is ServiceException)).ToList();
         }
 
         private static View TopView()
@@ -100,6 +112,7 @@ namespace AppHost
             Assign(controller, "desktopViewContainer", container);
             views.SetActive(true);
 
+            new GameObject("Main Camera", typeof(Camera)).tag = "MainCamera";
             new GameObject("Base").AddComponent<BaseSceneScript>();
             new GameObject("CustomApp").AddComponent<XXXApp>();
         }

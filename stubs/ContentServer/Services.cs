@@ -268,7 +268,8 @@ namespace ContentServerStandIn
                     new XAttribute("relative-depth", level), new XAttribute("group-count", children.Count),
                     new XAttribute("product-count", selected.Count(p => GroupsOf(p).Any(k => IsUnder(k, key)))), X("key", key),
                     X("meta", Meta("title", (string)group.Attribute("title")), Meta("type", (string)group.Attribute("type")),
-                        Meta("color", (string)group.Attribute("color")), Meta("index", groups.IndexOf(group).ToString()))));
+                        Meta("color", (string)group.Attribute("color")), Meta("index", groups.IndexOf(group).ToString()),
+                        CoverMeta("group-" + key).Where(m => (string)m.Attribute("name") == "cover").Select(m => Meta("image", m.Value)))));
                 if (level + 1 < depth) children.ForEach(child => Walk(child, level + 1));
             }
             Walk(root, 0);
@@ -284,7 +285,7 @@ namespace ContentServerStandIn
             return X("list-products-result", groupList, productList);
         }
 
-        /// <summary>The product's images in files/covers/: {key}.png (cover and catalog cover), {key}-scan.png, {key}-background.png; absent files give no property.</summary>
+        /// <summary>The product's images in files/covers/ (a group's image: group-{key}.png): {key}.png (cover and catalog cover), {key}-scan.png, {key}-background.png; absent files give no property.</summary>
         private IEnumerable<XElement> CoverMeta(string key)
         {
             string Url(string file) => File.Exists(Path.Combine(dataFolder, "files", "covers", file)) ? BaseUrl + "files/covers/" + file : null;
