@@ -136,18 +136,18 @@ namespace Program.Tests.App
         private static (TheatreStage, GameObject) StageWithProp()
         {
             TheatreStage stage = TheatreStagePrefab();
-            stage.BackgroundRenderer.Data = new TheatreBackground { BackgroundPath = "backgrounds/forest.png", Background = new Texture2D(8, 8) };
+            stage.BackgroundRenderer.Data = new TheatreBackground { BackgroundPath = "backgrounds/snow.png", Background = new Texture2D(8, 8) };
             var prop = new GameObject("ball");
             prop.transform.SetParent(stage.Recordables);
-            prop.AddComponent<TheatreRecordable>().Data = new TheatreObject { ObjectPath = "props/ball.png" };
+            prop.AddComponent<TheatreRecordable>().Data = new TheatreObject { ObjectPath = "objects/snowball.png" };
             return (stage, prop);
         }
 
-        /// <summary>A fresh stage whose player has loaded the show, as the player view does, from the corner's bundle.</summary>
+        /// <summary>A fresh stage whose player has loaded the show, as the player view does, from the served theatre corner's bundle.</summary>
         private TheatreStage LoadedPlayer(TheatreSaveFile show)
         {
             TheatreStage player = TheatreStagePrefab();
-            AssetBundle bundle = Bundle(("backgrounds/forest.png", new Texture2D(8, 8).EncodeToPNG()), ("props/ball.png", new Texture2D(4, 4).EncodeToPNG()));
+            AssetBundle bundle = ServedCorner("theater");
             bool loaded = false;
             player.StartCoroutine(Then(player.Player.Load(bundle, show), () => loaded = true));
             RunUntil(() => loaded);
@@ -160,13 +160,10 @@ namespace Program.Tests.App
             BookViewSettings.Read.AutoNarrate = true;
             BookViewSettings.Read.AutoPageFlip = true;
             BookViewSettings.Read.DisplaySubtitles = true;
+            AssetBundle bundle = ServedCorner("read");
             var index = new XmlDocument();
-            index.LoadXml("<book><language locale=\"nl_BE\"><audio>audio/nl.wav</audio><subtitle>subtitles/nl.xml</subtitle></language></book>");
+            index.LoadXml(bundle.LoadAsset<TextAsset>("index.xml").text);
             BookViewSettings.Read.CurrentLanguage = Language.ParseFromXmlNode(index.SelectSingleNode("//language"));
-            AssetBundle bundle = Bundle(("audio/nl.wav", WavUtility.FromAudioClip(AudioClip.Create("nl", 8000 * 4, 1, 8000, false))),
-                ("subtitles/nl.xml", System.Text.Encoding.UTF8.GetBytes("<subtitles>" +
-                    "<subtitle><start>00:00:00</start><end>00:00:01</end><page>0</page><text>Pingo wakes up.</text></subtitle>" +
-                    "<subtitle><start>00:00:01</start><end>00:00:02</end><page>2</page><text>Pingo goes skating.</text></subtitle></subtitles>")));
             var (book, audio, subtitles, label) = BookViewWithNarration();
             var pages = Enumerable.Range(0, 6).Select(_ => book.CreateEmptyPage().GetComponent<BookPage>()).ToList();
             book.Initialize(new ViewData());
@@ -178,13 +175,13 @@ namespace Program.Tests.App
             RunUntil(() => loaded);
             RunUntil(() => label.gameObject.activeInHierarchy);
 
-            Assert.Equal("Pingo wakes up.", label.text);
+            Assert.Equal("Pingo in the snow", label.text);
             Assert.True(audio.Source.isPlaying);
             Assert.Equal(0, book.BookPro.CurrentPaper);
             RunUntil(() => book.CurrentPage == 3);
             Assert.False(label.gameObject.activeInHierarchy);
             RunUntil(() => label.gameObject.activeInHierarchy);
-            Assert.Equal("Pingo goes skating.", label.text);
+            Assert.Equal("Pingo rolls a ball.", label.text);
             Assert.Equal(1, book.BookPro.CurrentPaper);
             Assert.True(pages[1].gameObject.activeSelf && pages[2].gameObject.activeSelf && !pages[0].gameObject.activeSelf);
             Assert.Empty(EngineHost.Exceptions);
@@ -519,17 +516,12 @@ namespace Program.Tests.App
             return child.transform;
         }
 
-        /// <summary>An asset bundle holding the given files, as a downloaded product bundle (zipped by the app's zip library).</summary>
-        private AssetBundle Bundle(params (string path, byte[] data)[] files)
+        /// <summary>A corner's bundle of the served product pingo-snow-en-us: its folder on the content server, zipped (by the app's zip library) as the download holds it.</summary>
+        private AssetBundle ServedCorner(string corner)
         {
-            string folder = Path.Combine(DataFolder, "bundle-source", Guid.NewGuid().ToString("N"));
-            foreach (var (name, data) in files)
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, name)));
-                File.WriteAllBytes(Path.Combine(folder, name), data);
-            }
-            Assert.Equal(1, lzip.compressDir(folder, 0, folder + ".bundle"));
-            return AssetBundle.LoadFromFile(folder + ".bundle");
+            string bundle = Path.Combine(DataFolder, corner + "-" + Guid.NewGuid().ToString("N") + ".bundle");
+            Assert.Equal(1, lzip.compressDir(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "products", "pingo-snow-en-us", corner), 0, bundle));
+            return AssetBundle.LoadFromFile(bundle);
         }
 
         private static IEnumerator Then(IEnumerator routine, Action done)

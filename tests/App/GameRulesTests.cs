@@ -24,8 +24,8 @@ namespace Program.Tests.App
     /// <summary>
     /// The games' rules, each game built as GameView.Load builds it (Load itself also needs the view controller and its
     /// loading view): a GameView with its UI wired as its prefab would be, the GameScene it creates, the game XML and
-    /// an asset bundle of blank images. Input goes to the pieces through the EventSystems handlers, as the event
-    /// system sends it to the object under the pointer.
+    /// an asset bundle of blank images, or the served product's game XML and game corner. Input goes to the pieces
+    /// through the EventSystems handlers, as the event system sends it to the object under the pointer.
     /// </summary>
     public class GameRulesTests : AppTestBase
     {
@@ -270,6 +270,126 @@ namespace Program.Tests.App
             Assert.Empty(EngineHost.Exceptions);
         }
 
+        // ---- the served product's games (pingo-snow-en-us): one round of each ----
+
+        [Fact]
+        public void TappingTheNumberOfPicturesShownCompletesTheRound()
+        {
+            CountPicturesGame game = PlayServed((v, s, b, x) => new CountPicturesGame(v, s, b, x), "count-pictures");
+            int count = Items(game, "imageGroup").Count;
+
+            Tap(Items(game, "buttonGroup").Single(button => (int)Data(button, "countpictures.answer") == count));
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void EachPartDroppedOnItsPlaceInThePictureCompletesTheRound()
+        {
+            PartOfPictureGame game = PlayServed((v, s, b, x) => new PartOfPictureGame(v, s, b, x), "part-of-picture");
+            List<GameObject> places = Items(game, "dropGroup");
+
+            foreach (GameObject part in Items(game, "partGroup").ToList())
+            {
+                Drag(part, places.Single(place => Data(place, "partofpicture.id").Equals(Data(part, "partofpicture.id"))));
+                RunFor(1.5f);
+            }
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TheStoryPicturesLaidInOrderAndCheckedCompleteTheRound()
+        {
+            StorylineGame game = PlayServed((v, s, b, x) => new StorylineGame(v, s, b, x), "storyline");
+            var check = (CMInteractable)Field(game, "validateButton");
+
+            foreach (GameObject slot in Items(game, "dropTargetGroup"))
+            {
+                Drag(GameObject.Find("tile_" + Data(slot, "storyline.index")), slot);
+                RunFor(0.5f);
+            }
+            RunUntil(() => check.Interactable);
+            Tap(check.gameObject);
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TappingThePictureThatStartsWithTheSoundCompletesTheRound()
+        {
+            MatchImageSoundGame game = PlayServed((v, s, b, x) => new MatchImageSoundGame(v, s, b, x), "match-image-sound");
+
+            Tap(GameObject.Find("answer_p"));
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void EachWordDroppedUnderItsPictureAndCheckedCompletesTheRound()
+        {
+            MatchWordPictureGame game = PlayServed((v, s, b, x) => new MatchWordPictureGame(v, s, b, x), "match-word-picture");
+            var check = (CMInteractable)Field(game, "validationButton");
+
+            foreach (GameObject target in Items(game, "dropTargetGroup"))
+            {
+                Drag(GameObject.Find("drag tile " + Data(target, "matchwordpicturegame.id")), target);
+                RunFor(0.5f);
+            }
+            RunUntil(() => check.Interactable);
+            Tap(check.gameObject);
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void EachPieceDroppedOnItsCellOfTheMatrixCompletesTheRound()
+        {
+            MatrixGame game = PlayServed((v, s, b, x) => new MatrixGame(v, s, b, x), "matrix");
+            List<GameObject> cells = Items(game, "dropGroup");
+
+            foreach (GameObject piece in Items(game, "dragGroup").ToList())
+            {
+                Drag(piece, cells.Single(cell => Data(cell, "matrix.piece.id").Equals(Data(piece, "matrix.piece.id"))));
+                RunFor(1.5f);
+            }
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TappingThePictureThatFillsTheGapInThePatternCompletesTheRound()
+        {
+            CompletePatternGame game = PlayServed((v, s, b, x) => new CompletePatternGame(v, s, b, x), "complete-pattern");
+            var gap = (string)Field(game, "answerKey");
+
+            Tap(Items(game, "answerGroup").Single(answer => (string)Data(answer, "completepattern.image.id") == gap));
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TappingThePictureOfTheSoundHeardCompletesTheRound()
+        {
+            MatchAudioPictureGame game = PlayServed((v, s, b, x) => new MatchAudioPictureGame(v, s, b, x), "match-audio-picture",
+                g => Items(g, "buttonGroup").Count == 2);
+            RunFor(3); // the sound plays, then the pictures pop in
+
+            Tap(Items(game, "buttonGroup").Single(button => (bool)Data(button, "matchaudiopicture.button.correct")));
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void TappingTheCardThatWasShownFirstCompletesTheRound()
+        {
+            ObjectRecognitionGame game = PlayServed((v, s, b, x) => new ObjectRecognitionGame(v, s, b, x), "object-recognition");
+
+            Tap(Items(game, "cardGroup").Single(card => (bool)Data(card, "objectrecognition.correct")));
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
         private MatchShadowsGame PlayMatchShadows() => Play((v, s, b, x) => new MatchShadowsGame(v, s, b, x),
             "<game type='match-shadows' difficulty='1' version='1.0'><settings rounds='2' images='2' shadows='3'/>" +
             "<assignment-list><assignment><image-list><image>a.png</image><image>b.png</image><image>c.png</image></image-list></assignment></assignment-list></game>",
@@ -282,18 +402,38 @@ namespace Program.Tests.App
 
         // ---- the game screen, as GameView.Awake and GameView.Load set it up ----
 
-        private T Play<T>(Func<GameView, GameScene, ContentBundle, XmlDocument, T> create, string xml, params string[] images) where T : BaseGame
+        private T Play<T>(Func<GameView, GameScene, ContentBundle, XmlDocument, T> create, string xml, params string[] images) where T : BaseGame =>
+            Play(create, xml, Bundle(images), null);
+
+        /// <summary>Plays the served product's game of this type: its XML from the game corner's index, the corner's files as its bundle.</summary>
+        private T PlayServed<T>(Func<GameView, GameScene, ContentBundle, XmlDocument, T> create, string type, Func<T, bool> ready = null) where T : BaseGame
+        {
+            string corner = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "products", "pingo-snow-en-us", "game");
+            var index = new XmlDocument();
+            index.Load(Path.Combine(corner, "index.xml"));
+            string path = index.SelectSingleNode($"//game[@type='{type}']").InnerText;
+            var stream = new MemoryStream();
+            using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
+            {
+                foreach (string file in Directory.GetFiles(corner, "*", SearchOption.AllDirectories))
+                    zip.CreateEntryFromFile(file, file.Substring(corner.Length + 1).Replace('\\', '/'));
+            }
+            return Play(create, File.ReadAllText(Path.Combine(corner, path)), AssetBundle.LoadFromMemory(stream.ToArray()), ready);
+        }
+
+        /// <summary>Sets the game up and starts its first assignment; ready (by default: the hint shows) tells when its first round is dealt.</summary>
+        private T Play<T>(Func<GameView, GameScene, ContentBundle, XmlDocument, T> create, string xml, AssetBundle bundle, Func<T, bool> ready) where T : BaseGame
         {
             BuildView();
             var doc = new XmlDocument { XmlResolver = null };
             doc.LoadXml(xml);
-            T game = create(view, scene, new AssetBundleContentBundle(Bundle(images)), doc);
+            T game = create(view, scene, new AssetBundleContentBundle(bundle), doc);
             game.OnGameFailed += failures.Add;
             bool setUp = false;
             scene.StartCoroutine(SetUp(game, () => setUp = true));
             RunUntil(() => setUp);
             game.StartAssignment();
-            RunUntil(() => HintVisible() || failures.Count > 0);
+            RunUntil(() => ready?.Invoke(game) ?? (HintVisible() || failures.Count > 0));
             return game;
         }
 
@@ -317,7 +457,8 @@ namespace Program.Tests.App
             assets.PositiveParticlePrefab = particles.GetComponent<ParticlePlayer>();
             Wire(assets.PositiveParticlePrefab, ("particleSystem", particles.GetComponent<ParticleSystem>()));
 
-            assets.CircleParticles = EngineHost.CreatePrefab("circles", typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+            assets.CircleParticles = EngineHost.CreatePrefab("circles", typeof(ParticleSystem), typeof(ParticleSystemRenderer)).GetComponent<ParticleSystem>();
+            assets.DigitColors = assets.LetterColors = new[] { Color.red, Color.green, Color.blue, Color.yellow }.Select(c => new ColorReference { ConstantValue = c }).ToList();
             assets.SpotDifferencesProgressPrefab = ProgressPrefab();
             assets.PuzzleAssets = new PuzzleGame.PuzzleAssets { PuzzlePrefab4 = PuzzlePrefab(), PuzzleMaterial = new Material(Shader.Find("Standard")) };
 
@@ -377,6 +518,10 @@ namespace Program.Tests.App
             }
             return prefab;
         }
+
+        private static List<GameObject> Items(BaseGame game, string group) => ((CMGroup)Field(game, group)).Items;
+
+        private static object Data(GameObject piece, string key) => piece.GetComponent<CMData>().GetData(key);
 
         private bool HintVisible() => ((UiItem)Field(view, "hintButton")).Visible;
 

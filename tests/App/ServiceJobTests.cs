@@ -3,13 +3,16 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using JalvaNor.Penguin.App;
+using JalvaNor.Penguin.Assets;
 using JalvaNor.Penguin.Managers;
+using JalvaNor.Penguin.Model.Bundle;
 using JalvaNor.Penguin.Model.Wapiti;
 using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Source.App.InitSteps;
 using JalvaNor.Penguin.Source.Controllers;
 using JalvaNor.Penguin.Source.Download;
 using JalvaNor.Penguin.Source.Managers;
+using UnityEngine;
 using Xunit;
 
 namespace Program.Tests.App
@@ -128,7 +131,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void ADownloadedProductsBundlesAreUnpackedAndLoadAsABook()
+        public void ADownloadedProductsBundlesAreUnpackedAndLoadAsABookWhoseCornersEachOpenTheirOwnBundle()
         {
             Assert.Null(LogIn(DemoEmail, DemoPassword));
             var download = new ProductDownload(UserManager.Instance.CurrentUser.Key, "pingo-ijs-nl-be", null);
@@ -141,9 +144,18 @@ namespace Program.Tests.App
 
             Assert.Null(error);
             Assert.True(File.Exists(Path.Combine(download.BundlePath, "metadata")));
-            Assert.True(File.Exists(Path.Combine(download.BundlePath, "read")));
             Wait<bool>(done => CatalogManager.Instance.ReloadLocalBundles(() => done(true)));
-            Assert.Equal("Pingo op het ijs", CatalogManager.Instance.GetBundle("pingo-ijs-nl").Meta.Title);
+            Bundle book = CatalogManager.Instance.GetBundle("pingo-ijs-nl");
+            Assert.Equal("Pingo op het ijs", book.Meta.Title);
+            // The corners the product page opens, each from the bundle path it hands the corner's view.
+            foreach (CornerType corner in new[] { CornerType.Watch, CornerType.Read, CornerType.Draw, CornerType.Game, CornerType.Theater, CornerType.Narration })
+            {
+                AssetLoader loader = AssetManager.LoadAssetBundle(book.GetCornerAssetBundlePath(corner));
+                Run(loader.LoadAsset());
+                var bundle = (AssetBundle)loader.Result.Result;
+                Assert.True(bundle.Contains("index.xml"), corner.ToString());
+                bundle.Unload(true);
+            }
         }
 
         [Fact]
