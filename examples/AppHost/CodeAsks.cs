@@ -11,7 +11,7 @@ namespace AppHost
     /// <summary>
     /// What the app's code takes from an object, read from its compiled methods: the T of each GetComponent&lt;T&gt;,
     /// GetComponentInChildren&lt;T&gt; or GetPrefabObject&lt;T&gt; call (XmlDocument for a text it parses as XML), keyed by the serialized field whose value the
-    /// call starts from (also through a local that holds it), or by the type that calls GetPrefabObject&lt;T&gt; on itself.
+    /// call starts from (also through a local that holds it), or by the type that makes the call on itself.
     /// This is what an authored prefab holds for that field, so the host's placeholders carry it.
     /// </summary>
     public static class CodeAsks
@@ -45,6 +45,7 @@ namespace AppHost
             try { il = method.GetMethodBody()?.GetILAsByteArray(); } catch (Exception) { return; }
             if (il == null) return;
             string start = null;
+            bool self = false;
             var locals = new Dictionary<int, string>();
             for (int i = 0; i < il.Length;)
             {
@@ -59,9 +60,12 @@ namespace AppHost
                 int operand = size == 1 ? il[i] : size == 2 ? BitConverter.ToUInt16(il, i) : size == 4 ? BitConverter.ToInt32(il, i) : 0;
                 i += size;
                 string name = op.Name;
+                bool wasSelf = self;
+                self = op == OpCodes.Ldarg_0 && !method.IsStatic;
                 if (op == OpCodes.Ldfld)
                 {
                     FieldInfo field = Resolve(() => method.Module.ResolveField(operand, Generic(method.DeclaringType), null));
+                    self = wasSelf && field != null && field.Name == "<>4__this";
                     if (start == null && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
                         start = field.DeclaringType.FullName + "." + field.Name;
                 }
@@ -71,7 +75,7 @@ namespace AppHost
                     bool getter = called != null && called.IsGenericMethod && Getters.Contains(called.Name) && !called.ContainsGenericParameters;
                     if (getter || called != null && called.DeclaringType == typeof(XmlDocument) && called.Name == "LoadXml")
                     {
-                        string key = start ?? (called.Name == "GetPrefabObject" ? owner.FullName : null);
+                        string key = start ?? (called.Name == "GetPrefabObject" || wasSelf ? owner.FullName : null);
                         if (key != null)
                         {
                             if (!Asked.TryGetValue(key, out List<Type> types)) Asked[key] = types = new List<Type>();

@@ -189,7 +189,8 @@ namespace AppHost
             if (!prefab) holder.transform.SetParent(owner.transform, false);
             if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
             Component result = null;
-            foreach (Type carried in new[] { concrete }.Concat(asked.Select(t => Concrete(t, asked, owner))).Where(t => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t)).Distinct())
+            IEnumerable<Type> asks = concrete != null && !typeof(UIAnchor).IsAssignableFrom(concrete) ? asked.Concat(CodeAsks.Of(concrete)) : asked;
+            foreach (Type carried in new[] { concrete }.Concat(asks.Select(t => Concrete(t, asked, owner))).Where(t => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t)).Distinct())
             {
                 Component component = holder.GetComponent(carried) ?? holder.AddComponent(carried);
                 if (carried.Assembly == App) carried.GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);

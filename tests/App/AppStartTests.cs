@@ -14,13 +14,14 @@ namespace Program.Tests.App
     public class AppStartTests : AppTestBase
     {
         [Fact]
-        public void TheStartRunsTheInitChainToItsEndWithAppInfoUserAndCatalog()
+        public void TheStartRunsTheInitChainToItsEndWithAppInfoUserAndCatalogAndRunsOnWithoutAScriptException()
         {
             ContentServer server = new ContentServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"));
             int port = server.Start(0);
             try
             {
                 View opened = AppHost.Program.Run("127.0.0.1:" + port, DataFolder, 60);
+                EngineHost.RunUntil(() => false, 3);
 
                 // The server's terms are not accepted yet on a new installation: their view opens first.
                 Assert.IsType<TermsConditionsView>(opened);
@@ -29,9 +30,7 @@ namespace Program.Tests.App
                 Assert.Equal("127.0.0.1:" + port, AppController.Instance.ApplicationInfo.WapitiHost);
                 Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
                 Assert.NotEmpty(CatalogManager.Instance.CatalogItems);
-                // Only the terms view's controls throw, on the host's placeholders: its accept anchor's placeholder holds no
-                // button (Awake), and DocDisplay.Start parses its sample text, which the placeholder leaves empty.
-                Assert.All(EngineHost.Exceptions, e => Assert.Matches(@"TermsConditionsView\.Awake|DocDisplay\.Start", e.StackTrace));
+                Assert.Empty(AppHost.Program.ScriptExceptions());
             }
             finally
             {

@@ -40,6 +40,10 @@ namespace Program.Tests.App
             }
             // A new process starts with AudioManager's shutting-down flag clear; destroying the manager, as Reset does, sets it.
             typeof(JalvaNor.Penguin.Source.Managers.AudioManager).GetField("sShuttingDown", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+            // A new process starts the init chain with its flags as they are declared.
+            foreach (FieldInfo flag in typeof(JalvaNor.Penguin.App.AppInitChain).GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
+                if (!flag.IsLiteral && !flag.IsInitOnly) flag.SetValue(null, flag.FieldType.IsValueType ? Activator.CreateInstance(flag.FieldType) : null);
+            typeof(JalvaNor.Penguin.App.AppInitChain).TypeInitializer?.Invoke(null, null);
         }
 
         /// <summary>Sets serialized fields as the scene or prefab holds them.</summary>

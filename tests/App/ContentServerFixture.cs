@@ -22,7 +22,6 @@ namespace Program.Tests.App
     {
         protected const string DemoEmail = "demo@example.com";
         protected const string DemoPassword = "penguin123";
-        protected const string UnverifiedEmail = "unverified@example.com";
 
         protected readonly ContentServerStandIn.ContentServer Server;
 

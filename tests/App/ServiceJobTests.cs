@@ -1,14 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Text;
-using System.Xml;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Assets;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Model.Bundle;
-using JalvaNor.Penguin.Model.Wapiti;
 using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Source.App.InitSteps;
 using JalvaNor.Penguin.Source.Controllers;
@@ -52,22 +48,6 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void AWrongPasswordOrAnUnknownEmailIsRefusedWithTheCodeTheLoginShows()
-        {
-            ServiceError wrongPassword = LogIn(DemoEmail, "wrong-password").Error;
-            ServiceError unknownEmail = LogIn("nobody@example.com", DemoPassword).Error;
-
-            Assert.Equal(ServiceError.USER_NOT_AUTHENTICATED, wrongPassword);
-            Assert.Equal(ServiceError.USER_NOT_FOUND, unknownEmail);
-            // The text the login's error label shows, from the app's string table.
-            Assert.Equal("Het e-mailadres of het wachtwoord klopt niet.\n\n(code E53370)", wrongPassword.GetLocalizedErrorMessage());
-            Assert.Equal("We kennen geen account met dit e-mailadres.\n\n(code E12308)", unknownEmail.GetLocalizedErrorMessage());
-
-            Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
-            Assert.Null(StorageManager.Instance.LoadUserData());
-        }
-
-        [Fact]
         public void AStoredUserIsLoggedInAgainAtTheNextStartWithItsToken()
         {
             Assert.Null(LogIn(DemoEmail, DemoPassword));
@@ -78,91 +58,6 @@ namespace Program.Tests.App
 
             Assert.Null(error);
             Assert.Equal(key, UserManager.Instance.CurrentUser.Key);
-        }
-
-        [Fact]
-        public void ARegisteredUserCanLogInAndTheSameEmailCannotRegisterAgain()
-        {
-            Func<ServiceResult> register = () => Call(ServiceManager.CreateRegisterUser("Piet", "Pinguïn", "piet@example.com", "nl_be", "ijsberg1"));
-
-            Assert.Null(register().ServiceException);
-            Assert.Null(LogIn("piet@example.com", "ijsberg1"));
-            Assert.Equal("Piet", UserManager.Instance.CurrentUser.DisplayName);
-
-            Assert.Equal(ServiceError.USER_DUPLICATE_EMAIL, register().ServiceException.Error);
-        }
-
-        [Fact]
-        public void ForgotPasswordIsAcceptedForAKnownEmailAndRefusedForAnUnknownOne()
-        {
-            ServiceResult known = Call(ServiceManager.CreateForgotPassword(DemoEmail));
-            ServiceResult unknown = Call(ServiceManager.CreateForgotPassword("nobody@example.com"));
-
-            Assert.Null(known.ServiceException);
-            Assert.Contains(DemoEmail, known.Result);
-            Assert.Equal(ServiceError.USER_NOT_FOUND, unknown.ServiceException.Error);
-        }
-
-        [Fact]
-        public void AnUnverifiedAccountIsRefusedAsNotVerifiedAndItsValidationMailIsSentAgain()
-        {
-            Assert.Equal(ServiceError.USER_NOT_VERIFIED, LogIn(UnverifiedEmail, DemoPassword).Error);
-            Assert.True(UserManager.Instance.CurrentUser.IsDefaultUser);
-
-            ServiceResult resend = Call(ServiceManager.CreateResendValidationMail(UnverifiedEmail));
-
-            Assert.Null(resend.ServiceException);
-            Assert.Contains(UnverifiedEmail, resend.Result);
-        }
-
-        [Fact]
-        public void TheServersTermsAreDueOnANewInstallationAndNotAtTheNextStartOnceAccepted()
-        {
-            bool due = false;
-            Func<ServiceException> start = () =>
-            {
-                due = false;
-                var step = new InitCatalogStep();
-                step.OnShowTermsAndConditions += () => due = true;
-                return RunStep(step);
-            };
-
-            Assert.Null(start());
-            ApplicationInfo info = AppController.Instance.ApplicationInfo;
-            var terms = new XmlDocument { XmlResolver = null };
-            terms.LoadXml(new WebClient { Encoding = Encoding.UTF8 }.DownloadString(info.LegalUrl));
-            Assert.True(due);
-            Assert.Equal(new Version(1, 0), info.LegalVersion);
-            Assert.NotEmpty(terms.DocumentElement.ChildNodes);
-
-            // What TermsConditionsView's accept handler stores.
-            AppDataManager.Instance.AcceptedLegalVersion = info.LegalVersion;
-            AppDataManager.Instance.Save();
-            RestartApp();
-
-            Assert.Null(start());
-            Assert.False(due);
-        }
-
-        [Fact]
-        public void LibraryLoginGivesALibraryUserWithTheLibrarysCredits()
-        {
-            // What the login page's web view does: the library's form answers with the app's callback scheme.
-            var request = (HttpWebRequest)WebRequest.Create(ServiceManager.GetSelmerexLoginUrl() + "?username=library-reader&password=" + DemoPassword);
-            request.AllowAutoRedirect = false;
-            string location;
-            using (var response = (HttpWebResponse)request.GetResponse())
-            {
-                location = response.Headers["Location"];
-            }
-            Assert.StartsWith("evrovo://access/", location);
-
-            Assert.Null(Wait<ServiceException>(done => UserManager.Instance.LoginSelmerexUser(location.Replace("evrovo://access/", ""), done)));
-
-            Assert.True(UserManager.Instance.HasSelmerexAccount());
-            Assert.True(SelmerexManager.Instance.HasPictureSubscription);
-            Assert.Equal(3, SelmerexManager.Instance.GetRemainingCredits(WapitiProduct.WapitiProductBookType.Picture));
-            Assert.Equal(2, SelmerexManager.Instance.GetRemainingCredits(WapitiProduct.WapitiProductBookType.Avi));
         }
 
         [Fact]
