@@ -33,9 +33,16 @@ namespace AppHost
             }
         }
 
+        private const string Prefab = "/prefab";
+
         public static List<Type> Of(FieldInfo field) => Get(field.DeclaringType.FullName + "." + field.Name);
 
         public static List<Type> Of(Type self) => Get(self.FullName);
+
+        /// <summary>What GetPrefabObject&lt;T&gt; asks of the anchor that the field holds: the anchor's prefab carries it.</summary>
+        public static List<Type> OfPrefab(FieldInfo field) => Get(field.DeclaringType.FullName + "." + field.Name + Prefab);
+
+        public static List<Type> OfPrefab(Type self) => Get(self.FullName + Prefab);
 
         private static List<Type> Get(string key) => Asked.TryGetValue(key, out List<Type> types) ? types : new List<Type>();
 
@@ -76,6 +83,7 @@ namespace AppHost
                     if (getter || called != null && called.DeclaringType == typeof(XmlDocument) && called.Name == "LoadXml")
                     {
                         string key = start ?? (called.Name == "GetPrefabObject" || wasSelf ? owner.FullName : null);
+                        if (key != null && called.Name == "GetPrefabObject") key += Prefab;
                         if (key != null)
                         {
                             if (!Asked.TryGetValue(key, out List<Type> types)) Asked[key] = types = new List<Type>();

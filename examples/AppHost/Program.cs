@@ -32,6 +32,8 @@ namespace AppHost
     public static class Program
     {
         private static readonly Assembly App = typeof(View).Assembly;
+        /// <summary>What the code asks of each placeholder anchor's prefab through the field that holds the anchor.</summary>
+        private static readonly Dictionary<UIAnchor, List<Type>> AnchorAsks = new Dictionary<UIAnchor, List<Type>>();
 
         public static int Main(string[] args)
         {
@@ -140,8 +142,9 @@ namespace AppHost
                         && field.GetValue(owner) == null && field.Name != "prefabInstance")
                     {
                         List<Type> asked = CodeAsks.Of(field);
-                        if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).ToList();
-                        object value = Placeholder(field.FieldType, owner as Component, field.Name, asked, depth);
+                        if (field.Name == "prefab" && owner is UIAnchor anchor)
+                            asked = asked.Concat(CodeAsks.OfPrefab(owner.GetType())).Concat(AnchorAsks.TryGetValue(anchor, out List<Type> held) ? held : new List<Type>()).ToList();
+                        object value = Placeholder(field.FieldType, owner as Component, field, asked, depth);
                         if (value != null) field.SetValue(owner, value);
                     }
                 }
@@ -154,15 +157,16 @@ namespace AppHost
         /// object outside the scene; a component's own references are filled in turn, and Reset runs first, as the
         /// editor runs it when a component is added. An anchor's prefab carries what GetPrefabObject&lt;T&gt; asks for.
         /// </summary>
-        private static object Placeholder(Type type, Component owner, string name, List<Type> asked, int depth)
+        private static object Placeholder(Type type, Component owner, FieldInfo field, List<Type> asked, int depth)
         {
+            string name = field.Name;
             if (type == typeof(string)) return asked.Contains(typeof(XmlDocument)) ? "<doc/>" : "";
             if (type == typeof(ToggleGroup)) return null; // shared by the scene's toggles, not one per toggle
             Type item = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
             if (item != null)
             {
                 IList list = type.IsArray ? Array.CreateInstance(item, 1) : (IList)Activator.CreateInstance(type);
-                object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, name, asked, depth);
+                object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, field, asked, depth);
                 if (one == null) return type.IsArray ? Array.CreateInstance(item, 0) : list;
                 if (type.IsArray) list[0] = one; else list.Add(one);
                 return list;
@@ -189,13 +193,18 @@ namespace AppHost
             if (!prefab) holder.transform.SetParent(owner.transform, false);
             if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
             Component result = null;
-            IEnumerable<Type> asks = concrete != null && !typeof(UIAnchor).IsAssignableFrom(concrete) ? asked.Concat(CodeAsks.Of(concrete)) : asked;
-            foreach (Type carried in new[] { concrete }.Concat(asks.Select(t => Concrete(t, asked, owner))).Where(t => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t)).Distinct())
+            // The components that the code takes from this object, and those that each of them takes from its own object.
+            var carried = new List<Type> { concrete };
+            carried.AddRange(asked.Select(t => Concrete(t, asked, owner)));
+            for (int i = 0; i < carried.Count; i++)
             {
-                Component component = holder.GetComponent(carried) ?? holder.AddComponent(carried);
-                if (carried.Assembly == App) carried.GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
+                if (carried[i] == null || !typeof(Component).IsAssignableFrom(carried[i]) || typeof(Transform).IsAssignableFrom(carried[i]) || holder.GetComponent(carried[i])) continue;
+                Component component = holder.AddComponent(carried[i]);
+                if (component is UIAnchor held) AnchorAsks[held] = CodeAsks.OfPrefab(field);
+                carried.AddRange(CodeAsks.Of(carried[i]).Select(t => Concrete(t, asked, owner)).Where(t => !carried.Contains(t)));
+                if (carried[i].Assembly == App) carried[i].GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
                 Fill(component, depth - 1);
-                if (carried == concrete) result = component;
+                if (carried[i] == concrete) result = component;
             }
             return type == typeof(GameObject) ? holder : result ?? (object)holder.transform;
         }
