@@ -69,7 +69,7 @@ namespace ContentServerStandIn
                 case "find_selmerex_user": return FindLibraryUser(form);
                 case "generate_selmerex_token": return GenerateLibraryToken(form);
                 case "list_products": return ListProducts(form);
-                case "list_licenses": return X("list-licenses-result", X("license-list"), X("product-list"), X("token-list"));
+                case "list_licenses": return ListLicenses(form);
                 case "list_activations": return X("list-activations-result", X("activation-list"), X("license-list"), X("product-list"), X("token-list"), X("user-list"));
                 case "activate_license": return ActivateLicense(form);
                 case "generate_qr_linked_token":
@@ -274,15 +274,20 @@ namespace ContentServerStandIn
             }
             Walk(root, 0);
 
-            string[] fixedFields = { "key", "update-key", "abstract-key", "version", "groups" };
-            var productList = X("product-list", selected.Select(p => X("product", new XAttribute("id", "product-" + (string)p.Attribute("key")),
+            return X("list-products-result", groupList, X("product-list", selected.Select(ProductXml)));
+        }
+
+        /// <summary>A product as the lists give it; the code printed in the book and its organisation are not shown.</summary>
+        private XElement ProductXml(XElement p)
+        {
+            string[] fixedFields = { "key", "update-key", "abstract-key", "version", "groups", "qr", "qr-organisation-type", "qr-organisation-id" };
+            return X("product", new XAttribute("id", "product-" + (string)p.Attribute("key")),
                 X("key", (string)p.Attribute("key")), X("update-key", (string)p.Attribute("update-key")),
                 X("abstract-key", (string)p.Attribute("abstract-key")), X("version", (string)p.Attribute("version")),
                 X("product-group-ref-list", GroupsOf(p).Select(k => X("product-group-ref", new XAttribute("ref", "group-" + k)))),
                 X("meta", p.Attributes().Where(a => !fixedFields.Contains(a.Name.LocalName)).Select(a => Meta(a.Name.LocalName, a.Value)),
                     CoverMeta((string)p.Attribute("key")),
-                    Meta("index", (products.IndexOf(p) + 1).ToString()), Meta("file_size", ProductZip(p).Length.ToString())))));
-            return X("list-products-result", groupList, productList);
+                    Meta("index", (products.IndexOf(p) + 1).ToString()), Meta("file_size", ProductZip(p).Length.ToString())));
         }
 
         /// <summary>The product's images in files/covers/ (a group's image: group-{key}.png): {key}.png (cover and catalog cover), {key}-scan.png, {key}-background.png; absent files give no property.</summary>
@@ -352,6 +357,38 @@ namespace ContentServerStandIn
         }
 
         // ------------- licences (always refused) -------------
+
+        /// <summary>
+        /// Only a QR code printed in a book (a product's qr attribute) is listed: the product, a borrow licence for it
+        /// and the code's token, valid from today for a year, from the organisation that hands the book out. Anything
+        /// else lists nothing. Listing is not activating: activate_license refuses the licence.
+        /// </summary>
+        private XElement ListLicenses(Dictionary<string, string> form)
+        {
+            form.TryGetValue("token-type", out var tokenType);
+            form.TryGetValue("token-code", out var code);
+            var product = tokenType == "qr" && !string.IsNullOrEmpty(code) ? products.FirstOrDefault(p => (string)p.Attribute("qr") == code) : null;
+            if (product == null)
+                return X("list-licenses-result", X("license-list"), X("product-list"), X("token-list"));
+
+            // From midnight UTC today for a year, in UTC, so that any time zone reads them right.
+            string from = Time(DateTime.UtcNow.Date), until = Time(DateTime.UtcNow.Date.AddYears(1));
+            var key = (string)product.Attribute("key");
+            var group = "license-group-qr-" + code;
+            XElement Constraint(string name, string value) => X("constraints-property", new XAttribute("name", name), value);
+            XElement[] Organisation() => new[] { Meta("organisation_type", (string)product.Attribute("qr-organisation-type")),
+                Meta("organisation_id", (string)product.Attribute("qr-organisation-id")) };
+            var license = X("license", new XAttribute("id", "license-qr-" + code), X("key", "qr-" + code + "-" + key), X("revision", 1),
+                X("product-ref-list", X("product-ref", new XAttribute("ref", "product-" + key))),
+                X("license-group-ref-list", X("license-group-ref", new XAttribute("ref", group))),
+                X("meta", Meta("license_type", "borrowed"), Organisation()),
+                X("constraints", Constraint("valid_from", from), Constraint("valid_until", until)));
+            var token = X("token", new XAttribute("id", "token-qr-" + code), X("key", "qr-" + code), X("type", "qr"), X("code", code),
+                X("license-group-ref-list", X("license-group-ref", new XAttribute("ref", group))),
+                X("meta", Organisation()),
+                X("constraints", Constraint("valid_from", from), Constraint("valid_until", until), Constraint("license_valid_until", until)));
+            return X("list-licenses-result", X("license-list", license), X("product-list", ProductXml(product)), X("token-list", token));
+        }
 
         private XElement ActivateLicense(Dictionary<string, string> form)
         {

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using ZXing;
+using ZXing.QrCode;
 
 namespace Program.Tests.App
 {
@@ -57,6 +59,21 @@ namespace Program.Tests.App
                 Assert.True(info != null, field);
                 info.SetValue(component, value);
             }
+        }
+
+        /// <summary>The code drawn by ZXing's writer, as camera pixels (rows bottom-up, as Texture2D.GetPixels32).</summary>
+        protected static Color32[] RenderQr(string text, int width, int height)
+        {
+            var writer = new BarcodeWriterPixelData { Format = BarcodeFormat.QR_CODE, Options = new QrCodeEncodingOptions { Width = width, Height = height, Margin = 2 } };
+            var image = writer.Write(text);
+            var pixels = new Color32[image.Width * image.Height];
+            for (int y = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++)
+                {
+                    int i = (y * image.Width + x) * 4; // BGRA, rows top-down
+                    pixels[(image.Height - 1 - y) * image.Width + x] = new Color32(image.Pixels[i + 2], image.Pixels[i + 1], image.Pixels[i], image.Pixels[i + 3]);
+                }
+            return pixels;
         }
 
         protected static void RunUntil(Func<bool> condition, float seconds = 10)
