@@ -11,12 +11,12 @@ namespace AppHost
     /// <summary>
     /// What the app's code takes from an object, read from its compiled methods: the T of each GetComponent&lt;T&gt;,
     /// GetComponentInChildren&lt;T&gt; or GetPrefabObject&lt;T&gt; call (XmlDocument for a text it parses as XML), keyed by the serialized field whose value the
-    /// call starts from (also through a local that holds it), or by the type that makes the call on itself.
+    /// call starts from (also through a local that holds it), or by the type that makes the call on itself; the T of a view's ViewData.GetMeta&lt;T&gt; by the view.
     /// This is what an authored prefab holds for that field, so the host's placeholders carry it.
     /// </summary>
     public static class CodeAsks
     {
-        private static readonly string[] Getters = { "GetComponent", "GetComponentInChildren", "GetComponentInParent", "GetPrefabObject" };
+        private static readonly string[] Getters = { "GetComponent", "GetComponentInChildren", "GetComponentInParent", "GetPrefabObject", "GetMeta" };
         private static readonly Dictionary<short, OpCode> Codes = typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static)
             .Select(f => (OpCode)f.GetValue(null)).ToDictionary(o => o.Value);
         private static readonly Dictionary<string, List<Type>> Asked = new Dictionary<string, List<Type>>();
@@ -45,7 +45,7 @@ namespace AppHost
             try { il = method.GetMethodBody()?.GetILAsByteArray(); } catch (Exception) { return; }
             if (il == null) return;
             string start = null;
-            bool self = false;
+            bool self = false, other = false, first = false; // other: a value pushed before the field; first: the field came first
             var locals = new Dictionary<int, string>();
             for (int i = 0; i < il.Length;)
             {
@@ -62,12 +62,16 @@ namespace AppHost
                 string name = op.Name;
                 bool wasSelf = self;
                 self = op == OpCodes.Ldarg_0 && !method.IsStatic;
+                if (start == null && !self && (name.StartsWith("ldarg") || name.StartsWith("ldc") || name == "ldnull" || name == "ldstr" || name == "ldsfld")) other = true;
                 if (op == OpCodes.Ldfld)
                 {
                     FieldInfo field = Resolve(() => method.Module.ResolveField(operand, Generic(method.DeclaringType), null));
                     self = wasSelf && field != null && field.Name == "<>4__this";
                     if (start == null && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
+                    {
                         start = field.DeclaringType.FullName + "." + field.Name;
+                        first = !other;
+                    }
                 }
                 else if (op == OpCodes.Call || op == OpCodes.Callvirt)
                 {
@@ -75,7 +79,7 @@ namespace AppHost
                     bool getter = called != null && called.IsGenericMethod && Getters.Contains(called.Name) && !called.ContainsGenericParameters;
                     if (getter || called != null && called.DeclaringType == typeof(XmlDocument) && called.Name == "LoadXml")
                     {
-                        string key = start ?? (called.Name == "GetPrefabObject" || wasSelf ? owner.FullName : null);
+                        string key = called.Name == "GetMeta" ? owner.FullName : start ?? (called.Name == "GetPrefabObject" || wasSelf ? owner.FullName : null);
                         if (key != null)
                         {
                             if (!Asked.TryGetValue(key, out List<Type> types)) Asked[key] = types = new List<Type>();
@@ -83,21 +87,26 @@ namespace AppHost
                             if (!types.Contains(asked)) types.Add(asked);
                         }
                         start = null;
+                        other = false;
                     }
+                    else if (called != null && called.IsStatic && !first) start = null; // Instantiate(prefab, field) answers a copy of prefab, not of field
                 }
                 else if (name.StartsWith("stloc"))
                 {
                     locals[Local(name, operand)] = start;
                     start = null;
+                    other = false;
                 }
                 else if (name.StartsWith("ldloc") && !name.StartsWith("ldloca"))
                 {
                     if (start == null) locals.TryGetValue(Local(name, operand), out start);
+                    if (start == null) other = true;
                 }
                 else if (!(name.StartsWith("ldarg") || name.StartsWith("ldc") || name == "ldnull" || name == "ldstr" || name == "dup"
                            || name == "castclass" || name == "isinst" || name == "ldsfld" || name == "newobj" || name == "box"))
                 {
                     start = null;
+                    other = false;
                 }
             }
         }

@@ -122,6 +122,8 @@ namespace AppHost
             GameObject prefab = EngineHost.CreatePrefab(type.Name, typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), type);
             View view = (View)prefab.GetComponent(type);
             Fill(view, 6);
+            // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
+            view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;
         }
 
@@ -130,7 +132,7 @@ namespace AppHost
         /// holding what the code takes from it (see Placeholder), every asset a blank placeholder, and lists, arrays,
         /// strings and plain serializable values their serialized form with one blank item in a list.
         /// </summary>
-        private static void Fill(object owner, int depth)
+        private static void Fill(object owner, int depth, List<Type> forPrefab = null)
         {
             for (Type type = owner.GetType(); type != null && type.Assembly != typeof(GameObject).Assembly && type.Assembly != typeof(object).Assembly; type = type.BaseType)
             {
@@ -140,8 +142,10 @@ namespace AppHost
                         && field.GetValue(owner) == null && field.Name != "prefabInstance")
                     {
                         List<Type> asked = CodeAsks.Of(field);
-                        if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).ToList();
-                        object value = Placeholder(field.FieldType, owner as Component, field.Name, asked, depth);
+                        if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).Concat(forPrefab ?? Enumerable.Empty<Type>()).ToList();
+                        // A component that its object already holds is the one referred to (a text button's own button).
+                        Component own = owner is Component self && typeof(Component).IsAssignableFrom(field.FieldType) && !typeof(Transform).IsAssignableFrom(field.FieldType) ? self.GetComponent(field.FieldType) : null;
+                        object value = Placeholder(field.FieldType, owner as Component, field.Name, asked, depth, own != owner ? own : null);
                         if (value != null) field.SetValue(owner, value);
                     }
                 }
@@ -152,13 +156,28 @@ namespace AppHost
         /// A placeholder for one serialized value. A GameObject or component gets an object holding the components
         /// that the code takes from it (asked): a child of its owner, or, for a prefab field (prefab…, …Prefab), an
         /// object outside the scene; a component's own references are filled in turn, and Reset runs first, as the
-        /// editor runs it when a component is added. An anchor's prefab carries what GetPrefabObject&lt;T&gt; asks for.
+        /// editor runs it when a component is added. An anchor's prefab carries what GetPrefabObject&lt;T&gt; asks for, also
+        /// when asked through the anchor's field. A component that the owner's object already holds is that one (own).
         /// </summary>
-        private static object Placeholder(Type type, Component owner, string name, List<Type> asked, int depth)
+        private static object Placeholder(Type type, Component owner, string name, List<Type> asked, int depth, Component own = null)
         {
             if (type == typeof(string)) return asked.Contains(typeof(XmlDocument)) ? "<doc/>" : "";
             if (type == typeof(ToggleGroup)) return null; // shared by the scene's toggles, not one per toggle
             Type item = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
+            // A list of entries that each carry a kind (a serialized enum) holds one entry per kind, its object named after it.
+            FieldInfo kind = item != null && typeof(Component).IsAssignableFrom(item) && item.Assembly == App && depth > 0 && !type.IsArray
+                ? item.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).FirstOrDefault(f => f.FieldType.IsEnum && f.IsDefined(typeof(SerializeField), false)) : null;
+            if (kind != null)
+            {
+                IList entries = (IList)Activator.CreateInstance(type);
+                foreach (object value in Enum.GetValues(kind.FieldType))
+                {
+                    Component entry = (Component)Placeholder(item, owner, value.ToString(), asked, depth);
+                    kind.SetValue(entry, value);
+                    entries.Add(entry);
+                }
+                return entries;
+            }
             if (item != null)
             {
                 IList list = type.IsArray ? Array.CreateInstance(item, 1) : (IList)Activator.CreateInstance(type);
@@ -182,22 +201,38 @@ namespace AppHost
                 return asset;
             }
             if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type) || depth == 0) return null;
-            Type concrete = type == typeof(GameObject) || type == typeof(Transform) || type == typeof(RectTransform) ? null : Concrete(type, asked, owner);
+            Type named = Named(type, name, owner);
+            Type concrete = own?.GetType() ?? named ?? (type == typeof(GameObject) || type == typeof(Transform) || type == typeof(RectTransform) ? null : Concrete(type, asked, owner));
             if (concrete == null && type != typeof(GameObject) && !typeof(Transform).IsAssignableFrom(type)) return null;
-            bool prefab = name.StartsWith("prefab") || name.EndsWith("Prefab") || owner == null;
-            GameObject holder = prefab ? EngineHost.CreatePrefab(name, typeof(RectTransform)) : new GameObject(name, typeof(RectTransform));
-            if (!prefab) holder.transform.SetParent(owner.transform, false);
+            bool prefab = name.StartsWith("prefab") || name.EndsWith("Prefab") || owner == null || named != null;
+            GameObject holder = own != null ? own.gameObject : prefab ? EngineHost.CreatePrefab(name, typeof(RectTransform)) : new GameObject(name, typeof(RectTransform));
+            if (!prefab && own == null) holder.transform.SetParent(owner.transform, false);
             if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
             Component result = null;
-            IEnumerable<Type> asks = concrete != null && !typeof(UIAnchor).IsAssignableFrom(concrete) ? asked.Concat(CodeAsks.Of(concrete)) : asked;
-            foreach (Type carried in new[] { concrete }.Concat(asks.Select(t => Concrete(t, asked, owner))).Where(t => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t)).Distinct())
+            IEnumerable<Type> asks = asked.Concat(asked.Prepend(concrete).Where(t => t != null && !typeof(UIAnchor).IsAssignableFrom(t)).SelectMany(CodeAsks.Of));
+            List<Type> carriedTypes = new[] { concrete }.Concat(asks.Select(t => Concrete(t, asked, owner))).Where(t => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t)).Distinct().ToList();
+            var had = new HashSet<Component>(holder.GetComponents<Component>());
+            List<Component> components = carriedTypes.Select(t => holder.GetComponent(t) ?? holder.AddComponent(t)).ToList(); // all there before any refers to another
+            for (int i = 0; i < carriedTypes.Count; i++)
             {
-                Component component = holder.GetComponent(carried) ?? holder.AddComponent(carried);
-                if (carried.Assembly == App) carried.GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
-                Fill(component, depth - 1);
+                Type carried = carriedTypes[i];
+                Component component = components[i];
+                if (carried.Assembly == App && !had.Contains(component)) carried.GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
+                Fill(component, depth - 1, component is UIAnchor ? asked : null);
                 if (carried == concrete) result = component;
             }
             return type == typeof(GameObject) ? holder : result ?? (object)holder.transform;
+        }
+
+        /// <summary>
+        /// For a field of one of the app's base classes, the subclass that the field's name names (…MainPrefab) or that
+        /// its object is named after (an entry of that kind): a panel of its own, so its own prefab.
+        /// </summary>
+        private static Type Named(Type type, string name, Component owner)
+        {
+            if (type.Assembly != App || type.IsAbstract || owner == null || owner.name.Length == 0) return null;
+            return App.GetTypes().FirstOrDefault(t => t.IsSubclassOf(type) && !t.IsAbstract
+                && (name.IndexOf(t.Name, StringComparison.OrdinalIgnoreCase) >= 0 || t.Name.EndsWith(owner.name, StringComparison.OrdinalIgnoreCase)));
         }
 
         /// <summary>The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.</summary>
