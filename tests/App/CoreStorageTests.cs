@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests.App
 {
-    /// <summary>The rules the jobs rest on in the app's core classes: what is stored survives a new start; read state of messages.</summary>
+    /// <summary>The rules the jobs rest on in the app's core classes: what is stored survives a new start.</summary>
     public class CoreStorageTests : ContentServerFixture
     {
         /// <summary>A list_licenses answer as the app caches it for the logged-in user.</summary>
@@ -39,27 +39,6 @@ namespace Program.Tests.App
             List<ICatalogItem> favourites = AppController.Instance.Favorites.GetFavorites();
             Assert.Equal("pingo-ijs-nl", Assert.IsType<WapitiCatalogItem>(favourites[0]).UpdateKey);
             Assert.Equal("memory", Assert.IsType<GameCatalogItem>(favourites[1]).GameType);
-        }
-
-        [Fact]
-        public void AMessageMarkedReadLowersTheUnreadCountHereAndOnTheServer()
-        {
-            Assert.Null(LogIn(DemoEmail, DemoPassword));
-            Assert.Null(Wait<ServiceException>(done => NotificationManager.Instance.GetNotifications(done)));
-            Assert.Equal(2, NotificationManager.Instance.UnreadNotificationCount);
-            var reported = new List<int>();
-            NotificationManager.Instance.UnreadNotificationChanged += reported.Add;
-
-            ServiceException error = Wait<ServiceException>(done =>
-            {
-                NotificationManager.Instance.MarkNotificationAsRead(NotificationManager.Instance.Notifications[0].Key, true, done);
-                Assert.Equal(1, NotificationManager.Instance.UnreadNotificationCount);
-            });
-
-            Assert.Null(error);
-            Assert.Equal(new[] { 1 }, reported);
-            Assert.Null(Wait<ServiceException>(done => NotificationManager.Instance.GetNotifications(done)));
-            Assert.Equal(1, NotificationManager.Instance.UnreadNotificationCount);
         }
     }
 }

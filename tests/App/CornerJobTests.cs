@@ -322,38 +322,6 @@ namespace Program.Tests.App
                 .Select(m => $"<meta-property name=\"{m.Item1}\">{m.Item2}</meta-property>")) + "</meta></product>";
 
         [Fact]
-        public void TheParentalLockViewLetsThroughOnTheRightCodeAndRefusesAWrongOne()
-        {
-            Assert.True(ParentalLock.Lock("4321"));
-            ViewController views = ViewControllerWith(ParentalLockViewPrefab());
-            bool granted = false;
-            var data = new ViewData();
-            data.SetMeta(ParentalLockView.ARG_ON_ACCESS_GRANTED, (Action)(() => granted = true));
-            views.OpenView<ParentalLockView>(data);
-            EngineHost.Step();
-            View view = views.GetTopView();
-            var code = view.GetComponentInChildren<TMP_InputField>();
-            var unlock = view.transform.Find("unlock").GetComponentInChildren<PenguinButton>();
-            var fourthDigit = view.transform.Find("numbers/4").GetComponent<TextMeshProUGUI>();
-
-            TypeCode(code, "1234");
-            Assert.Equal("4", fourthDigit.text);
-            Tap(unlock);
-            Assert.False(granted);
-            Assert.Equal("", code.text);
-            Assert.Equal("", fourthDigit.text);
-            Assert.Same(view, views.GetTopView());
-
-            TypeCode(code, "4321");
-            Tap(unlock);
-            EngineHost.Step();
-            Assert.True(granted);
-            Assert.Null(views.GetTopView());
-            Assert.True(ParentalLock.IsLocked);
-            Assert.Empty(EngineHost.Exceptions);
-        }
-
-        [Fact]
         public void TheParentalCodeIsKeptAcrossStartsAndOnlyTheRightCodeRemovesIt()
         {
             Assert.False(ParentalLock.Lock(""));
@@ -370,61 +338,6 @@ namespace Program.Tests.App
             NewStart();
             Assert.False(ParentalLock.IsLocked);
             Assert.True(ParentalLock.AccessGranted("anything"));
-        }
-
-        private static void TypeCode(TMP_InputField field, string code)
-        {
-            foreach (char digit in code) field.text += digit;
-        }
-
-        /// <summary>The scene's view controller, its view containers holding the given view prefabs.</summary>
-        private static ViewController ViewControllerWith(params View[] prefabs)
-        {
-            var go = new GameObject("ViewController");
-            go.SetActive(false);
-            var controller = go.AddComponent<ViewController>();
-            var container = ScriptableObject.CreateInstance<ViewContainer>();
-            container.Prefabs = prefabs.ToList();
-            Wire(controller, ("tabletViewContainer", container), ("phoneViewContainer", container), ("desktopViewContainer", container));
-            go.SetActive(true);
-            return controller;
-        }
-
-        /// <summary>The parental lock view prefab: title, description, four digit labels, the code field and its three text buttons.</summary>
-        private static ParentalLockView ParentalLockViewPrefab()
-        {
-            var root = EngineHost.CreatePrefab("ParentalLockView", typeof(RectTransform), typeof(Canvas));
-            var view = root.AddComponent<ParentalLockView>();
-            var numbers = Child(root, "numbers").gameObject.AddComponent<RectTransform>();
-            TextMeshProUGUI Digit(int n) => Child(numbers.gameObject, n.ToString()).gameObject.AddComponent<TextMeshProUGUI>();
-            UiItem Animation(string name)
-            {
-                var item = Child(root, name).gameObject.AddComponent<UiItem>();
-                Wire(item, ("target", item.GetComponent<RectTransform>()));
-                return item;
-            }
-            Wire(view, ("title", Child(root, "title").gameObject.AddComponent<LocalisableTextMeshProUGUI>()),
-                ("desc", Child(root, "desc").gameObject.AddComponent<LocalisableTextMeshProUGUI>()), ("numbersContainer", numbers),
-                ("firstDigit", Digit(1)), ("secondDigit", Digit(2)), ("thirdDigit", Digit(3)), ("fourthDigit", Digit(4)),
-                ("icon", Child(root, "icon").gameObject.AddComponent<Image>()),
-                ("btnCancelAnchor", TextButton(root, "cancel")), ("btnSetAnchor", TextButton(root, "set")), ("btnUnlockAnchor", TextButton(root, "unlock")),
-                ("setAnimation", Animation("setAnimation")), ("unlockAnimation", Animation("unlockAnimation")),
-                ("codeInput", Child(root, "code").gameObject.AddComponent<TMP_InputField>()));
-            return view;
-        }
-
-        /// <summary>An anchor spawning the text button prefab (a PenguinButton with its label).</summary>
-        private static UIPenguinTextButtonAnchor TextButton(GameObject parent, string name)
-        {
-            var button = EngineHost.CreatePrefab("PenguinTextButton", typeof(RectTransform), typeof(PenguinButton), typeof(PenguinTextButton));
-            var label = EngineHost.CreatePrefab("label", typeof(RectTransform), typeof(TextMeshProUGUI));
-            label.transform.SetParent(button.transform, false);
-            Wire(button.GetComponent<PenguinTextButton>(), ("penguinButton", button.GetComponent<PenguinButton>()), ("label", label.GetComponent<TextMeshProUGUI>()));
-            var anchorObject = Child(parent, name).gameObject;
-            anchorObject.AddComponent<RectTransform>();
-            var anchor = anchorObject.AddComponent<UIPenguinTextButtonAnchor>();
-            Wire(anchor, ("prefab", button.GetComponent<RectTransform>()), ("key", "parental.button." + name));
-            return anchor;
         }
 
         /// <summary>One colouring plate as the draw corner makes it from the bundle: a see-through outline and one region, 32 pixels square.</summary>

@@ -144,7 +144,7 @@ namespace Program.Tests.App
         }
 
         /// <summary>The code drawn by ZXing's writer, as camera pixels (rows bottom-up, as Texture2D.GetPixels32).</summary>
-        private static Color32[] RenderQr(string text, int width, int height)
+        internal static Color32[] RenderQr(string text, int width, int height)
         {
             var writer = new BarcodeWriterPixelData { Format = BarcodeFormat.QR_CODE, Options = new QrCodeEncodingOptions { Width = width, Height = height, Margin = 2 } };
             var image = writer.Write(text);
