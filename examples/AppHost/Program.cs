@@ -124,6 +124,8 @@ namespace AppHost
             GameObject prefab = EngineHost.CreatePrefab(type.Name, typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), type);
             View view = (View)prefab.GetComponent(type);
             Fill(view, 6);
+            // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
+            view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;
         }
 
@@ -144,7 +146,9 @@ namespace AppHost
                         List<Type> asked = CodeAsks.Of(field);
                         if (field.Name == "prefab" && owner is UIAnchor anchor)
                             asked = asked.Concat(CodeAsks.OfPrefab(owner.GetType())).Concat(AnchorAsks.TryGetValue(anchor, out List<Type> held) ? held : new List<Type>()).ToList();
-                        object value = Placeholder(field.FieldType, owner as Component, field, asked, depth);
+                        // A component that its object already holds is the one referred to (a text button's own button).
+                        Component own = owner is Component self && typeof(Component).IsAssignableFrom(field.FieldType) && !typeof(Transform).IsAssignableFrom(field.FieldType) ? self.GetComponent(field.FieldType) : null;
+                        object value = Placeholder(field.FieldType, owner as Component, field, field.Name, asked, depth, own != owner ? own : null);
                         if (value != null) field.SetValue(owner, value);
                     }
                 }
@@ -153,20 +157,35 @@ namespace AppHost
 
         /// <summary>
         /// A placeholder for one serialized value. A GameObject or component gets an object holding the components
-        /// that the code takes from it (asked): a child of its owner, or, for a prefab field (prefab…, …Prefab), an
-        /// object outside the scene; a component's own references are filled in turn, and Reset runs first, as the
-        /// editor runs it when a component is added. An anchor's prefab carries what GetPrefabObject&lt;T&gt; asks for.
+        /// that the code takes from it (asked) and those that each of them takes from its own object: a child of its
+        /// owner, or, for a prefab field (prefab…, …Prefab), an object outside the scene; all are added before any is
+        /// filled, and Reset runs first, as the editor runs it when a component is added. An anchor's prefab carries what
+        /// GetPrefabObject&lt;T&gt; asks for, also when asked through the anchor's field. A component that the owner's
+        /// object already holds is that one (own).
         /// </summary>
-        private static object Placeholder(Type type, Component owner, FieldInfo field, List<Type> asked, int depth)
+        private static object Placeholder(Type type, Component owner, FieldInfo field, string name, List<Type> asked, int depth, Component own = null)
         {
-            string name = field.Name;
             if (type == typeof(string)) return asked.Contains(typeof(XmlDocument)) ? "<doc/>" : "";
             if (type == typeof(ToggleGroup)) return null; // shared by the scene's toggles, not one per toggle
             Type item = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
+            // A list of entries that each carry a kind (a serialized enum) holds one entry per kind, its object named after it.
+            FieldInfo kind = item != null && typeof(Component).IsAssignableFrom(item) && item.Assembly == App && depth > 0 && !type.IsArray
+                ? item.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).FirstOrDefault(f => f.FieldType.IsEnum && f.IsDefined(typeof(SerializeField), false)) : null;
+            if (kind != null)
+            {
+                IList entries = (IList)Activator.CreateInstance(type);
+                foreach (object value in Enum.GetValues(kind.FieldType))
+                {
+                    Component entry = (Component)Placeholder(item, owner, field, value.ToString(), asked, depth);
+                    kind.SetValue(entry, value);
+                    entries.Add(entry);
+                }
+                return entries;
+            }
             if (item != null)
             {
                 IList list = type.IsArray ? Array.CreateInstance(item, 1) : (IList)Activator.CreateInstance(type);
-                object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, field, asked, depth);
+                object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, field, name, asked, depth);
                 if (one == null) return type.IsArray ? Array.CreateInstance(item, 0) : list;
                 if (type.IsArray) list[0] = one; else list.Add(one);
                 return list;
@@ -186,27 +205,46 @@ namespace AppHost
                 return asset;
             }
             if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type) || depth == 0) return null;
-            Type concrete = type == typeof(GameObject) || type == typeof(Transform) || type == typeof(RectTransform) ? null : Concrete(type, asked, owner);
+            Type named = Named(type, name, owner);
+            Type concrete = own?.GetType() ?? named ?? (type == typeof(GameObject) || type == typeof(Transform) || type == typeof(RectTransform) ? null : Concrete(type, asked, owner));
             if (concrete == null && type != typeof(GameObject) && !typeof(Transform).IsAssignableFrom(type)) return null;
-            bool prefab = name.StartsWith("prefab") || name.EndsWith("Prefab") || owner == null;
-            GameObject holder = prefab ? EngineHost.CreatePrefab(name, typeof(RectTransform)) : new GameObject(name, typeof(RectTransform));
-            if (!prefab) holder.transform.SetParent(owner.transform, false);
+            bool prefab = name.StartsWith("prefab") || name.EndsWith("Prefab") || owner == null || named != null;
+            GameObject holder = own != null ? own.gameObject : prefab ? EngineHost.CreatePrefab(name, typeof(RectTransform)) : new GameObject(name, typeof(RectTransform));
+            if (!prefab && own == null) holder.transform.SetParent(owner.transform, false);
             if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
-            Component result = null;
-            // The components that the code takes from this object, and those that each of them takes from its own object.
+            var had = new HashSet<Component>(holder.GetComponents<Component>());
             var carried = new List<Type> { concrete };
             carried.AddRange(asked.Select(t => Concrete(t, asked, owner)));
+            var components = new List<Component>();
             for (int i = 0; i < carried.Count; i++)
             {
-                if (carried[i] == null || !typeof(Component).IsAssignableFrom(carried[i]) || typeof(Transform).IsAssignableFrom(carried[i]) || holder.GetComponent(carried[i])) continue;
-                Component component = holder.AddComponent(carried[i]);
-                if (component is UIAnchor held) AnchorAsks[held] = CodeAsks.OfPrefab(field);
+                if (carried[i] == null || !typeof(Component).IsAssignableFrom(carried[i]) || typeof(Transform).IsAssignableFrom(carried[i])) continue;
+                Component component = holder.GetComponent(carried[i]) ?? holder.AddComponent(carried[i]);
+                if (components.Contains(component)) continue;
+                components.Add(component);
+                if (component is UIAnchor held && !had.Contains(component)) AnchorAsks[held] = CodeAsks.OfPrefab(field);
                 carried.AddRange(CodeAsks.Of(carried[i]).Select(t => Concrete(t, asked, owner)).Where(t => !carried.Contains(t)));
-                if (carried[i].Assembly == App) carried[i].GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
+            }
+            Component result = null;
+            foreach (Component component in components)
+            {
+                if (component.GetType().Assembly == App && !had.Contains(component))
+                    component.GetType().GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
                 Fill(component, depth - 1);
-                if (carried[i] == concrete) result = component;
+                if (component.GetType() == concrete) result = component;
             }
             return type == typeof(GameObject) ? holder : result ?? (object)holder.transform;
+        }
+
+        /// <summary>
+        /// For a field of one of the app's base classes, the subclass that the field's name names (…MainPrefab) or that
+        /// its object is named after (an entry of that kind): a panel of its own, so its own prefab.
+        /// </summary>
+        private static Type Named(Type type, string name, Component owner)
+        {
+            if (type.Assembly != App || type.IsAbstract || owner == null || owner.name.Length == 0) return null;
+            return App.GetTypes().FirstOrDefault(t => t.IsSubclassOf(type) && !t.IsAbstract
+                && (name.IndexOf(t.Name, StringComparison.OrdinalIgnoreCase) >= 0 || t.Name.EndsWith(owner.name, StringComparison.OrdinalIgnoreCase)));
         }
 
         /// <summary>The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.</summary>
