@@ -184,10 +184,15 @@ namespace AppHost
             }
             if (item != null)
             {
-                IList list = type.IsArray ? Array.CreateInstance(item, 1) : (IList)Activator.CreateInstance(type);
-                object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, field, name, asked, depth);
-                if (one == null) return type.IsArray ? Array.CreateInstance(item, 0) : list;
-                if (type.IsArray) list[0] = one; else list.Add(one);
+                // Art lists hold two blank pictures, so that a pick that avoids the one shown (the loading view's faces) has another.
+                int count = item == typeof(Sprite) ? 2 : 1;
+                IList list = type.IsArray ? Array.CreateInstance(item, count) : (IList)Activator.CreateInstance(type);
+                for (int i = 0; i < count; i++)
+                {
+                    object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, field, name, asked, depth);
+                    if (one == null) return type.IsArray ? Array.CreateInstance(item, 0) : list;
+                    if (type.IsArray) list[i] = one; else list.Add(one);
+                }
                 return list;
             }
             if (type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null)
