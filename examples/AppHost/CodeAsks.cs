@@ -79,6 +79,8 @@ namespace AppHost
                 else if (op == OpCodes.Call || op == OpCodes.Callvirt)
                 {
                     MethodInfo called = Resolve(() => method.Module.ResolveMethod(operand, Generic(method.DeclaringType), null)) as MethodInfo;
+                    // What is taken from the object that an anchor spawned (anchor.GetPrefabObject().GetComponent<T>()) is its prefab's.
+                    string spawned = called?.Name == "GetPrefabObject" && start != null && !start.EndsWith(Prefab) ? start + Prefab : null;
                     bool getter = called != null && called.IsGenericMethod && Getters.Contains(called.Name) && !called.ContainsGenericParameters;
                     if (getter || called != null && called.DeclaringType == typeof(XmlDocument) && called.Name == "LoadXml")
                     {
@@ -92,6 +94,7 @@ namespace AppHost
                         }
                         start = null;
                     }
+                    start = spawned ?? start;
                 }
                 else if (name.StartsWith("stloc"))
                 {

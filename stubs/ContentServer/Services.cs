@@ -17,7 +17,8 @@ namespace ContentServerStandIn
         private class User
         {
             public string Key, Email, Password, FirstName, LastName, Locale, AccessToken, Stamp;
-            public string LibraryUsername, External, Nickname;
+            public string LibraryUsername, External, Nickname, Subscription, Serial;
+            public DateTime Seeded;
             public int PictureCredits, AviCredits;
             public bool Verified;
             public readonly List<Note> Notes = new List<Note>();
@@ -34,6 +35,7 @@ namespace ContentServerStandIn
         private readonly Dictionary<string, User> libraryTokens = new Dictionary<string, User>();
         private readonly List<XElement> groups = new List<XElement>();
         private readonly List<XElement> products = new List<XElement>();
+        private readonly List<XElement> subscriptions = new List<XElement>();
         private readonly List<XElement> supportRequests = new List<XElement>();
         private readonly Dictionary<string, string> installations = new Dictionary<string, string>();
         private readonly List<string> mailsSent = new List<string>();
@@ -43,6 +45,7 @@ namespace ContentServerStandIn
             var catalog = XDocument.Load(Path.Combine(dataFolder, "products.xml")).Root;
             groups.AddRange(catalog.Elements("group"));
             products.AddRange(catalog.Elements("product"));
+            subscriptions.AddRange(catalog.Elements("subscription"));
             foreach (var u in XDocument.Load(Path.Combine(dataFolder, "users.xml")).Root.Elements())
             {
                 AddUser(new User
@@ -53,6 +56,7 @@ namespace ContentServerStandIn
                     External = (string)u.Attribute("external"), Nickname = (string)u.Attribute("nickname"),
                     PictureCredits = (int?)u.Attribute("picture-credits") ?? 0, AviCredits = (int?)u.Attribute("avi-credits") ?? 0,
                     Verified = (bool?)u.Attribute("verified") ?? true,
+                    Subscription = (string)u.Attribute("subscription"), Serial = (string)u.Attribute("serial"), Seeded = DateTime.UtcNow.Date,
                 });
             }
         }
@@ -280,7 +284,7 @@ namespace ContentServerStandIn
         /// <summary>A product as the lists give it; the code printed in the book and its organisation are not shown.</summary>
         private XElement ProductXml(XElement p)
         {
-            string[] fixedFields = { "key", "update-key", "abstract-key", "version", "groups", "qr", "qr-organisation-type", "qr-organisation-id" };
+            string[] fixedFields = { "key", "update-key", "abstract-key", "version", "groups", "qr", "qr-organisation-type", "qr-organisation-id", "months" };
             return X("product", new XAttribute("id", "product-" + (string)p.Attribute("key")),
                 X("key", (string)p.Attribute("key")), X("update-key", (string)p.Attribute("update-key")),
                 X("abstract-key", (string)p.Attribute("abstract-key")), X("version", (string)p.Attribute("version")),
@@ -359,14 +363,19 @@ namespace ContentServerStandIn
         // ------------- licences (always refused) -------------
 
         /// <summary>
-        /// Only a QR code printed in a book (a product's qr attribute) is listed: the product, a borrow licence for it
-        /// and the code's token, valid from today for a year, from the organisation that hands the book out. Anything
-        /// else lists nothing. Listing is not activating: activate_license refuses the licence.
+        /// A QR code printed in a book (a product's qr attribute) is listed: the product, a borrow licence for it
+        /// and the code's token, valid from today for a year, from the organisation that hands the book out. Without a
+        /// token, a user's licences: the subscription bought in the shop, if any. Anything else lists nothing.
+        /// Listing is not activating: activate_license refuses the licence.
         /// </summary>
         private XElement ListLicenses(Dictionary<string, string> form)
         {
             form.TryGetValue("token-type", out var tokenType);
             form.TryGetValue("token-code", out var code);
+            form.TryGetValue("user-key", out var userKey);
+            var subscriber = tokenType == null ? users.FirstOrDefault(u => u.Key == userKey && u.Subscription != null) : null;
+            if (subscriber != null)
+                return SubscriptionLicenses(subscriber);
             var product = tokenType == "qr" && !string.IsNullOrEmpty(code) ? products.FirstOrDefault(p => (string)p.Attribute("qr") == code) : null;
             if (product == null)
                 return X("list-licenses-result", X("license-list"), X("product-list"), X("token-list"));
@@ -386,6 +395,29 @@ namespace ContentServerStandIn
             var token = X("token", new XAttribute("id", "token-qr-" + code), X("key", "qr-" + code), X("type", "qr"), X("code", code),
                 X("license-group-ref-list", X("license-group-ref", new XAttribute("ref", group))),
                 X("meta", Organisation()),
+                X("constraints", Constraint("valid_from", from), Constraint("valid_until", until), Constraint("license_valid_until", until)));
+            return X("list-licenses-result", X("license-list", license), X("product-list", ProductXml(product)), X("token-list", token));
+        }
+
+        /// <summary>
+        /// The subscription a user bought in the shop: the subscription product, a subscribed licence for it from the
+        /// day the account was seeded for the subscription's months, and the serial code's token.
+        /// </summary>
+        private XElement SubscriptionLicenses(User user)
+        {
+            var product = subscriptions.FirstOrDefault(p => (string)p.Attribute("key") == user.Subscription)
+                          ?? throw Malformed($"Unknown subscription '{user.Subscription}'.");
+            var key = (string)product.Attribute("key");
+            string from = Time(user.Seeded), until = Time(user.Seeded.AddMonths((int)product.Attribute("months")));
+            var group = "license-group-serial-" + user.Serial;
+            XElement Constraint(string name, string value) => X("constraints-property", new XAttribute("name", name), value);
+            var license = X("license", new XAttribute("id", "license-serial-" + user.Serial), X("key", "serial-" + user.Serial + "-" + key), X("revision", 1),
+                X("product-ref-list", X("product-ref", new XAttribute("ref", "product-" + key))),
+                X("license-group-ref-list", X("license-group-ref", new XAttribute("ref", group))),
+                X("meta", Meta("license_type", "subscribed"), Meta("store_type", "evrovo"), Meta("description", (string)product.Attribute("title"))),
+                X("constraints", Constraint("valid_from", from), Constraint("valid_until", until)));
+            var token = X("token", new XAttribute("id", "token-serial-" + user.Serial), X("key", "serial-" + user.Serial), X("type", "serial"), X("code", user.Serial),
+                X("license-group-ref-list", X("license-group-ref", new XAttribute("ref", group))),
                 X("constraints", Constraint("valid_from", from), Constraint("valid_until", until), Constraint("license_valid_until", until)));
             return X("list-licenses-result", X("license-list", license), X("product-list", ProductXml(product)), X("token-list", token));
         }
