@@ -261,11 +261,6 @@ namespace AppHost
                 .FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract && !typeof(View).IsAssignableFrom(t));
         }
 
-        private static T Field<T>(object target, string field)
-        {
-            return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
-        }
-
         /// <summary>Sets a serialized field, as the scene file would.</summary>
         private static void Assign(object target, string field, object value)
         {
