@@ -20,6 +20,9 @@ namespace AppHost
         private static readonly Dictionary<short, OpCode> Codes = typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static)
             .Select(f => (OpCode)f.GetValue(null)).ToDictionary(o => o.Value);
         private static readonly Dictionary<string, List<Type>> Asked = new Dictionary<string, List<Type>>();
+        private static readonly List<(string callee, string field)> Passed = new List<(string, string)>();
+        private static readonly List<(string stored, string from)> Stored = new List<(string, string)>();
+        private static readonly string[] OtherObject = { "GetChild", "Find", "get_parent", "get_root" };
 
         static CodeAsks()
         {
@@ -31,7 +34,22 @@ namespace AppHost
                 foreach (MethodBase method in type.GetMethods(all).Cast<MethodBase>().Concat(type.GetConstructors(all)))
                     Scan(method, owner);
             }
+            // What the code asks of a field set from another one (an instance of a prefab, say), it asks of that one.
+            foreach (var (stored, from) in Stored)
+                foreach (Type type in Get(stored).ToList())
+                    if (!(Asked.TryGetValue(from, out List<Type> types) ? types : Asked[from] = new List<Type>()).Contains(type)) Asked[from].Add(type);
+            // What a method asks of its parameter, it asks of the field passed to it.
+            var byCallee = Asked.Where(a => a.Key.Contains("#")).GroupBy(a => a.Key.Substring(0, a.Key.IndexOf('#'))).ToDictionary(g => g.Key, g => g.SelectMany(a => a.Value).ToList());
+            foreach (var (callee, field) in Passed)
+                if (byCallee.TryGetValue(callee, out List<Type> asked))
+                    foreach (Type type in asked)
+                        if (!(Asked.TryGetValue(field, out List<Type> types) ? types : Asked[field] = new List<Type>()).Contains(type)) Asked[field].Add(type);
         }
+
+        private static readonly Dictionary<MethodBase, string> Keys = new Dictionary<MethodBase, string>();
+
+        private static string Key(MethodBase method) => Keys.TryGetValue(method, out string key) ? key
+            : Keys[method] = method.DeclaringType?.FullName + "::" + method.Name + "(" + string.Join(",", method.GetParameters().Select(p => p.ParameterType.Name)) + ")";
 
         public static List<Type> Of(FieldInfo field) => Get(field.DeclaringType.FullName + "." + field.Name);
 
@@ -68,6 +86,7 @@ namespace AppHost
                     self = wasSelf && field != null && field.Name == "<>4__this";
                     if (start == null && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
                         start = field.DeclaringType.FullName + "." + field.Name;
+                    else if (start == null && field != null && field.DeclaringType.Name.StartsWith("<")) locals.TryGetValue(field.MetadataToken, out start); // a local that a lambda shares
                 }
                 else if (op == OpCodes.Call || op == OpCodes.Callvirt)
                 {
@@ -82,8 +101,30 @@ namespace AppHost
                             Type asked = getter ? called.GetGenericArguments()[0] : typeof(XmlDocument);
                             if (!types.Contains(asked)) types.Add(asked);
                         }
-                        start = null;
+                        // What the code then asks of the app component it got, an object holding that component carries.
+                        start = getter && called.GetGenericArguments()[0].Assembly == typeof(View).Assembly ? called.GetGenericArguments()[0].FullName : null;
                     }
+                    else if ((start != null || wasSelf) && BackingField(called) is FieldInfo backing)
+                    {
+                        start = backing.DeclaringType.FullName + "." + backing.Name; // a property that returns a field: the call goes on from that field
+                    }
+                    else if (called != null && start != null && called.DeclaringType?.Assembly == typeof(View).Assembly && !start.Contains("#"))
+                    {
+                        Passed.Add((Key(called), start));
+                    }
+                    if (called != null && OtherObject.Contains(called.Name)) start = null;
+                }
+                else if (name.StartsWith("ldarg") && !name.StartsWith("ldarga") && start == null && !self)
+                {
+                    int index = (char.IsDigit(name[name.Length - 1]) ? name[name.Length - 1] - '0' : operand) - (method.IsStatic ? 0 : 1);
+                    if (index >= 0) start = Key(method) + "#" + index;
+                }
+                else if (op == OpCodes.Stfld && start != null && !start.Contains("#"))
+                {
+                    FieldInfo field = Resolve(() => method.Module.ResolveField(operand, Generic(method.DeclaringType), null));
+                    if (field != null && field.DeclaringType.Name.StartsWith("<")) locals[field.MetadataToken] = start;
+                    else if (field != null) Stored.Add((field.DeclaringType.FullName + "." + field.Name, start));
+                    start = null;
                 }
                 else if (name.StartsWith("stloc"))
                 {
@@ -100,6 +141,27 @@ namespace AppHost
                     start = null;
                 }
             }
+        }
+
+        /// <summary>The field that a property getter of the app only returns (ldarg.0, ldfld, ret, as compiled with or without optimisation).</summary>
+        private static readonly Dictionary<MethodInfo, FieldInfo> Backing = new Dictionary<MethodInfo, FieldInfo>();
+
+        private static FieldInfo BackingField(MethodInfo getter)
+        {
+            if (getter == null) return null;
+            if (!Backing.TryGetValue(getter, out FieldInfo field)) Backing[getter] = field = ReturnedField(getter);
+            return field;
+        }
+
+        private static FieldInfo ReturnedField(MethodInfo getter)
+        {
+            if (getter == null || !getter.Name.StartsWith("get_") || getter.IsStatic || getter.DeclaringType?.Assembly != typeof(View).Assembly) return null;
+            byte[] il = Resolve(() => getter.GetMethodBody()?.GetILAsByteArray());
+            if (il == null) return null;
+            int i = il.Length > 0 && il[0] == 0x00 ? 1 : 0; // nop
+            string rest = il.Length >= i + 6 ? BitConverter.ToString(il, i + 6) : null;
+            if (il.Length < i + 6 || il[i] != 0x02 || il[i + 1] != 0x7B || rest != "2A" && rest != "0A-2B-00-06-2A") return null;
+            return Resolve(() => getter.Module.ResolveField(BitConverter.ToInt32(il, i + 2), Generic(getter.DeclaringType), null));
         }
 
         private static int Local(string name, int operand) => char.IsDigit(name[name.Length - 1]) ? name[name.Length - 1] - '0' : operand;

@@ -33,6 +33,9 @@ namespace AppHost
     {
         private static readonly Assembly App = typeof(View).Assembly;
 
+        /// <summary>The view whose prefab is being built, and the components that the engine added to it because another one requires them.</summary>
+        private static readonly List<Component> Companions = new List<Component>();
+
         public static int Main(string[] args)
         {
             if (args.Length < 1)
@@ -121,6 +124,8 @@ namespace AppHost
         {
             GameObject prefab = EngineHost.CreatePrefab(type.Name, typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), type);
             View view = (View)prefab.GetComponent(type);
+            Companions.Clear();
+            Companions.Add(view);
             Fill(view, 6);
             return view;
         }
@@ -130,18 +135,19 @@ namespace AppHost
         /// holding what the code takes from it (see Placeholder), every asset a blank placeholder, and lists, arrays,
         /// strings and plain serializable values their serialized form with one blank item in a list.
         /// </summary>
-        private static void Fill(object owner, int depth)
+        private static void Fill(object owner, int depth, List<Type> anchorAsked = null)
         {
             for (Type type = owner.GetType(); type != null && type.Assembly != typeof(GameObject).Assembly && type.Assembly != typeof(object).Assembly; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if ((field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && !field.IsDefined(typeof(NonSerializedAttribute), false)
-                        && field.GetValue(owner) == null && field.Name != "prefabInstance")
+                        && (field.GetValue(owner) == null || owner is ScriptableObject && field.GetValue(owner) is IList { Count: 0 }) && field.Name != "prefabInstance")
                     {
                         List<Type> asked = CodeAsks.Of(field);
-                        if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).ToList();
-                        object value = Placeholder(field.FieldType, owner as Component, field.Name, asked, depth);
+                        if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).Concat(anchorAsked ?? new List<Type>()).ToList();
+                        List<Component> companion = Companions.Where(field.FieldType.IsInstanceOfType).ToList();
+                        object value = companion.Count == 1 ? companion[0] : Placeholder(field.FieldType, owner as Component, field.Name, asked, depth);
                         if (value != null) field.SetValue(owner, value);
                     }
                 }
@@ -161,16 +167,19 @@ namespace AppHost
             Type item = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
             if (item != null)
             {
-                IList list = type.IsArray ? Array.CreateInstance(item, 1) : (IList)Activator.CreateInstance(type);
-                object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, name, asked, depth);
-                if (one == null) return type.IsArray ? Array.CreateInstance(item, 0) : list;
-                if (type.IsArray) list[0] = one; else list.Add(one);
+                // Data items come two to a list, so the code has one to choose besides the other.
+                var items = Enumerable.Range(0, Data(item) ? 2 : 1).Select(_ => item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, name, asked, depth)).Where(v => v != null).ToList();
+                IList list = type.IsArray ? Array.CreateInstance(item, items.Count) : (IList)Activator.CreateInstance(type);
+                for (int i = 0; i < items.Count; i++) if (type.IsArray) list[i] = items[i]; else list.Add(items[i]);
                 return list;
             }
-            if (type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null)
+            if (Data(type))
             {
                 object value = Activator.CreateInstance(type);
                 if (depth > 0) Fill(value, depth - 1);
+                // A colour that the data leaves unset is a colour of its own, opaque.
+                foreach (FieldInfo colour in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(Color) && (Color)f.GetValue(value) == default(Color)))
+                    colour.SetValue(value, Color.HSVToRGB(++colours * 0.618f % 1f, 1f, 1f));
                 return value;
             }
             if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
@@ -189,16 +198,38 @@ namespace AppHost
             if (!prefab) holder.transform.SetParent(owner.transform, false);
             if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
             Component result = null;
-            IEnumerable<Type> asks = concrete != null && !typeof(UIAnchor).IsAssignableFrom(concrete) ? asked.Concat(CodeAsks.Of(concrete)) : asked;
-            foreach (Type carried in new[] { concrete }.Concat(asks.Select(t => Concrete(t, asked, owner))).Where(t => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t)).Distinct())
+            List<Type> carries = new[] { concrete }.Concat(asked.Select(t => Concrete(t, asked, owner))).Where(Carriable).Distinct().ToList();
+            for (int i = 0; i < carries.Count; i++)
             {
+                Type carried = carries[i];
                 Component component = holder.GetComponent(carried) ?? holder.AddComponent(carried);
+                // It also carries what its own code asks of itself, and what it requires, which the engine added: those are
+                // the ones that fields of their type in this prefab refer to.
+                List<Type> required = Required(carried);
+                Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && !Companions.Contains(c)));
+                IEnumerable<Type> own = typeof(UIAnchor).IsAssignableFrom(carried) ? required : CodeAsks.Of(carried).Select(t => Concrete(t, asked, owner)).Concat(required);
+                // An outside library's component brings the app's implementation of that library's abstract component which requires it.
+                if (carried.Assembly != App && carried.Assembly != typeof(GameObject).Assembly)
+                    own = own.Concat(Implementations.Where(t => Required(t).Contains(carried) && t.BaseType.Assembly == carried.Assembly));
+                carries.AddRange(own.Where(t => Carriable(t) && !carries.Contains(t)).Distinct().ToList());
                 if (carried.Assembly == App) carried.GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
-                Fill(component, depth - 1);
+                Fill(component, depth - 1, component is UIAnchor ? asked : null); // what is asked of an anchor's field, its prefab carries
                 if (carried == concrete) result = component;
             }
             return type == typeof(GameObject) ? holder : result ?? (object)holder.transform;
         }
+
+        private static List<Type> Required(Type type) => type.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>()
+            .SelectMany(r => new[] { r.m_Type0, r.m_Type1, r.m_Type2 }).Where(t => t != null).ToList();
+
+        private static readonly List<Type> Implementations = App.GetTypes().Where(t => !t.IsAbstract && typeof(Component).IsAssignableFrom(t) && t.BaseType != null
+            && t.BaseType.IsAbstract && t.BaseType.Assembly != App && t.BaseType.Assembly != typeof(GameObject).Assembly).ToList();
+
+        private static int colours;
+
+        private static bool Data(Type type) => type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null;
+
+        private static bool Carriable(Type t) => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t);
 
         /// <summary>The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.</summary>
         private static Type Concrete(Type type, List<Type> asked, Component owner)

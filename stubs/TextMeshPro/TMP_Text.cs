@@ -19,6 +19,13 @@ namespace TMPro
 		[SerializeField] private Texture2D m_AtlasTexture;
 
 		public Texture2D atlasTexture => m_AtlasTexture;
+
+		/// <summary>A font asset holds its atlas texture (blank: art) and the material TextMeshPro makes for it, which draws that atlas.</summary>
+		public TMP_FontAsset()
+		{
+			m_AtlasTexture = new Texture2D(1, 1);
+			material = new Material(Shader.Find("TextMeshPro/Distance Field")) { mainTexture = m_AtlasTexture };
+		}
 	}
 
 	public struct TMP_CharacterInfo

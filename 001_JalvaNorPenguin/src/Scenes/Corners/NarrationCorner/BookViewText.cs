@@ -129,10 +129,8 @@ namespace JalvaNor.Penguin.Scenes.Corners.NarrationCorner
 
                     return dictionaryToReturn;
                 } else {
-                    // Outside auto-narrate mode only the slow timings are used, and
-                    // CurrentNarrative must not be null here, since its Word is read without a
-                    // null check.
-                    SetMultiPartIndexIfContainsKey (narrationPageDictionarySlow, currentPageIndex, CurrentNarrative.Word);
+                    // Outside auto-narrate mode only the slow timings are used.
+                    SetMultiPartIndexIfContainsKey (narrationPageDictionarySlow, currentPageIndex, CurrentNarrative?.Word);
                     return narrationPageDictionarySlow[audioTrack.MultiPartIndex];
                 }
             }
