@@ -62,7 +62,7 @@ namespace AppHost
             byte[] il;
             try { il = method.GetMethodBody()?.GetILAsByteArray(); } catch (Exception) { return; }
             if (il == null) return;
-            string start = null;
+            string start = null, second = null; // where the value in hand came from; the first argument loaded beside it
             bool self = false;
             var locals = new Dictionary<int, string>();
             for (int i = 0; i < il.Length;)
@@ -84,9 +84,17 @@ namespace AppHost
                 {
                     FieldInfo field = Resolve(() => method.Module.ResolveField(operand, Generic(method.DeclaringType), null));
                     self = wasSelf && field != null && field.Name == "<>4__this";
-                    if (start == null && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
+                    // A field of this (again) is an argument beside the first; a field of the object in hand goes on from that object.
+                    if (second != null && !wasSelf && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
+                        second = field.DeclaringType.FullName + "." + field.Name;
+                    else if ((start == null || !wasSelf) && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
                         start = field.DeclaringType.FullName + "." + field.Name;
-                    else if (start == null && field != null && field.DeclaringType.Name.StartsWith("<")) locals.TryGetValue(field.MetadataToken, out start); // a local that a lambda shares
+                    else if (field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
+                        second = second ?? field.DeclaringType.FullName + "." + field.Name;
+                    else if (field != null && field.DeclaringType.Name.StartsWith("<") && locals.TryGetValue(field.MetadataToken, out string shared)) // a local that a lambda shares
+                    {
+                        if (start == null) start = shared; else second = second ?? shared;
+                    }
                 }
                 else if (op == OpCodes.Call || op == OpCodes.Callvirt)
                 {
@@ -104,9 +112,19 @@ namespace AppHost
                         // What the code then asks of the app component it got, an object holding that component carries.
                         start = getter && called.GetGenericArguments()[0].Assembly == typeof(View).Assembly ? called.GetGenericArguments()[0].FullName : null;
                     }
-                    else if ((start != null || wasSelf) && BackingField(called) is FieldInfo backing)
+                    else if ((start != null ? !wasSelf : wasSelf) && BackingField(called) is FieldInfo backing)
                     {
-                        start = backing.DeclaringType.FullName + "." + backing.Name; // a property that returns a field: the call goes on from that field
+                        // A property that returns a field: the call goes on from that field (of the value loaded last).
+                        if (second != null) second = backing.DeclaringType.FullName + "." + backing.Name;
+                        else start = backing.DeclaringType.FullName + "." + backing.Name;
+                    }
+                    else if (start != null && wasSelf && BackingField(called) is FieldInfo besides)
+                    {
+                        second = second ?? besides.DeclaringType.FullName + "." + besides.Name;
+                    }
+                    else if (second != null && InstanceOfArgument(called))
+                    {
+                        start = second; // a method of the app that returns an instance of what it is given
                     }
                     else if (called != null && start != null && called.DeclaringType?.Assembly == typeof(View).Assembly && !start.Contains("#"))
                     {
@@ -124,21 +142,22 @@ namespace AppHost
                     FieldInfo field = Resolve(() => method.Module.ResolveField(operand, Generic(method.DeclaringType), null));
                     if (field != null && field.DeclaringType.Name.StartsWith("<")) locals[field.MetadataToken] = start;
                     else if (field != null) Stored.Add((field.DeclaringType.FullName + "." + field.Name, start));
-                    start = null;
+                    start = second = null;
                 }
                 else if (name.StartsWith("stloc"))
                 {
                     locals[Local(name, operand)] = start;
-                    start = null;
+                    start = second = null;
                 }
                 else if (name.StartsWith("ldloc") && !name.StartsWith("ldloca"))
                 {
                     if (start == null) locals.TryGetValue(Local(name, operand), out start);
+                    else if (second == null) locals.TryGetValue(Local(name, operand), out second);
                 }
                 else if (!(name.StartsWith("ldarg") || name.StartsWith("ldc") || name == "ldnull" || name == "ldstr" || name == "dup"
                            || name == "castclass" || name == "isinst" || name == "ldsfld" || name == "newobj" || name == "box"))
                 {
-                    start = null;
+                    start = second = null;
                 }
             }
         }
@@ -162,6 +181,14 @@ namespace AppHost
             string rest = il.Length >= i + 6 ? BitConverter.ToString(il, i + 6) : null;
             if (il.Length < i + 6 || il[i] != 0x02 || il[i + 1] != 0x7B || rest != "2A" && rest != "0A-2B-00-06-2A") return null;
             return Resolve(() => getter.Module.ResolveField(BitConverter.ToInt32(il, i + 2), Generic(getter.DeclaringType), null));
+        }
+
+        private static bool InstanceOfArgument(MethodInfo called)
+        {
+            if (called == null || called.IsStatic || !called.IsGenericMethod || called.DeclaringType?.Assembly != typeof(View).Assembly) return false;
+            MethodInfo definition = called.GetGenericMethodDefinition();
+            ParameterInfo[] parameters = definition.GetParameters();
+            return parameters.Length > 0 && definition.ReturnType.IsGenericParameter && parameters[0].ParameterType == definition.ReturnType;
         }
 
         private static int Local(string name, int operand) => char.IsDigit(name[name.Length - 1]) ? name[name.Length - 1] - '0' : operand;

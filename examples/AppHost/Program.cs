@@ -124,6 +124,9 @@ namespace AppHost
         {
             GameObject prefab = EngineHost.CreatePrefab(type.Name, typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), type);
             View view = (View)prefab.GetComponent(type);
+            // It carries the concrete components that the view's code asks of itself (which subclass of an abstract one is unknown).
+            for (Type self = type; self.Assembly == App; self = self.BaseType)
+                foreach (Type asked in CodeAsks.Of(self).Where(t => Carriable(t) && !t.IsAbstract && prefab.GetComponent(t) == null)) prefab.AddComponent(asked);
             Companions.Clear();
             Companions.Add(view);
             Fill(view, 6);
@@ -167,8 +170,11 @@ namespace AppHost
             Type item = type.IsArray ? type.GetElementType() : type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : null;
             if (item != null)
             {
-                // Data items come two to a list, so the code has one to choose besides the other.
-                var items = Enumerable.Range(0, Data(item) ? 2 : 1).Select(_ => item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, name, asked, depth)).Where(v => v != null).ToList();
+                // Items come two to a list (components and objects one), so the code has one to choose besides the other.
+                // A list of an abstract kind of asset holds one asset of each of the app's kinds.
+                var items = (item.IsAbstract && typeof(ScriptableObject).IsAssignableFrom(item) ? App.GetTypes().Where(t => item.IsAssignableFrom(t) && !t.IsAbstract)
+                        : Enumerable.Repeat(item, typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? 1 : 2))
+                    .Select(t => t.IsValueType ? Activator.CreateInstance(t) : Placeholder(t, owner, name, asked, depth)).Where(v => v != null).ToList();
                 IList list = type.IsArray ? Array.CreateInstance(item, items.Count) : (IList)Activator.CreateInstance(type);
                 for (int i = 0; i < items.Count; i++) if (type.IsArray) list[i] = items[i]; else list.Add(items[i]);
                 return list;
@@ -184,11 +190,10 @@ namespace AppHost
             }
             if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
             if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4);
+            if (type == typeof(Material)) return new Material(Shader.Find("Standard"));
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {
-                ScriptableObject asset = ScriptableObject.CreateInstance(type);
-                if (type.Assembly == App && depth > 0) Fill(asset, depth - 1);
-                return asset;
+                return EngineHost.CreateAsset(type, asset => { if (type.Assembly == App && depth > 0) Fill(asset, depth - 1); });
             }
             if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type) || depth == 0) return null;
             Type concrete = type == typeof(GameObject) || type == typeof(Transform) || type == typeof(RectTransform) ? null : Concrete(type, asked, owner);
@@ -202,7 +207,7 @@ namespace AppHost
             for (int i = 0; i < carries.Count; i++)
             {
                 Type carried = carries[i];
-                Component component = holder.GetComponent(carried) ?? holder.AddComponent(carried);
+                if (holder.GetComponent(carried) == null) holder.AddComponent(carried);
                 // It also carries what its own code asks of itself, and what it requires, which the engine added: those are
                 // the ones that fields of their type in this prefab refer to.
                 List<Type> required = Required(carried);
@@ -212,6 +217,10 @@ namespace AppHost
                 if (carried.Assembly != App && carried.Assembly != typeof(GameObject).Assembly)
                     own = own.Concat(Implementations.Where(t => Required(t).Contains(carried) && t.BaseType.Assembly == carried.Assembly));
                 carries.AddRange(own.Where(t => Carriable(t) && !carries.Contains(t)).Distinct().ToList());
+            }
+            foreach (Type carried in carries) // all are on the holder before any runs Reset, which may look for the others
+            {
+                Component component = holder.GetComponent(carried);
                 if (carried.Assembly == App) carried.GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
                 Fill(component, depth - 1, component is UIAnchor ? asked : null); // what is asked of an anchor's field, its prefab carries
                 if (carried == concrete) result = component;
@@ -236,7 +245,7 @@ namespace AppHost
         {
             if (!type.IsAbstract && !type.IsInterface) return type;
             if (type == typeof(UiItemBase)) return asked.FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? typeof(UiItemChildren);
-            return asked.Concat((owner != null ? owner.GetType().Assembly : App).GetTypes()).Concat(App.GetTypes())
+            return asked.Concat((owner != null ? owner.GetType().Assembly : App).GetTypes()).Concat(App.GetTypes()).Concat(type.Assembly.GetTypes())
                 .FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract && !typeof(View).IsAssignableFrom(t));
         }
 

@@ -78,6 +78,15 @@ namespace UnityEngine
 			return go;
 		}
 
+		/// <summary>Creates an asset as the engine loads one from its file: fill sets its fields before Awake and OnEnable run.</summary>
+		public static ScriptableObject CreateAsset(Type type, Action<ScriptableObject> fill)
+		{
+			var asset = (ScriptableObject)Object.CreateBlank(type);
+			fill?.Invoke(asset);
+			asset.Created();
+			return asset;
+		}
+
 		/// <summary>Makes Resources.Load(path) return asset (checked before the Resources folder).</summary>
 		public static void AddResource(string path, Object asset) => Resources.s_Registered[(path ?? "").Replace('\\', '/').Trim('/')] = asset;
 
