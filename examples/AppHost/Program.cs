@@ -11,6 +11,7 @@ using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Scenes.Startup.Base;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Scenes.General.Loading;
+using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Views;
@@ -35,6 +36,15 @@ namespace AppHost
 
         /// <summary>The view whose prefab is being built, and the components that the engine added to it because another one requires them.</summary>
         private static readonly List<Component> Companions = new List<Component>();
+
+        private static readonly Dictionary<Type, (string group, string[] items)[]> Groups = new Dictionary<Type, (string, string[])[]>
+        {
+            [typeof(TheatreRecordingView)] = new[] { ("inAnimation", new[] { "closeButton", "infoButton", "theatreRecordButton", "theatreBackgroundToggleContainer", "draggableCharacterContainer", "draggableObjectContainer" }) },
+            [typeof(TheatreCornerView)] = new[] { ("buttonAnimation", new[] { "moviePreviewContainer" }) },
+        };
+
+        /// <summary>The components whose serialized fields are being filled, outermost first.</summary>
+        private static readonly List<Component> Filling = new List<Component>();
 
         public static int Main(string[] args)
         {
@@ -130,6 +140,10 @@ namespace AppHost
             Companions.Clear();
             Companions.Add(view);
             Fill(view, 6);
+            // Explicit, as no rule can tell it: which UI items an animation group shows is the prefab's layout (the group shows
+            // the items below it). The theatre views hide these items themselves and only the group's animation shows them.
+            foreach (var (group, items) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
+                foreach (string item in items) Field<Component>(view, item).transform.SetParent(Field<Component>(view, group).transform, false);
             return view;
         }
 
@@ -140,6 +154,7 @@ namespace AppHost
         /// </summary>
         private static void Fill(object owner, int depth, List<Type> anchorAsked = null)
         {
+            if (owner is Component filling) Filling.Add(filling);
             for (Type type = owner.GetType(); type != null && type.Assembly != typeof(GameObject).Assembly && type.Assembly != typeof(object).Assembly; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
@@ -149,12 +164,16 @@ namespace AppHost
                     {
                         List<Type> asked = CodeAsks.Of(field);
                         if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).Concat(anchorAsked ?? new List<Type>()).ToList();
-                        List<Component> companion = Companions.Where(field.FieldType.IsInstanceOfType).ToList();
-                        object value = companion.Count == 1 ? companion[0] : Placeholder(field.FieldType, owner as Component, field.Name, asked, depth);
+                        // A field of an app component's own type refers to the one whose content this is (the nearest that holds it).
+                        Component holding = field.FieldType.Assembly == App && !field.FieldType.IsAbstract
+                            ? Filling.LastOrDefault(c => c != owner && field.FieldType.IsInstanceOfType(c)) : null;
+                        List<Component> companion = Companions.Where(c => c.GetType() == field.FieldType).ToList();
+                        object value = holding ?? (companion.Count == 1 ? companion[0] : Placeholder(field.FieldType, owner as Component, field.Name, asked, depth));
                         if (value != null) field.SetValue(owner, value);
                     }
                 }
             }
+            if (owner is Component) Filling.RemoveAt(Filling.Count - 1);
         }
 
         /// <summary>
