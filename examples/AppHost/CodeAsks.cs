@@ -11,7 +11,7 @@ namespace AppHost
     /// <summary>
     /// What the app's code takes from an object, read from its compiled methods: the T of each GetComponent&lt;T&gt;,
     /// GetComponentInChildren&lt;T&gt; or GetPrefabObject&lt;T&gt; call (XmlDocument for a text it parses as XML), keyed by the serialized field whose value the
-    /// call starts from (also through a local that holds it), or by the type that makes the call on itself; the T of a view's ViewData.GetMeta&lt;T&gt; by the view.
+    /// call starts from (also through a local that holds it), or by the type that makes the call on itself.
     /// This is what an authored prefab holds for that field, so the host's placeholders carry it.
     /// </summary>
     public static class CodeAsks
@@ -20,6 +20,9 @@ namespace AppHost
         private static readonly Dictionary<short, OpCode> Codes = typeof(OpCodes).GetFields(BindingFlags.Public | BindingFlags.Static)
             .Select(f => (OpCode)f.GetValue(null)).ToDictionary(o => o.Value);
         private static readonly Dictionary<string, List<Type>> Asked = new Dictionary<string, List<Type>>();
+        private static readonly List<(string callee, string field)> Passed = new List<(string, string)>();
+        private static readonly List<(string stored, string from)> Stored = new List<(string, string)>();
+        private static readonly string[] OtherObject = { "GetChild", "Find", "get_parent", "get_root" };
 
         static CodeAsks()
         {
@@ -31,18 +34,26 @@ namespace AppHost
                 foreach (MethodBase method in type.GetMethods(all).Cast<MethodBase>().Concat(type.GetConstructors(all)))
                     Scan(method, owner);
             }
+            // What the code asks of a field set from another one (an instance of a prefab, say), it asks of that one.
+            foreach (var (stored, from) in Stored)
+                foreach (Type type in Get(stored).ToList())
+                    if (!(Asked.TryGetValue(from, out List<Type> types) ? types : Asked[from] = new List<Type>()).Contains(type)) Asked[from].Add(type);
+            // What a method asks of its parameter, it asks of the field passed to it.
+            var byCallee = Asked.Where(a => a.Key.Contains("#")).GroupBy(a => a.Key.Substring(0, a.Key.IndexOf('#'))).ToDictionary(g => g.Key, g => g.SelectMany(a => a.Value).ToList());
+            foreach (var (callee, field) in Passed)
+                if (byCallee.TryGetValue(callee, out List<Type> asked))
+                    foreach (Type type in asked)
+                        if (!(Asked.TryGetValue(field, out List<Type> types) ? types : Asked[field] = new List<Type>()).Contains(type)) Asked[field].Add(type);
         }
 
-        private const string Prefab = "/prefab";
+        private static readonly Dictionary<MethodBase, string> Keys = new Dictionary<MethodBase, string>();
+
+        private static string Key(MethodBase method) => Keys.TryGetValue(method, out string key) ? key
+            : Keys[method] = method.DeclaringType?.FullName + "::" + method.Name + "(" + string.Join(",", method.GetParameters().Select(p => p.ParameterType.Name)) + ")";
 
         public static List<Type> Of(FieldInfo field) => Get(field.DeclaringType.FullName + "." + field.Name);
 
         public static List<Type> Of(Type self) => Get(self.FullName);
-
-        /// <summary>What GetPrefabObject&lt;T&gt; asks of the anchor that the field holds: the anchor's prefab carries it.</summary>
-        public static List<Type> OfPrefab(FieldInfo field) => Get(field.DeclaringType.FullName + "." + field.Name + Prefab);
-
-        public static List<Type> OfPrefab(Type self) => Get(self.FullName + Prefab);
 
         private static List<Type> Get(string key) => Asked.TryGetValue(key, out List<Type> types) ? types : new List<Type>();
 
@@ -51,8 +62,8 @@ namespace AppHost
             byte[] il;
             try { il = method.GetMethodBody()?.GetILAsByteArray(); } catch (Exception) { return; }
             if (il == null) return;
-            string start = null;
-            bool self = false, other = false, first = false; // other: a value pushed before the field; first: the field came first
+            string start = null, second = null; // where the value in hand came from; the first argument loaded beside it
+            bool self = false;
             var locals = new Dictionary<int, string>();
             for (int i = 0; i < il.Length;)
             {
@@ -69,57 +80,115 @@ namespace AppHost
                 string name = op.Name;
                 bool wasSelf = self;
                 self = op == OpCodes.Ldarg_0 && !method.IsStatic;
-                if (start == null && !self && (name.StartsWith("ldarg") || name.StartsWith("ldc") || name == "ldnull" || name == "ldstr" || name == "ldsfld")) other = true;
                 if (op == OpCodes.Ldfld)
                 {
                     FieldInfo field = Resolve(() => method.Module.ResolveField(operand, Generic(method.DeclaringType), null));
                     self = wasSelf && field != null && field.Name == "<>4__this";
-                    if (start == null && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
-                    {
+                    // A field of this (again) is an argument beside the first; a field of the object in hand goes on from that object.
+                    if (second != null && !wasSelf && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
+                        second = field.DeclaringType.FullName + "." + field.Name;
+                    else if ((start == null || !wasSelf) && field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
                         start = field.DeclaringType.FullName + "." + field.Name;
-                        first = !other;
+                    else if (field != null && !field.Name.StartsWith("<") && !field.DeclaringType.Name.StartsWith("<"))
+                        second = second ?? field.DeclaringType.FullName + "." + field.Name;
+                    else if (field != null && field.DeclaringType.Name.StartsWith("<") && locals.TryGetValue(field.MetadataToken, out string shared)) // a local that a lambda shares
+                    {
+                        if (start == null) start = shared; else second = second ?? shared;
                     }
                 }
                 else if (op == OpCodes.Call || op == OpCodes.Callvirt)
                 {
                     MethodInfo called = Resolve(() => method.Module.ResolveMethod(operand, Generic(method.DeclaringType), null)) as MethodInfo;
-                    // What is taken from the object that an anchor spawned (anchor.GetPrefabObject().GetComponent<T>()) is its prefab's.
-                    string spawned = called?.Name == "GetPrefabObject" && start != null && !start.EndsWith(Prefab) ? start + Prefab : null;
                     bool getter = called != null && called.IsGenericMethod && Getters.Contains(called.Name) && !called.ContainsGenericParameters;
                     if (getter || called != null && called.DeclaringType == typeof(XmlDocument) && called.Name == "LoadXml")
                     {
                         string key = called.Name == "GetMeta" ? owner.FullName : start ?? (called.Name == "GetPrefabObject" || wasSelf ? owner.FullName : null);
-                        if (key != null && called.Name == "GetPrefabObject") key += Prefab;
                         if (key != null)
                         {
                             if (!Asked.TryGetValue(key, out List<Type> types)) Asked[key] = types = new List<Type>();
                             Type asked = getter ? called.GetGenericArguments()[0] : typeof(XmlDocument);
                             if (!types.Contains(asked)) types.Add(asked);
                         }
-                        start = null;
-                        other = false;
+                        // What the code then asks of the app component it got, an object holding that component carries.
+                        start = getter && called.GetGenericArguments()[0].Assembly == typeof(View).Assembly ? called.GetGenericArguments()[0].FullName : null;
                     }
-                    else if (called != null && called.IsStatic && !first) start = null; // Instantiate(prefab, field) answers a copy of prefab, not of field
-                    start = spawned ?? start;
+                    else if ((start != null ? !wasSelf : wasSelf) && BackingField(called) is FieldInfo backing)
+                    {
+                        // A property that returns a field: the call goes on from that field (of the value loaded last).
+                        if (second != null) second = backing.DeclaringType.FullName + "." + backing.Name;
+                        else start = backing.DeclaringType.FullName + "." + backing.Name;
+                    }
+                    else if (start != null && wasSelf && BackingField(called) is FieldInfo besides)
+                    {
+                        second = second ?? besides.DeclaringType.FullName + "." + besides.Name;
+                    }
+                    else if (second != null && InstanceOfArgument(called))
+                    {
+                        start = second; // a method of the app that returns an instance of what it is given
+                    }
+                    else if (called != null && start != null && called.DeclaringType?.Assembly == typeof(View).Assembly && !start.Contains("#"))
+                    {
+                        Passed.Add((Key(called), start));
+                    }
+                    if (called != null && OtherObject.Contains(called.Name)) start = null;
+                }
+                else if (name.StartsWith("ldarg") && !name.StartsWith("ldarga") && start == null && !self)
+                {
+                    int index = (char.IsDigit(name[name.Length - 1]) ? name[name.Length - 1] - '0' : operand) - (method.IsStatic ? 0 : 1);
+                    if (index >= 0) start = Key(method) + "#" + index;
+                }
+                else if (op == OpCodes.Stfld && start != null && !start.Contains("#"))
+                {
+                    FieldInfo field = Resolve(() => method.Module.ResolveField(operand, Generic(method.DeclaringType), null));
+                    if (field != null && field.DeclaringType.Name.StartsWith("<")) locals[field.MetadataToken] = start;
+                    else if (field != null) Stored.Add((field.DeclaringType.FullName + "." + field.Name, start));
+                    start = second = null;
                 }
                 else if (name.StartsWith("stloc"))
                 {
                     locals[Local(name, operand)] = start;
-                    start = null;
-                    other = false;
+                    start = second = null;
                 }
                 else if (name.StartsWith("ldloc") && !name.StartsWith("ldloca"))
                 {
                     if (start == null) locals.TryGetValue(Local(name, operand), out start);
-                    if (start == null) other = true;
+                    else if (second == null) locals.TryGetValue(Local(name, operand), out second);
                 }
                 else if (!(name.StartsWith("ldarg") || name.StartsWith("ldc") || name == "ldnull" || name == "ldstr" || name == "dup"
                            || name == "castclass" || name == "isinst" || name == "ldsfld" || name == "newobj" || name == "box"))
                 {
-                    start = null;
-                    other = false;
+                    start = second = null;
                 }
             }
+        }
+
+        /// <summary>The field that a property getter of the app only returns (ldarg.0, ldfld, ret, as compiled with or without optimisation).</summary>
+        private static readonly Dictionary<MethodInfo, FieldInfo> Backing = new Dictionary<MethodInfo, FieldInfo>();
+
+        private static FieldInfo BackingField(MethodInfo getter)
+        {
+            if (getter == null) return null;
+            if (!Backing.TryGetValue(getter, out FieldInfo field)) Backing[getter] = field = ReturnedField(getter);
+            return field;
+        }
+
+        private static FieldInfo ReturnedField(MethodInfo getter)
+        {
+            if (getter == null || !getter.Name.StartsWith("get_") || getter.IsStatic || getter.DeclaringType?.Assembly != typeof(View).Assembly) return null;
+            byte[] il = Resolve(() => getter.GetMethodBody()?.GetILAsByteArray());
+            if (il == null) return null;
+            int i = il.Length > 0 && il[0] == 0x00 ? 1 : 0; // nop
+            string rest = il.Length >= i + 6 ? BitConverter.ToString(il, i + 6) : null;
+            if (il.Length < i + 6 || il[i] != 0x02 || il[i + 1] != 0x7B || rest != "2A" && rest != "0A-2B-00-06-2A") return null;
+            return Resolve(() => getter.Module.ResolveField(BitConverter.ToInt32(il, i + 2), Generic(getter.DeclaringType), null));
+        }
+
+        private static bool InstanceOfArgument(MethodInfo called)
+        {
+            if (called == null || called.IsStatic || !called.IsGenericMethod || called.DeclaringType?.Assembly != typeof(View).Assembly) return false;
+            MethodInfo definition = called.GetGenericMethodDefinition();
+            ParameterInfo[] parameters = definition.GetParameters();
+            return parameters.Length > 0 && definition.ReturnType.IsGenericParameter && parameters[0].ParameterType == definition.ReturnType;
         }
 
         private static int Local(string name, int operand) => char.IsDigit(name[name.Length - 1]) ? name[name.Length - 1] - '0' : operand;

@@ -11,6 +11,7 @@ using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Scenes.Startup.Base;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Scenes.General.Loading;
+using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Views;
@@ -32,8 +33,18 @@ namespace AppHost
     public static class Program
     {
         private static readonly Assembly App = typeof(View).Assembly;
-        /// <summary>What the code asks of each placeholder anchor's prefab through the field that holds the anchor.</summary>
-        private static readonly Dictionary<UIAnchor, List<Type>> AnchorAsks = new Dictionary<UIAnchor, List<Type>>();
+
+        /// <summary>The view whose prefab is being built, and the components that the engine added to it because another one requires them.</summary>
+        private static readonly List<Component> Companions = new List<Component>();
+
+        private static readonly Dictionary<Type, (string group, string[] items)[]> Groups = new Dictionary<Type, (string, string[])[]>
+        {
+            [typeof(TheatreRecordingView)] = new[] { ("inAnimation", new[] { "closeButton", "infoButton", "theatreRecordButton", "theatreBackgroundToggleContainer", "draggableCharacterContainer", "draggableObjectContainer" }) },
+            [typeof(TheatreCornerView)] = new[] { ("buttonAnimation", new[] { "moviePreviewContainer" }) },
+        };
+
+        /// <summary>The components whose serialized fields are being filled, outermost first.</summary>
+        private static readonly List<Component> Filling = new List<Component>();
 
         public static int Main(string[] args)
         {
@@ -123,7 +134,16 @@ namespace AppHost
         {
             GameObject prefab = EngineHost.CreatePrefab(type.Name, typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), type);
             View view = (View)prefab.GetComponent(type);
+            // It carries the concrete components that the view's code asks of itself (which subclass of an abstract one is unknown).
+            for (Type self = type; self.Assembly == App; self = self.BaseType)
+                foreach (Type asked in CodeAsks.Of(self).Where(t => Carriable(t) && !t.IsAbstract && prefab.GetComponent(t) == null)) prefab.AddComponent(asked);
+            Companions.Clear();
+            Companions.Add(view);
             Fill(view, 6);
+            // Explicit, as no rule can tell it: which UI items an animation group shows is the prefab's layout (the group shows
+            // the items below it). The theatre views hide these items themselves and only the group's animation shows them.
+            foreach (var (group, items) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
+                foreach (string item in items) Field<Component>(view, item).transform.SetParent(Field<Component>(view, group).transform, false);
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;
@@ -134,36 +154,40 @@ namespace AppHost
         /// holding what the code takes from it (see Placeholder), every asset a blank placeholder, and lists, arrays,
         /// strings and plain serializable values their serialized form with one blank item in a list.
         /// </summary>
-        private static void Fill(object owner, int depth)
+        private static void Fill(object owner, int depth, List<Type> anchorAsked = null)
         {
+            if (owner is Component filling) Filling.Add(filling);
             for (Type type = owner.GetType(); type != null && type.Assembly != typeof(GameObject).Assembly && type.Assembly != typeof(object).Assembly; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if ((field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && !field.IsDefined(typeof(NonSerializedAttribute), false)
-                        && field.GetValue(owner) == null && field.Name != "prefabInstance")
+                        && (field.GetValue(owner) == null || owner is ScriptableObject && field.GetValue(owner) is IList { Count: 0 }) && field.Name != "prefabInstance")
                     {
                         List<Type> asked = CodeAsks.Of(field);
-                        if (field.Name == "prefab" && owner is UIAnchor anchor)
-                            asked = asked.Concat(CodeAsks.OfPrefab(owner.GetType())).Concat(AnchorAsks.TryGetValue(anchor, out List<Type> held) ? held : new List<Type>()).ToList();
+                        if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).Concat(anchorAsked ?? new List<Type>()).ToList();
+                        // A field of an app component's own type refers to the one whose content this is (the nearest that holds it).
+                        Component holding = field.FieldType.Assembly == App && !field.FieldType.IsAbstract && Named(field.FieldType, field.Name, owner as Component) == null
+                            ? Filling.LastOrDefault(c => c != owner && field.FieldType.IsInstanceOfType(c)) : null;
+                        List<Component> companion = field.Name.StartsWith("prefab") || field.Name.EndsWith("Prefab") || typeof(Graphic).IsAssignableFrom(field.FieldType)
+                            ? new List<Component>() : Companions.Where(c => c.GetType() == field.FieldType).ToList();
                         // A component that its object already holds is the one referred to (a text button's own button).
-                        Component own = owner is Component self && typeof(Component).IsAssignableFrom(field.FieldType) && !typeof(Transform).IsAssignableFrom(field.FieldType) ? self.GetComponent(field.FieldType) : null;
-                        object value = Placeholder(field.FieldType, owner as Component, field, field.Name, asked, depth, own != owner ? own : null);
+                        Component own = owner is Component self && Carriable(field.FieldType) && !typeof(Graphic).IsAssignableFrom(field.FieldType) ? self.GetComponent(field.FieldType) : null;
+                        object value = holding ?? (companion.Count == 1 && (own == null || own == owner) ? companion[0] : Placeholder(field.FieldType, owner as Component, field.Name, asked, depth, own != owner ? own : null));
                         if (value != null) field.SetValue(owner, value);
                     }
                 }
             }
+            if (owner is Component) Filling.RemoveAt(Filling.Count - 1);
         }
 
         /// <summary>
         /// A placeholder for one serialized value. A GameObject or component gets an object holding the components
-        /// that the code takes from it (asked) and those that each of them takes from its own object: a child of its
-        /// owner, or, for a prefab field (prefab…, …Prefab), an object outside the scene; all are added before any is
-        /// filled, and Reset runs first, as the editor runs it when a component is added. An anchor's prefab carries what
-        /// GetPrefabObject&lt;T&gt; asks for, also when asked through the anchor's field. A component that the owner's
-        /// object already holds is that one (own).
+        /// that the code takes from it (asked): a child of its owner, or, for a prefab field (prefab…, …Prefab), an
+        /// object outside the scene; a component's own references are filled in turn, and Reset runs first, as the
+        /// editor runs it when a component is added. An anchor's prefab carries what GetPrefabObject&lt;T&gt; asks for.
         /// </summary>
-        private static object Placeholder(Type type, Component owner, FieldInfo field, string name, List<Type> asked, int depth, Component own = null)
+        private static object Placeholder(Type type, Component owner, string name, List<Type> asked, int depth, Component own = null)
         {
             if (type == typeof(string)) return asked.Contains(typeof(XmlDocument)) ? "<doc/>" : "";
             if (type == typeof(ToggleGroup)) return null; // shared by the scene's toggles, not one per toggle
@@ -176,7 +200,7 @@ namespace AppHost
                 IList entries = (IList)Activator.CreateInstance(type);
                 foreach (object value in Enum.GetValues(kind.FieldType))
                 {
-                    Component entry = (Component)Placeholder(item, owner, field, value.ToString(), asked, depth);
+                    Component entry = (Component)Placeholder(item, owner, value.ToString(), asked, depth);
                     kind.SetValue(entry, value);
                     entries.Add(entry);
                 }
@@ -184,30 +208,30 @@ namespace AppHost
             }
             if (item != null)
             {
-                // Art lists hold two blank pictures, so that a pick that avoids the one shown (the loading view's faces) has another.
-                int count = item == typeof(Sprite) ? 2 : 1;
-                IList list = type.IsArray ? Array.CreateInstance(item, count) : (IList)Activator.CreateInstance(type);
-                for (int i = 0; i < count; i++)
-                {
-                    object one = typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? null : item.IsValueType ? Activator.CreateInstance(item) : Placeholder(item, owner, field, name, asked, depth);
-                    if (one == null) return type.IsArray ? Array.CreateInstance(item, 0) : list;
-                    if (type.IsArray) list[i] = one; else list.Add(one);
-                }
+                // Items come two to a list (components and objects one), so the code has one to choose besides the other.
+                // A list of an abstract kind of asset holds one asset of each of the app's kinds.
+                var items = (item.IsAbstract && typeof(ScriptableObject).IsAssignableFrom(item) ? App.GetTypes().Where(t => item.IsAssignableFrom(t) && !t.IsAbstract)
+                        : Enumerable.Repeat(item, typeof(Component).IsAssignableFrom(item) || item == typeof(GameObject) ? 1 : 2))
+                    .Select(t => t.IsValueType ? Activator.CreateInstance(t) : Placeholder(t, owner, name, asked, depth)).Where(v => v != null).ToList();
+                IList list = type.IsArray ? Array.CreateInstance(item, items.Count) : (IList)Activator.CreateInstance(type);
+                for (int i = 0; i < items.Count; i++) if (type.IsArray) list[i] = items[i]; else list.Add(items[i]);
                 return list;
             }
-            if (type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null)
+            if (Data(type))
             {
                 object value = Activator.CreateInstance(type);
                 if (depth > 0) Fill(value, depth - 1);
+                // A colour that the data leaves unset is a colour of its own, opaque.
+                foreach (FieldInfo colour in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(Color) && (Color)f.GetValue(value) == default(Color)))
+                    colour.SetValue(value, Color.HSVToRGB(++colours * 0.618f % 1f, 1f, 1f));
                 return value;
             }
             if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
             if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4);
+            if (type == typeof(Material)) return new Material(Shader.Find("Standard"));
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
             {
-                ScriptableObject asset = ScriptableObject.CreateInstance(type);
-                if (type.Assembly == App && depth > 0) Fill(asset, depth - 1);
-                return asset;
+                return EngineHost.CreateAsset(type, asset => { if (type.Assembly == App && depth > 0) Fill(asset, depth - 1); });
             }
             if (type != typeof(GameObject) && !typeof(Component).IsAssignableFrom(type) || depth == 0) return null;
             Type named = Named(type, name, owner);
@@ -216,27 +240,33 @@ namespace AppHost
             bool prefab = name.StartsWith("prefab") || name.EndsWith("Prefab") || owner == null || named != null;
             GameObject holder = own != null ? own.gameObject : prefab ? EngineHost.CreatePrefab(name, typeof(RectTransform)) : new GameObject(name, typeof(RectTransform));
             if (!prefab && own == null) holder.transform.SetParent(owner.transform, false);
-            if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
             var had = new HashSet<Component>(holder.GetComponents<Component>());
-            var carried = new List<Type> { concrete };
-            carried.AddRange(asked.Select(t => Concrete(t, asked, owner)));
-            var components = new List<Component>();
-            for (int i = 0; i < carried.Count; i++)
-            {
-                if (carried[i] == null || !typeof(Component).IsAssignableFrom(carried[i]) || typeof(Transform).IsAssignableFrom(carried[i])) continue;
-                Component component = holder.GetComponent(carried[i]) ?? holder.AddComponent(carried[i]);
-                if (components.Contains(component)) continue;
-                components.Add(component);
-                if (component is UIAnchor held && !had.Contains(component)) AnchorAsks[held] = CodeAsks.OfPrefab(field);
-                carried.AddRange(CodeAsks.Of(carried[i]).Select(t => Concrete(t, asked, owner)).Where(t => !carried.Contains(t)));
-            }
+            if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
             Component result = null;
-            foreach (Component component in components)
+            List<Type> carries = new[] { concrete }.Concat(asked.Select(t => Concrete(t, asked, owner))).Where(Carriable).Distinct().ToList();
+            for (int i = 0; i < carries.Count; i++)
             {
-                if (component.GetType().Assembly == App && !had.Contains(component))
-                    component.GetType().GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
-                Fill(component, depth - 1);
-                if (component.GetType() == concrete) result = component;
+                Type carried = carries[i];
+                if (holder.GetComponent(carried) == null) holder.AddComponent(carried);
+                // It also carries what its own code asks of itself, and what it requires, which the engine added: those are
+                // the ones that fields of their type in this prefab refer to.
+                List<Type> required = Required(carried);
+                Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && !Companions.Contains(c)));
+                // An abstract kind that a carried component already is, is that component (a shelf's size control and the shelf).
+                IEnumerable<Type> ownAsks = typeof(UIAnchor).IsAssignableFrom(carried) ? required
+                    : CodeAsks.Of(carried).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner)).Concat(required);
+                // An outside library's component brings the app's implementation of that library's abstract component which requires it.
+                if (carried.Assembly != App && carried.Assembly != typeof(GameObject).Assembly)
+                    ownAsks = ownAsks.Concat(Implementations.Where(t => Required(t).Contains(carried) && t.BaseType.Assembly == carried.Assembly));
+                carries.AddRange(ownAsks.Where(t => Carriable(t) && !carries.Contains(t)).Distinct().ToList());
+            }
+            foreach (Type carried in carries) // all are on the holder before any runs Reset, which may look for the others
+            {
+                Component component = holder.GetComponent(carried);
+                if (had.Contains(component)) { if (carried == concrete) result = component; continue; }
+                if (carried.Assembly == App) carried.GetMethod("Reset", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(component, null);
+                Fill(component, depth - 1, component is UIAnchor ? asked : null); // what is asked of an anchor's field, its prefab carries
+                if (carried == concrete) result = component;
             }
             return type == typeof(GameObject) ? holder : result ?? (object)holder.transform;
         }
@@ -252,12 +282,24 @@ namespace AppHost
                 && (name.IndexOf(t.Name, StringComparison.OrdinalIgnoreCase) >= 0 || t.Name.EndsWith(owner.name, StringComparison.OrdinalIgnoreCase)));
         }
 
+        private static List<Type> Required(Type type) => type.GetCustomAttributes(typeof(RequireComponent), true).Cast<RequireComponent>()
+            .SelectMany(r => new[] { r.m_Type0, r.m_Type1, r.m_Type2 }).Where(t => t != null).ToList();
+
+        private static readonly List<Type> Implementations = App.GetTypes().Where(t => !t.IsAbstract && typeof(Component).IsAssignableFrom(t) && t.BaseType != null
+            && t.BaseType.IsAbstract && t.BaseType.Assembly != App && t.BaseType.Assembly != typeof(GameObject).Assembly).ToList();
+
+        private static int colours;
+
+        private static bool Data(Type type) => type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null;
+
+        private static bool Carriable(Type t) => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t);
+
         /// <summary>The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.</summary>
         private static Type Concrete(Type type, List<Type> asked, Component owner)
         {
             if (!type.IsAbstract && !type.IsInterface) return type;
             if (type == typeof(UiItemBase)) return asked.FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? typeof(UiItemChildren);
-            return asked.Concat((owner != null ? owner.GetType().Assembly : App).GetTypes()).Concat(App.GetTypes())
+            return asked.Concat((owner != null ? owner.GetType().Assembly : App).GetTypes()).Concat(App.GetTypes()).Concat(type.Assembly.GetTypes())
                 .FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract && !typeof(View).IsAssignableFrom(t));
         }
 
