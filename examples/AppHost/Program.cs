@@ -144,6 +144,20 @@ namespace AppHost
             // the items below it). The theatre views hide these items themselves and only the group's animation shows them.
             foreach (var (group, items) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
                 foreach (string item in items) Field<Component>(view, item).transform.SetParent(Field<Component>(view, group).transform, false);
+            // Explicit too: a theatre stage's recorder and player animate its shows by clip paths ("objects/...", "audio/...",
+            // "weather effects/...") from one Animation, so the stage holds that Animation and children of those names.
+            foreach (TheatreStage stage in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(view)).OfType<TheatreStage>())
+            {
+                Animation shared = stage.GetComponent<Animation>() ?? stage.gameObject.AddComponent<Animation>();
+                Assign(stage.Recorder, "anim", shared);
+                Assign(stage.Player, "anim", shared);
+                foreach (var (child, fields) in new[] { ("objects", new[] { "recordables", "playables" }), ("audio", new[] { "recordablesAudio", "playablesAudio" }), ("weather effects", new[] { "weatherEffects" }) })
+                {
+                    Transform holder = Field<Transform>(stage, fields[0]);
+                    holder.name = child;
+                    foreach (string field in fields) Assign(stage, field, holder);
+                }
+            }
             return view;
         }
 
@@ -207,7 +221,7 @@ namespace AppHost
                     colour.SetValue(value, Color.HSVToRGB(++colours * 0.618f % 1f, 1f, 1f));
                 return value;
             }
-            if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
             if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4);
             if (type == typeof(Material)) return new Material(Shader.Find("Standard"));
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
@@ -230,7 +244,7 @@ namespace AppHost
                 // It also carries what its own code asks of itself, and what it requires, which the engine added: those are
                 // the ones that fields of their type in this prefab refer to.
                 List<Type> required = Required(carried);
-                Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && !Companions.Contains(c)));
+                Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && c.GetType().Assembly == App && !Companions.Contains(c)));
                 IEnumerable<Type> own = typeof(UIAnchor).IsAssignableFrom(carried) ? required : CodeAsks.Of(carried).Select(t => Concrete(t, asked, owner)).Concat(required);
                 // An outside library's component brings the app's implementation of that library's abstract component which requires it.
                 if (carried.Assembly != App && carried.Assembly != typeof(GameObject).Assembly)

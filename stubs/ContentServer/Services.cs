@@ -328,7 +328,9 @@ namespace ContentServerStandIn
             var bundles = Directory.Exists(folder) ? Directory.GetDirectories(folder).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal).ToList() : new List<string>();
             var corners = bundles.Where(n => n != "metadata").ToList();
             var metadata = FilesOf(Path.Combine(folder, "metadata"));
-            metadata.Insert(0, new KeyValuePair<string, byte[]>("index.xml", new UTF8Encoding(false).GetBytes(BundleIndex(product, corners).ToString())));
+            metadata.Insert(0, new KeyValuePair<string, byte[]>("index.xml", new UTF8Encoding(false).GetBytes(BundleIndex(product, corners, folder).ToString())));
+            // The pictures that the index names: the colouring plates' thumbnails and the video's, under their corner's name.
+            metadata.AddRange(CornerPictures(folder).Select(p => new KeyValuePair<string, byte[]>(p, File.ReadAllBytes(Path.Combine(folder, p)))));
             var entries = new List<KeyValuePair<string, byte[]>> { new KeyValuePair<string, byte[]>("metadata", Zip(metadata)) };
             entries.AddRange(corners.Select(n => new KeyValuePair<string, byte[]>(n, Zip(FilesOf(Path.Combine(folder, n))))));
             if (Directory.Exists(folder))
@@ -337,7 +339,7 @@ namespace ContentServerStandIn
         }
 
         /// <summary>The bundle descriptor that Bundle.Load reads (meta and content, no namespace).</summary>
-        private XElement BundleIndex(XElement product, List<string> corners)
+        private XElement BundleIndex(XElement product, List<string> corners, string folder)
         {
             XElement Field(string name, string attribute) => new XElement(name, (string)product.Attribute(attribute));
             IEnumerable<XElement> List(string name, string attribute) =>
@@ -348,7 +350,32 @@ namespace ContentServerStandIn
                     Field("age", "age"), Field("publisher", "publisher"), Field("book-type", "book_type"),
                     new XElement("author-list", List("author", "author")), new XElement("illustrator-list", List("illustrator", "illustrator")),
                     new XElement("keyword-list", List("keyword", "keywords")), new XElement("language-list", List("language", "languages"))),
-                new XElement("content", new XElement("corner-list", corners.Select(c => new XElement("corner", new XAttribute("type", c), new XElement("source", c))))));
+                new XElement("content", new XElement("corner-list", corners.Select(c => new XElement("corner", new XAttribute("type", c), new XElement("source", c),
+                        c == "video" ? new XElement("thumbnail", VideoThumbnail(folder)) : null))),
+                    // What the catalogue reads without opening a corner, from the corners' own index files.
+                    new XElement("game-list", CornerIndex(folder, "game").Descendants("game").Select(g => new XElement("game", g.Attribute("type"), g.Attribute("difficulty")))),
+                    new XElement("colorplate-list", CornerIndex(folder, "draw").Descendants("colorplate")
+                        .Select(p => new XElement("colorplate", p.Attribute("id"), "draw/" + (string)p.Element("thumbnail"))))));
+        }
+
+        private static XElement CornerIndex(string folder, string corner)
+        {
+            var index = Path.Combine(folder, corner, "index.xml");
+            return File.Exists(index) ? XElement.Load(index) : new XElement("none");
+        }
+
+        /// <summary>The video's thumbnail is the picture shown over it before it plays (its overlay).</summary>
+        private static string VideoThumbnail(string folder)
+        {
+            var overlay = (string)CornerIndex(folder, "video").Element("video-overlay");
+            return overlay != null ? "video/" + overlay : null;
+        }
+
+        private static IEnumerable<string> CornerPictures(string folder)
+        {
+            var pictures = CornerIndex(folder, "draw").Descendants("colorplate").Select(p => "draw/" + (string)p.Element("thumbnail")).ToList();
+            if (VideoThumbnail(folder) != null) pictures.Add(VideoThumbnail(folder));
+            return pictures.Where(p => File.Exists(Path.Combine(folder, p)));
         }
 
         // ------------- licences (always refused) -------------

@@ -3,23 +3,35 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml;
+using System.Xml.Linq;
 using JalvaNor.Penguin.Managers;
-using JalvaNor.Penguin.Model.Bundle;
 using JalvaNor.Penguin.Scenes.Corners;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner.Scripts;
+using JalvaNor.Penguin.Scenes.Corners.GameCorner;
+using JalvaNor.Penguin.Scenes.Corners.GameMyGames;
+using JalvaNor.Penguin.Scenes.Corners.MovieCorner;
 using JalvaNor.Penguin.Scenes.Corners.NarrationCorner;
 using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
+using JalvaNor.Penguin.Scenes.Games;
+using JalvaNor.Penguin.Scenes.Games.Components;
+using JalvaNor.Penguin.Scenes.Games.View;
+using JalvaNor.Penguin.Scenes.General.BackFlip;
 using JalvaNor.Penguin.Scenes.General.Catalog;
+using JalvaNor.Penguin.Scenes.General.Landing;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts;
 using JalvaNor.Penguin.Scenes.General.Parental;
+using JalvaNor.Penguin.Scenes.General.Popup;
+using JalvaNor.Penguin.Scenes.Startup.NotificationsView;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
+using JalvaNor.Penguin.UI.Scripts.Components;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Utils;
 using PaintCraft.Controllers;
@@ -28,17 +40,25 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
+using UnityEngine.Video;
 using Xunit;
 using LocalisableTextMeshProUGUI = JalvaNor.Platypus.Localisation.LocalisableTextMeshProUGUI;
 
 namespace Program.Tests.App
 {
-    /// <summary>The corners' jobs, each run through the app's own components as a scene or prefab holds them.</summary>
-    public class CornerJobTests : AppTestBase
+    /// <summary>
+    /// The corners' jobs from the start: the demo user logs in, the product pingo-ijs-nl-be gets the try's own activation
+    /// (the content server refuses every licence), is opened from its catalog item and downloaded from the server, and each
+    /// corner is opened by the product page's own button and used by its controls. Then the rules of some corner parts,
+    /// run through the app's own components as a scene or prefab holds them.
+    /// </summary>
+    public class CornerJobTests : AppViewFixture
     {
+        private const string ProductKey = "pingo-ijs-nl-be";
+
         public CornerJobTests()
         {
-            NewStart();
+            EngineHost.FixedDeltaTime = 0.05f;
         }
 
         /// <summary>A new start of the app, with a fixed frame time.</summary>
@@ -55,44 +75,272 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void ATheatreRecordingIsSavedAndPlaysBackAfterANewStart()
+        public void TheReadCornerTurnsItsPagesForwardAndBackAndNarratesThemWithTheirSubtitles()
         {
-            var (stage, prop) = StageWithProp();
+            ReadCornerView read = OpenCorner<ReadCornerView>(DownloadedProductPage(), "btnRead");
+            BookView book = Field<BookView>(read, "bookViewComponent");
+            AudioSource narration = Field<BookViewAudio>(read, "audioComponent").Source;
+            TextMeshProUGUI subtitle = Field<TextMeshProUGUI>(Field<BookViewSubtitles>(read, "subtitleComponent"), "lblSubtitle");
+            Click(read.btnShowSettings);
+            Toggle(Field<UIPenguinToggleAnchor>(read, "anchorAutoNarrate").GetPrefabObject<PenguinToggle>());
+            Toggle(Field<UIPenguinToggleAnchor>(read, "anchorDisplaySubtitles").GetPrefabObject<PenguinToggle>());
+            Click(Field<Button>(read, "btnCloseSettings"));
+
+            RunUntil(() => narration.isPlaying && subtitle.text == "Pingo op het ijs");
+            Assert.Equal(0, book.BookPro.CurrentPaper);
+            Tap(Field<ClickZone>(read, "rightArrowClickZone"));
+            RunUntil(() => book.BookPro.CurrentPaper == 1);
+            RunUntil(() => narration.isPlaying && subtitle.text == "Hij glijdt en valt.");
+            RunUntil(() => subtitle.text == "Hij lacht en probeert opnieuw.");
+            Tap(Field<ClickZone>(read, "leftArrowClickZone"));
+            RunUntil(() => book.BookPro.CurrentPaper == 0);
+            RunUntil(() => narration.isPlaying && subtitle.text == "Pingo op het ijs");
+        }
+
+        [Fact]
+        public void TheNarrationCornerReadsAloudInNarrateModeATappedWordWithHelpAndNothingInDoItYourselfMode()
+        {
+            NarrationCornerView narration = OpenCorner<NarrationCornerView>(DownloadedProductPage(), "btnNarration");
+            BookViewAudio audio = Field<BookViewAudio>(narration, "audioComponent");
+            AudioSource voice = audio.Source;
+
+            Click(Field<Button>(narration, "narrateButton"));
+            Click(audio.ButtonPausePlay);
+            if (BookViewSettings.IsPaused) Click(audio.ButtonPausePlay); // the button toggles the app-wide pause, which starts off unpaused
+            RunUntil(() => voice.isPlaying && voice.clip.name == "normal");
+            Assert.Equal(NarrationCornerView.ReadMode.Narrate, narration.CurrentReadMode);
+
+            Click(Field<Button>(narration, "btnReturnToSetupView"));
+            RunUntil(() => !voice.isPlaying);
+            Click(Field<Button>(narration, "diyWithHelpButton"));
+            Wait(0.1f);
+            Assert.False(voice.isPlaying);
+            var word = UnityEngine.Object.FindObjectsOfType<ClickableWord>().First(w => w.ClickZone.raycastTarget && w.ClickZone.Interactable);
+            ((IPointerClickHandler)word).OnPointerClick(new PointerEventData(EventSystem.current));
+            RunUntil(() => voice.isPlaying && voice.clip.name == "slow");
+
+            Click(Field<Button>(narration, "btnReturnToSetupView"));
+            RunUntil(() => !voice.isPlaying);
+            Click(Field<Button>(narration, "diyButton"));
+            Assert.Equal(NarrationCornerView.ReadMode.DIY, narration.CurrentReadMode);
+            ((IPointerClickHandler)word).OnPointerClick(new PointerEventData(EventSystem.current));
+            Wait(0.1f);
+            Assert.False(voice.isPlaying);
+        }
+
+        [Fact]
+        public void TheDrawCornerPaintsALineInThePickedColourSavesItAndShowsItAgainAfterANewStart()
+        {
+            DrawCornerView draw = OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
+            var input = Find<PenguinPhysicsTargetInputController>();
+            BrushColorToggle colour = Field<RectTransform>(draw, "colorToggleContainer").GetComponentsInChildren<BrushColorToggle>().Last();
+            Toggle(colour.Toggle);
+            Color picked = Field<BrushColors>(colour, "currentColors").PaintColor;
+            Assert.Equal(picked, input.GetComponent<LineConfig>().color.Color);
+
+            var canvas = input.GetComponent<CanvasController>();
+            Color32[] page = canvas.ExportResultImage().GetPixels32();
+            DrawLine(input);
+            var plate = (PenguinPageConfig)canvas.PageConfig;
+            RunUntil(() => plate.UserTexturePath.Exists && plate.IconSavePath.Exists);
+            Color32[] drawing = canvas.ExportResultImage().GetPixels32();
+            Assert.NotEqual(page[4 * 8 + 4], drawing[4 * 8 + 4]);
+
+            OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
+            Assert.Equal(drawing, Find<CanvasController>().ExportResultImage().GetPixels32());
+        }
+
+        /// <summary>A stroke across the middle of the page, as the event system hands it to the canvas's input.</summary>
+        private static void DrawLine(PenguinPhysicsTargetInputController input)
+        {
+            // The stand-in casts no rays: the event system's hit comes through the raycaster of the camera that shows the
+            // canvas, which the placeholder prefab does not hold (no code asks for it), so the test puts one there.
+            var raycaster = input.gameObject.AddComponent<PhysicsRaycaster>();
+            var pointer = new PointerEventData(EventSystem.current) { pointerId = 0, pointerEnter = input.transform.Find("collider").gameObject };
+            foreach (int x in new[] { -3, -1, 1, 3 })
+            {
+                pointer.pointerCurrentRaycast = new RaycastResult { module = raycaster, worldPosition = input.transform.position + new Vector3(x, 0, 0) };
+                if (x == -3) input.OnBeginDrag(pointer);
+                else if (x == 3) input.OnEndDrag(pointer);
+                else input.OnDrag(pointer);
+            }
+        }
+
+        [Fact]
+        public void TheGameCornerLoadsEachGameOfBothDifficultiesAGameIsPlayedARoundAndMyGamesListsThemAll()
+        {
+            GameCornerView corner = OpenCorner<GameCornerView>(DownloadedProductPage(), "btnGame");
+            Click(Field<PenguinButton>(GameButtons(corner).Single(b => b.name == "game button match-image-sound"), "penguinButton"));
+            PlayARound(Opened<GameView>(g => g.IsInitialized)).OnBackPressed();
+            corner = Opened<GameCornerView>(c => c.IsInitialized);
+            var loaded = new List<string>();
+            foreach (bool hard in new[] { false, true })
+            {
+                if (hard) Toggle(Field<Toggle>(corner, "difficultyToggle"));
+                RunUntil(() => GameButtons(corner).Count == 8 && !loaded.Contains(GameButtons(corner)[0].name.Replace("game button ", "")));
+                for (int i = 0; i < 8; i++)
+                {
+                    PenguinImageButton button = GameButtons(corner)[i];
+                    string type = button.name.Replace("game button ", "");
+                    loaded.Add(type);
+                    Click(Field<PenguinButton>(button, "penguinButton"));
+                    GameView game = Opened<GameView>(g => g.IsInitialized);
+                    Assert.Equal("games/" + type + ".xml", game.ViewData.GetMeta<string>(GameView.ARG_XML_PATH_KEY));
+                    Assert.NotNull(Field<object>(game, "currentGame"));
+                    game.OnBackPressed();
+                    corner = Opened<GameCornerView>(c => c.IsInitialized);
+                }
+            }
+            Assert.Equal(16, loaded.Distinct().Count());
+
+            // My games is where a game started from the difficulty choice returns to; the view controller opens it as then.
+            ViewController.Instance.OpenView<MyGamesView>();
+            MyGamesView myGames = Opened<MyGamesView>(v => v.IsInitialized);
+            Assert.Equal(16, Field<GridLayoutGroup>(myGames, "grid").transform.childCount);
+        }
+
+        private static List<PenguinImageButton> GameButtons(GameCornerView corner) =>
+            Field<GameObject>(corner, "gameTypeContainer").GetComponentsInChildren<PenguinImageButton>().ToList();
+
+        /// <summary>The picture that starts with the sound heard is tapped, as the event system sends a tap to the piece under the pointer.</summary>
+        private static GameView PlayARound(GameView game)
+        {
+            var played = (BaseGame)Field<object>(game, "currentGame");
+            RunUntil(() => Field<UiItem>(game, "hintButton").Visible); // the pictures have popped in
+            GameObject answer = GameObject.Find("answer_p");
+            var tap = new PointerEventData(EventSystem.current) { pointerCurrentRaycast = new RaycastResult { worldPosition = answer.transform.position } };
+            ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerClickHandler);
+            RunUntil(() => played.CurrentRound == 1);
+            return game;
+        }
+
+        [Fact]
+        public void TheMovieCornerPlaysInItsLanguageAndShowsTheSubtitlesOnceTurnedOn()
+        {
+            MovieCornerView movie = OpenCorner<MovieCornerView>(DownloadedProductPage(), "btnWatch");
+            VideoPlayer player = Field<VideoPlayer>(movie, "videoPlayer");
+            TextMeshProUGUI subtitle = Field<TextMeshProUGUI>(movie, "lblSubtitle");
+            Click(Field<Button>(movie, "btnShowSettings"));
+            Assert.False(player.isPlaying);
+            PenguinToggle language = Assert.Single(Field<RectTransform>(movie, "languageTogglesContainer").GetComponentsInChildren<PenguinToggle>());
+            Assert.Equal(("NL", true), (language.Label.text, language.isOn));
+            Assert.True(Assert.Single(Field<RectTransform>(movie, "subtitleLanguageTogglesContainer").GetComponentsInChildren<PenguinToggle>()).isOn);
+            Toggle(Field<UIPenguinToggleAnchor>(movie, "anchorDisplaySubtitles").GetPrefabObject<PenguinToggle>());
+            Click(Field<Button>(movie, "btnCloseSettings"));
+
+            RunUntil(() => player.isPlaying && subtitle.text == "Pingo staat op het ijs.");
+            Assert.True(Field<RectTransform>(movie, "subtitleContainer").gameObject.activeSelf);
+            RunUntil(() => subtitle.text == "Hij leert schaatsen.");
+            RunUntil(() => !player.isPlaying);
+        }
+
+        [Fact]
+        public void TheTheatreRecordsAShowPlaysItBackListsItAndDeletesIt()
+        {
+            TheatreCornerView corner = OpenCorner<TheatreCornerView>(DownloadedProductPage(), "btnTheater");
+            Click(corner, "btnCreate");
+            TheatreRecordingView recording = Opened<TheatreRecordingView>(v => v.IsInitialized);
+            TheatreStage stage = Find<TheatreStage>();
+            RunUntil(() => Field<TheatreObjectSelector>(recording, "draggableCharacterContainer").isActiveAndEnabled);
+            Toggle(Field<RectTransform>(recording, "theatreBackgroundToggleContainer").GetComponentsInChildren<Toggle>().First(t => !t.isOn));
+            var character = Field<TheatreObjectSelector>(recording, "draggableCharacterContainer").GetComponentsInChildren<DraggableObjectUIItem>().First();
+            ((IPointerClickHandler)character).OnPointerClick(new PointerEventData(EventSystem.current));
+            Transform prop = Assert.Single(stage.Recordables.Cast<Transform>());
             TheatreSaveFile saved = null;
             stage.Recorder.OnRecordingSaved += file => saved = file;
+            PenguinButton record = Field<PenguinButton>(Field<TheatreRecordButton>(recording, "theatreRecordButton"), "button");
 
-            stage.Recorder.StartRecord();
+            Click(record);
             RunUntil(() => stage.Recorder.RecordingState == TheatreRecorder.State.Recording);
             for (int frame = 0; frame <= 20; frame++)
             {
-                prop.transform.position = new Vector3(frame * 0.1f, 1f, 0f);
+                prop.position = new Vector3(frame * 0.1f, 1f, 0f);
                 EngineHost.Step();
             }
-            stage.Recorder.StopRecord();
+            Click(record);
             RunUntil(() => saved != null);
+            Assert.Contains("backgrounds/igloo.png", saved.JsonData);
 
-            Assert.Equal(TheatreRecorder.State.Finished, stage.Recorder.RecordingState);
-            NewStart();
-            TheatreSaveFile listed = Assert.Single(TheatreSaveFiles.GetTheatreSaveFiles());
-            Assert.Equal(saved.SaveId, listed.SaveId);
-            Assert.False(listed.Temp);
-            Assert.True(File.Exists(Path.Combine(TheatreSaveFiles.TheatreDirectory, listed.ThumbnailPath)));
+            Click(Field<Button>(recording, "playRecordingButton"));
+            TheatrePlayerView player = Opened<TheatrePlayerView>(v => v.IsInitialized);
+            Transform played = Field<TheatreStage>(player, "theatreStage").Playables.Find(prop.name);
+            RunUntil(() => played.localPosition.x > 1.5f);
+            player.OnBackPressed();
 
-            TheatreStage player = LoadedPlayer(listed);
-            bool ended = false;
-            player.Player.OnLoopPointReached += () => ended = true;
-            player.Player.PrepareRecord();
-            player.Player.PlayRecord();
+            corner = Opened<TheatreCornerView>(v => v.IsInitialized);
+            MoviePreviewUIItem listed = Assert.Single(corner.GetComponentsInChildren<MoviePreviewUIItem>());
+            Assert.Equal(saved.SaveId, listed.File.SaveId);
+            Click(Field<Button>(listed, "deleteButton"));
+            RunUntil(() => Find<PopupView>() != null && Find<PopupView>().IsInitialized);
+            Click(Find<PopupView>(), "buttonAnchorRight");
+            RunUntil(() => corner.GetComponentsInChildren<MoviePreviewUIItem>().Length == 0);
+            Assert.Empty(TheatreSaveFiles.GetTheatreSaveFiles());
+        }
 
-            Transform ball = player.Playables.Find("ball");
-            Assert.NotNull(ball);
-            EngineHost.RunFrames(10);
-            Assert.InRange(ball.localPosition.x, 0.95f, 1.05f);
-            Assert.Equal(1f, ball.localPosition.y, 3);
-            Assert.NotNull(player.GetComponent<AudioSource>().clip);
-            RunUntil(() => ended);
-            Assert.InRange(ball.localPosition.x, 1.95f, 2.05f);
-            Assert.Empty(EngineHost.Exceptions);
+        /// <summary>
+        /// From the start: logged in, the product has the try's own activation, its catalog item is tapped, and on its
+        /// product page the download is tapped (or, once downloaded, the page shows its corners at once).
+        /// </summary>
+        private BackFlipView DownloadedProductPage()
+        {
+            EngineHost.FixedDeltaTime = 0; // the start and the server's answers run in real time
+            StartApp();
+            View start = Opened<View>(v => v is LandingView || v is CatalogView || v is NotificationsView && v.IsInitialized);
+            if (start is NotificationsView) // a new start of the logged-in user shows the messages first
+            {
+                EngineHost.RunFrames(2);
+                Click(Find<LastCard>(), "anchorBtnPrimary");
+            }
+            else if (!(start is CatalogView)) LogInAsDemoUser();
+            CatalogView catalog = Opened<CatalogView>(v => v.IsInitialized);
+            CatalogItemControl item = null;
+            RunUntil(() => (item = catalog.GetComponentsInChildren<CatalogItemControl>().FirstOrDefault(c => Shown(c)?.ProductKey == ProductKey && c.UiItem.Visible)) != null);
+            SetTheTrysActivation(Shown(item));
+            Click(Field<Button>(item, "coverButton"));
+            BackFlipView page = Opened<BackFlipView>();
+            if (Shown(item).Bundle == null) Click(page, "btnDownloadAnchor");
+            RunUntil(() => Shown(item).Bundle != null && Field<UiItemBase>(page, "cornerPanel").gameObject.activeInHierarchy, 30);
+            EngineHost.FixedDeltaTime = 0.05f;
+            return page;
+        }
+
+        private static WapitiCatalogItem Shown(CatalogItemControl control) => Field<object>(control, "currentCatalogItem") as WapitiCatalogItem;
+
+        /// <summary>
+        /// The try's own activation of the shown product: the user's activation list as the server's list_activations
+        /// answer would hold it (a current demo licence for the catalog's product), loaded as the manager loads that answer,
+        /// and the item's activation reloaded as the product page reloads it after a borrow.
+        /// </summary>
+        private static void SetTheTrysActivation(WapitiCatalogItem item)
+        {
+            XNamespace ns = "urn:jalvanor:content-server";
+            XElement product = XDocument.Parse(StorageManager.Instance.LoadCatalogCache()).Descendants(ns + "product").First(p => (string)p.Element(ns + "key") == item.ProductKey);
+            var answer = new XElement(ns + "list-activations-result",
+                new XElement(ns + "activation-list", new XElement(ns + "activation", new XAttribute("id", "activation-try"),
+                    new XElement(ns + "current", "true"), new XElement(ns + "timestamp", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")),
+                    new XElement(ns + "license-ref", new XAttribute("ref", "license-try")), new XElement(ns + "product-ref", new XAttribute("ref", (string)product.Attribute("id"))),
+                    new XElement(ns + "user-ref", new XAttribute("ref", "user-try")))),
+                new XElement(ns + "license-list", new XElement(ns + "license", new XAttribute("id", "license-try"), new XElement(ns + "key", "try"), new XElement(ns + "revision", "1"),
+                    new XElement(ns + "meta", new XElement(ns + "meta-property", new XAttribute("name", "license_type"), "demo")))),
+                new XElement(ns + "product-list", product),
+                new XElement(ns + "user-list", new XElement(ns + "user", new XAttribute("id", "user-try"), new XElement(ns + "key", UserManager.Instance.CurrentUser.Key))));
+            typeof(ActivationsManager).GetMethod("LoadActivationsUserXml", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ActivationsManager.Instance, new object[] { answer.ToString() });
+            item.Activation = ActivationsManager.Instance.GetMostValuedActivationByProductKey(item.ProductKey);
+        }
+
+        /// <summary>Taps the product page's corner button; the corner once it has loaded.</summary>
+        private static T OpenCorner<T>(BackFlipView page, string button) where T : View
+        {
+            Click(Field<Button>(page, button));
+            return Opened<T>(v => v.IsInitialized);
+        }
+
+        private static void Tap(ClickZone zone)
+        {
+            Assert.True(zone.isActiveAndEnabled, zone.name + " can be tapped");
+            zone.OnPointerClick(new PointerEventData(EventSystem.current));
         }
 
         [Fact]
@@ -155,39 +403,6 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheReadCornerNarratesAPageWithItsSubtitleThenTurnsToTheNextAndShowsItsSubtitle()
-        {
-            BookViewSettings.Read.AutoNarrate = true;
-            BookViewSettings.Read.AutoPageFlip = true;
-            BookViewSettings.Read.DisplaySubtitles = true;
-            AssetBundle bundle = ServedCorner("read");
-            var index = new XmlDocument();
-            index.LoadXml(bundle.LoadAsset<TextAsset>("index.xml").text);
-            BookViewSettings.Read.CurrentLanguage = Language.ParseFromXmlNode(index.SelectSingleNode("//language"));
-            var (book, audio, subtitles, label) = BookViewWithNarration();
-            var pages = Enumerable.Range(0, 6).Select(_ => book.CreateEmptyPage().GetComponent<BookPage>()).ToList();
-            book.Initialize(new ViewData());
-            audio.Initialize();
-            subtitles.Initialize();
-
-            bool loaded = false;
-            book.StartCoroutine(Then(LoadBook(book, audio, subtitles, bundle, pages, index), () => loaded = true));
-            RunUntil(() => loaded);
-            RunUntil(() => label.gameObject.activeInHierarchy);
-
-            Assert.Equal("Pingo in the snow", label.text);
-            Assert.True(audio.Source.isPlaying);
-            Assert.Equal(0, book.BookPro.CurrentPaper);
-            RunUntil(() => book.CurrentPage == 3);
-            Assert.False(label.gameObject.activeInHierarchy);
-            RunUntil(() => label.gameObject.activeInHierarchy);
-            Assert.Equal("Pingo rolls a ball.", label.text);
-            Assert.Equal(1, book.BookPro.CurrentPaper);
-            Assert.True(pages[1].gameObject.activeSelf && pages[2].gameObject.activeSelf && !pages[0].gameObject.activeSelf);
-            Assert.Empty(EngineHost.Exceptions);
-        }
-
-        [Fact]
         public void APageWordsArePlacedFromTheCentreOfTheirReferenceSizeWithTheirNarrationFlags()
         {
             var page = new XmlDocument();
@@ -210,39 +425,6 @@ namespace Program.Tests.App
             Assert.False(fallback.Narrate);
             Assert.Equal(new Vector2(1000, 500), fallback.Size);
             Assert.Equal(Vector2.zero, fallback.WordDatas[0].RelativePosition);
-        }
-
-        [Fact]
-        public void ADrawnLineIsSavedWithTheColorplateAndComesBackAfterANewStart()
-        {
-            var (canvas, input, raycaster) = PaintCraftPrefab();
-            canvas.SetActivePageConfig(Colorplate());
-            var line = raycaster.GetComponent<LineConfig>();
-            line.color.Color = Color.red;
-            line.brush = ScriptableObject.CreateInstance<Brush>();
-            line.brush.Size = 4;
-
-            var pointer = new PointerEventData(null) { pointerId = 0, pointerEnter = canvas.transform.Find("collider").gameObject };
-            foreach (int x in new[] { 4, 10, 16, 22, 28 })
-            {
-                pointer.pointerCurrentRaycast = new RaycastResult { module = raycaster, worldPosition = canvas.transform.position + new Vector3(x - 16, 0, 0) };
-                if (x == 4) input.OnBeginDrag(pointer);
-                else if (x == 28) input.OnEndDrag(pointer);
-                else input.OnDrag(pointer);
-            }
-            EngineHost.RunFrames(2);
-
-            var config = Colorplate();
-            Assert.True(config.UserTexturePath.Exists);
-            Assert.True(config.IconSavePath.Exists);
-            NewStart();
-            (canvas, _, _) = PaintCraftPrefab();
-            canvas.SetActivePageConfig(Colorplate());
-            Color32[] drawing = canvas.ExportResultImage().GetPixels32();
-            Assert.Equal((Color32)Color.red, drawing[16 * 32 + 16]);
-            Assert.Equal((Color32)Color.red, drawing[16 * 32 + 5]);
-            Assert.Equal((Color32)Color.white, drawing[24 * 32 + 16]);
-            Assert.Empty(EngineHost.Exceptions);
         }
 
         [Fact]
@@ -425,65 +607,6 @@ namespace Program.Tests.App
             var anchor = anchorObject.AddComponent<UIPenguinTextButtonAnchor>();
             Wire(anchor, ("prefab", button.GetComponent<RectTransform>()), ("key", "parental.button." + name));
             return anchor;
-        }
-
-        /// <summary>One colouring plate as the draw corner makes it from the bundle: a see-through outline and one region, 32 pixels square.</summary>
-        private static PenguinPageConfig Colorplate()
-        {
-            var config = ScriptableObject.CreateInstance<PenguinPageConfig>();
-            config.UniqueId = "plate-1";
-            config.UpdateKey = "pingo-ijs-nl";
-            var outline = new Texture2D(32, 32);
-            outline.SetPixels32(Enumerable.Repeat(new Color32(0, 0, 0, 0), 32 * 32).ToArray());
-            config.OutlineTexture = outline;
-            config.RegionTexture = new Texture2D(32, 32);
-            config.Size = new Vector2Int(32, 32);
-            return config;
-        }
-
-        /// <summary>The PaintCraft prefab the draw corner instantiates: the canvas with its input controller, and the camera whose raycaster carries the line settings.</summary>
-        private static (CanvasController, PenguinPhysicsTargetInputController, PhysicsRaycaster) PaintCraftPrefab()
-        {
-            var root = new GameObject("PaintCraft");
-            root.transform.position = Vector3.left * 2048;
-            var canvas = Child(root, "canvas").gameObject;
-            var input = canvas.AddComponent<PenguinPhysicsTargetInputController>();
-            var camera = Child(root, "camera").gameObject;
-            camera.AddComponent<ScreenCameraController>();
-            camera.AddComponent<LineConfig>();
-            return (canvas.GetComponent<CanvasController>(), input, camera.AddComponent<PhysicsRaycaster>());
-        }
-
-        /// <summary>The read corner's load order: narration audio, pages, then subtitles.</summary>
-        private static IEnumerator LoadBook(BookView book, BookViewAudio audio, BookViewSubtitles subtitles, AssetBundle bundle, List<BookPage> pages, XmlDocument index)
-        {
-            yield return audio.Load(bundle, index);
-            yield return book.SetPages(pages, 0, 0, 2);
-            yield return subtitles.Load(bundle, index);
-        }
-
-        /// <summary>The read corner's book view: BookView, BookPro, narration audio and subtitles on one object, pages made from the page prefab.</summary>
-        private static (BookView, BookViewAudio, BookViewSubtitles, TextMeshProUGUI) BookViewWithNarration()
-        {
-            var root = new GameObject("BookView", typeof(RectTransform));
-            root.SetActive(false);
-            var container = Child(root, "container").gameObject.AddComponent<RectTransform>();
-            var bookPro = Child(root, "book").gameObject.AddComponent<BookPro>();
-            var pagePrefab = EngineHost.CreatePrefab("page", typeof(RectTransform), typeof(Image), typeof(BookPage)).GetComponent<BookPage>();
-            Wire(pagePrefab, ("img", pagePrefab.GetComponent<Image>()));
-            var book = root.AddComponent<BookView>();
-            Wire(book, ("bookContainer", container), ("bookPro", bookPro), ("bookPagePrefab", pagePrefab), ("graphicRaycaster", root.AddComponent<GraphicRaycaster>()));
-            var audio = root.AddComponent<BookViewAudio>();
-            var playButton = Child(root, "play").gameObject;
-            Wire(playButton.AddComponent<UiItem>(), ("target", playButton.GetComponent<RectTransform>()));
-            Wire(audio, ("bookViewComponent", book), ("btnPausePlay", playButton.AddComponent<Button>()), ("icoPausePlay", Child(root, "icon").gameObject.AddComponent<Image>()),
-                ("audioSource", root.AddComponent<AudioSource>()));
-            var subtitles = root.AddComponent<BookViewSubtitles>();
-            var subtitleContainer = Child(root, "subtitle").gameObject.AddComponent<RectTransform>();
-            var label = Child(subtitleContainer.gameObject, "label").gameObject.AddComponent<TextMeshProUGUI>();
-            Wire(subtitles, ("bookViewComponent", book), ("audioComponent", audio), ("subtitleContainer", subtitleContainer), ("lblSubtitle", label));
-            root.SetActive(true);
-            return (book, audio, subtitles, label);
         }
 
         /// <summary>The theatre stage prefab: recorder and player share the stage's Animation and its "objects", "audio" and "weather effects" children.</summary>
