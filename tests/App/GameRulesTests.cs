@@ -8,6 +8,7 @@ using System.Xml;
 using JalvaNor.Penguin.Scenes.Games;
 using JalvaNor.Penguin.Scenes.Games.Components;
 using JalvaNor.Penguin.Scenes.Games.Helpers;
+using JalvaNor.Penguin.Scenes.Games.MemoryRacer;
 using JalvaNor.Penguin.Scenes.Games.SpotDifferences;
 using JalvaNor.Penguin.Scenes.Games.View;
 using JalvaNor.Penguin.Source.Assets;
@@ -390,6 +391,21 @@ namespace Program.Tests.App
             Assert.Empty(EngineHost.Exceptions);
         }
 
+        [Fact]
+        public void RacingPastTheTrackAndTappingThePictureSeenOnItCompletesTheRound()
+        {
+            MemoryRacerGame game = PlayServed((v, s, b, x) => new MemoryRacerGame(v, s, b, x), "memory-racer");
+            GameObject seen = GameObject.Find("button True");
+
+            Tap(GameObject.Find("button False"));
+            RunFor(1);
+            Assert.Equal(0, game.CurrentRound);
+            Tap(seen);
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(failures);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
         private MatchShadowsGame PlayMatchShadows() => Play((v, s, b, x) => new MatchShadowsGame(v, s, b, x),
             "<game type='match-shadows' difficulty='1' version='1.0'><settings rounds='2' images='2' shadows='3'/>" +
             "<assignment-list><assignment><image-list><image>a.png</image><image>b.png</image><image>c.png</image></image-list></assignment></assignment-list></game>",
@@ -461,6 +477,7 @@ namespace Program.Tests.App
             assets.DigitColors = assets.LetterColors = new[] { Color.red, Color.green, Color.blue, Color.yellow }.Select(c => new ColorReference { ConstantValue = c }).ToList();
             assets.SpotDifferencesProgressPrefab = ProgressPrefab();
             assets.PuzzleAssets = new PuzzleGame.PuzzleAssets { PuzzlePrefab4 = PuzzlePrefab(), PuzzleMaterial = new Material(Shader.Find("Standard")) };
+            assets.AssetCollections = new List<GameExtraAssetCollection> { RacerAssets() };
 
             GameObject root = new GameObject("GameView", typeof(RectTransform));
             root.SetActive(false);
@@ -500,6 +517,46 @@ namespace Program.Tests.App
             Wire(progress, ("emptyPrefab", EngineHost.CreatePrefab("slot", typeof(RectTransform))));
             Wire(progress, ("checkPrefab", EngineHost.CreatePrefab("check", typeof(RectTransform))));
             return progress;
+        }
+
+        /// <summary>
+        /// The memory racer's prefabs and background: a racer with its body and renderer, a track of clouds and picture
+        /// balloons, a progress bar with three hit points, and a background whose rows are clouds.
+        /// </summary>
+        private static MemoryRacerExtraAssets RacerAssets()
+        {
+            GameObject Prefab(string name, params Type[] components) => EngineHost.CreatePrefab(name, components);
+            T Renderer<T>(GameObject parent, string name) where T : Component
+            {
+                GameObject child = Prefab(name, typeof(T));
+                child.transform.SetParent(parent.transform);
+                return child.GetComponent<T>();
+            }
+            GameObject cloud = Prefab("cloud", typeof(SpriteRenderer));
+            cloud.GetComponent<SpriteRenderer>().sprite = Blank("cloud");
+            Balloon balloon = Prefab("balloon", typeof(CircleCollider2D), typeof(Balloon)).GetComponent<Balloon>();
+            SpriteRenderer circle = Renderer<SpriteRenderer>(balloon.gameObject, "circle");
+            circle.sprite = Blank("circle");
+            Wire(balloon, ("circleRenderer", circle), ("imageRenderer", Renderer<SpriteRenderer>(balloon.gameObject, "image")));
+            Track track = Prefab("track", typeof(Track)).GetComponent<Track>();
+            track.PossibleHeights = new float[0];
+            Wire(track, ("cloudPrefab", cloud), ("imagePrefab", balloon));
+            Racer racer = Prefab("racer", typeof(Rigidbody2D), typeof(Animator), typeof(SpriteRenderer), typeof(Racer)).GetComponent<Racer>();
+            Wire(racer, ("body", racer.GetComponent<Rigidbody2D>()), ("anim", racer.GetComponent<Animator>()), ("zeppelinRenderer", racer.GetComponent<SpriteRenderer>()),
+                ("crashParticles", Renderer<ParticleSystem>(racer.gameObject, "crash")));
+            MemoryRacerProgressBar progress = Prefab("race progress", typeof(RectTransform), typeof(UiItem), typeof(MemoryRacerProgressBar)).GetComponent<MemoryRacerProgressBar>();
+            Wire(progress.GetComponent<UiItem>(), ("target", progress.GetComponent<RectTransform>()));
+            Wire(progress, ("uiItem", progress.GetComponent<UiItem>()), ("progressBar", Renderer<RectTransform>(progress.gameObject, "bar")),
+                ("hitPoints", Enumerable.Range(0, 3).Select(i => Renderer<Image>(progress.gameObject, "hit point " + i)).ToList()));
+            Background background = Prefab("race background", typeof(Background)).GetComponent<Background>();
+            Wire(background, ("clouds", new List<GameObject> { cloud }));
+            var rows = (MemoryRacerBackground)EngineHost.CreateAsset(typeof(MemoryRacerBackground), asset => Wire(asset,
+                ("backgroundAudio", ""), ("closeItems", new List<GameObject> { cloud }), ("midItems", new List<GameObject> { cloud }), ("farItems", new List<GameObject> { cloud }),
+                ("closeConfig", new MemoryRacerBackground.RowConfig()), ("midConfig", new MemoryRacerBackground.RowConfig()), ("farConfig", new MemoryRacerBackground.RowConfig())));
+            MemoryRacerExtraAssets assets = ScriptableObject.CreateInstance<MemoryRacerExtraAssets>();
+            assets.Background = background;
+            Wire(assets, ("racer", racer), ("track", track), ("progressBar", progress), ("backgrounds", new List<MemoryRacerBackground> { rows }));
+            return assets;
         }
 
         /// <summary>A 2 by 2 puzzle: square pieces, each a collider with its mesh as a child, in a grouped zone.</summary>
