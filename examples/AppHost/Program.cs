@@ -164,7 +164,7 @@ namespace AppHost
         /// <summary>
         /// Stands in for the prefab's authored content: every serialized reference left empty gets a placeholder
         /// holding what the code takes from it (see Placeholder), every asset a blank placeholder, and lists, arrays,
-        /// strings and plain serializable values their serialized form with one blank item in a list.
+        /// strings and plain serializable values their serialized form with blank items in a list (an asset's empty list too).
         /// </summary>
         private static void Fill(object owner, int depth, List<Type> anchorAsked = null)
         {
