@@ -144,6 +144,20 @@ namespace AppHost
             // the items below it). The theatre views hide these items themselves and only the group's animation shows them.
             foreach (var (group, items) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
                 foreach (string item in items) Field<Component>(view, item).transform.SetParent(Field<Component>(view, group).transform, false);
+            // Explicit too: a theatre stage's recorder and player animate its shows by clip paths ("objects/...", "audio/...",
+            // "weather effects/...") from one Animation, so the stage holds that Animation and children of those names.
+            foreach (TheatreStage stage in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(view)).OfType<TheatreStage>())
+            {
+                Animation shared = stage.GetComponent<Animation>() ?? stage.gameObject.AddComponent<Animation>();
+                Assign(stage.Recorder, "anim", shared);
+                Assign(stage.Player, "anim", shared);
+                foreach (var (child, fields) in new[] { ("objects", new[] { "recordables", "playables" }), ("audio", new[] { "recordablesAudio", "playablesAudio" }), ("weather effects", new[] { "weatherEffects" }) })
+                {
+                    Transform holder = Field<Transform>(stage, fields[0]);
+                    holder.name = child;
+                    foreach (string field in fields) Assign(stage, field, holder);
+                }
+            }
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;
@@ -152,7 +166,7 @@ namespace AppHost
         /// <summary>
         /// Stands in for the prefab's authored content: every serialized reference left empty gets a placeholder
         /// holding what the code takes from it (see Placeholder), every asset a blank placeholder, and lists, arrays,
-        /// strings and plain serializable values their serialized form with one blank item in a list.
+        /// strings and plain serializable values their serialized form with blank items in a list (an asset's empty list too).
         /// </summary>
         private static void Fill(object owner, int depth, List<Type> anchorAsked = null)
         {
@@ -172,7 +186,7 @@ namespace AppHost
                         List<Component> companion = field.Name.StartsWith("prefab") || field.Name.EndsWith("Prefab") || typeof(Graphic).IsAssignableFrom(field.FieldType)
                             ? new List<Component>() : Companions.Where(c => c.GetType() == field.FieldType).ToList();
                         // A component that its object already holds is the one referred to (a text button's own button).
-                        Component own = owner is Component self && Carriable(field.FieldType) && !typeof(Graphic).IsAssignableFrom(field.FieldType) ? self.GetComponent(field.FieldType) : null;
+                        Component own = owner is Component self && Carriable(field.FieldType) && field.FieldType.Assembly != typeof(Button).Assembly && field.FieldType.Assembly != typeof(GameObject).Assembly ? self.GetComponent(field.FieldType) : null;
                         object value = holding ?? (companion.Count == 1 && (own == null || own == owner) ? companion[0] : Placeholder(field.FieldType, owner as Component, field.Name, asked, depth, own != owner ? own : null));
                         if (value != null) field.SetValue(owner, value);
                     }
@@ -226,7 +240,7 @@ namespace AppHost
                     colour.SetValue(value, Color.HSVToRGB(++colours * 0.618f % 1f, 1f, 1f));
                 return value;
             }
-            if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(4, 4), new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            if (type == typeof(Sprite)) return Sprite.Create(new Texture2D(100, 100), new Rect(0, 0, 100, 100), new Vector2(0.5f, 0.5f));
             if (type == typeof(Texture2D) || type == typeof(Texture)) return new Texture2D(4, 4);
             if (type == typeof(Material)) return new Material(Shader.Find("Standard"));
             if (typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
@@ -251,7 +265,7 @@ namespace AppHost
                 // It also carries what its own code asks of itself, and what it requires, which the engine added: those are
                 // the ones that fields of their type in this prefab refer to.
                 List<Type> required = Required(carried);
-                Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && !Companions.Contains(c)));
+                Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && c.GetType().Assembly == App && !Companions.Contains(c)));
                 // An abstract kind that a carried component already is, is that component (a shelf's size control and the shelf).
                 IEnumerable<Type> ownAsks = typeof(UIAnchor).IsAssignableFrom(carried) ? required
                     : CodeAsks.Of(carried).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner)).Concat(required);
