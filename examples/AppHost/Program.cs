@@ -183,7 +183,7 @@ namespace AppHost
                         // A field of an app component's own type refers to the one whose content this is (the nearest that holds it).
                         Component holding = field.FieldType.Assembly == App && !field.FieldType.IsAbstract && Named(field.FieldType, field.Name, owner as Component) == null
                             ? Filling.LastOrDefault(c => c != owner && field.FieldType.IsInstanceOfType(c)) : null;
-                        List<Component> companion = field.Name.StartsWith("prefab") || field.Name.EndsWith("Prefab") || typeof(Graphic).IsAssignableFrom(field.FieldType)
+                        List<Component> companion = IsPrefab(field.Name) || typeof(Graphic).IsAssignableFrom(field.FieldType)
                             ? new List<Component>() : Companions.Where(c => c.GetType() == field.FieldType).ToList();
                         // A component that its object already holds is the one referred to (a text button's own button).
                         Component own = owner is Component self && Carriable(field.FieldType) && field.FieldType.Assembly != typeof(Button).Assembly && field.FieldType.Assembly != typeof(GameObject).Assembly ? self.GetComponent(field.FieldType) : null;
@@ -251,7 +251,7 @@ namespace AppHost
             Type named = Named(type, name, owner);
             Type concrete = own?.GetType() ?? named ?? (type == typeof(GameObject) || type == typeof(Transform) || type == typeof(RectTransform) ? null : Concrete(type, asked, owner));
             if (concrete == null && type != typeof(GameObject) && !typeof(Transform).IsAssignableFrom(type)) return null;
-            bool prefab = name.StartsWith("prefab") || name.EndsWith("Prefab") || owner == null || named != null;
+            bool prefab = IsPrefab(name) || owner == null || named != null;
             GameObject holder = own != null ? own.gameObject : prefab ? EngineHost.CreatePrefab(name, typeof(RectTransform)) : new GameObject(name, typeof(RectTransform));
             if (!prefab && own == null) holder.transform.SetParent(owner.transform, false);
             var had = new HashSet<Component>(holder.GetComponents<Component>());
@@ -305,6 +305,9 @@ namespace AppHost
         private static int colours;
 
         private static bool Data(Type type) => type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null;
+
+        /// <summary>A prefab field (prefab…, …Prefab) holds an asset outside the scene.</summary>
+        private static bool IsPrefab(string name) => name.StartsWith("prefab") || name.EndsWith("Prefab");
 
         private static bool Carriable(Type t) => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t);
 

@@ -22,20 +22,6 @@ namespace Program.Tests.App
     /// <summary>The landing screens' jobs, from the start, by their own controls.</summary>
     public class LandingJobTests : AppViewFixture
     {
-        private static T Shown<T>() where T : LandingComponentBase
-        {
-            RunUntil(() => Find<T>() != null);
-            EngineHost.RunFrames(2);
-            return Find<T>();
-        }
-
-        private static LandingEvrovoLogin OpenLogin()
-        {
-            Opened<LandingView>();
-            Click(Shown<LandingMain>(), "anchorBtnMyEvrovo");
-            return Shown<LandingEvrovoLogin>();
-        }
-
         private static string NotificationTitle(object component)
         {
             return Text(Field<NotificationContainer>(component, "notificationContainer"), "notificationTitle");

@@ -19,14 +19,6 @@ namespace Program.Tests.App
     /// <summary>The product page's jobs, from the start, by the views' own controls.</summary>
     public class ProductPageJobTests : AppViewFixture
     {
-        private static LandingMain Landing()
-        {
-            Opened<LandingView>();
-            RunUntil(() => Find<LandingMain>() != null);
-            EngineHost.RunFrames(2);
-            return Find<LandingMain>();
-        }
-
         private static PenguinTextButton Button(object owner, string anchor)
         {
             return Field<UIPenguinTextButtonAnchor>(owner, anchor).GetPrefabObject();
@@ -48,7 +40,8 @@ namespace Program.Tests.App
         public void AsTheDefaultUserTheProductPageBuysInTheShopAndBorrowOpensTheLibraryLogin()
         {
             StartApp();
-            Click(Field<PenguinButton>(Landing(), "btnSkipLogin"));
+            Opened<LandingView>();
+            Click(Field<PenguinButton>(Shown<LandingMain>(), "btnSkipLogin"));
             // Once the catalogue has loaded, as a user sees it (a tap before that is undone by its show completing).
             CatalogItemControl item = Opened<CatalogView>(c => c.IsInitialized).GetComponentsInChildren<CatalogItemControl>().First();
             Click(Field<Button>(item, "coverButton"));
@@ -68,7 +61,8 @@ namespace Program.Tests.App
         public void AScannedCodeUnknownSaysSoAndAKnownOneOpensItsBookWhoseBorrowIsRefused()
         {
             StartApp();
-            Click(Field<PenguinButton>(Landing(), "btnScan"));
+            Opened<LandingView>();
+            Click(Field<PenguinButton>(Shown<LandingMain>(), "btnScan"));
             Opened<ScanView>(v => v.IsInitialized);
             var camera = Find<easyar.CameraDeviceFrameSource>();
 

@@ -194,7 +194,7 @@ namespace Program.Tests.App
                 .GetComponentInChildren<easyar.CameraDeviceFrameSource>();
             Assert.Equal(Localised("qrtool.status.scanning"), Text(qrTool, "txtStatus"));
 
-            Color32[] frame = OutsideLibraryTests.RenderQr("https://qr.storybook.example/AB12", Screen.width, Screen.height);
+            Color32[] frame = RenderQr("https://qr.storybook.example/AB12", Screen.width, Screen.height);
             Assert.True(camera.HandInFrame(frame, Screen.width, Screen.height));
             RunUntil(() => Field<RectTransform>(qrTool, "iconQrCheckSmall").gameObject.activeSelf);
 
