@@ -10,6 +10,8 @@ using JalvaNor.Penguin.Scenes.Splash;
 using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Scenes.Startup.Base;
 using JalvaNor.Penguin.Source.Managers;
+using JalvaNor.Penguin.Scenes.General.Catalog;
+using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.UI.Animation;
@@ -158,6 +160,10 @@ namespace AppHost
                     foreach (string field in fields) Assign(stage, field, holder);
                 }
             }
+            // Explicit too: the "my collection" shelf's tabs are filter names that its prefab lists; these are the ones
+            // CatalogView.GetCollection serves, the first one shown first.
+            if (view is CatalogView)
+                Assign(Field<CatalogCollectionFilter>(view, "myCollectionPrefab"), "filters", new List<string> { "fun", "pb", "avi", "movie", "draw", "game", "favorite" });
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Xml;
 using System.Xml.Linq;
+using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Scenes.Corners;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
@@ -23,6 +24,7 @@ using JalvaNor.Penguin.Scenes.General.BackFlip;
 using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Landing;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts;
+using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Parental;
 using JalvaNor.Penguin.Scenes.General.Popup;
 using JalvaNor.Penguin.Scenes.Startup.NotificationsView;
@@ -214,6 +216,25 @@ namespace Program.Tests.App
             ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerClickHandler);
             RunUntil(() => played.CurrentRound == 1);
             return game;
+        }
+
+        [Fact]
+        public void TheHeartOfACollectedBookMakesItAFavouriteThatTheFavouritesTabShowsAndTakesItOffAgain()
+        {
+            Click(Field<Button>(DownloadedProductPage(), "btnClose"));
+            CatalogView catalog = Opened<CatalogView>();
+            var shelf = Field<CatalogCollectionFilter>(catalog, "collectionFilter");
+            CatalogItemControl collected = null;
+            RunUntil(() => (collected = shelf.Controls.FirstOrDefault(c => Shown(c)?.ProductKey == ProductKey && Field<Button>(c, "favoriteButton").isActiveAndEnabled)) != null);
+            WapitiCatalogItem book = Shown(collected);
+
+            Click(Field<Button>(collected, "favoriteButton"));
+            Assert.True(AppController.Instance.Favorites.IsFavorite(book));
+            shelf.FilterTapped("favorite"); // the favourites tab, as the shelf's tab buttons call it
+            RunUntil(() => shelf.Controls.Any(c => Shown(c) == book && c.UiItem.Visible));
+
+            Click(Field<Button>(shelf.Controls.First(c => Shown(c) == book), "favoriteButton"));
+            Assert.False(AppController.Instance.Favorites.IsFavorite(book));
         }
 
         [Fact]
