@@ -160,8 +160,8 @@ namespace AppHost
                     foreach (string field in fields) Assign(stage, field, holder);
                 }
             }
-            // Explicit too: the "my collection" shelf's tabs are filter names that its prefab lists; these are the ones
-            // CatalogView.GetCollection serves, the first one shown first.
+            // Explicit too: the "my collection" shelf's tabs are filter names that its prefab lists. The names are the ones
+            // CatalogView.GetCollection switches on; which of them the prefab lists, and in what order, no code tells: all, "fun" first.
             if (view is CatalogView)
                 Assign(Field<CatalogCollectionFilter>(view, "myCollectionPrefab"), "filters", new List<string> { "fun", "pb", "avi", "movie", "draw", "game", "favorite" });
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
@@ -188,12 +188,12 @@ namespace AppHost
                         if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).Concat(anchorAsked ?? new List<Type>()).ToList();
                         // A field of an app component's own type refers to the one whose content this is (the nearest that holds it).
                         Component holding = field.FieldType.Assembly == App && !field.FieldType.IsAbstract && Named(field.FieldType, field.Name, owner as Component) == null
-                            ? Filling.LastOrDefault(c => c != owner && field.FieldType.IsInstanceOfType(c)) : null;
+                            ? Filling.LastOrDefault(c => !ReferenceEquals(c, owner) && field.FieldType.IsInstanceOfType(c)) : null;
                         List<Component> companion = IsPrefab(field.Name) || typeof(Graphic).IsAssignableFrom(field.FieldType)
                             ? new List<Component>() : Companions.Where(c => c.GetType() == field.FieldType).ToList();
                         // A component that its object already holds is the one referred to (a text button's own button).
                         Component own = owner is Component self && Carriable(field.FieldType) && field.FieldType.Assembly != typeof(Button).Assembly && field.FieldType.Assembly != typeof(GameObject).Assembly ? self.GetComponent(field.FieldType) : null;
-                        object value = holding ?? (companion.Count == 1 && (own == null || own == owner) ? companion[0] : Placeholder(field.FieldType, owner as Component, field.Name, asked, depth, own != owner ? own : null));
+                        object value = holding ?? (companion.Count == 1 && (own == null || ReferenceEquals(own, owner)) ? companion[0] : Placeholder(field.FieldType, owner as Component, field.Name, asked, depth, !ReferenceEquals(own, owner) ? own : null));
                         if (value != null) field.SetValue(owner, value);
                     }
                 }

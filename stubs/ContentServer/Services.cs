@@ -1,4 +1,4 @@
-// Stand-in for the app's content server (the Wapiti web services, HTTP + XML): the services, their stored accounts, catalogue, messages and support requests, and the licence answers (always refused).
+// Stand-in for the app's content server (the Wapiti web services, HTTP + XML): the services, their stored accounts, catalogue, messages and support requests, the licences it lists, and activations (always refused).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -387,7 +387,7 @@ namespace ContentServerStandIn
             return pictures.Where(p => File.Exists(Path.Combine(folder, p)));
         }
 
-        // ------------- licences (always refused) -------------
+        // ------------- licences: listed, their activations always refused -------------
 
         /// <summary>
         /// A QR code printed in a book (a product's qr attribute) is listed: the product, a borrow licence for it

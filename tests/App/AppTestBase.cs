@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -74,6 +75,13 @@ namespace Program.Tests.App
                     pixels[(image.Height - 1 - y) * image.Width + x] = new Color32(image.Pixels[i + 2], image.Pixels[i + 1], image.Pixels[i], image.Pixels[i + 3]);
                 }
             return pixels;
+        }
+
+        /// <summary>Runs the routine, then the given action.</summary>
+        protected static IEnumerator Then(IEnumerator routine, Action after)
+        {
+            yield return routine;
+            after();
         }
 
         protected static void RunUntil(Func<bool> condition, float seconds = 10)

@@ -90,12 +90,6 @@ namespace Program.Tests.App
             RunUntil(() => done);
         }
 
-        private static IEnumerator Then(IEnumerator routine, Action after)
-        {
-            yield return routine;
-            after();
-        }
-
         protected static ServiceResult Call(ServiceCall call)
         {
             Run(call.CallService());

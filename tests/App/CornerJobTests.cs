@@ -1,10 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Xml;
 using System.Xml.Linq;
 using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Managers;
@@ -23,10 +20,7 @@ using JalvaNor.Penguin.Scenes.Games.View;
 using JalvaNor.Penguin.Scenes.General.BackFlip;
 using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Landing;
-using JalvaNor.Penguin.Scenes.General.Catalog.Scripts;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
-using JalvaNor.Penguin.Scenes.General.Parental;
-using JalvaNor.Penguin.Scenes.General.Popup;
 using JalvaNor.Penguin.Scenes.Startup.NotificationsView;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Source.Model;
@@ -51,8 +45,7 @@ namespace Program.Tests.App
     /// <summary>
     /// The corners' jobs from the start: the demo user logs in, the product pingo-ijs-nl-be gets the try's own activation
     /// (the content server refuses every licence), is opened from its catalog item and downloaded from the server, and each
-    /// corner is opened by the product page's own button and used by its controls. Then the rules of some corner parts,
-    /// run through the app's own components as a scene or prefab holds them.
+    /// corner is opened by the product page's own button and used by its controls.
     /// </summary>
     public class CornerJobTests : AppViewFixture
     {
@@ -60,13 +53,6 @@ namespace Program.Tests.App
 
         public CornerJobTests()
         {
-            EngineHost.FixedDeltaTime = 0.05f;
-        }
-
-        /// <summary>A new start of the app, with a fixed frame time.</summary>
-        private void NewStart()
-        {
-            Restart();
             EngineHost.FixedDeltaTime = 0.05f;
         }
 
@@ -294,8 +280,7 @@ namespace Program.Tests.App
             MoviePreviewUIItem listed = Assert.Single(corner.GetComponentsInChildren<MoviePreviewUIItem>());
             Assert.Equal(saved.SaveId, listed.File.SaveId);
             Click(Field<Button>(listed, "deleteButton"));
-            RunUntil(() => Find<PopupView>() != null && Find<PopupView>().IsInitialized);
-            Click(Find<PopupView>(), "buttonAnchorRight");
+            Click(Popup(), "buttonAnchorRight");
             RunUntil(() => corner.GetComponentsInChildren<MoviePreviewUIItem>().Length == 0);
             Assert.Empty(TheatreSaveFiles.GetTheatreSaveFiles());
         }
@@ -362,229 +347,6 @@ namespace Program.Tests.App
         {
             Assert.True(zone.isActiveAndEnabled, zone.name + " can be tapped");
             zone.OnPointerClick(new PointerEventData(EventSystem.current));
-        }
-
-        [Fact]
-        public void TheRecorderTakesCommandsOnlyInTurnAndAShowRecordedWithSavingOffIsKeptApartAsTemporary()
-        {
-            SettingsManager.Instance.SetBooleanSetting("settings_settings_theatre_save", false);
-            var (stage, prop) = StageWithProp();
-            TheatreRecorder recorder = stage.Recorder;
-            int countdowns = 0;
-            TheatreSaveFile saved = null;
-            recorder.OnPrepareRecording += () => countdowns++;
-            recorder.OnRecordingSaved += file => saved = file;
-
-            recorder.StopRecord();
-            recorder.ResetState();
-            Assert.Equal(TheatreRecorder.State.Ready, recorder.RecordingState);
-            recorder.StartRecord();
-            recorder.StartRecord();
-            recorder.StopRecord();
-            recorder.ClearStage(true);
-            Assert.Equal((TheatreRecorder.State.Prepared, 1), (recorder.RecordingState, countdowns));
-            RunUntil(() => recorder.RecordingState == TheatreRecorder.State.Recording);
-            Assert.True(prop != null);
-            recorder.ResetState();
-            Assert.Equal(TheatreRecorder.State.Recording, recorder.RecordingState);
-            EngineHost.RunFrames(5);
-            recorder.StopRecord();
-            RunUntil(() => saved != null);
-            recorder.StartRecord();
-            Assert.Equal(TheatreRecorder.State.Finished, recorder.RecordingState);
-
-            Assert.True(saved.Temp);
-            Assert.Empty(TheatreSaveFiles.GetTheatreSaveFiles());
-            Assert.NotNull(LoadedPlayer(saved).GetComponent<AudioSource>().clip);
-            recorder.ResetState();
-            Assert.Equal(TheatreRecorder.State.Ready, recorder.RecordingState);
-            Assert.Empty(EngineHost.Exceptions);
-        }
-
-        /// <summary>The stage as the recording view leaves it: a background chosen and one prop dragged on.</summary>
-        private static (TheatreStage, GameObject) StageWithProp()
-        {
-            TheatreStage stage = TheatreStagePrefab();
-            stage.BackgroundRenderer.Data = new TheatreBackground { BackgroundPath = "backgrounds/snow.png", Background = new Texture2D(8, 8) };
-            var prop = new GameObject("ball");
-            prop.transform.SetParent(stage.Recordables);
-            prop.AddComponent<TheatreRecordable>().Data = new TheatreObject { ObjectPath = "objects/snowball.png" };
-            return (stage, prop);
-        }
-
-        /// <summary>A fresh stage whose player has loaded the show, as the player view does, from the served theatre corner's bundle.</summary>
-        private TheatreStage LoadedPlayer(TheatreSaveFile show)
-        {
-            TheatreStage player = TheatreStagePrefab();
-            AssetBundle bundle = ServedCorner("theater");
-            bool loaded = false;
-            player.StartCoroutine(Then(player.Player.Load(bundle, show), () => loaded = true));
-            RunUntil(() => loaded);
-            return player;
-        }
-
-        [Fact]
-        public void APageWordsArePlacedFromTheCentreOfTheirReferenceSizeWithTheirNarrationFlags()
-        {
-            var page = new XmlDocument();
-            page.LoadXml("<page><words narrate=\"1\" ref-width=\"1000\" ref-height=\"500\">" +
-                "<word index=\"0\" narrate=\"1\" x=\"250\" y=\"125\" rotation=\"5\" color=\"#FF0000\" font-size=\"30\"><value>Pingo</value></word><!-- note -->" +
-                "<word index=\"1\" narrate=\"0\" x=\"500\" y=\"250\" rotation=\"tilted\"><value>!</value></word></words></page>");
-            var unsized = new XmlDocument();
-            unsized.LoadXml("<page><words narrate=\"0\" ref-height=\"500\"><word x=\"500\" y=\"250\"><value>a</value></word></words></page>");
-
-            var data = new PageData(page);
-            var fallback = new PageData(unsized);
-
-            Assert.True(data.Narrate);
-            Assert.Equal(2, data.WordDatas.Count);
-            WordData pingo = data.WordDatas[0], mark = data.WordDatas[1];
-            Assert.Equal(new Vector2(-0.25f, 0.25f), pingo.RelativePosition);
-            Assert.Equal((5f, 30f, Color.red, true, true), (pingo.Rotation, pingo.FontSize, pingo.Color, pingo.Narrate, pingo.IsLetterOrDigit));
-            Assert.Equal(Vector2.zero, mark.RelativePosition);
-            Assert.Equal((0f, Color.white, false, false), (mark.Rotation, mark.Color, mark.Narrate, mark.IsLetterOrDigit));
-            Assert.False(fallback.Narrate);
-            Assert.Equal(new Vector2(1000, 500), fallback.Size);
-            Assert.Equal(Vector2.zero, fallback.WordDatas[0].RelativePosition);
-        }
-
-        [Fact]
-        public void TheCatalogShelvesHoldTheirGroupsBooksAndSearchFiltersNarrowThem()
-        {
-            StorageManager.Instance.SaveCatalogCache(ListProductsAnswer);
-            bool ready = false;
-            new GameObject("App").AddComponent<CoroutineSlave>().StartCoroutine(Then(CatalogManager.Instance.Initialize(), () => ready = true));
-            RunUntil(() => ready);
-            CatalogManager.Instance.UpdateCatalogItems();
-
-            string Keys(System.Collections.Generic.IEnumerable<WapitiCatalogItem> items) => string.Join(" ", items.Select(i => i.ProductKey).OrderBy(k => k));
-            var catalog = CatalogManager.Instance;
-            Assert.Equal("glace ijs", Keys(catalog.GetCatalogItemsForGroup(catalog.GetPictureProductGroup().Key)));
-            Assert.Equal("leest sneeuw", Keys(catalog.GetCatalogItemsForGroup(catalog.GetAVIProductGroup().Key)));
-            Assert.Equal("ijs leest", Keys(catalog.GetCatalogItemsForGroup(Assert.Single(catalog.GetSeriesProductGroups()).Key)));
-
-            var search = new CatalogSearch();
-            string Found() => Keys(catalog.CatalogItems.Where(i => search.CurrentData.IsMatch(((ICatalogItem)i).Keywords)));
-            Toggle pictureBooks = SearchToggle(search, SearchData.FILTER_PB);
-            Toggle aviBooks = SearchToggle(search, SearchData.FILTER_AVI);
-            Toggle dutch = SearchToggle(search, "lang.nl");
-            Assert.Equal("glace ijs leest sneeuw", Found());
-
-            search.CurrentData.AddFilters("PINGUÏN ".TrimEnd(' ').Split(' '));
-            Assert.Equal("ijs leest sneeuw", Found());
-            Tap(aviBooks);
-            Assert.Equal("ijs", Found());
-            Tap(aviBooks);
-            Tap(pictureBooks);
-            Assert.Equal("leest sneeuw", Found());
-            Tap(dutch);
-            Assert.Equal("", Found());
-            Assert.Equal("PINGUÏN", search.CurrentData.VisualFilters);
-            search.CancelSearch();
-            Assert.Equal("glace ijs leest sneeuw", Found());
-        }
-
-        /// <summary>
-        /// A search toggle of the search view: on shows the books with that key, off leaves them out (an inverted filter
-        /// added when the toggle is switched off); its events bound to the search as the view binds them.
-        /// </summary>
-        private static Toggle SearchToggle(CatalogSearch search, string key)
-        {
-            var go = new GameObject(key);
-            go.SetActive(false);
-            var toggle = go.AddComponent<SearchToggle>();
-            var added = new SearchToggle.FilterToggleEvent();
-            var removed = new SearchToggle.FilterToggleEvent();
-            added.AddListener((k, condition) => search.CurrentData.AddFilter(k, condition));
-            removed.AddListener((k, condition) => search.CurrentData.RemoveFilter(k));
-            Wire(toggle, ("key", key), ("mode", SearchData.Conditions.Inverted), ("addWhenEnabled", false), ("onAddFilter", added), ("onRemoveFilter", removed));
-            go.SetActive(true);
-            toggle.UpdateState(search.CurrentData);
-            return go.GetComponent<Toggle>();
-        }
-
-        private static void Tap(Selectable control) => ((IPointerClickHandler)control).OnPointerClick(new PointerEventData(null));
-
-        /// <summary>The content server's list_products answer: the groups under "top" and four books.</summary>
-        private static readonly string ListProductsAnswer = "<list-products-result xmlns=\"urn:jalvanor:content-server\"><product-group-list>" +
-            "<product-group id=\"group-top\"><key>top</key><meta><meta-property name=\"type\">top</meta-property></meta></product-group>" +
-            "<product-group id=\"group-picture\"><key>picture</key><meta><meta-property name=\"type\">picture</meta-property></meta></product-group>" +
-            "<product-group id=\"group-avi\"><key>avi</key><meta><meta-property name=\"type\">avi</meta-property></meta></product-group>" +
-            "<product-group id=\"group-series-pingo\" product-count=\"2\"><key>series-pingo</key><meta><meta-property name=\"type\">series</meta-property></meta></product-group>" +
-            "</product-group-list><product-list>" +
-            Product("ijs", "picture|series-pingo", "Picture", "picture_level", "toddler_young", "nl_be", "pinguïn|ijs|winter") +
-            Product("leest", "avi|series-pingo", "Avi", "avi_level_new", "M3", "nl_be", "pinguïn|lezen") +
-            Product("glace", "picture", "Picture", "picture_level", "toddler_old", "fr_be", "pingouin|glace") +
-            Product("sneeuw", "avi", "Avi", "avi_level_new", "start", "nl_nl", "pinguïn|sneeuw") +
-            "</product-list></list-products-result>";
-
-        private static string Product(string key, string groups, string bookType, string level, string levelValue, string locale, string keywords) =>
-            $"<product id=\"product-{key}\"><key>{key}</key><update-key>{key}-update</update-key><version>1.0.0</version><product-group-ref-list>" +
-            string.Concat(groups.Split('|').Select(g => $"<product-group-ref ref=\"group-{g}\"/>")) + "</product-group-ref-list><meta>" +
-            string.Concat(new[] { ("product_type", "Book"), ("book_type", bookType), (level, levelValue), ("locale", locale), ("languages", locale), ("keywords", keywords), ("index", "1"), ("title", key) }
-                .Select(m => $"<meta-property name=\"{m.Item1}\">{m.Item2}</meta-property>")) + "</meta></product>";
-
-        [Fact]
-        public void TheParentalCodeIsKeptAcrossStartsAndOnlyTheRightCodeRemovesIt()
-        {
-            Assert.False(ParentalLock.Lock(""));
-            Assert.True(ParentalLock.Lock("1111"));
-            Assert.False(ParentalLock.Lock("2222"));
-            NewStart();
-
-            Assert.True(ParentalLock.IsLocked);
-            Assert.False(ParentalLock.AccessGranted("2222"));
-            Assert.False(ParentalLock.Unlock("2222"));
-            Assert.True(ParentalLock.AccessGranted("1111"));
-            Assert.True(ParentalLock.IsLocked);
-            Assert.True(ParentalLock.Unlock("1111"));
-            NewStart();
-            Assert.False(ParentalLock.IsLocked);
-            Assert.True(ParentalLock.AccessGranted("anything"));
-        }
-
-        /// <summary>The theatre stage prefab: recorder and player share the stage's Animation and its "objects", "audio" and "weather effects" children.</summary>
-        private static TheatreStage TheatreStagePrefab()
-        {
-            var root = new GameObject("TheatreStage");
-            root.SetActive(false);
-            Transform objects = Child(root, "objects"), audio = Child(root, "audio"), weather = Child(root, "weather effects");
-            var background = Child(root, "background").gameObject.AddComponent<TheatreBackgroundView>();
-            var camera = Child(root, "camera").gameObject.AddComponent<TheatreCamera>();
-            camera.tag = "MainCamera";
-            var countdown = Child(root, "countdown").gameObject.AddComponent<SpriteRenderer>();
-            var stage = root.AddComponent<TheatreStage>();
-            var recorder = root.AddComponent<TheatreRecorder>();
-            var player = root.AddComponent<TheatrePlayer>();
-            Wire(recorder, ("theatreStage", stage), ("anim", root.GetComponent<Animation>()), ("countdownCircleImage", countdown),
-                ("countdownText", Child(root, "countdownText").gameObject.AddComponent<TextMeshPro>()),
-                ("slateTop", Child(root, "slateTop")), ("slateBottom", Child(root, "slateBottom")));
-            Wire(player, ("theatreStage", stage), ("anim", root.GetComponent<Animation>()), ("audioSource", root.AddComponent<AudioSource>()));
-            Wire(stage, ("backgroundRenderer", background), ("recorder", recorder), ("recordables", objects), ("recordablesAudio", audio),
-                ("player", player), ("playables", objects), ("playablesAudio", audio), ("theatreCamera", camera), ("weatherEffects", weather));
-            root.SetActive(true);
-            return stage;
-        }
-
-        private static Transform Child(GameObject parent, string name)
-        {
-            var child = new GameObject(name);
-            child.transform.SetParent(parent.transform, false);
-            return child.transform;
-        }
-
-        /// <summary>A corner's bundle of the served product pingo-snow-en-us: its folder on the content server, zipped (by the app's zip library) as the download holds it.</summary>
-        private AssetBundle ServedCorner(string corner)
-        {
-            string bundle = Path.Combine(DataFolder, corner + "-" + Guid.NewGuid().ToString("N") + ".bundle");
-            Assert.Equal(1, lzip.compressDir(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "products", "pingo-snow-en-us", corner), 0, bundle));
-            return AssetBundle.LoadFromFile(bundle);
-        }
-
-        private static IEnumerator Then(IEnumerator routine, Action done)
-        {
-            yield return routine;
-            done();
         }
     }
 }

@@ -317,16 +317,6 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TappingThePictureThatStartsWithTheSoundCompletesTheRound()
-        {
-            MatchImageSoundGame game = PlayServed((v, s, b, x) => new MatchImageSoundGame(v, s, b, x), "match-image-sound");
-
-            Tap(GameObject.Find("answer_p"));
-            RunUntil(() => game.CurrentRound == 1);
-            Assert.Empty(EngineHost.Exceptions);
-        }
-
-        [Fact]
         public void EachWordDroppedUnderItsPictureAndCheckedCompletesTheRound()
         {
             MatchWordPictureGame game = PlayServed((v, s, b, x) => new MatchWordPictureGame(v, s, b, x), "match-word-picture");

@@ -6,7 +6,6 @@ using JalvaNor.Penguin.Scenes.General.Alert;
 using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Landing;
 using JalvaNor.Penguin.Scenes.General.LandingComponents;
-using JalvaNor.Penguin.Scenes.General.Popup;
 using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.App;
@@ -30,13 +29,6 @@ namespace Program.Tests.App
         private static void Back()
         {
             Click(Field<Button>(Find<LandingView>(), "btnBack"));
-        }
-
-        private static void LogIn(LandingEvrovoLogin login, string email, string password)
-        {
-            Type(login, "anchorTxtEmail", email);
-            Type(login, "anchorTxtPassword", password);
-            Click(login, "anchorBtnLogin");
         }
 
         [Fact]
@@ -168,8 +160,7 @@ namespace Program.Tests.App
             RunUntil(() => Find<PenguinWebView>() != null && Find<PenguinWebView>().IsInitialized);
 
             LibraryPageAnswers("wrong-password");
-            RunUntil(() => Find<PopupView>() != null);
-            Click(Field<UIPenguinTextButtonAnchor>(Find<PopupView>(), "buttonAnchorLeft").GetPrefabObject().Button);
+            Click(Popup(), "buttonAnchorLeft");
 
             Click(Shown<LandingMain>(), "anchorBtnMijnBib");
             RunUntil(() => Find<PenguinWebView>() != null && Find<PenguinWebView>().IsInitialized);

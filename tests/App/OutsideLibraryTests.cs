@@ -28,7 +28,9 @@ namespace Program.Tests.App
             var valid = new[] { "4711", current, previous };
             string wrong = Enumerable.Range(0, 10).Select(i => i.ToString("D4")).First(c => !valid.Contains(c));
 
+            Assert.False(ParentalLock.Lock(""));
             Assert.True(ParentalLock.Lock("4711"));
+            Assert.False(ParentalLock.Lock("1234"));
             Restart();
 
             Assert.True(ParentalLock.IsLocked);

@@ -9,7 +9,6 @@ using JalvaNor.Penguin.Scenes.General.Scan;
 using JalvaNor.Penguin.Scenes.Selmerex.SelmerexCatalogLogin;
 using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.UI.Controls;
-using JalvaNor.Penguin.UI.Controls.Anchors;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -19,18 +18,6 @@ namespace Program.Tests.App
     /// <summary>The product page's jobs, from the start, by the views' own controls.</summary>
     public class ProductPageJobTests : AppViewFixture
     {
-        private static PenguinTextButton Button(object owner, string anchor)
-        {
-            return Field<UIPenguinTextButtonAnchor>(owner, anchor).GetPrefabObject();
-        }
-
-        /// <summary>Waits for a popup other than the one given; its title and message.</summary>
-        private static PopupView Popup(PopupView shown = null)
-        {
-            RunUntil(() => Find<PopupView>() != null && Find<PopupView>() != shown && !Find<PopupView>().InTransition);
-            return Find<PopupView>();
-        }
-
         private static string Message(PopupView popup)
         {
             return Text(popup, "titleLabel") + " | " + Text(popup, "descriptionLabel");
@@ -72,7 +59,7 @@ namespace Program.Tests.App
 
             // The book's code comes into view while the popup is up; it is read once the popup is closed.
             Assert.True(camera.HandInFrame(RenderQr("https://qr.storybook.example/PINGO-IJS-0001", Screen.width, Screen.height), Screen.width, Screen.height));
-            Click(Button(unknown, "buttonAnchorLeft").Button);
+            Click(unknown, "buttonAnchorLeft");
             BackFlipView page = Opened<BackFlipView>(v => v.IsInitialized);
             Assert.Equal("Pingo op het ijs", Text(page, "lblTitle"));
 
@@ -80,7 +67,7 @@ namespace Program.Tests.App
             Click(page, "btnBorrowScanAnchor");
             PopupView offer = Popup();
             Assert.Equal("Boek lenen | Wil je dit boek lenen? Je kan nog 2 keer gratis lenen.", Message(offer));
-            Click(Button(offer, "buttonAnchorThird").Button); // "Lenen en downloaden"
+            Click(offer, "buttonAnchorThird"); // "Lenen en downloaden"
             Assert.Equal("Er ging iets mis | Deze QR-code kennen we niet.\n\n(code E24308)", Message(Popup(offer)));
         }
     }

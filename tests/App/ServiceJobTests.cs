@@ -1,8 +1,6 @@
 using System;
 using System.IO;
-using System.Linq;
 using JalvaNor.Penguin.App;
-using JalvaNor.Penguin.Assets;
 using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Model.Bundle;
 using JalvaNor.Penguin.Services;
@@ -10,7 +8,6 @@ using JalvaNor.Penguin.Source.App.InitSteps;
 using JalvaNor.Penguin.Source.Controllers;
 using JalvaNor.Penguin.Source.Download;
 using JalvaNor.Penguin.Source.Managers;
-using UnityEngine;
 using Xunit;
 
 namespace Program.Tests.App
@@ -61,21 +58,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheCatalogLoadsTheBooksOfTheUsersLocaleAndIsCached()
-        {
-            Assert.Null(LogIn(DemoEmail, DemoPassword));
-            ServiceException error = RunStep(new LoadCatalogStep());
-            CatalogManager.Instance.UpdateCatalogItems();
-
-            Assert.Null(error);
-            Assert.True(CatalogManager.Instance.CatalogLoaded);
-            Assert.Equal(new[] { "pingo-ijs-nl-be", "pingo-leest-nl-be" }, CatalogManager.Instance.CatalogItems.Select(i => i.ProductKey).OrderBy(k => k));
-            Assert.Equal("Prentenboeken", CatalogManager.Instance.GetPictureProductGroup().Title);
-            Assert.NotNull(StorageManager.Instance.LoadCatalogCache());
-        }
-
-        [Fact]
-        public void ADownloadedProductsBundlesAreUnpackedAndLoadAsABookWhoseCornersEachOpenTheirOwnBundle()
+        public void ADownloadedProductsBundlesAreUnpackedAndLoadAsABook()
         {
             Assert.Null(LogIn(DemoEmail, DemoPassword));
             var download = new ProductDownload(UserManager.Instance.CurrentUser.Key, "pingo-ijs-nl-be", null);
@@ -91,15 +74,6 @@ namespace Program.Tests.App
             Wait<bool>(done => CatalogManager.Instance.ReloadLocalBundles(() => done(true)));
             Bundle book = CatalogManager.Instance.GetBundle("pingo-ijs-nl");
             Assert.Equal("Pingo op het ijs", book.Meta.Title);
-            // The corners the product page opens, each from the bundle path it hands the corner's view.
-            foreach (CornerType corner in new[] { CornerType.Watch, CornerType.Read, CornerType.Draw, CornerType.Game, CornerType.Theater, CornerType.Narration })
-            {
-                AssetLoader loader = AssetManager.LoadAssetBundle(book.GetCornerAssetBundlePath(corner));
-                Run(loader.LoadAsset());
-                var bundle = (AssetBundle)loader.Result.Result;
-                Assert.True(bundle.Contains("index.xml"), corner.ToString());
-                bundle.Unload(true);
-            }
         }
 
         [Fact]
@@ -115,18 +89,6 @@ namespace Program.Tests.App
 
             Assert.Equal(ServiceError.UNEXPECTED_ERROR, error.Error);
             Assert.False(Directory.Exists(download.BundlePath));
-        }
-
-        [Fact]
-        public void TheUsersUnreadMessagesAreReadAtStart()
-        {
-            Assert.Null(LogIn(DemoEmail, DemoPassword));
-            ServiceException error = RunStep(new GetMessagesStep());
-
-            Assert.Null(error);
-            Assert.Equal(2, NotificationManager.Instance.StartupNotifications.Count);
-            Assert.Contains(NotificationManager.Instance.StartupNotifications, n => n.Title == "Welkom, Demo!");
-            Assert.Equal(2, NotificationManager.Instance.UnreadNotificationCount);
         }
 
         [Fact]

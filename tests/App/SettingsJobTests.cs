@@ -102,8 +102,7 @@ namespace Program.Tests.App
             message.text = "Het boek opent niet.";
             Click(send);
 
-            PopupView popup = null;
-            RunUntil(() => (popup = Find<PopupView>()) != null && !popup.InTransition);
+            PopupView popup = Popup();
             Assert.Equal(Localised("settings.support.popup.description"), Text(popup, "descriptionLabel"));
             Click(popup, "buttonAnchorLeft");
             Assert.Equal("", message.text);
