@@ -9,8 +9,10 @@ using JalvaNor.Penguin.App;
 using JalvaNor.Penguin.Scenes.Splash;
 using JalvaNor.Penguin.Services;
 using JalvaNor.Penguin.Scenes.Startup.Base;
+using JalvaNor.Penguin.Scenes.General.BackFlip;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Scenes.General.Catalog;
+using JalvaNor.Penguin.Scenes.General.Catalog.Zizo;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
@@ -164,6 +166,13 @@ namespace AppHost
             // CatalogView.GetCollection serves, the first one shown first.
             if (view is CatalogView)
                 Assign(Field<CatalogCollectionFilter>(view, "myCollectionPrefab"), "filters", new List<string> { "fun", "pb", "avi", "movie", "draw", "game", "favorite" });
+            // Explicit too: the theme collection (of the catalog's theme row and of the product page) lists a theme for each key that
+            // ZizoCollection.GetZizoColor names, in the colour that it gives the key, with a blank icon.
+            ZizoCollection themes = view is CatalogView ? Field<ZizoCollection>(Field<ZizoGroup>(view, "zizoGroupPrefab"), "zizoCollection")
+                : view is BackFlipView ? Field<ZizoCollection>(view, "zizoCollection") : null;
+            if (themes != null)
+                Assign(themes, "zizoData", new List<string> { "n", "w", "l", "vt", "dl", "ml", "gg", "f", "af", "vaz" }.Select(key => new ZizoData(key, (Sprite)Placeholder(typeof(Sprite), null, key, null, 0),
+                    (Color)typeof(ZizoCollection).GetMethod("GetZizoColor", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(themes, new object[] { key }))).ToList());
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;

@@ -1,9 +1,13 @@
 using System.Linq;
 using JalvaNor.Penguin.Scenes.General.Catalog;
+using JalvaNor.Penguin.Scenes.General.Catalog.Scripts;
 using JalvaNor.Penguin.Scenes.General.Search;
 using JalvaNor.Penguin.Scenes.Startup.NotificationsView;
+using JalvaNor.Penguin.Source.Model;
+using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Platypus.Localisation;
 using TMPro;
+using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
@@ -13,15 +17,33 @@ namespace Program.Tests.App
     public class CatalogJobTests : AppViewFixture
     {
         [Fact]
-        public void TheCatalogShowsItsBooksWithTheirCoversAndASearchCountsItsMatchesOrNone()
+        public void TheCatalogShowsItsBooksWithTheirCoversItsThemesOpenTheirOwnBooksAndASearchCountsItsMatchesOrNone()
         {
             StartApp();
             LogInAsDemo();
-            CatalogView catalog = Find<CatalogView>();
+            CatalogView catalog = Opened<CatalogView>(c => c.IsInitialized);
 
             CatalogItemControl[] books = catalog.GetComponentsInChildren<CatalogItemControl>();
             Assert.Equal(2, books.Length);
             Assert.All(books, book => Assert.NotNull(Field<Image>(book, "coverImage").sprite));
+
+            // The theme row: a tile per served theme in its colour; a tap shows that theme's books and its name, a second tap closes them.
+            ZizoGroup themes = catalog.GetComponentInChildren<ZizoGroup>();
+            CatalogItemGroup shelf = Field<CatalogItemGroup>(themes, "subGroup");
+            string Tap(BaseCatalogControl<string> tile)
+            {
+                RunUntil(() => !themes.Animating);
+                Click(Field<PenguinButton>(tile, "button"));
+                RunUntil(() => !themes.Animating && !shelf.IsLoading);
+                return string.Join(" ", shelf.GetComponentsInChildren<CatalogItemControl>().Select(book => ((WapitiCatalogItem)Field<ICatalogItem>(book, "currentCatalogItem")).Title));
+            }
+            RunUntil(() => !themes.IsLoading);
+            Assert.Equal(new[] { new Color32(0x8A, 0xBD, 0x1E, 255), new Color32(0xF9, 0xB3, 0x00, 255) }, themes.Controls.Select(tile => (Color32)Field<Graphic>(tile, "background").color));
+            Assert.Equal("Pingo op het ijs", Tap(themes.Controls[0]));
+            Assert.Equal("Natuur", Text(themes, "zizoLabel"));
+            Assert.Equal("Pingo leest zelf", Tap(themes.Controls[1]));
+            Assert.Equal("Vrije tijd", Text(themes, "zizoLabel"));
+            Assert.Equal("", Tap(themes.Controls[1]));
 
             string Search(string text)
             {
