@@ -14,6 +14,8 @@ using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
+using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
+using JalvaNor.Penguin.Source.Util;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Views;
@@ -164,6 +166,14 @@ namespace AppHost
             // CatalogView.GetCollection serves, the first one shown first.
             if (view is CatalogView)
                 Assign(Field<CatalogCollectionFilter>(view, "myCollectionPrefab"), "filters", new List<string> { "fun", "pb", "avi", "movie", "draw", "game", "favorite" });
+            // Explicit too: a document display's text styles are the prefab's, one per tag of the document it shows (the served
+            // terms' h1 and p); their style asset is the placeholder's, their size, alignment and padding TagStyle's defaults.
+            if (view is TermsConditionsView)
+            {
+                List<DocDisplay.TagStyle> styles = Field<List<DocDisplay.TagStyle>>(Field<DocDisplay>(view, "docDisplay"), "styles");
+                Assign(styles[0], "tag", "h1");
+                Assign(styles[1], "tag", "p");
+            }
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Managers;
@@ -44,6 +45,11 @@ namespace Program.Tests.App
         {
             TermsConditionsView terms = Assert.IsType<TermsConditionsView>(StartApp(acceptTerms: false));
             Toggle toggle = TermsShown(terms);
+            // The served terms' heading and paragraphs, each shown in its tag's style.
+            TMPro.TextMeshProUGUI[] shown = Field<JalvaNor.Penguin.Source.Util.DocDisplay>(terms, "docDisplay").GetComponentsInChildren<TMPro.TextMeshProUGUI>();
+            Assert.Equal(new[] { "h1", "p", "p" }, shown.Select(text => text.name));
+            Assert.Equal("Gebruiksvoorwaarden", shown[0].text);
+            Assert.StartsWith("Deze voorwaarden gelden", shown[1].text);
             Button accept = Field<UIPenguinTextButtonAnchor>(terms, "anchorBtnAccept").GetPrefabObject().Button;
             Assert.False(accept.IsInteractable());
 
