@@ -13,6 +13,8 @@ using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
+using JalvaNor.Penguin.Scenes.General.Settings;
+using JalvaNor.Penguin.Scenes.General.SettingsComponents;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
 using JalvaNor.Penguin.Source.Util;
@@ -174,6 +176,10 @@ namespace AppHost
                 Assign(styles[0], "tag", "h1");
                 Assign(styles[1], "tag", "p");
             }
+            // Explicit too: which settings categories the parental lock locks is ticked in the prefab (SettingsMainButton.lockable);
+            // the Settings category, which holds the lock itself, is one.
+            if (view is SettingsView)
+                Assign(Field<SettingsComponentsMain>(view, "settingsComponentsMainPrefab").GetButtonByCategory(SettingsCategory.Settings), "lockable", true);
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;

@@ -160,9 +160,6 @@ namespace Program.Tests.App
         {
             StartApp();
             LogInAsDemo();
-            // As the settings prefab's author ticks it: the Settings category is one that the parental lock locks.
-            View prefab = Field<ViewContainer>(ViewController.Instance, "tabletViewContainer").Prefabs.Single(v => v is SettingsView);
-            Wire(Field<SettingsComponentsMain>(prefab, "settingsComponentsMainPrefab").GetButtonByCategory(SettingsCategory.Settings), ("lockable", true));
             SettingsComponentsMain main = OpenSettings();
             Click(Field<Button>(OpenCategory<SettingsComponentsSettings>(main, SettingsCategory.Settings), "parentalLockButton"));
             EnterCode("1357", "btnSetAnchor");
