@@ -180,8 +180,9 @@ namespace AppHost
             // the Settings category, which holds the lock itself, is one.
             if (view is SettingsView)
                 Assign(Field<SettingsComponentsMain>(view, "settingsComponentsMainPrefab").GetButtonByCategory(SettingsCategory.Settings), "lockable", true);
-            // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
-            view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
+            // A view that takes a callback or a shared object (an instance of a class, not a text or a list of values) from its
+            // ViewData answers the view that opened it or works on what that one reads again: that one stays open underneath.
+            view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(t => t.IsClass && !t.IsArray && t != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(t));
             return view;
         }
 
@@ -280,6 +281,9 @@ namespace AppHost
             if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
             Component result = null;
             List<Type> carries = new[] { concrete }.Concat(asked.Select(t => Concrete(t, asked, owner))).Where(Carriable).Distinct().ToList();
+            // Explicit, as no code asks it of the tile: a catalog tile shows and hides as a whole (UpdateCatalogAction disables a
+            // hidden tile, one that a search leaves out, through its UiItem), so its UiItem is on the tile's own object.
+            if (concrete == typeof(CatalogItemControl)) carries.Add(typeof(UiItem));
             for (int i = 0; i < carries.Count; i++)
             {
                 Type carried = carries[i];

@@ -2,8 +2,11 @@ using System.Linq;
 using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Search;
 using JalvaNor.Penguin.Scenes.Startup.NotificationsView;
+using JalvaNor.Penguin.Source.Model;
+using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Platypus.Localisation;
 using TMPro;
+using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
@@ -13,7 +16,7 @@ namespace Program.Tests.App
     public class CatalogJobTests : AppViewFixture
     {
         [Fact]
-        public void TheCatalogShowsItsBooksWithTheirCoversAndASearchCountsItsMatchesOrNone()
+        public void TheCatalogShowsItsBooksWithTheirCoversAndASearchShowsOnlyItsMatchesOrSaysThereAreNone()
         {
             StartApp();
             LogInAsDemo();
@@ -23,19 +26,25 @@ namespace Program.Tests.App
             Assert.Equal(2, books.Length);
             Assert.All(books, book => Assert.NotNull(Field<Image>(book, "coverImage").sprite));
 
-            string Search(string text)
+            // The books that the catalog's shelves show once the search's results are asked for; the search view's counter.
+            string Search(string text, out string[] shown)
             {
                 catalog.StartSearch(); // what the search bar's tap calls
                 SearchView search = Opened<SearchView>();
                 Field<TMP_InputField>(search, "inputField").text = text;
                 string counted = Text(search, "counterLabel");
                 Click(search, "resultsButton");
-                Opened<CatalogView>();
+                catalog = Opened<CatalogView>();
+                Assert.Equal(text, Field<PenguinInputField>(catalog, "inputSearch").Text);
+                EngineHost.RunFrames(2);
+                shown = catalog.GetComponentsInChildren<CatalogItemControl>().Select(book => ((WapitiCatalogItem)Field<ICatalogItem>(book, "currentCatalogItem")).Title).ToArray();
                 return counted;
             }
 
-            Assert.Equal(string.Format(LanguageManager.Instance.GetLocalisedString("catalog.search.results.+"), 2), Search("pinguïn"));
-            Assert.Equal(LanguageManager.Instance.GetLocalisedString("catalog.search.results.0"), Search("olifant"));
+            Assert.Equal(LanguageManager.Instance.GetLocalisedString("catalog.search.results.1"), Search("ijs", out string[] matches));
+            Assert.Equal(new[] { "Pingo op het ijs" }, matches);
+            Assert.Equal(LanguageManager.Instance.GetLocalisedString("catalog.search.results.0"), Search("olifant", out matches));
+            Assert.Empty(matches);
         }
 
         [Fact]
