@@ -16,6 +16,7 @@ using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Scenes.General.Settings;
 using JalvaNor.Penguin.Scenes.General.SettingsComponents;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
+using JalvaNor.Penguin.Scenes.Selmerex.Status;
 using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
 using JalvaNor.Penguin.Source.Util;
 using JalvaNor.Penguin.UI.Animation;
@@ -48,6 +49,21 @@ namespace AppHost
             [typeof(TheatreRecordingView)] = new[] { ("inAnimation", new[] { "closeButton", "infoButton", "theatreRecordButton", "theatreBackgroundToggleContainer", "draggableCharacterContainer", "draggableObjectContainer" }) },
             [typeof(TheatreCornerView)] = new[] { ("buttonAnimation", new[] { "moviePreviewContainer" }) },
         };
+
+        /// <summary>
+        /// Explicit, as no code asks it: what a prefab's object holds besides what the code takes from it, by the field that
+        /// refers to it or by the component it belongs to. The catalog's credits popup is the library status balloon (the
+        /// lending status per book type; its "more info" button opens the status view), shown and hidden as a whole; a catalog
+        /// tile shows and hides as a whole too (UpdateCatalogAction disables a tile that a search leaves out through its
+        /// UiItem), so its UiItem is on the tile itself.
+        /// </summary>
+        private static readonly Dictionary<string, Type[]> Holds = new Dictionary<string, Type[]>
+        {
+            [typeof(CatalogView).FullName + ".creditsPopup"] = new[] { typeof(UiItem), typeof(SelmerexStatusBalloon) },
+            [typeof(CatalogItemControl).FullName] = new[] { typeof(UiItem) },
+        };
+
+        private static IEnumerable<Type> Held(string key) => Holds.TryGetValue(key, out Type[] held) ? held : Type.EmptyTypes;
 
         /// <summary>The components whose serialized fields are being filled, outermost first.</summary>
         private static readonly List<Component> Filling = new List<Component>();
@@ -180,6 +196,10 @@ namespace AppHost
             // the Settings category, which holds the lock itself, is one.
             if (view is SettingsView)
                 Assign(Field<SettingsComponentsMain>(view, "settingsComponentsMainPrefab").GetButtonByCategory(SettingsCategory.Settings), "lockable", true);
+            // Explicit too, as no code names it: the library status view holds the anchor of the status panel (the library
+            // account, its credits per book type and its libraries).
+            if (view is SelmerexStatusView)
+                Placeholder(typeof(SelmerexStatusPanelAnchor), view, "statusPanelAnchor", new List<Type>(), 6);
             // A view that takes a callback or a shared object (an instance of a class, not a text or a list of values) from its
             // ViewData answers the view that opened it or works on what that one reads again: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(t => t.IsClass && !t.IsArray && t != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(t));
@@ -201,7 +221,7 @@ namespace AppHost
                     if ((field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && !field.IsDefined(typeof(NonSerializedAttribute), false)
                         && (field.GetValue(owner) == null || owner is ScriptableObject && field.GetValue(owner) is IList { Count: 0 }) && field.Name != "prefabInstance")
                     {
-                        List<Type> asked = CodeAsks.Of(field);
+                        List<Type> asked = CodeAsks.Of(field).Concat(Held(field.DeclaringType.FullName + "." + field.Name)).ToList();
                         if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).Concat(anchorAsked ?? new List<Type>()).ToList();
                         // A field of an app component's own type refers to the one whose content this is (the nearest that holds it).
                         Component holding = field.FieldType.Assembly == App && !field.FieldType.IsAbstract && Named(field.FieldType, field.Name, owner as Component) == null
@@ -281,9 +301,6 @@ namespace AppHost
             if (concrete == typeof(UiAnimationSkeleton)) holder.AddComponent<UiItem>();
             Component result = null;
             List<Type> carries = new[] { concrete }.Concat(asked.Select(t => Concrete(t, asked, owner))).Where(Carriable).Distinct().ToList();
-            // Explicit, as no code asks it of the tile: a catalog tile shows and hides as a whole (UpdateCatalogAction disables a
-            // hidden tile, one that a search leaves out, through its UiItem), so its UiItem is on the tile's own object.
-            if (concrete == typeof(CatalogItemControl)) carries.Add(typeof(UiItem));
             for (int i = 0; i < carries.Count; i++)
             {
                 Type carried = carries[i];
@@ -294,7 +311,7 @@ namespace AppHost
                 Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && c.GetType().Assembly == App && !Companions.Contains(c)));
                 // An abstract kind that a carried component already is, is that component (a shelf's size control and the shelf).
                 IEnumerable<Type> ownAsks = typeof(UIAnchor).IsAssignableFrom(carried) ? required
-                    : CodeAsks.Of(carried).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner)).Concat(required);
+                    : CodeAsks.Of(carried).Concat(Held(carried.FullName)).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner)).Concat(required);
                 // An outside library's component brings the app's implementation of that library's abstract component which requires it.
                 if (carried.Assembly != App && carried.Assembly != typeof(GameObject).Assembly)
                     ownAsks = ownAsks.Concat(Implementations.Where(t => Required(t).Contains(carried) && t.BaseType.Assembly == carried.Assembly));

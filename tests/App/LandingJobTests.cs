@@ -2,12 +2,13 @@ using System.Linq;
 using System.Net;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Penguin.Managers;
-using JalvaNor.Penguin.Model.Wapiti;
 using JalvaNor.Penguin.Scenes.General.Alert;
 using JalvaNor.Penguin.Scenes.General.Catalog;
+using JalvaNor.Penguin.Scenes.General.Catalog.Scripts;
 using JalvaNor.Penguin.Scenes.General.Landing;
 using JalvaNor.Penguin.Scenes.General.LandingComponents;
 using JalvaNor.Penguin.Scenes.General.Popup;
+using JalvaNor.Penguin.Scenes.Selmerex.Status;
 using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
 using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.App;
@@ -166,7 +167,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheLibraryLoginShowsTheLibrarysRefusalAndLogsInALibraryUserWithItsCredits()
+        public void TheLibraryLoginShowsTheLibrarysRefusalThenLogsInALibraryUserWhoseStatusShowsItsCredits()
         {
             StartApp();
             Opened<LandingView>();
@@ -181,8 +182,29 @@ namespace Program.Tests.App
             RunUntil(() => Find<PenguinWebView>() != null && Find<PenguinWebView>().IsInitialized);
             LibraryPageAnswers(DemoPassword);
             Opened<CatalogView>();
-            Assert.True(UserManager.Instance.HasSelmerexAccount());
-            Assert.Equal(3, SelmerexManager.Instance.GetRemainingCredits(WapitiProduct.WapitiProductBookType.Picture));
+
+            // The library's status opens on the catalog: its panel shows the library account, its credits per book type and its libraries.
+            SelmerexStatusView status = Opened<SelmerexStatusView>();
+            SelmerexStatusPanel panel = status.GetComponentInChildren<SelmerexStatusPanel>();
+            Assert.Equal(new[] { "Lezer", "(-)", "5", "3", "2" },
+                new[] { "nameLabel", "emailLabel", "totalCountDefaultLabel", "pictureCountDefaultLabel", "aviCountDefaultLabel" }.Select(label => Text(panel, label)));
+            Assert.Equal(new[] { "Bibliotheek Pinguïnstad: 3", "Bibliotheek Pinguïnstad: 2" },
+                panel.GetComponentsInChildren<LibraryListEntry>().Select(entry => Text(entry, "nameLabel") + ": " + Text(entry, "countLabel")));
+            Click(status, "btnOk");
+
+            // The catalog's library icon shows the credits left; a tap shows them per book type, and "more info" the status again.
+            CatalogView catalog = Opened<CatalogView>();
+            SelmerexStatusIcon icon = Field<SelmerexStatusIcon>(catalog, "selmerexStatusIcon");
+            Assert.Equal("5", Text(icon, "lblCredits"));
+            Assert.Null(Find<SelmerexStatusBalloon>());
+            Click(icon.GetComponent<PenguinButton>());
+            SelmerexStatusBalloon balloon = Find<SelmerexStatusBalloon>();
+            SelmerexStatusElement credits = balloon.GetComponentInChildren<SelmerexStatusElement>();
+            Assert.Equal("Bibliotheek: nog 5 van 5 boeken te lenen", Text(credits, "bibMainLabel"));
+            Assert.StartsWith("Nog 3 van 3 prentenboeken te lenen, tot ", Text(credits, "pbLabel"));
+            Assert.StartsWith("Nog 2 van 2 leesboeken te lenen, tot ", Text(credits, "aviLabel"));
+            Click(Field<PenguinButton>(balloon, "btnMoreInfo"));
+            Assert.Equal("Lezer", Text(Opened<SelmerexStatusView>().GetComponentInChildren<SelmerexStatusPanel>(), "nameLabel"));
         }
 
         [Fact]
