@@ -129,6 +129,8 @@ namespace AppHost
                     else if (called != null && start != null && called.DeclaringType?.Assembly == typeof(View).Assembly && !start.Contains("#"))
                     {
                         Passed.Add((Key(called), start));
+                        // What a method that makes an object (Object.Instantiate) returns is that new object, not the one in hand.
+                        if (Instantiates(called)) start = null;
                     }
                     if (called != null && OtherObject.Contains(called.Name)) start = null;
                 }
@@ -189,6 +191,16 @@ namespace AppHost
             MethodInfo definition = called.GetGenericMethodDefinition();
             ParameterInfo[] parameters = definition.GetParameters();
             return parameters.Length > 0 && definition.ReturnType.IsGenericParameter && parameters[0].ParameterType == definition.ReturnType;
+        }
+
+        /// <summary>Whether a method of the app calls Object.Instantiate (a byte of a call opcode followed by its token).</summary>
+        private static bool Instantiates(MethodInfo method)
+        {
+            byte[] il = Resolve(() => method.GetMethodBody()?.GetILAsByteArray());
+            for (int i = 0; il != null && i + 4 < il.Length; i++)
+                if ((il[i] == 0x28 || il[i] == 0x6F) && Resolve(() => method.Module.ResolveMethod(BitConverter.ToInt32(il, i + 1), Generic(method.DeclaringType), null))?.Name == "Instantiate")
+                    return true;
+            return false;
         }
 
         private static int Local(string name, int operand) => char.IsDigit(name[name.Length - 1]) ? name[name.Length - 1] - '0' : operand;

@@ -19,11 +19,13 @@ using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.Scenes.Selmerex.Status;
 using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
 using JalvaNor.Penguin.Source.Util;
+using JalvaNor.Penguin.UI;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Platypus.Util;
 using JalvaNor.Platypus.Localisation;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -194,8 +196,34 @@ namespace AppHost
             }
             // Explicit too: which settings categories the parental lock locks is ticked in the prefab (SettingsMainButton.lockable);
             // the Settings category, which holds the lock itself, is one.
-            if (view is SettingsView)
-                Assign(Field<SettingsComponentsMain>(view, "settingsComponentsMainPrefab").GetButtonByCategory(SettingsCategory.Settings), "lockable", true);
+            SettingsComponentsMain main = view is SettingsView ? Field<SettingsComponentsMain>(view, "settingsComponentsMainPrefab") : null;
+            if (main != null)
+                Assign(main.GetButtonByCategory(SettingsCategory.Settings), "lockable", true);
+            // Explicit too, as no code names them: the Content category's panel holds the content management panels, the books
+            // on the device and the activated books not on it, each shown by its tab of one toggle group (the device's is
+            // defaultPanel) through the tab's ExtendedToggle, whose events the prefab's author set; the panels come before the
+            // tabs, so they are awake when a tab shows one. The cloud panel's books are cloud items, which show their download.
+            if (main != null)
+            {
+                Component content = main.GetButtonByCategory(SettingsCategory.Content).ComponentsBase;
+                ToggleGroup tabs = content.gameObject.AddComponent<ToggleGroup>();
+                var panels = new[] { (typeof(DeviceContentManagement), Field<Toggle>(content, "defaultPanel")), (typeof(CloudContentManagement), (Toggle)Placeholder(typeof(Toggle), content, "cloudTab", new List<Type>(), 4)) };
+                for (int i = 0; i < panels.Length; i++)
+                {
+                    var (kind, tab) = panels[i];
+                    // ContentManagement loads its list when the UiItem that it takes from itself is shown.
+                    Component panel = (Component)Placeholder(kind, content, kind.Name, new List<Type> { typeof(UiItem) }, 5);
+                    panel.transform.SetSiblingIndex(i);
+                    tab.SetIsOnWithoutNotify(false);
+                    tab.group = tabs;
+                    ExtendedToggle events = tab.gameObject.AddComponent<ExtendedToggle>();
+                    UnityEventTools.AddBoolPersistentListener(events.onToggleOn, panel.GetComponent<UiItem>().SetVisibility, true);
+                    UnityEventTools.AddBoolPersistentListener(events.onToggleOff, panel.GetComponent<UiItem>().SetVisibility, false);
+                    if (panel is CloudContentManagement)
+                        foreach (ContentManagementCategory category in kind.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(panel)).OfType<ContentManagementCategory>())
+                            category.ItemViewPrefab = (SettingsContentItemView)Placeholder(typeof(SettingsContentItemView), category, "ItemViewPrefab", new List<Type> { typeof(CloudItem) }, 3);
+                }
+            }
             // Explicit too, as no code names it: the library status view holds the anchor of the status panel (the library
             // account, its credits per book type and its libraries).
             if (view is SelmerexStatusView)

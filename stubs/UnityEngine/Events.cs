@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Events: UnityAction delegates and UnityEvent with runtime listeners (no persistent listeners: hosts wire handlers with AddListener).
+// Stand-in for Unity's UnityEngine.Events: UnityAction delegates and UnityEvent with runtime listeners and persistent ones (a target's method with a fixed bool argument), which the editor's UnityEventTools sets on a prefab.
 using System;
 using System.Collections.Generic;
 
@@ -14,11 +14,21 @@ namespace UnityEngine.Events
 	public abstract class UnityEventBase
 	{
 		[NonSerialized] List<Delegate> m_Calls;
+		// Saved with the event, so an instance of a prefab calls its own copy of the target.
+		[SerializeField] List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
 		List<Delegate> Calls => m_Calls ?? (m_Calls = new List<Delegate>());
 		internal void Add(Delegate d) { if (d != null) Calls.Add(d); }
 		internal void Remove(Delegate d) { int i = Calls.LastIndexOf(d); if (i >= 0) Calls.RemoveAt(i); }
+		internal void AddPersistent(PersistentCall call) => m_PersistentCalls.Add(call);
 		internal void Raise(Action<Delegate> call)
 		{
+			// The persistent calls first, as the engine orders them; a destroyed target is skipped.
+			foreach (var p in m_PersistentCalls?.ToArray() ?? new PersistentCall[0])
+			{
+				if (p.m_Target == null) continue;
+				try { p.m_Target.GetType().GetMethod(p.m_MethodName, new[] { typeof(bool) }).Invoke(p.m_Target, new object[] { p.m_BoolArgument }); }
+				catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
+			}
 			foreach (var d in Calls.ToArray())
 			{
 				try { call(d); }
@@ -27,6 +37,14 @@ namespace UnityEngine.Events
 		}
 		public void RemoveAllListeners() => Calls.Clear();
 		public override string ToString() => base.ToString() + " " + GetType().FullName;
+	}
+
+	[Serializable]
+	internal class PersistentCall
+	{
+		public Object m_Target;
+		public string m_MethodName;
+		public bool m_BoolArgument;
 	}
 
 	[Serializable]
@@ -56,5 +74,17 @@ namespace UnityEngine.Events
 		public void AddListener(UnityAction<T0, T1, T2> call) => Add(call);
 		public void RemoveListener(UnityAction<T0, T1, T2> call) => Remove(call);
 		public void Invoke(T0 arg0, T1 arg1, T2 arg2) => Raise(d => ((UnityAction<T0, T1, T2>)d)(arg0, arg1, arg2));
+	}
+}
+
+namespace UnityEditor.Events
+{
+	/// <summary>The editor's tool that sets persistent listeners, as a prefab's author does (a host plays the editor).</summary>
+	public static class UnityEventTools
+	{
+		public static void AddBoolPersistentListener(UnityEngine.Events.UnityEventBase unityEvent, UnityEngine.Events.UnityAction<bool> call, bool argument)
+		{
+			unityEvent.AddPersistent(new UnityEngine.Events.PersistentCall { m_Target = (UnityEngine.Object)call.Target, m_MethodName = call.Method.Name, m_BoolArgument = argument });
+		}
 	}
 }

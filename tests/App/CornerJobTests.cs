@@ -334,7 +334,7 @@ namespace Program.Tests.App
         /// answer would hold it (a current demo licence for the catalog's product), loaded as the manager loads that answer,
         /// and the item's activation reloaded as the product page reloads it after a borrow.
         /// </summary>
-        private static void SetTheTrysActivation(WapitiCatalogItem item)
+        internal static void SetTheTrysActivation(WapitiCatalogItem item)
         {
             XNamespace ns = "urn:jalvanor:content-server";
             XElement product = XDocument.Parse(StorageManager.Instance.LoadCatalogCache()).Descendants(ns + "product").First(p => (string)p.Element(ns + "key") == item.ProductKey);

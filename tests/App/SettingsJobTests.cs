@@ -1,5 +1,8 @@
+using System.IO;
 using System.Linq;
+using Crosstales.FB;
 using JalvaNor.Penguin.Managers;
+using JalvaNor.Penguin.Scenes.General.BackFlip;
 using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Scenes.General.Parental;
@@ -9,6 +12,7 @@ using JalvaNor.Penguin.Scenes.General.Settings;
 using JalvaNor.Penguin.Scenes.General.SettingsComponents;
 using JalvaNor.Penguin.Scenes.Startup.NotificationsView;
 using JalvaNor.Penguin.Source.Managers;
+using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
@@ -179,6 +183,69 @@ namespace Program.Tests.App
             Assert.NotNull(Find<SettingsComponentsSettings>());
             Assert.True(ParentalLock.IsLocked);
         }
+
+        [Fact]
+        public void TheContentPanelsListTheBooksOnTheDeviceAndInTheCloudAndExportDeleteAndImportADownloadedOne()
+        {
+            StartApp();
+            CatalogView catalog = LogInAsDemo();
+            // A book with the try's own activation (the content server refuses every licence), downloaded from its page.
+            CatalogItemControl tile = null;
+            RunUntil(() => (tile = catalog.GetComponentsInChildren<CatalogItemControl>().FirstOrDefault(c => Book(c)?.ProductKey == "pingo-ijs-nl-be" && c.UiItem.Visible)) != null);
+            WapitiCatalogItem book = Book(tile);
+            CornerJobTests.SetTheTrysActivation(book);
+            Click(Field<Button>(tile, "coverButton"));
+            Click(Opened<BackFlipView>(), "btnDownloadAnchor");
+            RunUntil(() => book.Bundle != null, 30);
+            string bundle = book.Bundle.Location, zip = Path.Combine(DataFolder, "pingo-ijs-nl-be.zip");
+            Click(Field<Button>(Opened<BackFlipView>(), "btnClose"));
+
+            // The Content category shows the device panel first: the book with its size on the disk.
+            SettingsComponentsContent content = OpenCategory<SettingsComponentsContent>(OpenSettings(), SettingsCategory.Content);
+            DeviceContentManagement device = content.GetComponentInChildren<DeviceContentManagement>();
+            SettingsContentItemView row = Assert.Single(Listed(device));
+            string onDisk = "Pingo op het ijs | Demo | " + FileSize.Format(StorageManager.GetDirectorySize(bundle));
+            Assert.Equal(onDisk, Shown(row));
+            try
+            {
+                // Selected, it is exported into the folder that the file dialog answers, then deleted from the device.
+                if (!row.Toggle.isOn) Toggle(row.Toggle);
+                FileBrowser.TestAnswer = new[] { DataFolder };
+                Click(Field<Button>(device, "exportSelectionButton"));
+                RunUntil(() => File.Exists(zip) && Find<PopupView>() == null);
+                Click(Field<Button>(device, "deleteSelectionButton"));
+                RunUntil(() => Find<PopupView>() != null && !Find<PopupView>().InTransition);
+                Click(Find<PopupView>(), "buttonAnchorRight");
+                RunUntil(() => Listed(device).Length == 0);
+                Assert.False(Directory.Exists(bundle));
+
+                // The cloud tab lists it now, activated and not on the device, with the size of its download.
+                Toggle(content.transform.Find("cloudTab").GetComponent<Toggle>());
+                Assert.Equal("Pingo op het ijs | Demo | " + FileSize.Format(long.Parse(book.Product.GetMetaProperty("file_size"))),
+                    Shown(Assert.Single(Listed(content.GetComponentInChildren<CloudContentManagement>()))));
+
+                // Back on the device tab, a cancelled import dialog changes nothing, and the exported zip brings the book back.
+                Toggle(Field<Toggle>(content, "defaultPanel"));
+                FileBrowser.TestAnswer = null;
+                Click(Field<Button>(device, "importButton"));
+                Assert.Null(Find<PopupView>());
+                Assert.Empty(Listed(device));
+                FileBrowser.TestAnswer = new[] { zip };
+                Click(Field<Button>(device, "importButton"));
+                RunUntil(() => Listed(device).Length == 1 && Find<PopupView>() == null);
+                Assert.Equal(onDisk, Shown(Listed(device)[0]));
+            }
+            finally
+            {
+                FileBrowser.TestAnswer = null;
+            }
+        }
+
+        private static WapitiCatalogItem Book(CatalogItemControl tile) => Field<object>(tile, "currentCatalogItem") as WapitiCatalogItem;
+
+        private static SettingsContentItemView[] Listed(ContentManagement panel) => panel.GetComponentsInChildren<SettingsContentItemView>();
+
+        private static string Shown(SettingsContentItemView row) => Text(row, "titleLabel") + " | " + Text(row, "descLabel") + " | " + Text(row, "sizeLabel");
 
         [Fact]
         public void TheQrToolReadsTheQrCodeInTheCameraFrame()

@@ -296,6 +296,9 @@ namespace JalvaNor.Penguin.Managers {
 
         IEnumerator LoadLocalBundles()
         {
+            // A frame first: a load with no bundle to wait for would end inside StartCoroutine, before
+            // ReloadLocalBundles keeps its handle, and that stale handle would block every later reload.
+            yield return null;
             string[] bundleDirectories = null;
             try
             {
