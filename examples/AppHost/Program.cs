@@ -15,12 +15,19 @@ using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Catalog.Zizo;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
+using JalvaNor.Penguin.Scenes.General.Settings;
+using JalvaNor.Penguin.Scenes.General.SettingsComponents;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
+using JalvaNor.Penguin.Scenes.Selmerex.Status;
+using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
+using JalvaNor.Penguin.Source.Util;
+using JalvaNor.Penguin.UI;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Platypus.Util;
 using JalvaNor.Platypus.Localisation;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -46,6 +53,21 @@ namespace AppHost
             [typeof(TheatreRecordingView)] = new[] { ("inAnimation", new[] { "closeButton", "infoButton", "theatreRecordButton", "theatreBackgroundToggleContainer", "draggableCharacterContainer", "draggableObjectContainer" }) },
             [typeof(TheatreCornerView)] = new[] { ("buttonAnimation", new[] { "moviePreviewContainer" }) },
         };
+
+        /// <summary>
+        /// Explicit, as no code asks it: what a prefab's object holds besides what the code takes from it, by the field that
+        /// refers to it or by the component it belongs to. The catalog's credits popup is the library status balloon (the
+        /// lending status per book type; its "more info" button opens the status view), shown and hidden as a whole; a catalog
+        /// tile shows and hides as a whole too (UpdateCatalogAction disables a tile that a search leaves out through its
+        /// UiItem), so its UiItem is on the tile itself.
+        /// </summary>
+        private static readonly Dictionary<string, Type[]> Holds = new Dictionary<string, Type[]>
+        {
+            [typeof(CatalogView).FullName + ".creditsPopup"] = new[] { typeof(UiItem), typeof(SelmerexStatusBalloon) },
+            [typeof(CatalogItemControl).FullName] = new[] { typeof(UiItem) },
+        };
+
+        private static IEnumerable<Type> Held(string key) => Holds.TryGetValue(key, out Type[] held) ? held : Type.EmptyTypes;
 
         /// <summary>The components whose serialized fields are being filled, outermost first.</summary>
         private static readonly List<Component> Filling = new List<Component>();
@@ -173,8 +195,51 @@ namespace AppHost
             if (themes != null)
                 Assign(themes, "zizoData", new List<string> { "n", "w", "l", "vt", "dl", "ml", "gg", "f", "af", "vaz" }.Select(key => new ZizoData(key, (Sprite)Placeholder(typeof(Sprite), null, key, null, 0),
                     (Color)typeof(ZizoCollection).GetMethod("GetZizoColor", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(themes, new object[] { key }))).ToList());
-            // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
-            view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
+            // Explicit too: a document display's text styles are the prefab's, one per tag of the document it shows (the served
+            // terms' h1 and p); their style asset is the placeholder's, their size, alignment and padding TagStyle's defaults.
+            if (view is TermsConditionsView)
+            {
+                List<DocDisplay.TagStyle> styles = Field<List<DocDisplay.TagStyle>>(Field<DocDisplay>(view, "docDisplay"), "styles");
+                Assign(styles[0], "tag", "h1");
+                Assign(styles[1], "tag", "p");
+            }
+            // Explicit too: which settings categories the parental lock locks is ticked in the prefab (SettingsMainButton.lockable);
+            // the Settings category, which holds the lock itself, is one.
+            SettingsComponentsMain main = view is SettingsView ? Field<SettingsComponentsMain>(view, "settingsComponentsMainPrefab") : null;
+            if (main != null)
+                Assign(main.GetButtonByCategory(SettingsCategory.Settings), "lockable", true);
+            // Explicit too, as no code names them: the Content category's panel holds the content management panels, the books
+            // on the device and the activated books not on it, each shown by its tab of one toggle group (the device's is
+            // defaultPanel) through the tab's ExtendedToggle, whose events the prefab's author set; the panels come before the
+            // tabs, so they are awake when a tab shows one. The cloud panel's books are cloud items, which show their download.
+            if (main != null)
+            {
+                Component content = main.GetButtonByCategory(SettingsCategory.Content).ComponentsBase;
+                ToggleGroup tabs = content.gameObject.AddComponent<ToggleGroup>();
+                var panels = new[] { (typeof(DeviceContentManagement), Field<Toggle>(content, "defaultPanel")), (typeof(CloudContentManagement), (Toggle)Placeholder(typeof(Toggle), content, "cloudTab", new List<Type>(), 4)) };
+                for (int i = 0; i < panels.Length; i++)
+                {
+                    var (kind, tab) = panels[i];
+                    // ContentManagement loads its list when the UiItem that it takes from itself is shown.
+                    Component panel = (Component)Placeholder(kind, content, kind.Name, new List<Type> { typeof(UiItem) }, 5);
+                    panel.transform.SetSiblingIndex(i);
+                    tab.SetIsOnWithoutNotify(false);
+                    tab.group = tabs;
+                    ExtendedToggle events = tab.gameObject.AddComponent<ExtendedToggle>();
+                    UnityEventTools.AddBoolPersistentListener(events.onToggleOn, panel.GetComponent<UiItem>().SetVisibility, true);
+                    UnityEventTools.AddBoolPersistentListener(events.onToggleOff, panel.GetComponent<UiItem>().SetVisibility, false);
+                    if (panel is CloudContentManagement)
+                        foreach (ContentManagementCategory category in kind.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(panel)).OfType<ContentManagementCategory>())
+                            category.ItemViewPrefab = (SettingsContentItemView)Placeholder(typeof(SettingsContentItemView), category, "ItemViewPrefab", new List<Type> { typeof(CloudItem) }, 3);
+                }
+            }
+            // Explicit too, as no code names it: the library status view holds the anchor of the status panel (the library
+            // account, its credits per book type and its libraries).
+            if (view is SelmerexStatusView)
+                Placeholder(typeof(SelmerexStatusPanelAnchor), view, "statusPanelAnchor", new List<Type>(), 6);
+            // A view that takes a callback or a shared object (an instance of a class, not a text or a list of values) from its
+            // ViewData answers the view that opened it or works on what that one reads again: that one stays open underneath.
+            view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(t => t.IsClass && !t.IsArray && t != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(t));
             return view;
         }
 
@@ -193,7 +258,7 @@ namespace AppHost
                     if ((field.IsPublic || field.IsDefined(typeof(SerializeField), false)) && !field.IsDefined(typeof(NonSerializedAttribute), false)
                         && (field.GetValue(owner) == null || owner is ScriptableObject && field.GetValue(owner) is IList { Count: 0 }) && field.Name != "prefabInstance")
                     {
-                        List<Type> asked = CodeAsks.Of(field);
+                        List<Type> asked = CodeAsks.Of(field).Concat(Held(field.DeclaringType.FullName + "." + field.Name)).ToList();
                         if (field.Name == "prefab" && owner is UIAnchor) asked = asked.Concat(CodeAsks.Of(owner.GetType())).Concat(anchorAsked ?? new List<Type>()).ToList();
                         // A field of an app component's own type refers to the one whose content this is (the nearest that holds it).
                         Component holding = field.FieldType.Assembly == App && !field.FieldType.IsAbstract && Named(field.FieldType, field.Name, owner as Component) == null
@@ -283,7 +348,7 @@ namespace AppHost
                 Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && c.GetType().Assembly == App && !Companions.Contains(c)));
                 // An abstract kind that a carried component already is, is that component (a shelf's size control and the shelf).
                 IEnumerable<Type> ownAsks = typeof(UIAnchor).IsAssignableFrom(carried) ? required
-                    : CodeAsks.Of(carried).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner)).Concat(required);
+                    : CodeAsks.Of(carried).Concat(Held(carried.FullName)).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner)).Concat(required);
                 // An outside library's component brings the app's implementation of that library's abstract component which requires it.
                 if (carried.Assembly != App && carried.Assembly != typeof(GameObject).Assembly)
                     ownAsks = ownAsks.Concat(Implementations.Where(t => Required(t).Contains(carried) && t.BaseType.Assembly == carried.Assembly));
