@@ -3,7 +3,6 @@ using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts;
 using JalvaNor.Penguin.Scenes.General.Search;
 using JalvaNor.Penguin.Scenes.Startup.NotificationsView;
-using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Platypus.Localisation;
 using TMPro;
@@ -35,7 +34,7 @@ namespace Program.Tests.App
                 RunUntil(() => !themes.Animating);
                 Click(Field<PenguinButton>(tile, "button"));
                 RunUntil(() => !themes.Animating && !shelf.IsLoading);
-                return string.Join(" ", shelf.GetComponentsInChildren<CatalogItemControl>().Select(book => ((WapitiCatalogItem)Field<ICatalogItem>(book, "currentCatalogItem")).Title));
+                return string.Join(" ", shelf.GetComponentsInChildren<CatalogItemControl>().Select(book => Shown(book).Title));
             }
             RunUntil(() => !themes.IsLoading);
             Assert.Equal(new[] { new Color32(0x8A, 0xBD, 0x1E, 255), new Color32(0xF9, 0xB3, 0x00, 255) }, themes.Controls.Select(tile => (Color32)Field<Graphic>(tile, "background").color));
@@ -56,7 +55,7 @@ namespace Program.Tests.App
                 catalog = Opened<CatalogView>();
                 Assert.Equal(text, Field<PenguinInputField>(catalog, "inputSearch").Text);
                 EngineHost.RunFrames(2);
-                shown = catalog.GetComponentsInChildren<CatalogItemControl>().Select(book => ((WapitiCatalogItem)Field<ICatalogItem>(book, "currentCatalogItem")).Title).ToArray();
+                shown = catalog.GetComponentsInChildren<CatalogItemControl>().Select(book => Shown(book).Title).ToArray();
                 return counted;
             }
 

@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using System.Xml.Linq;
 using JalvaNor.Penguin.App;
-using JalvaNor.Penguin.Managers;
 using JalvaNor.Penguin.Scenes.Corners;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner.Scripts;
@@ -310,30 +307,6 @@ namespace Program.Tests.App
             RunUntil(() => Shown(item).Bundle != null && Field<UiItemBase>(page, "cornerPanel").gameObject.activeInHierarchy, 30);
             EngineHost.FixedDeltaTime = 0.05f;
             return page;
-        }
-
-        private static WapitiCatalogItem Shown(CatalogItemControl control) => Field<object>(control, "currentCatalogItem") as WapitiCatalogItem;
-
-        /// <summary>
-        /// The try's own activation of the shown product: the user's activation list as the server's list_activations
-        /// answer would hold it (a current demo licence for the catalog's product), loaded as the manager loads that answer,
-        /// and the item's activation reloaded as the product page reloads it after a borrow.
-        /// </summary>
-        internal static void SetTheTrysActivation(WapitiCatalogItem item)
-        {
-            XNamespace ns = "urn:jalvanor:content-server";
-            XElement product = XDocument.Parse(StorageManager.Instance.LoadCatalogCache()).Descendants(ns + "product").First(p => (string)p.Element(ns + "key") == item.ProductKey);
-            var answer = new XElement(ns + "list-activations-result",
-                new XElement(ns + "activation-list", new XElement(ns + "activation", new XAttribute("id", "activation-try"),
-                    new XElement(ns + "current", "true"), new XElement(ns + "timestamp", DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'")),
-                    new XElement(ns + "license-ref", new XAttribute("ref", "license-try")), new XElement(ns + "product-ref", new XAttribute("ref", (string)product.Attribute("id"))),
-                    new XElement(ns + "user-ref", new XAttribute("ref", "user-try")))),
-                new XElement(ns + "license-list", new XElement(ns + "license", new XAttribute("id", "license-try"), new XElement(ns + "key", "try"), new XElement(ns + "revision", "1"),
-                    new XElement(ns + "meta", new XElement(ns + "meta-property", new XAttribute("name", "license_type"), "demo")))),
-                new XElement(ns + "product-list", product),
-                new XElement(ns + "user-list", new XElement(ns + "user", new XAttribute("id", "user-try"), new XElement(ns + "key", UserManager.Instance.CurrentUser.Key))));
-            typeof(ActivationsManager).GetMethod("LoadActivationsUserXml", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ActivationsManager.Instance, new object[] { answer.ToString() });
-            item.Activation = ActivationsManager.Instance.GetMostValuedActivationByProductKey(item.ProductKey);
         }
 
         /// <summary>Taps the product page's corner button; the corner once it has loaded.</summary>

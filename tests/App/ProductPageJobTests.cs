@@ -7,7 +7,6 @@ using JalvaNor.Penguin.Scenes.General.LandingComponents;
 using JalvaNor.Penguin.Scenes.General.Popup;
 using JalvaNor.Penguin.Scenes.General.Scan;
 using JalvaNor.Penguin.Scenes.Selmerex.SelmerexCatalogLogin;
-using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.UI.Controls;
 using UnityEngine;
 using UnityEngine.UI;
@@ -34,7 +33,7 @@ namespace Program.Tests.App
             Click(Field<Button>(item, "coverButton"));
 
             BackFlipView page = Opened<BackFlipView>();
-            Assert.Equal(((WapitiCatalogItem)Field<ICatalogItem>(item, "currentCatalogItem")).Title, Text(page, "lblTitle"));
+            Assert.Equal(Shown(item).Title, Text(page, "lblTitle"));
             // This platform has no in-app purchases: the book is bought in the web shop.
             Click(page, "btnBuyAnchor");
             Assert.Equal(new[] { "https://shop.example/nl_be/buy" }, Application.OpenedUrls);

@@ -16,7 +16,6 @@ using JalvaNor.Penguin.Source.Model;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Penguin.UI.Controls.Anchors;
-using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Platypus.Localisation;
 using TMPro;
 using UnityEngine;
@@ -190,9 +189,9 @@ namespace Program.Tests.App
             CatalogView catalog = LogInAsDemo();
             // A book with the try's own activation (the content server refuses every licence), downloaded from its page.
             CatalogItemControl tile = null;
-            RunUntil(() => (tile = catalog.GetComponentsInChildren<CatalogItemControl>().FirstOrDefault(c => Book(c)?.ProductKey == "pingo-ijs-nl-be" && c.UiItem.Visible)) != null);
-            WapitiCatalogItem book = Book(tile);
-            CornerJobTests.SetTheTrysActivation(book);
+            RunUntil(() => (tile = catalog.GetComponentsInChildren<CatalogItemControl>().FirstOrDefault(c => Shown(c)?.ProductKey == "pingo-ijs-nl-be" && c.UiItem.Visible)) != null);
+            WapitiCatalogItem book = Shown(tile);
+            SetTheTrysActivation(book);
             Click(Field<Button>(tile, "coverButton"));
             Click(Opened<BackFlipView>(), "btnDownloadAnchor");
             RunUntil(() => book.Bundle != null, 30);
@@ -213,8 +212,7 @@ namespace Program.Tests.App
                 Click(Field<Button>(device, "exportSelectionButton"));
                 RunUntil(() => File.Exists(zip) && Find<PopupView>() == null);
                 Click(Field<Button>(device, "deleteSelectionButton"));
-                RunUntil(() => Find<PopupView>() != null && !Find<PopupView>().InTransition);
-                Click(Find<PopupView>(), "buttonAnchorRight");
+                Click(Popup(), "buttonAnchorRight");
                 RunUntil(() => Listed(device).Length == 0);
                 Assert.False(Directory.Exists(bundle));
 
@@ -239,8 +237,6 @@ namespace Program.Tests.App
                 FileBrowser.TestAnswer = null;
             }
         }
-
-        private static WapitiCatalogItem Book(CatalogItemControl tile) => Field<object>(tile, "currentCatalogItem") as WapitiCatalogItem;
 
         private static SettingsContentItemView[] Listed(ContentManagement panel) => panel.GetComponentsInChildren<SettingsContentItemView>();
 
