@@ -13,6 +13,7 @@ using JalvaNor.Penguin.Source.Managers;
 using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
+using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
@@ -20,6 +21,7 @@ using JalvaNor.Penguin.UI.Views;
 using JalvaNor.Platypus.Util;
 using JalvaNor.Platypus.Localisation;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -164,6 +166,9 @@ namespace AppHost
             // CatalogView.GetCollection serves, the first one shown first.
             if (view is CatalogView)
                 Assign(Field<CatalogCollectionFilter>(view, "myCollectionPrefab"), "filters", new List<string> { "fun", "pb", "avi", "movie", "draw", "game", "favorite" });
+            // Explicit too: the drawing corner opens with a brush picked, its toggle ticked in the prefab (the first one).
+            if (view is DrawCornerView)
+                Field<List<BrushToggle>>(view, "brushes")[0].GetComponent<Toggle>().SetIsOnWithoutNotify(true);
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;
@@ -280,6 +285,9 @@ namespace AppHost
                     ownAsks = ownAsks.Concat(Implementations.Where(t => Required(t).Contains(carried) && t.BaseType.Assembly == carried.Assembly));
                 carries.AddRange(ownAsks.Where(t => Carriable(t) && !carries.Contains(t)).Distinct().ToList());
             }
+            // What the code asks of a raycast's module, the module's object holds: that object is the raycaster that hits
+            // it (a physics one: the app's pointer input takes its hits on colliders).
+            if (carries.Any(ModuleAsks.Contains) && holder.GetComponent<BaseRaycaster>() == null) holder.AddComponent<PhysicsRaycaster>();
             foreach (Type carried in carries) // all are on the holder before any runs Reset, which may look for the others
             {
                 Component component = holder.GetComponent(carried);
@@ -307,6 +315,8 @@ namespace AppHost
 
         private static readonly List<Type> Implementations = App.GetTypes().Where(t => !t.IsAbstract && typeof(Component).IsAssignableFrom(t) && t.BaseType != null
             && t.BaseType.IsAbstract && t.BaseType.Assembly != App && t.BaseType.Assembly != typeof(GameObject).Assembly).ToList();
+
+        private static readonly List<Type> ModuleAsks = CodeAsks.Of(typeof(RaycastResult).GetField("module"));
 
         private static int colours;
 

@@ -232,7 +232,7 @@ namespace UnityEngine.UI
 		public Graphic graphic;
 		[SerializeField] private ToggleGroup m_Group;
 		public ToggleEvent onValueChanged = new ToggleEvent();
-		[SerializeField] private bool m_IsOn = true;
+		[SerializeField] private bool m_IsOn;
 
 		public ToggleGroup group
 		{

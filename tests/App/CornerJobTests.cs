@@ -131,16 +131,18 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheDrawCornerPaintsALineInThePickedColourSavesItAndShowsItAgainAfterANewStart()
+        public void TheDrawCornerPaintsALineInThePickedColourOnTheChosenPlateSavesItAndShowsItAgainAfterANewStart()
         {
             DrawCornerView draw = OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
             var input = Find<PenguinPhysicsTargetInputController>();
+            var canvas = input.GetComponent<CanvasController>();
+            Colorplate second = ChoosePlate(draw, 1);
+            Assert.Same(second.PageConfig, canvas.PageConfig);
             BrushColorToggle colour = Field<RectTransform>(draw, "colorToggleContainer").GetComponentsInChildren<BrushColorToggle>().Last();
             Toggle(colour.Toggle);
             Color picked = Field<BrushColors>(colour, "currentColors").PaintColor;
             Assert.Equal(picked, input.GetComponent<LineConfig>().color.Color);
 
-            var canvas = input.GetComponent<CanvasController>();
             Color32[] page = canvas.ExportResultImage().GetPixels32();
             DrawLine(input);
             var plate = (PenguinPageConfig)canvas.PageConfig;
@@ -148,16 +150,26 @@ namespace Program.Tests.App
             Color32[] drawing = canvas.ExportResultImage().GetPixels32();
             Assert.NotEqual(page[4 * 8 + 4], drawing[4 * 8 + 4]);
 
-            OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
+            draw = OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
+            Assert.NotEqual(drawing, Find<CanvasController>().ExportResultImage().GetPixels32());
+            Assert.Equal("pingo-ijs-plate-2", ChoosePlate(draw, 1).PageConfig.UniqueId);
             Assert.Equal(drawing, Find<CanvasController>().ExportResultImage().GetPixels32());
+        }
+
+        /// <summary>Taps the thumbnail of the given colouring plate, once the thumbnails have popped in; the plate.</summary>
+        private static Colorplate ChoosePlate(DrawCornerView draw, int index)
+        {
+            ColorplateThumbnailToggle thumbnail = null;
+            RunUntil(() => (thumbnail = Field<RectTransform>(draw, "colorplateThumbnailContainer").GetComponentsInChildren<ColorplateThumbnailToggle>().ElementAtOrDefault(index)) != null);
+            Toggle(thumbnail.GetComponent<Toggle>());
+            return thumbnail.Colorplate;
         }
 
         /// <summary>A stroke across the middle of the page, as the event system hands it to the canvas's input.</summary>
         private static void DrawLine(PenguinPhysicsTargetInputController input)
         {
-            // The stand-in casts no rays: the event system's hit comes through the raycaster of the camera that shows the
-            // canvas, which the placeholder prefab does not hold (no code asks for it), so the test puts one there.
-            var raycaster = input.gameObject.AddComponent<PhysicsRaycaster>();
+            // The stand-in casts no rays: the event system's hit comes through the raycaster that sees the input's collider.
+            var raycaster = input.GetComponent<PhysicsRaycaster>();
             var pointer = new PointerEventData(EventSystem.current) { pointerId = 0, pointerEnter = input.transform.Find("collider").gameObject };
             foreach (int x in new[] { -3, -1, 1, 3 })
             {
