@@ -14,6 +14,7 @@ using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
+using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
@@ -143,9 +144,12 @@ namespace AppHost
                 foreach (Type asked in CodeAsks.Of(self).Where(t => Carriable(t) && !t.IsAbstract && prefab.GetComponent(t) == null)) prefab.AddComponent(asked);
             Companions.Clear();
             Companions.Add(view);
+            // Explicit, as no rule can tell it: which UI items an animation group shows is the prefab's layout (the group, a
+            // UiItemChildren, shows the items below it). The theatre views hide these items themselves and only the group's
+            // animation shows them.
+            foreach (var (group, _) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
+                Assign(view, group, Placeholder(typeof(UiItemChildren), view, group, new List<Type>(), 6));
             Fill(view, 6);
-            // Explicit, as no rule can tell it: which UI items an animation group shows is the prefab's layout (the group shows
-            // the items below it). The theatre views hide these items themselves and only the group's animation shows them.
             foreach (var (group, items) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
                 foreach (string item in items) Field<Component>(view, item).transform.SetParent(Field<Component>(view, group).transform, false);
             // Explicit too: a theatre stage's recorder and player animate its shows by clip paths ("objects/...", "audio/...",
@@ -169,6 +173,9 @@ namespace AppHost
             // Explicit too: the drawing corner opens with a brush picked, its toggle ticked in the prefab (the first one).
             if (view is DrawCornerView)
                 Field<List<BrushToggle>>(view, "brushes")[0].GetComponent<Toggle>().SetIsOnWithoutNotify(true);
+            // Explicit too: a book corner's settings panel is hidden in the prefab, its object off (NarrationCornerView reads that).
+            if (view is BaseBookCorner)
+                Field<UiItemBase>(view, "settingsView").gameObject.SetActive(false);
             // A view that takes a callback from its ViewData answers the view that opened it: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(typeof(Delegate).IsAssignableFrom);
             return view;
@@ -279,7 +286,7 @@ namespace AppHost
                 Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && c.GetType().Assembly == App && !Companions.Contains(c)));
                 // An abstract kind that a carried component already is, is that component (a shelf's size control and the shelf).
                 IEnumerable<Type> ownAsks = typeof(UIAnchor).IsAssignableFrom(carried) ? required
-                    : CodeAsks.Of(carried).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner)).Concat(required);
+                    : CodeAsks.Of(carried).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner, true)).Concat(required);
                 // An outside library's component brings the app's implementation of that library's abstract component which requires it.
                 if (carried.Assembly != App && carried.Assembly != typeof(GameObject).Assembly)
                     ownAsks = ownAsks.Concat(Implementations.Where(t => Required(t).Contains(carried) && t.BaseType.Assembly == carried.Assembly));
@@ -327,11 +334,15 @@ namespace AppHost
 
         private static bool Carriable(Type t) => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t);
 
-        /// <summary>The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.</summary>
-        private static Type Concrete(Type type, List<Type> asked, Component owner)
+        /// <summary>
+        /// The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.
+        /// A UI item of no named kind is the plain UiItem, which deactivates its object once hidden; the one that an object's own
+        /// code takes from itself (self) shows its children, leaving active the object whose coroutines wait on it.
+        /// </summary>
+        private static Type Concrete(Type type, List<Type> asked, Component owner, bool self = false)
         {
             if (!type.IsAbstract && !type.IsInterface) return type;
-            if (type == typeof(UiItemBase)) return asked.FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? typeof(UiItemChildren);
+            if (type == typeof(UiItemBase)) return asked.FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? (self ? typeof(UiItemChildren) : typeof(UiItem));
             return asked.Concat((owner != null ? owner.GetType().Assembly : App).GetTypes()).Concat(App.GetTypes()).Concat(type.Assembly.GetTypes())
                 .FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract && !typeof(View).IsAssignableFrom(t));
         }

@@ -100,30 +100,55 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheNarrationCornerReadsAloudInNarrateModeATappedWordWithHelpAndNothingInDoItYourselfMode()
+        public void TheNarrationCornerSpeaksATappedWordWithHelpReadsAloudSpreadBySpreadInNarrateModeAndNothingInDoItYourselfMode()
         {
             NarrationCornerView narration = OpenCorner<NarrationCornerView>(DownloadedProductPage(), "btnNarration");
             BookViewAudio audio = Field<BookViewAudio>(narration, "audioComponent");
             AudioSource voice = audio.Source;
+            Color highlight = Field<Color>(Field<BookViewText>(narration, "textComponent"), "highlightColor");
+            ClickableWord Word(string text) => UnityEngine.Object.FindObjectsOfType<ClickableWord>().Single(w => w.Label.text == text);
+            void TapOnceShown(string button) // the corner takes taps again once a panel has come up
+            {
+                RunUntil(() => narration.GraphicRaycaster.enabled);
+                Click(Field<Button>(narration, button));
+            }
 
-            Click(Field<Button>(narration, "narrateButton"));
+            TapOnceShown("diyWithHelpButton");
+            ClickableWord word = Word("staat");
+            RunUntil(() => narration.GraphicRaycaster.enabled && word.ClickZone.Interactable); // the shown word is a tap target
+            Assert.False(voice.isPlaying);
+            ((IPointerClickHandler)word).OnPointerClick(new PointerEventData(EventSystem.current));
+            RunUntil(() => voice.isPlaying && voice.clip.name == "slow" && word.Label.color == highlight);
+            RunUntil(() => !voice.isPlaying);
+            Assert.InRange(voice.time, 0.12f, 0.3f); // the tapped word's own stretch of the slow narration
+
+            TapOnceShown("btnReturnToSetupView");
+            TapOnceShown("narrateButton");
+            RunUntil(() => narration.GraphicRaycaster.enabled);
             Click(audio.ButtonPausePlay);
             if (BookViewSettings.IsPaused) Click(audio.ButtonPausePlay); // the button toggles the app-wide pause, which starts off unpaused
-            RunUntil(() => voice.isPlaying && voice.clip.name == "normal");
+            RunUntil(() => voice.isPlaying && voice.clip.name == "normal" && Word("staat").Label.color == highlight);
             Assert.Equal(NarrationCornerView.ReadMode.Narrate, narration.CurrentReadMode);
-
-            Click(Field<Button>(narration, "btnReturnToSetupView"));
+            // Once the spread is read, the book turns by itself; play reads on from the next spread.
+            BookPro book = Field<BookView>(narration, "bookViewComponent").BookPro;
+            RunUntil(() => book.CurrentPaper == 2 && book.interactable && BookViewSettings.IsPaused);
+            Click(audio.ButtonPausePlay);
+            RunUntil(() => voice.isPlaying && Word("lacht").Label.color == highlight);
+            TapOnceShown("btnShowSettings"); // the settings pause the reading; closed again, it reads on
             RunUntil(() => !voice.isPlaying);
-            Click(Field<Button>(narration, "diyWithHelpButton"));
-            Wait(0.1f);
-            Assert.False(voice.isPlaying);
-            var word = UnityEngine.Object.FindObjectsOfType<ClickableWord>().First(w => w.ClickZone.raycastTarget && w.ClickZone.Interactable);
+            TapOnceShown("btnCloseSettings");
+            RunUntil(() => voice.isPlaying);
+
+            TapOnceShown("btnReturnToSetupView");
+            TapOnceShown("diyWithHelpButton");
+            word = Word("probeert");
+            RunUntil(() => narration.GraphicRaycaster.enabled && word.ClickZone.Interactable);
             ((IPointerClickHandler)word).OnPointerClick(new PointerEventData(EventSystem.current));
-            RunUntil(() => voice.isPlaying && voice.clip.name == "slow");
+            RunUntil(() => voice.isPlaying && voice.clip.name == "slow" && word.Label.color == highlight);
 
-            Click(Field<Button>(narration, "btnReturnToSetupView"));
-            RunUntil(() => !voice.isPlaying);
-            Click(Field<Button>(narration, "diyButton"));
+            TapOnceShown("btnReturnToSetupView");
+            TapOnceShown("diyButton");
+            RunUntil(() => narration.GraphicRaycaster.enabled && !word.ClickZone.Interactable); // no word is a tap target
             Assert.Equal(NarrationCornerView.ReadMode.DIY, narration.CurrentReadMode);
             ((IPointerClickHandler)word).OnPointerClick(new PointerEventData(EventSystem.current));
             Wait(0.1f);

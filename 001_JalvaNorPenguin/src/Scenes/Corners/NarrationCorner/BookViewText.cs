@@ -177,12 +177,13 @@ namespace JalvaNor.Penguin.Scenes.Corners.NarrationCorner
 
             StopSyncRoutine ();
 
+            // The open spread is where narration goes on from, also when play is pressed after the flip.
+            SetLeftPageAsCurrentPage ();
+
             var mode = narrationView.CurrentReadMode;
             // In these modes nothing is synced after a flip.
             if (mode == NarrationCornerView.ReadMode.Narrate || mode == NarrationCornerView.ReadMode.DIYNoHelp)
                 return;
-
-            SetLeftPageAsCurrentPage ();
 
             StartSyncRoutine ();
         }
