@@ -77,7 +77,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheReadCornerTurnsItsPagesForwardAndBackAndNarratesThemWithTheirSubtitles()
+        public void TheReadCornerTurnsItsPagesToTheEndAndBackToTheCoverAndNarratesEachWithItsOwnSubtitles()
         {
             ReadCornerView read = OpenCorner<ReadCornerView>(DownloadedProductPage(), "btnRead");
             BookView book = Field<BookView>(read, "bookViewComponent");
@@ -92,11 +92,18 @@ namespace Program.Tests.App
             Assert.Equal(0, book.BookPro.CurrentPaper);
             Tap(Field<ClickZone>(read, "rightArrowClickZone"));
             RunUntil(() => book.BookPro.CurrentPaper == 1);
-            RunUntil(() => narration.isPlaying && subtitle.text == "Hij glijdt en valt.");
-            RunUntil(() => subtitle.text == "Hij lacht en probeert opnieuw.");
-            Tap(Field<ClickZone>(read, "leftArrowClickZone"));
+            RunUntil(() => narration.isPlaying && subtitle.text == "Pingo staat op het ijs.");
+            RunUntil(() => subtitle.text == "Hij glijdt en valt.");
+            RunUntil(() => !narration.isPlaying);
+            Tap(Field<ClickZone>(read, "rightArrowClickZone"));
+            RunUntil(() => book.BookPro.CurrentPaper == 2);
+            RunUntil(() => narration.isPlaying && subtitle.text == "Hij lacht en probeert opnieuw.");
+            RunUntil(() => !narration.isPlaying);
+            Tap(Field<ClickZone>(read, "replayArrowClickZone")); // the last page offers to start again
             RunUntil(() => book.BookPro.CurrentPaper == 0);
             RunUntil(() => narration.isPlaying && subtitle.text == "Pingo op het ijs");
+            RunUntil(() => !narration.isPlaying);
+            Assert.Equal("Pingo op het ijs", subtitle.text); // the cover's text alone
         }
 
         [Fact]
