@@ -99,11 +99,15 @@ namespace UnityEngine
 		public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
 	}
 
-	/// <summary>Queries over enabled 2D colliders in active objects (no simulation). A ray is treated as the point where it meets the collider's plane.</summary>
+	/// <summary>
+	/// Queries over enabled 2D colliders in active objects (no simulation). A ray is treated as the point where it meets the collider's plane.
+	/// A collider scaled to nothing has no shape, so no query meets it.
+	/// </summary>
 	public static class Physics2D
 	{
 		public const int DefaultRaycastLayers = -5;
-		static IEnumerable<Collider2D> All(int layerMask) => Object.FindObjectsOfType<Collider2D>().Where(c => c.enabled && ((1 << c.gameObject.layer) & layerMask) != 0);
+		static IEnumerable<Collider2D> All(int layerMask) => Object.FindObjectsOfType<Collider2D>().Where(c => c.enabled && ((1 << c.gameObject.layer) & layerMask) != 0
+			&& c.transform.lossyScale.x != 0 && c.transform.lossyScale.y != 0);
 		static RaycastHit2D Hit(Collider2D c, Vector2 p) => new RaycastHit2D { collider = c, point = p, distance = 0 };
 
 		public static RaycastHit2D[] GetRayIntersectionAll(Ray ray) => GetRayIntersectionAll(ray, float.PositiveInfinity, DefaultRaycastLayers);

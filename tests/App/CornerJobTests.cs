@@ -213,7 +213,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheGameCornerLoadsEachGameOfBothDifficultiesAGameIsPlayedARoundAndMyGamesListsThemAll()
+        public void TheGameCornerLoadsEachGameOfBothDifficultiesOneIsPlayedARoundAnotherToItsEndAndMyGamesListsThemAll()
         {
             GameCornerView corner = OpenCorner<GameCornerView>(DownloadedProductPage(), "btnGame");
             Click(Field<PenguinButton>(GameButtons(corner).Single(b => b.name == "game button match-image-sound"), "penguinButton"));
@@ -233,6 +233,7 @@ namespace Program.Tests.App
                     GameView game = Opened<GameView>(g => g.IsInitialized);
                     Assert.Equal("games/" + type + ".xml", game.ViewData.GetMeta<string>(GameView.ARG_XML_PATH_KEY));
                     Assert.NotNull(Field<object>(game, "currentGame"));
+                    if (type == "match-audio-picture") PlayToTheEnd(game);
                     game.OnBackPressed();
                     corner = Opened<GameCornerView>(c => c.IsInitialized);
                 }
@@ -260,6 +261,26 @@ namespace Program.Tests.App
             ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerClickHandler);
             RunUntil(() => played.CurrentRound == 1);
             return game;
+        }
+
+        /// <summary>Each round, once its pictures have popped in, the picture that goes with the sound is tapped; the game's assignment ends after its last round.</summary>
+        private static void PlayToTheEnd(GameView game)
+        {
+            var played = (BaseGame)Field<object>(game, "currentGame");
+            while (played.CurrentAssignment == 0)
+            {
+                int round = played.CurrentRound;
+                GameObject answer = null;
+                RunUntil(() => (answer = GameObject.FindObjectsOfType<CMInteractable>().Select(i => i.gameObject)
+                    .FirstOrDefault(o => o.name.EndsWith(" - True") && o.transform.localScale == Vector3.zero)) != null); // about to pop in
+                Vector3 last = Vector3.zero;
+                RunUntil(() => { Vector3 now = answer.transform.localScale; bool settled = now == last && now != Vector3.zero; last = now; return settled; });
+                var tap = new PointerEventData(EventSystem.current) { pointerCurrentRaycast = new RaycastResult { worldPosition = answer.transform.position } };
+                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerDownHandler);
+                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerUpHandler);
+                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerClickHandler);
+                RunUntil(() => played.CurrentRound != round || played.CurrentAssignment > 0);
+            }
         }
 
         [Fact]
