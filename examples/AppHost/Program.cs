@@ -17,6 +17,8 @@ using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Scenes.General.Settings;
 using JalvaNor.Penguin.Scenes.General.SettingsComponents;
+using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
+using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.Scenes.Selmerex.Status;
 using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
@@ -29,6 +31,7 @@ using JalvaNor.Platypus.Util;
 using JalvaNor.Platypus.Localisation;
 using UnityEditor.Events;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -165,9 +168,12 @@ namespace AppHost
                 foreach (Type asked in CodeAsks.Of(self).Where(t => Carriable(t) && !t.IsAbstract && prefab.GetComponent(t) == null)) prefab.AddComponent(asked);
             Companions.Clear();
             Companions.Add(view);
+            // Explicit, as no rule can tell it: which UI items an animation group shows is the prefab's layout (the group, a
+            // UiItemChildren, shows the items below it). The theatre views hide these items themselves and only the group's
+            // animation shows them.
+            foreach (var (group, _) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
+                Assign(view, group, Placeholder(typeof(UiItemChildren), view, group, new List<Type>(), 6));
             Fill(view, 6);
-            // Explicit, as no rule can tell it: which UI items an animation group shows is the prefab's layout (the group shows
-            // the items below it). The theatre views hide these items themselves and only the group's animation shows them.
             foreach (var (group, items) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
                 foreach (string item in items) Field<Component>(view, item).transform.SetParent(Field<Component>(view, group).transform, false);
             // Explicit too: a theatre stage's recorder and player animate its shows by clip paths ("objects/...", "audio/...",
@@ -237,6 +243,12 @@ namespace AppHost
             // account, its credits per book type and its libraries).
             if (view is SelmerexStatusView)
                 Placeholder(typeof(SelmerexStatusPanelAnchor), view, "statusPanelAnchor", new List<Type>(), 6);
+            // Explicit too: the drawing corner opens with a brush picked, its toggle ticked in the prefab (the first one).
+            if (view is DrawCornerView)
+                Field<List<BrushToggle>>(view, "brushes")[0].GetComponent<Toggle>().SetIsOnWithoutNotify(true);
+            // Explicit too: a book corner's settings panel is hidden in the prefab, its object off (NarrationCornerView reads that).
+            if (view is BaseBookCorner)
+                Field<UiItemBase>(view, "settingsView").gameObject.SetActive(false);
             // A view that takes a callback or a shared object (an instance of a class, not a text or a list of values) from its
             // ViewData answers the view that opened it or works on what that one reads again: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(t => t.IsClass && !t.IsArray && t != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(t));
@@ -348,12 +360,15 @@ namespace AppHost
                 Companions.AddRange(required.Select(holder.GetComponent).Where(c => c != null && c.GetType().Assembly == App && !Companions.Contains(c)));
                 // An abstract kind that a carried component already is, is that component (a shelf's size control and the shelf).
                 IEnumerable<Type> ownAsks = typeof(UIAnchor).IsAssignableFrom(carried) ? required
-                    : CodeAsks.Of(carried).Concat(Held(carried.FullName)).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner)).Concat(required);
+                    : CodeAsks.Of(carried).Concat(Held(carried.FullName)).Where(t => !carries.Any(c => c != null && t.IsAssignableFrom(c))).Select(t => Concrete(t, asked, owner, true)).Concat(required);
                 // An outside library's component brings the app's implementation of that library's abstract component which requires it.
                 if (carried.Assembly != App && carried.Assembly != typeof(GameObject).Assembly)
                     ownAsks = ownAsks.Concat(Implementations.Where(t => Required(t).Contains(carried) && t.BaseType.Assembly == carried.Assembly));
                 carries.AddRange(ownAsks.Where(t => Carriable(t) && !carries.Contains(t)).Distinct().ToList());
             }
+            // What the code asks of a raycast's module, the module's object holds: that object is the raycaster that hits
+            // it (a physics one: the app's pointer input takes its hits on colliders).
+            if (carries.Any(ModuleAsks.Contains) && holder.GetComponent<BaseRaycaster>() == null) holder.AddComponent<PhysicsRaycaster>();
             foreach (Type carried in carries) // all are on the holder before any runs Reset, which may look for the others
             {
                 Component component = holder.GetComponent(carried);
@@ -382,6 +397,8 @@ namespace AppHost
         private static readonly List<Type> Implementations = App.GetTypes().Where(t => !t.IsAbstract && typeof(Component).IsAssignableFrom(t) && t.BaseType != null
             && t.BaseType.IsAbstract && t.BaseType.Assembly != App && t.BaseType.Assembly != typeof(GameObject).Assembly).ToList();
 
+        private static readonly List<Type> ModuleAsks = CodeAsks.Of(typeof(RaycastResult).GetField("module"));
+
         private static int colours;
 
         private static bool Data(Type type) => type.IsClass && type.IsSerializable && !typeof(UnityEngine.Object).IsAssignableFrom(type) && type.GetConstructor(Type.EmptyTypes) != null;
@@ -391,11 +408,15 @@ namespace AppHost
 
         private static bool Carriable(Type t) => t != null && typeof(Component).IsAssignableFrom(t) && !typeof(Transform).IsAssignableFrom(t);
 
-        /// <summary>The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.</summary>
-        private static Type Concrete(Type type, List<Type> asked, Component owner)
+        /// <summary>
+        /// The type itself, or for an abstract type the subclass that the code asks for, else the first one of the owner's library.
+        /// A UI item of no named kind is the plain UiItem, which deactivates its object once hidden; the one that an object's own
+        /// code takes from itself (self) shows its children, leaving active the object whose coroutines wait on it.
+        /// </summary>
+        private static Type Concrete(Type type, List<Type> asked, Component owner, bool self = false)
         {
             if (!type.IsAbstract && !type.IsInterface) return type;
-            if (type == typeof(UiItemBase)) return asked.FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? typeof(UiItemChildren);
+            if (type == typeof(UiItemBase)) return asked.FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract) ?? (self ? typeof(UiItemChildren) : typeof(UiItem));
             return asked.Concat((owner != null ? owner.GetType().Assembly : App).GetTypes()).Concat(App.GetTypes()).Concat(type.Assembly.GetTypes())
                 .FirstOrDefault(t => type.IsAssignableFrom(t) && !t.IsAbstract && !typeof(View).IsAssignableFrom(t));
         }

@@ -60,7 +60,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheReadCornerTurnsItsPagesForwardAndBackAndNarratesThemWithTheirSubtitles()
+        public void TheReadCornerTurnsItsPagesToTheEndAndBackToTheCoverAndNarratesEachWithItsOwnSubtitles()
         {
             ReadCornerView read = OpenCorner<ReadCornerView>(DownloadedProductPage(), "btnRead");
             BookView book = Field<BookView>(read, "bookViewComponent");
@@ -75,38 +75,70 @@ namespace Program.Tests.App
             Assert.Equal(0, book.BookPro.CurrentPaper);
             Tap(Field<ClickZone>(read, "rightArrowClickZone"));
             RunUntil(() => book.BookPro.CurrentPaper == 1);
-            RunUntil(() => narration.isPlaying && subtitle.text == "Hij glijdt en valt.");
-            RunUntil(() => subtitle.text == "Hij lacht en probeert opnieuw.");
-            Tap(Field<ClickZone>(read, "leftArrowClickZone"));
+            RunUntil(() => narration.isPlaying && subtitle.text == "Pingo staat op het ijs.");
+            RunUntil(() => subtitle.text == "Hij glijdt en valt.");
+            RunUntil(() => !narration.isPlaying);
+            Tap(Field<ClickZone>(read, "rightArrowClickZone"));
+            RunUntil(() => book.BookPro.CurrentPaper == 2);
+            RunUntil(() => narration.isPlaying && subtitle.text == "Hij lacht en probeert opnieuw.");
+            RunUntil(() => !narration.isPlaying);
+            Tap(Field<ClickZone>(read, "replayArrowClickZone")); // the last page offers to start again
             RunUntil(() => book.BookPro.CurrentPaper == 0);
             RunUntil(() => narration.isPlaying && subtitle.text == "Pingo op het ijs");
+            RunUntil(() => !narration.isPlaying);
+            Assert.Equal("Pingo op het ijs", subtitle.text); // the cover's text alone
         }
 
         [Fact]
-        public void TheNarrationCornerReadsAloudInNarrateModeATappedWordWithHelpAndNothingInDoItYourselfMode()
+        public void TheNarrationCornerSpeaksATappedWordWithHelpReadsAloudSpreadBySpreadInNarrateModeAndNothingInDoItYourselfMode()
         {
             NarrationCornerView narration = OpenCorner<NarrationCornerView>(DownloadedProductPage(), "btnNarration");
             BookViewAudio audio = Field<BookViewAudio>(narration, "audioComponent");
             AudioSource voice = audio.Source;
+            Color highlight = Field<Color>(Field<BookViewText>(narration, "textComponent"), "highlightColor");
+            ClickableWord Word(string text) => UnityEngine.Object.FindObjectsOfType<ClickableWord>().Single(w => w.Label.text == text);
+            void TapOnceShown(string button) // the corner takes taps again once a panel has come up
+            {
+                RunUntil(() => narration.GraphicRaycaster.enabled);
+                Click(Field<Button>(narration, button));
+            }
 
-            Click(Field<Button>(narration, "narrateButton"));
+            TapOnceShown("diyWithHelpButton");
+            ClickableWord word = Word("staat");
+            RunUntil(() => narration.GraphicRaycaster.enabled && word.ClickZone.Interactable); // the shown word is a tap target
+            Assert.False(voice.isPlaying);
+            ((IPointerClickHandler)word).OnPointerClick(new PointerEventData(EventSystem.current));
+            RunUntil(() => voice.isPlaying && voice.clip.name == "slow" && word.Label.color == highlight);
+            RunUntil(() => !voice.isPlaying);
+            Assert.InRange(voice.time, 0.12f, 0.3f); // the tapped word's own stretch of the slow narration
+
+            TapOnceShown("btnReturnToSetupView");
+            TapOnceShown("narrateButton");
+            RunUntil(() => narration.GraphicRaycaster.enabled);
             Click(audio.ButtonPausePlay);
             if (BookViewSettings.IsPaused) Click(audio.ButtonPausePlay); // the button toggles the app-wide pause, which starts off unpaused
-            RunUntil(() => voice.isPlaying && voice.clip.name == "normal");
+            RunUntil(() => voice.isPlaying && voice.clip.name == "normal" && Word("staat").Label.color == highlight);
             Assert.Equal(NarrationCornerView.ReadMode.Narrate, narration.CurrentReadMode);
-
-            Click(Field<Button>(narration, "btnReturnToSetupView"));
+            // Once the spread is read, the book turns by itself; play reads on from the next spread.
+            BookPro book = Field<BookView>(narration, "bookViewComponent").BookPro;
+            RunUntil(() => book.CurrentPaper == 2 && book.interactable && BookViewSettings.IsPaused);
+            Click(audio.ButtonPausePlay);
+            RunUntil(() => voice.isPlaying && Word("lacht").Label.color == highlight);
+            TapOnceShown("btnShowSettings"); // the settings pause the reading; closed again, it reads on
             RunUntil(() => !voice.isPlaying);
-            Click(Field<Button>(narration, "diyWithHelpButton"));
-            Wait(0.1f);
-            Assert.False(voice.isPlaying);
-            var word = UnityEngine.Object.FindObjectsOfType<ClickableWord>().First(w => w.ClickZone.raycastTarget && w.ClickZone.Interactable);
+            TapOnceShown("btnCloseSettings");
+            RunUntil(() => voice.isPlaying);
+
+            TapOnceShown("btnReturnToSetupView");
+            TapOnceShown("diyWithHelpButton");
+            word = Word("probeert");
+            RunUntil(() => narration.GraphicRaycaster.enabled && word.ClickZone.Interactable);
             ((IPointerClickHandler)word).OnPointerClick(new PointerEventData(EventSystem.current));
-            RunUntil(() => voice.isPlaying && voice.clip.name == "slow");
+            RunUntil(() => voice.isPlaying && voice.clip.name == "slow" && word.Label.color == highlight);
 
-            Click(Field<Button>(narration, "btnReturnToSetupView"));
-            RunUntil(() => !voice.isPlaying);
-            Click(Field<Button>(narration, "diyButton"));
+            TapOnceShown("btnReturnToSetupView");
+            TapOnceShown("diyButton");
+            RunUntil(() => narration.GraphicRaycaster.enabled && !word.ClickZone.Interactable); // no word is a tap target
             Assert.Equal(NarrationCornerView.ReadMode.DIY, narration.CurrentReadMode);
             ((IPointerClickHandler)word).OnPointerClick(new PointerEventData(EventSystem.current));
             Wait(0.1f);
@@ -114,16 +146,18 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheDrawCornerPaintsALineInThePickedColourSavesItAndShowsItAgainAfterANewStart()
+        public void TheDrawCornerPaintsALineInThePickedColourOnTheChosenPlateSavesItAndShowsItAgainAfterANewStart()
         {
             DrawCornerView draw = OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
             var input = Find<PenguinPhysicsTargetInputController>();
+            var canvas = input.GetComponent<CanvasController>();
+            Colorplate second = ChoosePlate(draw, 1);
+            Assert.Same(second.PageConfig, canvas.PageConfig);
             BrushColorToggle colour = Field<RectTransform>(draw, "colorToggleContainer").GetComponentsInChildren<BrushColorToggle>().Last();
             Toggle(colour.Toggle);
             Color picked = Field<BrushColors>(colour, "currentColors").PaintColor;
             Assert.Equal(picked, input.GetComponent<LineConfig>().color.Color);
 
-            var canvas = input.GetComponent<CanvasController>();
             Color32[] page = canvas.ExportResultImage().GetPixels32();
             DrawLine(input);
             var plate = (PenguinPageConfig)canvas.PageConfig;
@@ -131,16 +165,26 @@ namespace Program.Tests.App
             Color32[] drawing = canvas.ExportResultImage().GetPixels32();
             Assert.NotEqual(page[4 * 8 + 4], drawing[4 * 8 + 4]);
 
-            OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
+            draw = OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
+            Assert.NotEqual(drawing, Find<CanvasController>().ExportResultImage().GetPixels32());
+            Assert.Equal("pingo-ijs-plate-2", ChoosePlate(draw, 1).PageConfig.UniqueId);
             Assert.Equal(drawing, Find<CanvasController>().ExportResultImage().GetPixels32());
+        }
+
+        /// <summary>Taps the thumbnail of the given colouring plate, once the thumbnails have popped in; the plate.</summary>
+        private static Colorplate ChoosePlate(DrawCornerView draw, int index)
+        {
+            ColorplateThumbnailToggle thumbnail = null;
+            RunUntil(() => (thumbnail = Field<RectTransform>(draw, "colorplateThumbnailContainer").GetComponentsInChildren<ColorplateThumbnailToggle>().ElementAtOrDefault(index)) != null);
+            Toggle(thumbnail.GetComponent<Toggle>());
+            return thumbnail.Colorplate;
         }
 
         /// <summary>A stroke across the middle of the page, as the event system hands it to the canvas's input.</summary>
         private static void DrawLine(PenguinPhysicsTargetInputController input)
         {
-            // The stand-in casts no rays: the event system's hit comes through the raycaster of the camera that shows the
-            // canvas, which the placeholder prefab does not hold (no code asks for it), so the test puts one there.
-            var raycaster = input.gameObject.AddComponent<PhysicsRaycaster>();
+            // The stand-in casts no rays: the event system's hit comes through the raycaster that sees the input's collider.
+            var raycaster = input.GetComponent<PhysicsRaycaster>();
             var pointer = new PointerEventData(EventSystem.current) { pointerId = 0, pointerEnter = input.transform.Find("collider").gameObject };
             foreach (int x in new[] { -3, -1, 1, 3 })
             {
@@ -152,7 +196,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheGameCornerLoadsEachGameOfBothDifficultiesAGameIsPlayedARoundAndMyGamesListsThemAll()
+        public void TheGameCornerLoadsEachGameOfBothDifficultiesOneIsPlayedARoundAnotherToItsEndAndMyGamesListsThemAll()
         {
             GameCornerView corner = OpenCorner<GameCornerView>(DownloadedProductPage(), "btnGame");
             Click(Field<PenguinButton>(GameButtons(corner).Single(b => b.name == "game button match-image-sound"), "penguinButton"));
@@ -172,6 +216,7 @@ namespace Program.Tests.App
                     GameView game = Opened<GameView>(g => g.IsInitialized);
                     Assert.Equal("games/" + type + ".xml", game.ViewData.GetMeta<string>(GameView.ARG_XML_PATH_KEY));
                     Assert.NotNull(Field<object>(game, "currentGame"));
+                    if (type == "match-audio-picture") PlayToTheEnd(game);
                     game.OnBackPressed();
                     corner = Opened<GameCornerView>(c => c.IsInitialized);
                 }
@@ -199,6 +244,26 @@ namespace Program.Tests.App
             ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerClickHandler);
             RunUntil(() => played.CurrentRound == 1);
             return game;
+        }
+
+        /// <summary>Each round, once its pictures have popped in, the picture that goes with the sound is tapped; the game's assignment ends after its last round.</summary>
+        private static void PlayToTheEnd(GameView game)
+        {
+            var played = (BaseGame)Field<object>(game, "currentGame");
+            while (played.CurrentAssignment == 0)
+            {
+                int round = played.CurrentRound;
+                GameObject answer = null;
+                RunUntil(() => (answer = GameObject.FindObjectsOfType<CMInteractable>().Select(i => i.gameObject)
+                    .FirstOrDefault(o => o.name.EndsWith(" - True") && o.transform.localScale == Vector3.zero)) != null); // about to pop in
+                Vector3 last = Vector3.zero;
+                RunUntil(() => { Vector3 now = answer.transform.localScale; bool settled = now == last && now != Vector3.zero; last = now; return settled; });
+                var tap = new PointerEventData(EventSystem.current) { pointerCurrentRaycast = new RaycastResult { worldPosition = answer.transform.position } };
+                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerDownHandler);
+                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerUpHandler);
+                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerClickHandler);
+                RunUntil(() => played.CurrentRound != round || played.CurrentAssignment > 0);
+            }
         }
 
         [Fact]
