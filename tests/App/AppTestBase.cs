@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using Xunit;
 using ZXing;
 using ZXing.QrCode;
@@ -84,6 +85,15 @@ namespace Program.Tests.App
             after();
         }
 
+        /// <summary>A tap on the object, as the event system sends it to the object under the pointer.</summary>
+        protected static void Tap(GameObject target)
+        {
+            var data = new PointerEventData(EventSystem.current) { pointerCurrentRaycast = new RaycastResult { worldPosition = target.transform.position } };
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
+            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
+        }
+
         protected static void RunUntil(Func<bool> condition, float seconds = 10)
         {
             Assert.True(EngineHost.RunUntil(condition, seconds), "timed out");
@@ -91,6 +101,7 @@ namespace Program.Tests.App
 
         public virtual void Dispose()
         {
+            EngineHost.FixedDeltaTime = 0; // the next test's frames run in real time unless it says otherwise
             EngineHost.Reset(Path.Combine(Path.GetTempPath(), "program-tests", "idle"));
             try { Directory.Delete(DataFolder, true); } catch (IOException) { }
         }

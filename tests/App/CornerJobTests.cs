@@ -53,12 +53,6 @@ namespace Program.Tests.App
             EngineHost.FixedDeltaTime = 0.05f;
         }
 
-        public override void Dispose()
-        {
-            EngineHost.FixedDeltaTime = 0;
-            base.Dispose();
-        }
-
         [Fact]
         public void TheReadCornerTurnsItsPagesToTheEndAndBackToTheCoverAndNarratesEachWithItsOwnSubtitles()
         {
@@ -238,10 +232,7 @@ namespace Program.Tests.App
             var played = (BaseGame)Field<object>(game, "currentGame");
             RunUntil(() => Field<UiItem>(game, "hintButton").Visible); // the pictures have popped in
             GameObject answer = GameObject.Find("answer_p");
-            var tap = new PointerEventData(EventSystem.current) { pointerCurrentRaycast = new RaycastResult { worldPosition = answer.transform.position } };
-            ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerDownHandler);
-            ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerUpHandler);
-            ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerClickHandler);
+            Tap(answer);
             RunUntil(() => played.CurrentRound == 1);
             return game;
         }
@@ -258,10 +249,7 @@ namespace Program.Tests.App
                     .FirstOrDefault(o => o.name.EndsWith(" - True") && o.transform.localScale == Vector3.zero)) != null); // about to pop in
                 Vector3 last = Vector3.zero;
                 RunUntil(() => { Vector3 now = answer.transform.localScale; bool settled = now == last && now != Vector3.zero; last = now; return settled; });
-                var tap = new PointerEventData(EventSystem.current) { pointerCurrentRaycast = new RaycastResult { worldPosition = answer.transform.position } };
-                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerDownHandler);
-                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerUpHandler);
-                ExecuteEvents.Execute(answer, tap, ExecuteEvents.pointerClickHandler);
+                Tap(answer);
                 RunUntil(() => played.CurrentRound != round || played.CurrentAssignment > 0);
             }
         }

@@ -18,12 +18,6 @@ namespace Program.Tests.App
             EngineHost.FixedDeltaTime = 0.05f;
         }
 
-        public override void Dispose()
-        {
-            EngineHost.FixedDeltaTime = 0;
-            base.Dispose();
-        }
-
         [Fact]
         public void TheRecorderTakesCommandsOnlyInTurnAndAShowRecordedWithSavingOffIsKeptApartAsTemporary()
         {

@@ -40,12 +40,6 @@ namespace Program.Tests.App
             EngineHost.FixedDeltaTime = 0.05f;
         }
 
-        public override void Dispose()
-        {
-            EngineHost.FixedDeltaTime = 0;
-            base.Dispose();
-        }
-
         [Fact]
         public void MemoryPairsFoundStayOpenAndTheLastPairCompletesTheRound()
         {
@@ -591,14 +585,6 @@ namespace Program.Tests.App
         }
 
         // ---- input, as the event system sends it to the object under the pointer ----
-
-        private static void Tap(GameObject target)
-        {
-            var data = new PointerEventData(null) { pointerCurrentRaycast = new RaycastResult { worldPosition = target.transform.position } };
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerDownHandler);
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerUpHandler);
-            ExecuteEvents.Execute(target, data, ExecuteEvents.pointerClickHandler);
-        }
 
         /// <summary>Presses on the piece, moves the pointer onto the target and releases it there.</summary>
         private static void Drag(GameObject piece, GameObject target)
