@@ -31,6 +31,7 @@ using JalvaNor.Platypus.Util;
 using JalvaNor.Platypus.Localisation;
 using UnityEditor.Events;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -424,6 +425,21 @@ namespace AppHost
         private static T Field<T>(object target, string field)
         {
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
+        }
+
+        /// <summary>
+        /// The event that a tap on the object raises, for a call that only its prefab sets (a persistent listener, set with
+        /// UnityEventTools, to a public method of the app that no code calls): its button's click (a button is added where it has
+        /// no control), or on a control of another kind (a toggle, whose value its code also sets) an event trigger's click.
+        /// </summary>
+        private static UnityEventBase Tapped(Component on)
+        {
+            Selectable control = on.GetComponent<Selectable>();
+            if (control == null) return on.gameObject.AddComponent<Button>().onClick;
+            if (control is Button button) return button.onClick;
+            var click = new EventTrigger.Entry { eventID = EventTriggerType.PointerClick };
+            (on.GetComponent<EventTrigger>() ?? on.gameObject.AddComponent<EventTrigger>()).triggers.Add(click);
+            return click.callback;
         }
 
         /// <summary>Sets a serialized field, as the scene file would.</summary>
