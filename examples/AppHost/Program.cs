@@ -15,12 +15,16 @@ using JalvaNor.Penguin.Scenes.General.Catalog;
 using JalvaNor.Penguin.Scenes.General.Catalog.Zizo;
 using JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection;
 using JalvaNor.Penguin.Scenes.General.Loading;
+using JalvaNor.Penguin.Scenes.General.Search;
 using JalvaNor.Penguin.Scenes.General.Settings;
 using JalvaNor.Penguin.Scenes.General.SettingsComponents;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
+using JalvaNor.Penguin.Scenes.Corners.GameDifficultySelect;
+using JalvaNor.Penguin.Scenes.Corners.GameMyGames;
 using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
 using JalvaNor.Penguin.Scenes.Selmerex.Status;
+using JalvaNor.Penguin.Scenes.Startup.NotificationsView;
 using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
 using JalvaNor.Penguin.Source.Util;
 using JalvaNor.Penguin.UI;
@@ -195,6 +199,58 @@ namespace AppHost
             // CatalogView.GetCollection switches on; which of them the prefab lists, and in what order, no code tells: all, "fun" first.
             if (view is CatalogView)
                 Assign(Field<CatalogCollectionFilter>(view, "myCollectionPrefab"), "filters", new List<string> { "fun", "pb", "avi", "movie", "draw", "game", "favorite" });
+            // Explicit too, as only the prefab sets their calls: the shelf holds a tab (FilterButton) per filter name, whose
+            // selection the shelf takes (FilterTapped) and which the shelf's filter changes mark or hide (FilterChanged).
+            if (view is CatalogView)
+            {
+                CatalogCollectionFilter shelf = Field<CatalogCollectionFilter>(view, "myCollectionPrefab");
+                foreach (string filter in shelf.Filters)
+                {
+                    FilterButton tab = (FilterButton)Placeholder(typeof(FilterButton), shelf, "tab " + filter, new List<Type>(), 4);
+                    Assign(tab, "filter", filter);
+                    UnityEventTools.AddPersistentListener(tab.OnSelected, shelf.FilterTapped);
+                    UnityEventTools.AddPersistentListener(shelf.OnFilterChanged, tab.FilterChanged);
+                }
+            }
+            // Explicit too, as only the prefab sets their calls: a tap on the catalog's search bar opens the search and one on the
+            // cancel shown during a search ends it; the search's clear button, shown once text is typed, clears the text.
+            if (view is CatalogView catalog)
+            {
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<Graphic>(view, "searchBar")), catalog.StartSearch);
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<GameObject>(view, "searchCancel").transform), catalog.CancelSearch);
+            }
+            if (view is SearchView search)
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<UiItemBase>(view, "btnCancelSearch")), search.ClearText);
+            // Explicit too: the game choice's age panel holds the young and old buttons, its difficulty panel easy and hard, each
+            // calling its pick (only the prefab sets it); the choice is left out of the history, so backing out of the game it
+            // starts returns to My games, whose arrows scroll its games.
+            if (view is GameDifficultySelectView choice)
+            {
+                choice.ExcludeFromViewHistory = true;
+                foreach (var (panel, picks) in new[] { ("panelAge", new UnityAction[] { choice.PickYoung, choice.PickOld }), ("panelDifficulty", new UnityAction[] { choice.PickEasy, choice.PickHard }) })
+                    foreach (UnityAction pick in picks)
+                        UnityEventTools.AddVoidPersistentListener(Tapped((Component)Placeholder(typeof(Button), Field<Component>(view, panel), pick.Method.Name, new List<Type>(), 1)), pick);
+            }
+            if (view is MyGamesView games)
+            {
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<UiItemBase>(view, "arrowLeft")), games.ScrollLeft);
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<UiItemBase>(view, "arrowRight")), games.ScrollRight);
+            }
+            // Explicit too: a message card's info link is the object holding its label, shown when the message has a link, and a
+            // tap on it opens the link; the carousel's arrows turn to the next and the previous card (only the prefab sets these
+            // calls). The carousel's own children are its cards (it destroys any others): its scroll, paging and arrows are beside it.
+            if (view is NotificationsView)
+            {
+                NotificationCard card = Field<GameObject>(view, "notificationCardPrefab").GetComponent<NotificationCard>();
+                Component link = (Component)Placeholder(typeof(UiItem), card, "infoLink", new List<Type>(), 1);
+                Field<Component>(card, "lblInfoLink").transform.SetParent(link.transform, false);
+                UnityEventTools.AddVoidPersistentListener(Tapped(link), card.OpenInfoLink);
+                NotificationCarousel carousel = Field<NotificationCarousel>(view, "carousel");
+                foreach (string beside in new[] { "scroll", "pagingControl", "arrowNext", "arrowPrevious" })
+                    Field<Component>(carousel, beside).transform.SetParent(view.transform, false);
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<UiItemBase>(carousel, "arrowNext")), carousel.Next);
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<UiItemBase>(carousel, "arrowPrevious")), carousel.Previous);
+            }
             // Explicit too: the theme collection (of the catalog's theme row and of the product page) lists a theme for each key that
             // ZizoCollection.GetZizoColor names, in the colour that it gives the key, with a blank icon.
             ZizoCollection themes = view is CatalogView ? Field<ZizoCollection>(Field<ZizoGroup>(view, "zizoGroupPrefab"), "zizoCollection")

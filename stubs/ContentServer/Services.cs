@@ -126,13 +126,13 @@ namespace ContentServerStandIn
             AddNote(user, "Welkom, " + (user.FirstName ?? user.Nickname) + "!", "Je account is klaar. Veel leesplezier!");
             var newest = products.LastOrDefault(p => SameLocale((string)p.Attribute("locale"), user.Locale));
             if (newest != null)
-                AddNote(user, "Nieuw: " + (string)newest.Attribute("title"), (string)newest.Attribute("summary"));
+                AddNote(user, "Nieuw: " + (string)newest.Attribute("title"), (string)newest.Attribute("summary"), (string)newest.Attribute("purchase_link"));
             return user;
         }
 
-        private static void AddNote(User user, string title, string message)
+        private static void AddNote(User user, string title, string message, string linkUrl = null)
         {
-            user.Notes.Add(new Note { Key = $"{user.Key}-note-{user.Notes.Count + 1}", Title = title, Message = message, Published = DateTime.UtcNow });
+            user.Notes.Add(new Note { Key = $"{user.Key}-note-{user.Notes.Count + 1}", Title = title, Message = message, LinkUrl = linkUrl, Published = DateTime.UtcNow });
         }
 
         private User FindByEmail(string email)

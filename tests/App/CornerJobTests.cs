@@ -6,6 +6,7 @@ using JalvaNor.Penguin.Scenes.Corners;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner.Scripts;
 using JalvaNor.Penguin.Scenes.Corners.GameCorner;
+using JalvaNor.Penguin.Scenes.Corners.GameDifficultySelect;
 using JalvaNor.Penguin.Scenes.Corners.GameMyGames;
 using JalvaNor.Penguin.Scenes.Corners.MovieCorner;
 using JalvaNor.Penguin.Scenes.Corners.NarrationCorner;
@@ -217,11 +218,29 @@ namespace Program.Tests.App
             }
             Assert.Equal(16, loaded.Distinct().Count());
 
-            // My games is where a game started from the difficulty choice returns to; the view controller opens it as then.
-            ViewController.Instance.OpenView<MyGamesView>();
+            // My collection's games tab: a game's tile opens the choice of difficulty, whose easy starts that game; backing out of
+            // it returns to My games, which lists every game type, each opening the choice again.
+            corner.OnBackPressed();
+            Click(Field<Button>(Opened<BackFlipView>(), "btnClose"));
+            var shelf = Field<CatalogCollectionFilter>(Opened<CatalogView>(), "collectionFilter");
+            Click(Tab(shelf, "game"));
+            CatalogItemControl memory = null;
+            RunUntil(() => (memory = shelf.Controls.FirstOrDefault(c => (Field<object>(c, "currentCatalogItem") as GameCatalogItem)?.GameType == "memory" && c.UiItem.Visible)) != null);
+            Click(Field<Button>(memory, "coverButton"));
+            Click(Field<UiItemBase>(Opened<GameDifficultySelectView>(), "panelDifficulty").GetComponentsInChildren<Button>()[0]);
+            GameView played = Opened<GameView>(g => g.IsInitialized);
+            Assert.Equal("games/memory.xml", played.ViewData.GetMeta<string>(GameView.ARG_XML_PATH_KEY));
+            RunUntil(() => Field<UiItem>(played, "hintButton").Visible); // dealt
+            played.OnBackPressed();
             MyGamesView myGames = Opened<MyGamesView>(v => v.IsInitialized);
             Assert.Equal(16, Field<GridLayoutGroup>(myGames, "grid").transform.childCount);
+            Click(Field<PenguinButton>(myGames.GetComponentInChildren<PenguinImageButton>(), "penguinButton"));
+            Opened<GameDifficultySelectView>();
         }
+
+        /// <summary>The tab of the my-collection shelf that shows the named filter.</summary>
+        private static Button Tab(CatalogCollectionFilter shelf, string filter) =>
+            Field<Button>(shelf.GetComponentsInChildren<FilterButton>().Single(tab => tab.Filter == filter), "button");
 
         private static List<PenguinImageButton> GameButtons(GameCornerView corner) =>
             Field<GameObject>(corner, "gameTypeContainer").GetComponentsInChildren<PenguinImageButton>().ToList();
@@ -266,7 +285,7 @@ namespace Program.Tests.App
 
             Click(Field<Button>(collected, "favoriteButton"));
             Assert.True(AppController.Instance.Favorites.IsFavorite(book));
-            shelf.FilterTapped("favorite"); // the favourites tab, as the shelf's tab buttons call it
+            Click(Tab(shelf, "favorite"));
             RunUntil(() => shelf.Controls.Any(c => Shown(c) == book && c.UiItem.Visible));
 
             Click(Field<Button>(shelf.Controls.First(c => Shown(c) == book), "favoriteButton"));

@@ -34,9 +34,9 @@ namespace Program.Tests.App
 
             BackFlipView page = Opened<BackFlipView>();
             Assert.Equal(Shown(item).Title, Text(page, "lblTitle"));
-            // This platform has no in-app purchases: the book is bought in the web shop.
+            // This platform has no in-app purchases: the book is bought on its page in the web shop.
             Click(page, "btnBuyAnchor");
-            Assert.Equal(new[] { "https://shop.example/nl_be/buy" }, Application.OpenedUrls);
+            Assert.EndsWith("/" + Shown(item).ProductKey, Assert.Single(Application.OpenedUrls));
 
             Click(page, "btnBorrowAnchor");
             Opened<SelmerexCatalogLoginView>();

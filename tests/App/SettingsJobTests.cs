@@ -79,6 +79,7 @@ namespace Program.Tests.App
             Assert.True(detail.GetComponent<UiItem>().Visible);
             Assert.Equal("Welkom, Demo!", Text(detail, "lblTitle"));
             Assert.Equal("Je account is klaar. Veel leesplezier!", Text(detail, "lblText"));
+            Assert.False(Field<Button>(detail, "moreInfo").isActiveAndEnabled); // the welcome links nowhere
             RunUntil(() => !Field<UiItem>(listed[0], "unread").Visible);
             Assert.Equal(1, NotificationManager.Instance.UnreadNotificationCount);
 
@@ -89,6 +90,11 @@ namespace Program.Tests.App
             RunUntil(() => listed[0] == null && (listed = messages.GetComponentsInChildren<SettingsMessageButtonView>()).Length == 2);
             Assert.Equal(new[] { false, true }, listed.Select(message => Field<UiItem>(message, "unread").Visible));
             Assert.Equal(1, NotificationManager.Instance.UnreadNotificationCount);
+
+            // The new book's message links to the book's page in the shop: "more info" opens it.
+            Click(listed[1].GetComponent<Button>());
+            Click(Field<Button>(detail, "moreInfo"));
+            Assert.Equal(new[] { "https://shop.example/nl_be/pingo-leest-nl-be" }, Application.OpenedUrls);
         }
 
         [Fact]
