@@ -18,8 +18,13 @@ using JalvaNor.Penguin.Scenes.General.Loading;
 using JalvaNor.Penguin.Scenes.General.Settings;
 using JalvaNor.Penguin.Scenes.General.SettingsComponents;
 using JalvaNor.Penguin.Scenes.Corners.DrawCorner;
+using JalvaNor.Penguin.Scenes.Corners.DrawCorner.Scripts;
+using JalvaNor.Penguin.Scenes.Corners.GameCorner;
+using JalvaNor.Penguin.Scenes.Corners.GameCorner.Scripts;
+using JalvaNor.Penguin.Scenes.Corners.MovieCorner;
 using JalvaNor.Penguin.Scenes.Corners.ReadCorner;
 using JalvaNor.Penguin.Scenes.Corners.TheatreCorner;
+using JalvaNor.Penguin.Scenes.Games.View;
 using JalvaNor.Penguin.Scenes.Selmerex.Status;
 using JalvaNor.Penguin.Scenes.Startup.TermsConditionsView;
 using JalvaNor.Penguin.Source.Util;
@@ -250,6 +255,67 @@ namespace AppHost
             // Explicit too: a book corner's settings panel is hidden in the prefab, its object off (NarrationCornerView reads that).
             if (view is BaseBookCorner)
                 Field<UiItemBase>(view, "settingsView").gameObject.SetActive(false);
+            // Explicit too, as no code calls them: the corners' controls whose call only the prefab sets, a persistent listener
+            // (UnityEventTools) on the object that the code shows for the control, to a public method of the view.
+            // A game's hint button runs the game's hint, its info button plays the game type's info clip, and a tap on its feedback
+            // ends it. The info clip is the prefab's (here one silent second, the default of every game type): without one, no
+            // info button shows.
+            if (view is GameView gameView)
+            {
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<UiItem>(gameView, "hintButton")), gameView.HintTapped);
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<UiItem>(gameView, "infoButton")), gameView.InfoTapped);
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<UiItemBase>(gameView, "feedbackView")), gameView.SkipFeedback);
+                Assign(Field<GameButtonData>(Field<GameButtonCollection>(gameView, "gameButtonCollection"), "defaultData"), "gameInfo", AudioClip.Create("info", 8000, 1, 8000, false));
+            }
+            // The game corner's easy and hard buttons, beside its difficulty toggle.
+            if (view is GameCornerView gameCorner)
+            {
+                GameObject difficulties = Field<GameObject>(gameCorner, "regularDifficultyGroup");
+                UnityEventTools.AddVoidPersistentListener(Tapped(Child(difficulties, "easyButton")), gameCorner.SetDifficultyEasy);
+                UnityEventTools.AddVoidPersistentListener(Tapped(Child(difficulties, "hardButton")), gameCorner.SetDifficultyHard);
+            }
+            // The drawing corner's brushes are a set in one toggle group: a second one besides the first, with a brush of its own
+            // (painting from the first one's swatch), and a tap on each calls its OnTap. The size picker holds an image per scale
+            // of a brush, shown with the picker, and a tap on the nth picks size n.
+            if (view is DrawCornerView drawCorner)
+            {
+                List<BrushToggle> brushes = Field<List<BrushToggle>>(drawCorner, "brushes");
+                brushes.Add((BrushToggle)Placeholder(typeof(BrushToggle), drawCorner, "brushes", CodeAsks.Of(typeof(DrawCornerView).GetField("brushes", BindingFlags.Instance | BindingFlags.NonPublic)), 6));
+                Assign(brushes[1], "swatch", brushes[0].Swatch);
+                ToggleGroup brushGroup = Child(drawCorner.gameObject, "brushToggleGroup").gameObject.AddComponent<ToggleGroup>();
+                Assign(drawCorner, "brushToggleGroup", brushGroup);
+                foreach (BrushToggle brush in brushes)
+                {
+                    brush.transform.SetParent(brushGroup.transform, false);
+                    brush.GetComponent<Toggle>().group = brushGroup;
+                    UnityEventTools.AddVoidPersistentListener(Tapped(brush), brush.OnTap);
+                }
+                SizeSelect sizeSelect = Field<SizeSelect>(drawCorner, "sizeSelect");
+                List<Image> scaleImages = Field<List<Image>>(sizeSelect, "scaleImages");
+                GameObject picker = Field<UiItemBase>(sizeSelect, "uiItem").gameObject;
+                for (int size = 1; size <= Field<List<float>>(brushes[0], "scales").Count; size++)
+                {
+                    if (scaleImages.Count < size) scaleImages.Add(Child(picker, "scaleImages").gameObject.AddComponent<Image>());
+                    scaleImages[size - 1].transform.SetParent(picker.transform, false);
+                    UnityEventTools.AddIntPersistentListener(Tapped(scaleImages[size - 1]), sizeSelect.SelectSize, size);
+                }
+            }
+            // The film's play/pause toggle plays or pauses it at a tap (not at a change of its value, which the code sets at a
+            // replay and at the film's end), and a tap on the film, the image that shows it, shows or hides its controls.
+            if (view is MovieCornerView movieCorner)
+            {
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<Toggle>(movieCorner, "togglePausePlay")), movieCorner.ToggleVideoPlayPause);
+                UnityEventTools.AddVoidPersistentListener(Tapped(Field<RawImage>(movieCorner, "videoRenderView")), movieCorner.TogglePnlControls);
+            }
+            // The theatre player's play/pause is in its controls, and a tap on the stage (the view's area behind its panels, over
+            // which the stage shows) shows or hides them.
+            if (view is TheatrePlayerView theatrePlayer)
+            {
+                UnityEventTools.AddVoidPersistentListener(Tapped(Child(Field<UiItemBase>(theatrePlayer, "pnlControls").gameObject, "btnPlayPause")), theatrePlayer.TogglePlayPause);
+                Transform stageArea = Child(theatrePlayer.gameObject, "stage");
+                stageArea.SetSiblingIndex(0);
+                UnityEventTools.AddVoidPersistentListener(Tapped(stageArea), theatrePlayer.TogglePnlControls);
+            }
             // A view that takes a callback or a shared object (an instance of a class, not a text or a list of values) from its
             // ViewData answers the view that opened it or works on what that one reads again: that one stays open underneath.
             view.DisableViewsUnderneath = !CodeAsks.Of(type).Any(t => t.IsClass && !t.IsArray && t != typeof(string) && !typeof(UnityEngine.Object).IsAssignableFrom(t));
@@ -440,6 +506,14 @@ namespace AppHost
             var click = new EventTrigger.Entry { eventID = EventTriggerType.PointerClick };
             (on.GetComponent<EventTrigger>() ?? on.gameObject.AddComponent<EventTrigger>()).triggers.Add(click);
             return click.callback;
+        }
+
+        /// <summary>A new object of the prefab, below the given one.</summary>
+        private static Transform Child(GameObject parent, string name)
+        {
+            GameObject child = new GameObject(name, typeof(RectTransform));
+            child.transform.SetParent(parent.transform, false);
+            return child.transform;
         }
 
         /// <summary>Sets a serialized field, as the scene file would.</summary>

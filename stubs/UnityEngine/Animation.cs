@@ -207,7 +207,9 @@ namespace UnityEngine
 			var st = animation == null ? null : this[animation];
 			if (st == null) return false;
 			foreach (var s in m_States) if (s != st && (mode == PlayMode.StopAll || s.layer == st.layer)) { s.m_Enabled = false; s.time = 0; }
-			st.m_Enabled = true; st.time = 0;
+			// A state already playing (a paused one too, at speed 0) plays on from its time; Unity rewinds only a stopped one.
+			if (!st.m_Enabled) st.time = 0;
+			st.m_Enabled = true;
 			if (!m_Ticking) { m_Ticking = true; EngineHost.s_Tickers.Add(Tick); }
 			return true;
 		}

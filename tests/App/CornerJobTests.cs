@@ -140,7 +140,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheDrawCornerPaintsALineInThePickedColourOnTheChosenPlateSavesItAndShowsItAgainAfterANewStart()
+        public void TheDrawCornerPaintsALineInThePickedColourOnTheChosenPlateSavesItSizesASecondBrushAndShowsThePaintingAgainAfterANewStart()
         {
             DrawCornerView draw = OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
             var input = Find<PenguinPhysicsTargetInputController>();
@@ -158,6 +158,24 @@ namespace Program.Tests.App
             RunUntil(() => plate.UserTexturePath.Exists && plate.IconSavePath.Exists);
             Color32[] drawing = canvas.ExportResultImage().GetPixels32();
             Assert.NotEqual(page[4 * 8 + 4], drawing[4 * 8 + 4]);
+
+            // A tap on the second brush chooses it and shows the size picker, whose first size draws at a quarter of its fourth;
+            // once the picker has hidden, a tap on the chosen brush shows it again.
+            var brushes = Field<List<BrushToggle>>(draw, "brushes");
+            BrushToggle brush = brushes[1];
+            var sizes = Field<SizeSelect>(draw, "sizeSelect");
+            var line = input.GetComponent<LineConfig>();
+            Tap(brush.gameObject);
+            Assert.True(brush.GetComponent<Toggle>().isOn && !brushes[0].GetComponent<Toggle>().isOn && sizes.IsVisible);
+            Assert.Same(brush.Brush, line.brush);
+            List<Image> images = Field<List<Image>>(sizes, "scaleImages");
+            Click(images[3].GetComponent<Button>());
+            Assert.Equal(1f, line.scale);
+            Click(images[0].GetComponent<Button>());
+            Assert.Equal(0.25f, line.scale);
+            RunUntil(() => !sizes.IsVisible);
+            Tap(brush.gameObject);
+            Assert.True(sizes.IsVisible);
 
             draw = OpenCorner<DrawCornerView>(DownloadedProductPage(), "btnDraw");
             Assert.NotEqual(drawing, Find<CanvasController>().ExportResultImage().GetPixels32());
@@ -194,8 +212,19 @@ namespace Program.Tests.App
         {
             GameCornerView corner = OpenCorner<GameCornerView>(DownloadedProductPage(), "btnGame");
             Click(Field<PenguinButton>(GameButtons(corner).Single(b => b.name == "game button match-image-sound"), "penguinButton"));
-            PlayARound(Opened<GameView>(g => g.IsInitialized)).OnBackPressed();
+            PlayARound(HintAndInfo(Opened<GameView>(g => g.IsInitialized))).OnBackPressed();
             corner = Opened<GameCornerView>(c => c.IsInitialized);
+            // The buttons beside the toggle: hard shows the hard games, a second tap on it changes nothing, easy the easy ones.
+            Button Difficulty(string button) => Field<GameObject>(corner, "regularDifficultyGroup").transform.Find(button).GetComponent<Button>();
+            string[] easy = GameButtons(corner).Select(b => b.name).ToArray();
+            Click(Difficulty("hardButton"));
+            RunUntil(() => GameButtons(corner).Count == 8 && !easy.Contains(GameButtons(corner)[0].name));
+            PenguinImageButton hardGame = GameButtons(corner)[0];
+            Click(Difficulty("hardButton"));
+            Wait(0.5f);
+            Assert.Same(hardGame, GameButtons(corner)[0]);
+            Click(Difficulty("easyButton"));
+            RunUntil(() => GameButtons(corner).Select(b => b.name).SequenceEqual(easy));
             var loaded = new List<string>();
             foreach (bool hard in new[] { false, true })
             {
@@ -226,6 +255,20 @@ namespace Program.Tests.App
         private static List<PenguinImageButton> GameButtons(GameCornerView corner) =>
             Field<GameObject>(corner, "gameTypeContainer").GetComponentsInChildren<PenguinImageButton>().ToList();
 
+        /// <summary>The game's hint button runs its hint; its info button plays the info clip and is off until the clip has played.</summary>
+        private static GameView HintAndInfo(GameView game)
+        {
+            Button hint = Field<UiItem>(game, "hintButton").GetComponent<Button>(), info = Field<UiItem>(game, "infoButton").GetComponent<Button>();
+            RunUntil(() => hint.isActiveAndEnabled);
+            Click(hint);
+            Assert.Same(Field<Sprite>(game, "hintSpriteActive"), Field<Image>(game, "hintImage").sprite);
+            RunUntil(() => hint.IsInteractable()); // once the hint has played
+            Click(info);
+            Assert.True(!info.IsInteractable() && UnityEngine.Object.FindObjectsOfType<AudioSource>().Any(s => s.isPlaying && s.clip.name == "info"));
+            RunUntil(() => info.IsInteractable());
+            return game;
+        }
+
         /// <summary>The picture that starts with the sound heard is tapped, as the event system sends a tap to the piece under the pointer.</summary>
         private static GameView PlayARound(GameView game)
         {
@@ -237,11 +280,14 @@ namespace Program.Tests.App
             return game;
         }
 
-        /// <summary>Each round, once its pictures have popped in, the picture that goes with the sound is tapped; the game's assignment ends after its last round.</summary>
+        /// <summary>
+        /// Each round, once its pictures have popped in, the picture that goes with the sound is tapped; after the last round
+        /// a tap on the feedback ends it before its two seconds, and the game's assignment ends.
+        /// </summary>
         private static void PlayToTheEnd(GameView game)
         {
             var played = (BaseGame)Field<object>(game, "currentGame");
-            while (played.CurrentAssignment == 0)
+            while (played.CurrentRound < played.RoundCount)
             {
                 int round = played.CurrentRound;
                 GameObject answer = null;
@@ -250,8 +296,14 @@ namespace Program.Tests.App
                 Vector3 last = Vector3.zero;
                 RunUntil(() => { Vector3 now = answer.transform.localScale; bool settled = now == last && now != Vector3.zero; last = now; return settled; });
                 Tap(answer);
-                RunUntil(() => played.CurrentRound != round || played.CurrentAssignment > 0);
+                RunUntil(() => played.CurrentRound != round);
             }
+            var feedback = Field<UiItemBase>(game, "feedbackView");
+            RunUntil(() => feedback.Visible && !feedback.Animating);
+            float tapped = Time.time;
+            Click(feedback.GetComponent<Button>());
+            RunUntil(() => played.CurrentAssignment > 0);
+            Assert.InRange(Time.time - tapped, 0f, 1.5f);
         }
 
         [Fact]
@@ -274,7 +326,7 @@ namespace Program.Tests.App
         }
 
         [Fact]
-        public void TheMovieCornerPlaysInItsLanguageAndShowsTheSubtitlesOnceTurnedOn()
+        public void TheMovieCornerPlaysInItsLanguageShowsTheSubtitlesOnceTurnedOnPausesAndPlaysOnAtItsToggleAndShowsOrHidesItsControlsAtATapOnTheFilm()
         {
             MovieCornerView movie = OpenCorner<MovieCornerView>(DownloadedProductPage(), "btnWatch");
             VideoPlayer player = Field<VideoPlayer>(movie, "videoPlayer");
@@ -289,12 +341,27 @@ namespace Program.Tests.App
 
             RunUntil(() => player.isPlaying && subtitle.text == "Pingo staat op het ijs.");
             Assert.True(Field<RectTransform>(movie, "subtitleContainer").gameObject.activeSelf);
+            // A tap on the play/pause pauses the film at its time with its controls shown, a second one plays on;
+            // a tap on the film hides the controls, another shows them.
+            GameObject playPause = Field<Toggle>(movie, "togglePausePlay").gameObject;
+            var controls = Field<UiItemBase>(movie, "pnlControls");
+            Tap(playPause);
+            double paused = player.time;
+            Wait(0.3f);
+            Assert.Equal((false, paused, true), (player.isPlaying, player.time, controls.Visible));
+            Tap(playPause);
+            Assert.True(player.isPlaying);
+            Button film = Field<RawImage>(movie, "videoRenderView").GetComponent<Button>();
+            Click(film);
+            RunUntil(() => !controls.Visible);
+            Click(film);
+            Assert.True(controls.Visible);
             RunUntil(() => subtitle.text == "Hij leert schaatsen.");
             RunUntil(() => !player.isPlaying);
         }
 
         [Fact]
-        public void TheTheatreRecordsAShowPlaysItBackListsItAndDeletesIt()
+        public void TheTheatreRecordsAShowPlaysItBackPausedAndPlayedOnListsItAndDeletesIt()
         {
             TheatreCornerView corner = OpenCorner<TheatreCornerView>(DownloadedProductPage(), "btnTheater");
             Click(corner, "btnCreate");
@@ -322,7 +389,20 @@ namespace Program.Tests.App
 
             Click(Field<Button>(recording, "playRecordingButton"));
             TheatrePlayerView player = Opened<TheatrePlayerView>(v => v.IsInitialized);
-            Transform played = Field<TheatreStage>(player, "theatreStage").Playables.Find(prop.name);
+            TheatreStage shown = Field<TheatreStage>(player, "theatreStage");
+            Transform played = shown.Playables.Find(prop.name);
+            // A tap on the stage shows the controls, whose play/pause pauses the show where it is and plays it on to its end.
+            var controls = Field<UiItemBase>(player, "pnlControls");
+            RunUntil(() => played.localPosition.x > 0.5f && !controls.Visible);
+            Click(player.transform.Find("stage").GetComponent<Button>());
+            Assert.True(controls.Visible);
+            Button playPause = controls.transform.Find("btnPlayPause").GetComponent<Button>();
+            Click(playPause);
+            float x = played.localPosition.x;
+            Wait(0.3f);
+            Assert.Equal((false, x), (shown.Player.isPlaying, played.localPosition.x));
+            Click(playPause);
+            Assert.True(shown.Player.isPlaying && played.localPosition.x > x); // on from where it was
             RunUntil(() => played.localPosition.x > 1.5f);
             player.OnBackPressed();
 
