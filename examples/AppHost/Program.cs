@@ -187,16 +187,18 @@ namespace AppHost
             foreach (var (group, items) in Groups.Where(g => g.Key == type).SelectMany(g => g.Value))
                 foreach (string item in items) Field<Component>(view, item).transform.SetParent(Field<Component>(view, group).transform, false);
             // Explicit too: a theatre stage's recorder and player animate its shows by clip paths ("objects/...", "audio/...",
-            // "weather effects/...") from one Animation, so the stage holds that Animation and children of those names.
+            // "weather effects/...") from one Animation, so one object holds that Animation and children of those names. It is
+            // the player's, as the show's end, an animation event, reaches the components of the Animation's own object.
             foreach (TheatreStage stage in type.GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Select(f => f.GetValue(view)).OfType<TheatreStage>())
             {
-                Animation shared = stage.GetComponent<Animation>() ?? stage.gameObject.AddComponent<Animation>();
+                Animation shared = stage.Player.GetComponent<Animation>() ?? stage.Player.gameObject.AddComponent<Animation>();
                 Assign(stage.Recorder, "anim", shared);
                 Assign(stage.Player, "anim", shared);
                 foreach (var (child, fields) in new[] { ("objects", new[] { "recordables", "playables" }), ("audio", new[] { "recordablesAudio", "playablesAudio" }), ("weather effects", new[] { "weatherEffects" }) })
                 {
                     Transform holder = Field<Transform>(stage, fields[0]);
                     holder.name = child;
+                    holder.SetParent(shared.transform, false);
                     foreach (string field in fields) Assign(stage, field, holder);
                 }
             }

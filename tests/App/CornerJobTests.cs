@@ -247,8 +247,8 @@ namespace Program.Tests.App
             }
             Assert.Equal(16, loaded.Distinct().Count());
 
-            // My collection's games tab: a game's tile opens the choice of difficulty, whose easy starts that game; backing out of
-            // it returns to My games, which lists every game type, each opening the choice again.
+            // My collection's games tab: a game's tile opens the choice of difficulty, whose hard starts that game (the served
+            // memory game has one difficulty); backing out of it returns to My games, which lists every game type, each opening the choice again.
             corner.OnBackPressed();
             Click(Field<Button>(Opened<BackFlipView>(), "btnClose"));
             var shelf = Field<CatalogCollectionFilter>(Opened<CatalogView>(), "collectionFilter");
@@ -256,7 +256,7 @@ namespace Program.Tests.App
             CatalogItemControl memory = null;
             RunUntil(() => (memory = shelf.Controls.FirstOrDefault(c => (Field<object>(c, "currentCatalogItem") as GameCatalogItem)?.GameType == "memory" && c.UiItem.Visible)) != null);
             Click(Field<Button>(memory, "coverButton"));
-            Click(Field<UiItemBase>(Opened<GameDifficultySelectView>(), "panelDifficulty").GetComponentsInChildren<Button>()[0]);
+            Click(Field<UiItemBase>(Opened<GameDifficultySelectView>(), "panelDifficulty").GetComponentsInChildren<Button>()[1]);
             GameView played = Opened<GameView>(g => g.IsInitialized);
             Assert.Equal("games/memory.xml", played.ViewData.GetMeta<string>(GameView.ARG_XML_PATH_KEY));
             RunUntil(() => Field<UiItem>(played, "hintButton").Visible); // dealt
@@ -422,7 +422,7 @@ namespace Program.Tests.App
             Assert.Equal((false, x), (shown.Player.isPlaying, played.localPosition.x));
             Click(playPause);
             Assert.True(shown.Player.isPlaying && played.localPosition.x > x); // on from where it was
-            RunUntil(() => played.localPosition.x > 1.5f);
+            RunUntil(() => Field<UiItemBase>(player, "pnlOverlay").Visible); // at its end, the replay
             player.OnBackPressed();
 
             corner = Opened<TheatreCornerView>(v => v.IsInitialized);
@@ -433,6 +433,7 @@ namespace Program.Tests.App
             RunUntil(() => corner.GetComponentsInChildren<MoviePreviewUIItem>().Length == 0);
             Assert.Empty(TheatreSaveFiles.GetTheatreSaveFiles());
         }
+
 
         /// <summary>
         /// From the start: logged in, the product has the try's own activation, its catalog item is tapped, and on its

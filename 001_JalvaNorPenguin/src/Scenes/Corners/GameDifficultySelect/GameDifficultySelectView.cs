@@ -56,16 +56,16 @@ namespace JalvaNor.Penguin.Scenes.Corners.GameDifficultySelect {
 
             possibleDifficulties = new List<int>();
             // The filter collects the union of difficulties from every matching bundle while it
-            // runs; only the first difficulty of a bundle is checked for the game type.
+            // runs: those at which the bundle holds the game type.
             List<WapitiCatalogItem> items = CatalogManager.Instance.GetMyCollectionCatalogItems(
                 catalogItem => {
                     if (catalogItem.Bundle == null || catalogItem.Activation == null) {
                         return false;
                     }
 
-                    List<int> diffs = catalogItem.Bundle.Content.GetDifficulties();
+                    List<int> diffs = catalogItem.Bundle.Content.GetDifficulties().FindAll(diff => catalogItem.Bundle.Content.GetGameTypes(diff).Contains(gameType));
 
-                    if (diffs.Count <= 0 || !catalogItem.Bundle.Content.GetGameTypes(diffs[0]).Contains(gameType)) {
+                    if (diffs.Count <= 0) {
                         return false;
                     }
 
