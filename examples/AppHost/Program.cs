@@ -204,13 +204,12 @@ namespace AppHost
             }
             // Explicit too: the "my collection" shelf's tabs are filter names that its prefab lists. The names are the ones
             // CatalogView.GetCollection switches on; which of them the prefab lists, and in what order, no code tells: all, "fun" first.
-            if (view is CatalogView)
-                Assign(Field<CatalogCollectionFilter>(view, "myCollectionPrefab"), "filters", new List<string> { "fun", "pb", "avi", "movie", "draw", "game", "favorite" });
-            // Explicit too, as only the prefab sets their calls: the shelf holds a tab (FilterButton) per filter name, whose
-            // selection the shelf takes (FilterTapped) and which the shelf's filter changes mark or hide (FilterChanged).
+            // As only the prefab sets their calls, the shelf holds a tab (FilterButton) per filter name, whose selection the shelf
+            // takes (FilterTapped) and which the shelf's filter changes mark or hide (FilterChanged).
             if (view is CatalogView)
             {
                 CatalogCollectionFilter shelf = Field<CatalogCollectionFilter>(view, "myCollectionPrefab");
+                Assign(shelf, "filters", new List<string> { "fun", "pb", "avi", "movie", "draw", "game", "favorite" });
                 foreach (string filter in shelf.Filters)
                 {
                     FilterButton tab = (FilterButton)Placeholder(typeof(FilterButton), shelf, "tab " + filter, new List<Type>(), 4);
@@ -236,7 +235,7 @@ namespace AppHost
                 choice.ExcludeFromViewHistory = true;
                 foreach (var (panel, picks) in new[] { ("panelAge", new UnityAction[] { choice.PickYoung, choice.PickOld }), ("panelDifficulty", new UnityAction[] { choice.PickEasy, choice.PickHard }) })
                     foreach (UnityAction pick in picks)
-                        UnityEventTools.AddVoidPersistentListener(Tapped((Component)Placeholder(typeof(Button), Field<Component>(view, panel), pick.Method.Name, new List<Type>(), 1)), pick);
+                        UnityEventTools.AddVoidPersistentListener(Tapped(Child(Field<Component>(view, panel).gameObject, pick.Method.Name)), pick);
             }
             if (view is MyGamesView games)
             {

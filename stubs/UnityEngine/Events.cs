@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Events: UnityAction delegates and UnityEvent with runtime listeners and persistent ones (a target's method with no argument, a fixed bool, int or string, or the event's own arguments), which the editor's UnityEventTools sets on a prefab.
+// Stand-in for Unity's UnityEngine.Events: UnityAction delegates and UnityEvent with runtime listeners and persistent ones (a target's method with no argument, a fixed bool or int, or the event's own arguments), which the editor's UnityEventTools sets on a prefab.
 using System;
 using System.Collections.Generic;
 
@@ -29,7 +29,6 @@ namespace UnityEngine.Events
 				var (types, given) = p.m_Mode == PersistentListenerMode.EventDefined ? (EventTypes(), args)
 					: p.m_Mode == PersistentListenerMode.Void ? (new Type[0], new object[0])
 					: p.m_Mode == PersistentListenerMode.Int ? (new[] { typeof(int) }, new object[] { p.m_IntArgument })
-					: p.m_Mode == PersistentListenerMode.String ? (new[] { typeof(string) }, new object[] { p.m_StringArgument })
 					: (new[] { typeof(bool) }, new object[] { p.m_BoolArgument });
 				try { p.m_Target.GetType().GetMethod(p.m_MethodName, types).Invoke(p.m_Target, given); }
 				catch (System.Reflection.TargetInvocationException e) { Debug.LogException(e.InnerException); }
@@ -50,7 +49,7 @@ namespace UnityEngine.Events
 		public override string ToString() => base.ToString() + " " + GetType().FullName;
 	}
 
-	internal enum PersistentListenerMode { EventDefined, Void, Int, String, Bool }
+	internal enum PersistentListenerMode { EventDefined, Void, Int, Bool }
 
 	[Serializable]
 	internal class PersistentCall
@@ -60,7 +59,6 @@ namespace UnityEngine.Events
 		public PersistentListenerMode m_Mode;
 		public bool m_BoolArgument;
 		public int m_IntArgument;
-		public string m_StringArgument;
 	}
 
 	[Serializable]
@@ -111,11 +109,6 @@ namespace UnityEditor.Events
 		public static void AddIntPersistentListener(UnityEngine.Events.UnityEventBase unityEvent, UnityEngine.Events.UnityAction<int> call, int argument)
 		{
 			Add(unityEvent, call, UnityEngine.Events.PersistentListenerMode.Int).m_IntArgument = argument;
-		}
-
-		public static void AddStringPersistentListener(UnityEngine.Events.UnityEventBase unityEvent, UnityEngine.Events.UnityAction<string> call, string argument)
-		{
-			Add(unityEvent, call, UnityEngine.Events.PersistentListenerMode.String).m_StringArgument = argument;
 		}
 
 		/// <summary>A call that takes the event's own argument.</summary>
