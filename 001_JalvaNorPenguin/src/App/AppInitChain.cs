@@ -50,6 +50,7 @@ namespace JalvaNor.Penguin.App
         private static bool showMessages = true;
         private static bool showPushNotificationsMessage = false;
         private static bool pushNotificationsInitialized = false;
+        private static bool waitingForAppInfo = false;
 
 
         public static void StartInitChain()
@@ -118,7 +119,9 @@ namespace JalvaNor.Penguin.App
             if (!appInfoRetrieved)
             {
                 PLog.Info(TAG, "Waiting until the app info has been retrieved...", "InternalContinue");
+                waitingForAppInfo = true;
                 yield return WaitForAppInfoRetrieved();
+                waitingForAppInfo = false;
                 PLog.Info(TAG, "App info retrieved", "InternalContinue");
             }
 
@@ -360,7 +363,10 @@ namespace JalvaNor.Penguin.App
         private static void ContinueOffline()
         {
             SetOfflineStatus();
-            Continue();
+            if (!waitingForAppInfo)
+            {
+                Continue();
+            }
         }
 
         private static void GetLicenses()
