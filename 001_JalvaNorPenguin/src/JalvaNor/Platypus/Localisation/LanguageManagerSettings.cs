@@ -239,10 +239,19 @@ namespace JalvaNor.Platypus.Localisation
 			var Xlocale = XJsonDocument.HasField ("locale") ? new Locale (XJsonDocument.GetField ("locale").str) : null;
 			var Ylocale = YJsonDocument.HasField ("locale") ? new Locale (YJsonDocument.GetField ("locale").str) : null;
 
-			if (_ascending) {
-				return Xlocale.CompareTo(Ylocale);
+			int result;
+			if (Xlocale == null) {
+				result = Ylocale == null ? 0 : -1;
+			} else if (Ylocale == null) {
+				result = 1;
 			} else {
-				return Xlocale.CompareTo(Ylocale) * -1;
+				result = Xlocale.CompareTo(Ylocale);
+			}
+
+			if (_ascending) {
+				return result;
+			} else {
+				return result * -1;
 			}
 		}
 	}
