@@ -21,8 +21,13 @@ namespace JalvaNor.Platypus.Util
 					{
 						// With no instance in the scene, one is created on a new GameObject, so
 						// Instance never returns null.
-						instance = new GameObject("Singleton of " + typeof(T).ToString(), typeof(T)).GetComponent<T>();
-						instance.Init();
+						T created = new GameObject("Singleton of " + typeof(T).ToString(), typeof(T)).GetComponent<T>();
+						// Awake normally runs during creation and has already set and initialized it.
+						if (instance != created)
+						{
+							instance = created;
+							instance.Init();
+						}
 					}
 					else
 						instance.Init();
