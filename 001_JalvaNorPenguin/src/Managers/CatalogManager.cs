@@ -260,7 +260,7 @@ namespace JalvaNor.Penguin.Managers {
 
         /// <summary>
         /// Resets the loading flag before invoking the callback, so the callback may start a new
-        /// load. The callback runs at most once and is then cleared.
+        /// load. The callback is cleared before it is invoked, so it runs at most once.
         /// </summary>
         private void LoadComplete (ServiceException e = null) {
             if (e != null) {
@@ -270,10 +270,11 @@ namespace JalvaNor.Penguin.Managers {
             }
             PLog.Debug (TAG, string.Format ("onCompleteAction = {0}", onCompleteAction), "LoadComplete");
             catalogIsLoading = false;
-            if (onCompleteAction != null) {
-                onCompleteAction (e);
-            }
+            var completeAction = onCompleteAction;
             onCompleteAction = null;
+            if (completeAction != null) {
+                completeAction (e);
+            }
             
         }
         #endregion
