@@ -145,9 +145,10 @@ namespace JalvaNor.Penguin.Model.Bundle
                 AssetBundle metaAssetBundle = (AssetBundle) loader.Result.Result;
 
                 if (loader.Result.Result == null) {
-                    PLog.Exception(TAG, "The bundle meta could not be loaded", loader.Result.Exception, "Load");
+                    this.exception = new Exception("The bundle meta could not be loaded");
+                    PLog.Exception(TAG, "The bundle meta could not be loaded", this.exception, "Load");
                     // Call callback
-                    onComplete?.Invoke(loader.Result.Exception);
+                    onComplete?.Invoke(this.exception);
                     yield break;
                 } else {
                     // The descriptor has to be a TextAsset named exactly "index.xml" inside the
