@@ -72,7 +72,7 @@ namespace JalvaNor.Penguin {
                 yield break;
             }
 
-            canvasController.SetActivePageConfig(colorplates[2].PageConfig);
+            canvasController.SetActivePageConfig(colorplates[Math.Min(2, colorplates.Count - 1)].PageConfig);
             
             PLog.Debug(TAG, "Load complete", "Load");
         }
