@@ -603,7 +603,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.DrawCorner
                 for (int j = 0; j < this.colorToggleContainer.childCount; j++)
                 {
                     var color = this.colorToggleContainer.GetChild(j).GetComponent<BrushColorToggle>();
-                    color.Toggle.isOn = color.Color == this.currentBrush.Color;
+                    color.Toggle.isOn = color.Color == this.currentBrush.ViewColor;
                 }
                 this.allowColorChange = true;
 
