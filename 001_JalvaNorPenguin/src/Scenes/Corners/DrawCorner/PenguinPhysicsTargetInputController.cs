@@ -17,13 +17,13 @@ namespace JalvaNor.Penguin.Scenes.Corners.DrawCorner
         private float uniformColliderScale = 1.3f;
         private List<GraphicRaycaster> deactivateRaycasterOnDrawing;
         private Camera                  enterCamera;
-        private GameObject              enterColliderObject;
         private readonly HashSet<int>   activeDragIds = new();
-        private Vector3                 lastKnownPosition;
         private MeshCollider            meshCollider;
         private GameObject              meshContainer;
 
         private readonly Dictionary<int, BaseRaycaster> raycasterById = new();
+        private readonly Dictionary<int, GameObject> enterColliderById = new();
+        private readonly Dictionary<int, Vector3> lastKnownPositionById = new();
 
         private void Awake()
         {
@@ -86,9 +86,9 @@ namespace JalvaNor.Penguin.Scenes.Corners.DrawCorner
                                                          }
                                                      });
 
-            enterColliderObject = eventData.pointerEnter;
+            enterColliderById[eventData.pointerId] = eventData.pointerEnter;
             raycasterById[eventData.pointerId] = eventData.pointerCurrentRaycast.module;
-            lastKnownPosition = eventData.pointerCurrentRaycast.worldPosition;
+            lastKnownPositionById[eventData.pointerId] = eventData.pointerCurrentRaycast.worldPosition;
             // Moving the stored position by 40000 pixels makes the next real pointer sample count
             // as movement, so OnDrag fires for any motion.
             eventData.position += Vector2.one * 40000;
@@ -166,11 +166,11 @@ namespace JalvaNor.Penguin.Scenes.Corners.DrawCorner
             // Leaving the collider that started the stroke, or hitting it through another
             // raycaster, ends the line at the last good point and does not jump to the new hit.
             if (eventData.pointerEnter == null ||
-                eventData.pointerEnter != enterColliderObject ||
+                eventData.pointerEnter != enterColliderById[eventData.pointerId] ||
                 raycasterById[eventData.pointerId] != eventData.pointerCurrentRaycast.module)
             {
                 var raycast = eventData.pointerCurrentRaycast;
-                raycast.worldPosition = lastKnownPosition;
+                raycast.worldPosition = lastKnownPositionById[eventData.pointerId];
                 eventData.pointerCurrentRaycast = raycast;
 
                 OnEndDrag(eventData);
@@ -186,7 +186,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.DrawCorner
 
                 eventData.IsPointerMoving();
 
-                lastKnownPosition = eventData.pointerCurrentRaycast.worldPosition;
+                lastKnownPositionById[eventData.pointerId] = eventData.pointerCurrentRaycast.worldPosition;
                 // Same offset as in OnBeginDrag, applied again after each sample.
                 eventData.position += Vector2.one * 40000;
             }
