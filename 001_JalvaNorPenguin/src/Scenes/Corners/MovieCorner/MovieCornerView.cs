@@ -205,6 +205,10 @@ namespace JalvaNor.Penguin.Scenes.Corners.MovieCorner
             OnClose += () =>
             {
                 cornerTimer.Stop();
+                if (videoPlayer.clip == null)
+                {
+                    return;
+                }
                 // Time since the view was created, as a share of the clip length. For example, 90
                 // 000 ms against a 180 s clip gives 100 * 90000 / 180000 = 50. Pauses, settings
                 // time and replays all count toward it, so the value can pass 100.
