@@ -23,9 +23,9 @@
             {
                 var success = true;
                 XmlElement words = document.DocumentElement?["words"];
-                // The "narrate" attribute must parse as an integer, and only the value 1 turns
-                // narration on for the page.
-                Narrate = int.Parse(words.GetAttribute("narrate")) == 1;
+                // A missing or non-integer "narrate" attribute leaves narration off, and only the
+                // value 1 turns narration on for the page.
+                Narrate = int.TryParse(words.GetAttribute("narrate"), out var narrate) && narrate == 1;
 
                 success &= ParseUtil.ParseFloat(words.GetAttribute("ref-width"),  1000f, out var refWidth);
                 success &= ParseUtil.ParseFloat(words.GetAttribute("ref-height"), 1000f, out var refHeight);
