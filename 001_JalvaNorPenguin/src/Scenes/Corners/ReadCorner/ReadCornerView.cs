@@ -492,11 +492,9 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
             if (toggle.isOn)
             {
                 var value = toggle.Value as Language;
-                // This compares against the language at the stored index, not CurrentLanguage, so
-                // the index and the language must stay in step. A toggle turning on for the
-                // language already active does nothing, which avoids reloading audio when the
-                // group re-selects it.
-                if (value != languageList[BookViewSettings.Read.CurrentLanguageIndex])
+                // A toggle turning on for the language already active does nothing, which avoids
+                // reloading audio when the group re-selects it.
+                if (value != BookViewSettings.Read.CurrentLanguage)
                 {
                     // IndexOf returns -1 if the value is not in languageList. Every toggle's Value
                     // is taken from languageList in SetupLanguageSettings.
