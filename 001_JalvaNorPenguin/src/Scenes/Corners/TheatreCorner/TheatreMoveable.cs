@@ -90,7 +90,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
             {
                 inputs[eventData.pointerId] = eventData;
 
-                if (tapCount == 2)
+                if (tapCount == 2 && inputs[0] != null && inputs[1] != null)
                 {
                     Vector3 p0 = cam.ScreenToWorldPoint(inputs[0].position);
                     Vector3 p1 = cam.ScreenToWorldPoint(inputs[1].position);
@@ -328,7 +328,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
                 p += offset;
                 transform.position = p.Set(z: transform.position.z);
             }
-            else if (tapCount == 2)
+            else if (tapCount == 2 && inputs[0] != null && inputs[1] != null)
             {
                 Vector3 p0 = cam.ScreenToWorldPoint(inputs[0].position);
                 Vector3 p1 = cam.ScreenToWorldPoint(inputs[1].position);
@@ -346,10 +346,10 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
                     // is subtracted from startAngle.
                     float deltaAngle = Vector3.SignedAngle(orientation, referenceOrientation, Vector3.forward);
 
-                    // Rotation is reset and applied around the midpoint in one step, so errors do
-                    // not build up from frame to frame.
-                    transform.localEulerAngles = Vector3.zero;
-                    transform.RotateAround((p0 + p1) / 2F, Vector3.forward, startAngle - deltaAngle);
+                    // Rotation is reset to the start angle and the change is applied around the
+                    // midpoint in one step, so errors do not build up from frame to frame.
+                    transform.localEulerAngles = new Vector3(0F, 0F, startAngle);
+                    transform.RotateAround((p0 + p1) / 2F, Vector3.forward, -deltaAngle);
 
                     Vector3 sign = new Vector3(Mathf.Sign(transform.localScale.x), Mathf.Sign(transform.localScale.y), Mathf.Sign(transform.localScale.z));
                     float mag = orientation.magnitude;
