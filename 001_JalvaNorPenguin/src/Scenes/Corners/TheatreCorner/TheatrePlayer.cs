@@ -261,14 +261,14 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
                 anim.AddClip(clip,ANIMATION_CLIP_NAME);       
             }
             
-            // Play restarts the clip from the beginning, so all weather effects are restarted
+            // Play continues the clip from its current time, and all weather effects are started
             // along with it.
             anim.Play(ANIMATION_CLIP_NAME);
             
             if (audioSource.clip != null)
             {
                 audioSource.Play();
-                audioSource.time = 0;
+                audioSource.time = Mathf.Min(anim[ANIMATION_CLIP_NAME].time, audioSource.clip.length);
             }
 
 
