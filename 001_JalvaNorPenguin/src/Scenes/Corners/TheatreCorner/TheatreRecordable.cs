@@ -66,11 +66,10 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
         /// </summary>
         void ITheatreRecordable.Record(float currentTime)
         {
-            // Position is captured in world space but saved as localPosition. The two match only
-            // when the parent sits at the origin with no rotation or scale.
-            xPositionCurve?.AddKey(currentTime, transform.position.x);
-            yPositionCurve?.AddKey(currentTime, transform.position.y);
-            zPositionCurve?.AddKey(currentTime, transform.position.z);
+            // Position is captured in the parent's space, matching the localPosition it is saved as.
+            xPositionCurve?.AddKey(currentTime, transform.localPosition.x);
+            yPositionCurve?.AddKey(currentTime, transform.localPosition.y);
+            zPositionCurve?.AddKey(currentTime, transform.localPosition.z);
             // Zero tangents give flat rotation keys, so the interpolated z/w pair may drift off
             // unit length between frames.
             rotationCurveZ?.AddKey(new Keyframe(currentTime, transform.localRotation.z, 0, 0));
