@@ -307,6 +307,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
             // Builds the clip before the state changes, so it holds everything sampled; its length
             // is what the stop analytics reports.
             clip = CreateClipFromData();
+            finalClip = null;
 
             try
             {
@@ -588,8 +589,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
                 PLog.Error($"[TheatreRecorder] Trying to create a thumbnail but camera of type '{nameof(TheatreCamera)}' wasn't found.");
             }
 
-            // finalClip may still be null, or hold an earlier recording, if capturing the
-            // microphone failed.
+            // finalClip may still be null if capturing the microphone failed.
             var saveFile = TheatreSaveFiles.SaveFile(json.ToString(), thumbnail, finalClip);
 
             onComplete?.Invoke(saveFile);
