@@ -137,7 +137,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Components
                 if (hit.distance < shortestDistance)
                 {
                     var interactable = hit.transform.GetComponent<CMInteractable>();
-                    if (interactable != null)
+                    if (interactable != null && interactable.Interactable)
                     {
                         shortestDistance = hit.distance;
                         shortestInteractable = interactable;
