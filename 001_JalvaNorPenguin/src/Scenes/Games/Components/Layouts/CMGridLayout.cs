@@ -34,10 +34,13 @@ namespace JalvaNor.Penguin.Scenes.Games.Components.Layouts
 
         public override void Layout(CMZone zone, System.Collections.Generic.IList<GameObject> items)
         {
-            // An empty list passes this check but fails later when FitImages or the size cap read
-            // items[0].
+            // An empty list passes this check and leaves the layout with nothing to arrange, since
+            // FitImages and the size cap read items[0].
             if (items.Count > Rows * Columns)
                 throw new ApplicationException("Trying to fit " + items.Count + " items in zone '" + zone.name + "' with " + Rows * Columns + " available spaces.");
+
+            if (items.Count == 0)
+                return;
 
             var spacing = LayoutHelper.GetGameHeight() * RelativeSpacing;
             var maxSize = LayoutHelper.GetGameHeight() * MaxRelativeSize;
