@@ -117,10 +117,13 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
             // Offsets every item by the sequence's existing length plus its start delay, so the
             // new items play after what is already there instead of on top of it.
             var animationDelay = s.Duration() + s.Delay();
+            var previousOffset = animation.ExtraOffset;
             animation.ExtraOffset = animationDelay;
 
             foreach (var item in items)
                 animation.Animate(ref s, item);
+
+            animation.ExtraOffset = previousOffset;
 
             return s;
         }
@@ -325,8 +328,8 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers {
         }
 
         protected float GetInsertDelay() {
-            // ExtraOffset stays set after AppendCustomAnimation has run, so reusing this object
-            // elsewhere keeps that shift until it is set again.
+            // AppendCustomAnimation sets ExtraOffset only while it adds its items, then restores
+            // the earlier value.
             var r = InsertTime + ExtraOffset;
             switch (sequence) {
                 case AnimationSequence.Sequential:
