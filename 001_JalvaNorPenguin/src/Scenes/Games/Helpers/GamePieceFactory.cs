@@ -211,7 +211,13 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
             // Outlined pieces reuse their own sprite as the shadow, scaled up slightly below.
             if (gamePiece.HasFlags(ContentFlags.Outline))
             {
-                shadowRenderer.sprite = gamePiece.GetComponent<SpriteRenderer>().sprite;
+                var outlinedRenderer = gamePiece.GetComponent<SpriteRenderer>();
+                shadowRenderer.sprite = outlinedRenderer.sprite;
+                shadowRenderer.drawMode = outlinedRenderer.drawMode;
+                if (outlinedRenderer.drawMode != SpriteDrawMode.Simple)
+                {
+                    shadowRenderer.size = outlinedRenderer.size;
+                }
             }
             else if (gamePiece.HasFlags(ContentFlags.Square))
             {
