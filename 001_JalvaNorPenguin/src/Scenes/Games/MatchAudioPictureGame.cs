@@ -115,9 +115,9 @@ namespace JalvaNor.Penguin.Scenes.Games {
 			};
 
 			// The correct picture is always in the set; random extra pictures fill it up, and
-			// duplicates collapse in the HashSet, so the loop only ends once the round offers at
-			// least answerCount distinct pictures.
-			while (selection.Count < answerCount) {
+			// duplicates collapse in the HashSet, so the loop ends at answerCount pictures or once
+			// every distinct picture of the round is in the set.
+			while (selection.Count < answerCount && selection.Count < data.Pictures.Count) {
 				selection.Add(data.Pictures.GetRandom());
 			}
 
