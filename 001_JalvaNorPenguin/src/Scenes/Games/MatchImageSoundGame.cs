@@ -72,9 +72,8 @@ namespace JalvaNor.Penguin.Scenes.Games {
       buttonZone = buttonObject.AddZone().SetFullWidth(0.05f).SetRelativeHeight(VerticalAnchor.Bottom, 0.6f, 0.05f);
 
       // Rows are a third of the image count, rounded down, so the default of 3 gives one row of
-      // three and 6 gives 2 rows of 3. Fewer than 3 images makes rows zero and the next division
-      // throws.
-      int rows = totalImageCount / 3;
+      // three and 6 gives 2 rows of 3. Fewer than 3 images still get a single row.
+      int rows = Mathf.Max(1, totalImageCount / 3);
       // Integer division, so counts that are not a multiple of rows lose the remainder from the
       // grid: 7 images give 2 rows of 3 columns.
       int columns = totalImageCount / rows;
