@@ -202,13 +202,13 @@ namespace JalvaNor.Penguin.Scenes.Games
 			shadowGroup = gameObject.AddComponent<CMGroup>();
 			shadowGroup.SortBehaviour = new CMRandomSort();
 			shadowZone = LayoutHelper.SetRelativeWidth(LayoutHelper.SetFullHeight(LayoutHelper.AddZone(gameObject), 0.1f), HorizontalAnchor.Right, 0.7f, 0.025f);
-			// Two columns when shadowCount is a multiple of 4, otherwise three. Rows use integer
-			// division, so a count divisible by neither, such as 5, gets 5 / 3 = 1 row.
+			// Two columns when shadowCount is a multiple of 4, otherwise three. Rows round up,
+			// so a count divisible by neither, such as 5, still gets enough cells.
 			int result = ((shadowCount % 4 == 0) ? 2 : 3);
 			CMLayout value = new CMGridLayout
 			{
 				Columns = result,
-				Rows = shadowCount / result,
+				Rows = (shadowCount + result - 1) / result,
 				RelativeSpacing = 0.05f,
 				Rescale = true,
 				MaxRelativeSize = 0.25f
@@ -436,8 +436,7 @@ namespace JalvaNor.Penguin.Scenes.Games
 
 		private void OnDrop(CMDraggable image, CMDropTarget shadow)
 		{
-			// Blocks further drags until the drop resolves. A correct drop never re-enables it,
-			// and the completion scan relies on that.
+			// Blocks further drags until the drop resolves. A correct drop never re-enables it.
 			image.GetComponent<CMInteractable>().Interactable = false;
 			CMData data = image.GetComponent<CMData>();
 			int data2 = data.GetData("matchshadows.image.id", -1);
@@ -446,10 +445,10 @@ namespace JalvaNor.Penguin.Scenes.Games
 			int data3 = shadow.GetComponent<CMData>().GetData("matchshadows.image.id", -2);
 			if (data2 == data3)
 			{
+				data.SetData("matchshadows.image.complete", value: true);
 				image.gameObject.DoShortMove(shadow.transform.position).OnComplete(delegate
 				{
 					ShowPositiveFeedback(image.gameObject);
-					data.SetData("matchshadows.image.complete", value: true);
 					CMData cMData = shadow.GetComponent<CMData>();
 					shadowGroup.Remove(shadow.gameObject);
 					if (!(cMData == null) && cMData.GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
@@ -468,14 +467,14 @@ namespace JalvaNor.Penguin.Scenes.Games
 				Destroy(image.GetComponent<Collider2D>());
 				shadow.enabled = false;
 				shadow.GetComponent<Collider2D>().enabled = false;
-				// A picture still interactable counts as unplaced. With fewer than two left, no
+				// A picture not flagged complete counts as unplaced. With fewer than two left, no
 				// hint is needed, and with none left the round ends.
 				bool flag = true;
 				int num = 0;
 				{
 					foreach (GameObject item in imageGroup)
 					{
-						if (item.GetComponent<CMInteractable>().Interactable)
+						if (!item.GetComponent<CMData>().GetData("matchshadows.image.complete", defaultValue: false))
 						{
 							flag = false;
 							num++;
