@@ -72,13 +72,14 @@ namespace JalvaNor.Penguin.Scenes.Games
             // disable the collider.
             var target = dropGroup.Items.FindAll(t => t.GetComponent<Collider2D>().enabled).GetRandom();
             var id = target.GetComponent<CMData>().GetData<string>(PIECE_ID_KEY);
-            // The hint moves the piece whose id matches the chosen target.
-            var draggable = dragGroup.Items.Find(d => d.GetComponent<CMData>().GetData<string>(PIECE_ID_KEY).Equals(id));
+            // The hint moves a piece not yet placed whose id matches the chosen target.
+            var draggable = dragGroup.Items.Find(d => d.GetComponent<CMDraggable>().enabled && d.GetComponent<CMData>().GetData<string>(PIECE_ID_KEY).Equals(id));
 
             yield return AnimationHelper.DoDefaultMove(draggable, target.transform.position)
                 .OnComplete(() =>
                 {
                     draggable.GetComponent<CMInteractable>().Interactable = false;
+                    draggable.GetComponent<CMDraggable>().enabled = false;
                     target.GetComponent<Collider2D>().enabled = false;
 
                     // A hinted piece counts as placed, but this path never calls CompleteRound.
@@ -328,6 +329,7 @@ namespace JalvaNor.Penguin.Scenes.Games
                     .OnStart(() =>
                     {
                         draggable.GetComponent<CMInteractable>().Interactable = false;
+                        draggable.enabled = false;
                         target.GetComponent<Collider2D>().enabled = false;
                     })
                     .OnComplete(() =>
@@ -386,11 +388,11 @@ namespace JalvaNor.Penguin.Scenes.Games
                 XmlNodeList fieldElements;
 
                 try {
-                    // A path starting with "//" searches the whole document that node belongs to,
-                    // not just the node's own subtree.
-                    xElements = node.SelectSingleNode("//image-list[@type='x']").ChildNodes;
-                    yElements = node.SelectSingleNode("//image-list[@type='y']").ChildNodes;
-                    fieldElements = node.SelectSingleNode("//image-list[@type='answer']").ChildNodes;
+                    // A path starting with ".//" searches only the node's own subtree, not the
+                    // whole document that node belongs to.
+                    xElements = node.SelectSingleNode(".//image-list[@type='x']").ChildNodes;
+                    yElements = node.SelectSingleNode(".//image-list[@type='y']").ChildNodes;
+                    fieldElements = node.SelectSingleNode(".//image-list[@type='answer']").ChildNodes;
                 }
                 catch (System.NullReferenceException)
                 {
