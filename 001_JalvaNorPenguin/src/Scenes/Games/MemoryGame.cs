@@ -67,6 +67,28 @@ namespace JalvaNor.Penguin.Scenes.Games
             }
         }
         
+        private class HintState : GameState
+        {
+            public GameObject HintCard;
+            public readonly List<GameObject> SwappedCards = new List<GameObject>();
+
+            public HintState(MemoryGame game) : base(game)
+            {
+            }
+
+            public override void CardTapped(GameObject card)
+            {
+            }
+
+            public override void CardSwapped(GameObject card)
+            {
+                if (card != HintCard)
+                {
+                    SwappedCards.Add(card);
+                }
+            }
+        }
+        
         private class DefaultState : GameState
         {
             private GameObject card1;
@@ -209,11 +231,12 @@ namespace JalvaNor.Penguin.Scenes.Games
         private IEnumerator HintRoutine()
         {
             StartHintPlaying();
-            // While the hint card is showing, state is replaced with EmptyState so taps are
+            // While the hint card is showing, state is replaced with HintState so taps are
             // ignored. The saved state is restored afterwards, so a turn in progress resumes with
             // its own first card and remaining tap budget.
             var savedState = state;
-            state = new EmptyState(this);
+            var hintState = new HintState(this);
+            state = hintState;
             CMSwapCard hintCard;
             // Picks at random until it finds a card that is still face down. Open or matched cards
             // are never used as the hint.
@@ -221,10 +244,15 @@ namespace JalvaNor.Penguin.Scenes.Games
             {
                 hintCard = cardGroup.Items[UnityEngine.Random.Range(0, cardGroup.Items.Count)].GetComponent<CMSwapCard>();
             } while (hintCard.GetComponent<CMSwapCard>().IsFront);
+            hintState.HintCard = hintCard.gameObject;
             // The first wait turns the card face up and the second turns it back down.
             yield return hintCard.WaitForSwap();
             yield return hintCard.WaitForSwap();
             state = savedState;
+            foreach (var swappedCard in hintState.SwappedCards)
+            {
+                state?.CardSwapped(swappedCard);
+            }
             StopHintPlaying(true);
         }
 
@@ -285,7 +313,10 @@ namespace JalvaNor.Penguin.Scenes.Games
             assetPaths = new List<string>(images.Count);
             foreach (XmlNode node in images)
             {
-                assetPaths.Add(node.InnerText);
+                if (!assetPaths.Contains(node.InnerText))
+                {
+                    assetPaths.Add(node.InnerText);
+                }
             }
             if (assetPaths.Count < pairCount)
             {
