@@ -97,7 +97,7 @@ namespace JalvaNor.Penguin.Scenes.Games {
                 assetPaths.Add(img.InnerText);
             }
             // answerCount defaults to 1 when the settings omit "answers".
-            if (assetPaths.Count < answerCount) {
+            if (assetPaths.Distinct().Count() < answerCount) {
                 throw new ArgumentException("Game needs more images than are provided");
             }
             yield break;
@@ -106,7 +106,7 @@ namespace JalvaNor.Penguin.Scenes.Games {
         protected override IEnumerator StartRoundRoutine() {
             var images = new HashSet<string>();
             // Picks answerCount distinct paths, since the set ignores repeats. The check in
-            // StartAssignmentRoutine ensures the list has at least answerCount entries.
+            // StartAssignmentRoutine ensures the list has at least answerCount distinct entries.
             while (images.Count < answerCount) {
                 images.Add(assetPaths.GetRandom());
             }
