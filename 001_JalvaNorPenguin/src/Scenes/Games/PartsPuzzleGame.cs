@@ -151,13 +151,15 @@ namespace JalvaNor.Penguin.Scenes.Games
             
             //Pick a few random puzzle parts
             HashSet<PuzzleData> randomPuzzles = new HashSet<PuzzleData>();
-            // This loop only ends once the assignment holds at least puzzleCount distinct
-            // PuzzleData entries. The HashSet drops repeated picks, so duplicates do not count
+            // This loop picks puzzleCount distinct PuzzleData entries, or every entry when the
+            // assignment holds fewer. The HashSet drops repeated picks, so duplicates do not count
             // toward the total.
-            while(randomPuzzles.Count < puzzleCount)
+            int targetCount = Mathf.Min(puzzleCount, assignmentPuzzleData.Count);
+            while(randomPuzzles.Count < targetCount)
             {
                 randomPuzzles.Add(assignmentPuzzleData.GetRandom());
             }
+            remainingPuzzles = randomPuzzles.Count;
             
             dragSortingGroups = new List<SortingGroup>();
             foreach (PuzzleData data in randomPuzzles)
