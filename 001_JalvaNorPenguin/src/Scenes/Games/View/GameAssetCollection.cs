@@ -112,12 +112,16 @@ namespace JalvaNor.Penguin.Scenes.Games.View
             AssetCollections.Find(collection => collection is T) as T;
 
         /// <summary>
-        /// When count is larger than the palette, colours are repeated and the result holds exactly
+        /// When count is larger than the number of distinct palette colours, colours are repeated and the result holds exactly
         /// count entries. Otherwise count distinct colours are drawn at random.
         /// </summary>
         public IEnumerable<Color> GetUniqueDigitColors(int count)
         {
-            if (count > digitColors.Count)
+            HashSet<Color> distinctColors = new();
+            foreach (ColorReference colorReference in digitColors)
+                distinctColors.Add(colorReference);
+
+            if (count > distinctColors.Count)
             {
                 List<Color> result = new(count);
                 ManagedRandom random = new(digitColors.Count);
@@ -129,8 +133,8 @@ namespace JalvaNor.Penguin.Scenes.Games.View
             else
             {
                 HashSet<Color> result = new();
-                // Loops until count distinct colours are found. If the palette holds duplicate
-                // colours, there can be fewer than count distinct ones and this never ends. An
+                // Loops until count distinct colours are found. The check above ensures the palette
+                // holds at least count distinct colours. An
                 // empty palette with count 0 returns an empty set.
                 while (result.Count < count)
                     result.Add(digitColors[UnityEngine.Random.Range(0, digitColors.Count)]);
