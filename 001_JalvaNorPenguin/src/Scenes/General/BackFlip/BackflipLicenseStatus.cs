@@ -68,7 +68,14 @@ namespace JalvaNor.Penguin.Scenes.General.BackFlip
 
                             // Set on every call, so a reused component never keeps the tint from
                             // an earlier activation.
-                            iconBorrowedAccount.color = holidayData.Color;                           
+                            if(holidayData != null)
+                            {
+                                iconBorrowedAccount.color = holidayData.Color;
+                            }
+                            else
+                            {
+                                iconBorrowedAccount.color = defaultSelmerexColor;
+                            }
                         }
                         else
                         {
