@@ -66,10 +66,10 @@ namespace JalvaNor.Penguin.Scenes.General.BackFlip
 				}
 			}
 
-			// If the shown column has no active child, switch once; Toggle does nothing while
-			// allowToggle is still false from an earlier pass.
-			if (left && !leftActive || !left && !rightActive)
-				Toggle();
+			// If the shown column has no active child and the other one has, switch to the other
+			// column directly.
+			if (left && !leftActive && rightActive || !left && !rightActive && leftActive)
+				left = !left;
 
 			UpdateStatus();
 		}
