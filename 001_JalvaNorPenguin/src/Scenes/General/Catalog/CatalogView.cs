@@ -633,7 +633,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog
         {
             // Destroyed collections compare equal to null through Unity's overloaded equality, so
             // they are removed before updating.
-            boundCollections.RemoveAll(item => item == null);
+            boundCollections.RemoveAll(item => item == null || (item is UnityEngine.Object unityObject && unityObject == null));
 
             foreach (var collection in boundCollections)
             {
