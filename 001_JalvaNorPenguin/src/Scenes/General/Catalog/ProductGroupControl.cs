@@ -99,12 +99,11 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog
         }
 
         /// <summary>
-        /// Always true, so UpdateViewRoutine matches any existing tile to any item and never adds a
-        /// new one while tiles exist.
+        /// True only when the item is the one this tile currently shows.
         /// </summary>
         public override bool ItemEquals(WapitiProductGroup item)
         {
-            return true;
+            return Equals(currentItem, item);
         }
 
         private IEnumerator LoadCover(string url)
