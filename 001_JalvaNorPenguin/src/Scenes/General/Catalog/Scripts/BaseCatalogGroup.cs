@@ -78,6 +78,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts
 
         public virtual void ClearItems()
         {
+            StopUpdateView();
             Items.Clear();
             ClearView();
 
