@@ -65,6 +65,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection {
 			// placeholder for an inactive grid.
 			if(collectionCount <= 0) {
 				gameObject.SetActive(false);
+				onComplete?.Invoke();
 				return;
 			}
 
