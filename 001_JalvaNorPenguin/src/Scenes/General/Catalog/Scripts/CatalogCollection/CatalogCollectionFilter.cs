@@ -30,6 +30,8 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection {
 
 		private Coroutine updateRoutine;
 
+		private int updateVersion;
+
 		private string currentFilter;
 
 		public UnityEventString OnFilterChanged;
@@ -68,10 +70,13 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection {
 			}
 
 			StopUpdate();
+			int version = updateVersion;
 
 			if(!instant) {
 				AnimateOut(() => {
-					AnimateIn(false, onComplete);
+					if(version == updateVersion) {
+						AnimateIn(false, onComplete);
+					}
 				});
 			} else {
 				AnimateIn(true, onComplete);
@@ -151,6 +156,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection {
 		}
 
 		private void StopUpdate() {
+			updateVersion++;
 			// Also guards against a destroyed component, where StopCoroutine cannot be called.
 			if(updateRoutine != null && this != null) {
 				StopCoroutine(updateRoutine);
