@@ -56,7 +56,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection {
 			float itemWidth = grid.cellSize.x + grid.spacing.x;
 			// Rounds up, so a partly fitting column counts. For example, width 900 with 250 per
 			// item gives 4.
-			int maxColumns = Mathf.CeilToInt(rectTransform.rect.width / itemWidth);
+			int maxColumns = Mathf.Max(1, Mathf.CeilToInt(rectTransform.rect.width / itemWidth));
 			// For example, 9 items in 4 columns give 2 rows, 3 items give 1, and 20 items are
 			// still capped at 2.
 			int rows = Mathf.Clamp(count / maxColumns, 1, 2);
