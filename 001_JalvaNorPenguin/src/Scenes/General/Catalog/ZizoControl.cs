@@ -62,15 +62,17 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog
         public override IEnumerator ProcessData(string zizo, Action onComplete = null)
         {
             currentZizo = zizo;
-            // Returns without calling onComplete when no collection is set or the key is unknown,
-            // so the group's loading count never reaches zero for this tile.
+            // Returns early, still calling onComplete, when no collection is set or the key is unknown,
+            // so the group's loading count still reaches zero for this tile.
             if (zizoCollection == null)
             {
+                onComplete?.Invoke();
                 yield break;
             }
             var zizoData = zizoCollection.GetZizoData(zizo);
             if (zizoData == null)
             {
+                onComplete?.Invoke();
                 yield break;
             }
             background.color = zizoData.Color;
