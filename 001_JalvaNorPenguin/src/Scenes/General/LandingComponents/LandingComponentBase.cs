@@ -80,9 +80,14 @@ namespace JalvaNor.Penguin.Scenes.General.LandingComponents
 		{
 			if (uiItem != null)
 			{
-				// Each call adds another handler that is never removed, so a second Hide also
-				// re-invokes the earlier callbacks.
-				uiItem.OnHideComplete += () => onHideComplete?.Invoke(this);
+				// The handler removes itself when it runs, so each callback is invoked only once.
+				Action handler = null;
+				handler = () =>
+				{
+					uiItem.OnHideComplete -= handler;
+					onHideComplete?.Invoke(this);
+				};
+				uiItem.OnHideComplete += handler;
 				uiItem.SetVisibility(false);
 			}
 			else
