@@ -363,7 +363,7 @@ namespace JalvaNor.Penguin.Scenes.General.LandingComponents
                 LanguageManager.Instance.GetLocalisedString("landing.evrovo.register.error.not_validated.title"),
                 string.Format(LanguageManager.Instance.GetLocalisedString("landing.evrovo.register.error.not_validated.text"), email));
 
-            SetItemActive(anchorBtnResendValidation.GetComponent<UiItemBase>(), false);
+            SetItemActive(anchorBtnResendValidation.GetComponent<UiItemBase>(), true);
             SetItemActive(anchorBtnLogin.GetComponent<UiItemBase>(), true);
         }
 
