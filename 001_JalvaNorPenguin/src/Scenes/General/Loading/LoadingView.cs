@@ -146,6 +146,8 @@ namespace JalvaNor.Penguin.Scenes.General.Loading
                     messageItem.IgnoreInSequence = false;
                 }
 
+                messageLabel.gameObject.SetActive(true);
+
                 // Only two or more messages rotate; a single message is set once and never
                 // changes.
                 if (messages.Length > 1)
