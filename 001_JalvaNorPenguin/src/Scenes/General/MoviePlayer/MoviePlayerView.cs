@@ -35,6 +35,8 @@ namespace JalvaNor.Penguin.Scenes.General.MoviePlayer
         [SerializeField]
         private RawImage videoRenderView;
 
+        private RenderTexture renderTexture;
+
         /// <summary>
         /// Opens the player with autoplay, closing on tap and on finish, and without solo mode.
         /// </summary>
@@ -102,7 +104,12 @@ namespace JalvaNor.Penguin.Scenes.General.MoviePlayer
             int shortestScreenSize = Mathf.Min(Screen.height, Screen.width);
             float aspectRatio = longestScreenSize * 1.0f / shortestScreenSize;
 
-            RenderTexture renderTexture = new RenderTexture(longestScreenSize, shortestScreenSize, 24);
+            if (renderTexture != null)
+            {
+                renderTexture.Release();
+                Destroy(renderTexture);
+            }
+            renderTexture = new RenderTexture(longestScreenSize, shortestScreenSize, 24);
             fitter.aspectRatio = aspectRatio;
             videoRenderView.texture = renderTexture;
             videoPlayer.targetTexture = renderTexture;
@@ -122,6 +129,16 @@ namespace JalvaNor.Penguin.Scenes.General.MoviePlayer
             videoPlayer.EnableAudioTrack(0, true);
             videoPlayer.SetTargetAudioSource(0, source);
             videoPlayer.Prepare();
+        }
+
+        private void OnDestroy()
+        {
+            if (renderTexture != null)
+            {
+                renderTexture.Release();
+                Destroy(renderTexture);
+                renderTexture = null;
+            }
         }
 
         /// <summary>
