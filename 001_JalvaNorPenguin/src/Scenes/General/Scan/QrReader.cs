@@ -191,6 +191,9 @@ namespace JalvaNor.Penguin.Scenes.General.Scan
             {
                 PLog.Warning("Cancellation token is disposed");
             }
+            catch (OperationCanceledException)
+            {
+            }
 
             // An empty result and a disposed token both leave qr null, so no event is raised.
             if (qr != null)
