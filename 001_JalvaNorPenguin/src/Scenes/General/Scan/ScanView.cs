@@ -230,13 +230,14 @@ namespace JalvaNor.Penguin.Scenes.General.Scan
                             // until it ends.
                             GetProductForQRCode(qrCode);
                         });
+                        return;
                     }
                     else
                     {
                         PopupView.ShowExceptionDialog(exception);
                     }
                     
-                    // Tracking resumes after any error so the user can scan again without leaving
+                    // Tracking resumes after other errors so the user can scan again without leaving
                     // the view.
                     scanController.StartTracking();
                     return;
