@@ -16,6 +16,7 @@ namespace JalvaNor.Penguin.Scenes.General.Settings
         [SerializeField] private UiItem contentContainer;
 
         private SettingsComponentsMain main;
+        private SettingsComponentsBase currentContent;
 
         #endregion
         #region Mono callbacks
@@ -64,9 +65,12 @@ namespace JalvaNor.Penguin.Scenes.General.Settings
         /// <param name="component">The section component that is associated with this category.</param>
         private void OnCategoryActivatedCallback(SettingsCategory category, SettingsComponentsBase component)
         {
-            // Earlier content instances are not destroyed here, so each activation adds another
-            // child to the content container.
+            // The previous content instance is destroyed, so the content container holds only the
+            // active category page.
+            if (currentContent != null)
+                Destroy(currentContent.gameObject);
             var instance = Instantiate(component, contentContainer.transform, false);
+            currentContent = instance;
             instance.Show();
             // The back action reverses the swap below, returning from the category page to the
             // overview.
