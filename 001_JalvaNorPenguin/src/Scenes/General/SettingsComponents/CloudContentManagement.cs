@@ -452,6 +452,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents {
 		private List<WapitiCatalogItem> downloadingItems;
 		private int runningActivations;
 		private int runningDownloads;
+		private readonly HashSet<WapitiCatalogItem> failedActivations = new HashSet<WapitiCatalogItem>();
 		
 		#endregion
 				
@@ -465,6 +466,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents {
 		public void Begin(List<WapitiCatalogItem> list) {
 			this.downloadingItems = list;
 			this.Fails = 0;
+			this.failedActivations.Clear();
 			// OnBegin fires before the empty check. For an empty or null list, listeners therefore
 			// get OnBegin followed at once by OnEnd.
 			this.OnBegin?.Invoke(this);
@@ -532,6 +534,9 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents {
 		}
 
 		private void ActivateComplete(WapitiCatalogItem catalogItem, ServiceException exception) {
+			if (exception != null) {
+				this.failedActivations.Add(catalogItem);
+			}
 			this.CheckRunningActivations();
 
 			// Only failures end here. A failed activation never reaches Download, so it is counted
@@ -571,9 +576,11 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents {
                 download.Start += this.OnProductDownloadStart;
 
             } else {
-                // An already present bundle counts as complete without downloading. This path does
-                // not call CheckRunningDownloads.
-                UnityThread.ExecuteInUpdate(() => this.OnCompleteDownload?.Invoke(this, wapitiCatalogItem));
+                // An already present bundle counts as complete without downloading.
+                UnityThread.ExecuteInUpdate(() => {
+                    this.OnCompleteDownload?.Invoke(this, wapitiCatalogItem);
+                    this.CheckRunningDownloads();
+                });
             }
         }
 
@@ -647,6 +654,9 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents {
 					PLog.Info(TAG, "Refreshing activations complete, starting downloads...", "CheckRunningActivations");
 
 					foreach (var catalogItem in this.downloadingItems) {
+						if (this.failedActivations.Contains(catalogItem)) {
+							continue;
+						}
 						// Items without a Product are skipped and never decrement
 						// runningDownloads. If one is skipped, the count stays above zero and
 						// OnEnd never fires for this batch.
