@@ -45,12 +45,12 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
         }
 
         /// <summary>
-        /// Unsubscribe reads the cached download, so an item that was never subscribed reaches it
-        /// with a null reference.
+        /// Unsubscribe reads the cached download, so an item that was never subscribed has nothing
+        /// to unsubscribe from.
         /// </summary>
         private void OnDestroy()
         {
-            Unsubscribe(cachedCloudDownload);
+            if (cachedCloudDownload != null) Unsubscribe(cachedCloudDownload);
         }
 
         /// <summary>
