@@ -280,7 +280,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
         }
         
         /// <summary>
-        /// async void: exceptions are swallowed inside, and the popup is always closed in finally.
+        /// async void: exceptions are caught and logged inside, and the popup is always closed in finally.
         /// </summary>
         private async void ExportSelection()
         {
@@ -315,11 +315,13 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
                         {
                             exportDescriptionUpdater.UpdateText($"{string.Format(LanguageManager.Instance.GetLocalisedString("settings.content.import.zipping.desc"), i + 1, selection.Count)}");
                             SettingsContentItemView itemView = selection[i];
-                            // This reads itemView.Product.Key, so rows backed only by a Bundle
-                            // with no Product will throw here and end the loop.
-                            var bundlePath = StorageManager.Instance.GetBundleDirectory(itemView.Product.Key);
+                            // Rows backed only by a Bundle with no Product use the bundle's own
+                            // location and folder name.
+                            var bundlePath = itemView.Product != null
+                                ? StorageManager.Instance.GetBundleDirectory(itemView.Product.Key)
+                                : itemView.Bundle.Location;
                             // Each bundle is written as <product key>.zip in the chosen folder.
-                            var zipPath = Path.Combine(saveFolder, $"{itemView.Product.Key}.zip");
+                            var zipPath = Path.Combine(saveFolder, $"{itemView.Product?.Key ?? Path.GetFileName(bundlePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))}.zip");
                             PLog.Info(TAG, $"Compressing bundle '{bundlePath}' to '{zipPath}'");
                             // The token is only checked before each Task.Run starts, so Cancel
                             // stops the next item, not a compression already running.
@@ -334,9 +336,9 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
                     {
                         // do nothing
                     }
-                    catch (Exception)
+                    catch (Exception e)
                     {
-                        // do nothing
+                        PLog.Exception(TAG, e);
                     }
                     finally
                     {
