@@ -43,6 +43,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
         [SerializeField] private GameObject offlineModeView = null;
 
         private Coroutine markAsReadCoroutine;
+        private Coroutine refreshCoroutine;
 
         protected override void Awake()
         {
@@ -87,10 +88,18 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
             NotificationManager.Instance.UnreadNotificationChanged -= UnreadNotificationChanged;
         }
 
+        private void OnDestroy()
+        {
+            // The refresh runs on the app-wide coroutine host so a disabled panel still finishes
+            // it; a destroyed panel stops it during its wait.
+            if (refreshCoroutine != null)
+                AppController.Instance.CoroutineSlave.StopCoroutine(refreshCoroutine);
+        }
+
         private void Refresh()
         {
             SetLoading(true);
-            StartCoroutine(InternalRefresh());
+            refreshCoroutine = AppController.Instance.CoroutineSlave.StartCoroutine(InternalRefresh());
         }
 
         private IEnumerator InternalRefresh()
@@ -106,6 +115,7 @@ namespace JalvaNor.Penguin.Scenes.General.SettingsComponents
             // Fixed one-second wait before the request; the loader stays visible at least that
             // long.
             yield return new WaitForSeconds(1.0f);
+            refreshCoroutine = null;
             NotificationManager.Instance.GetNotifications(serviceException =>
             {
                 if (serviceException != null)
