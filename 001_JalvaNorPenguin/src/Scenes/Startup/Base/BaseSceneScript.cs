@@ -67,8 +67,11 @@ namespace JalvaNor.Penguin.Scenes.Startup.Base
                     PenguinAnalytics.GameSessions = 0;
                 }
                 
-                PLog.Info(TAG, "Starting app unpause routine", "OnApplicationPause");
-                ReturnedFromBackgroundProcess();
+                if (!AppController.Instance.IgnoreNextAppUnpause)
+                {
+                    PLog.Info(TAG, "Starting app unpause routine", "OnApplicationPause");
+                    ReturnedFromBackgroundProcess();
+                }
 
                 // Reset after every resume, so the flag affects at most one unpause.
                 AppController.Instance.IgnoreNextAppUnpause = false;
