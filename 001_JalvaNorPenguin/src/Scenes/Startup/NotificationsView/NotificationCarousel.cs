@@ -188,8 +188,10 @@ namespace JalvaNor.Penguin.Scenes.Startup.NotificationsView
             currentIndex = index;
             
             // Index maps to a normalized position, e.g. index 2 of 5 children gives 2 / 4 = 0.5.
-            // With one child the divisor is 0, giving NaN, which Clamp01 does not reduce to 0.
-            float clampedIndex = Mathf.Clamp01((float)index / (scroll.content.childCount - 1));
+            // With one child the divisor would be 0, so the position is set to 0 directly.
+            float clampedIndex = scroll.content.childCount > 1
+                ? Mathf.Clamp01((float)index / (scroll.content.childCount - 1))
+                : 0f;
             // Elasticity is zeroed while tweening so the ScrollRect does not pull back against the
             // animated position.
             scroll.DOHorizontalNormalizedPos(clampedIndex, 0.8f)
