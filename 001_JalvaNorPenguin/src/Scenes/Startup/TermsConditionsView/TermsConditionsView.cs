@@ -118,7 +118,7 @@ namespace JalvaNor.Penguin.Scenes.Startup.TermsConditionsView
                 ViewController.Instance.HideLoadingView();
 
                 // Each retry starts a new ShowLegal, which shows the loading view again.
-                if (!ConnectionController.HasInternet())
+                if (ConnectionController.HasInternet())
                 {
                     PopupView.Show(
                         LanguageManager.Instance.GetLocalisedString("legal.error.title"),
