@@ -66,7 +66,7 @@ namespace JalvaNor.Penguin.Scenes.Test.EasyARTest
                 screenTexture.ReadPixels(new Rect(0, 0, renderTexture.width, renderTexture.height), 0, 0);
                 Color32[] pixels = screenTexture.GetPixels32();
 
-                var result = qrCodeReader.Decode(pixels, renderTexture.width, renderTexture.height);
+                var result = qrCodeReader.Decode(pixels, screenTexture.width, screenTexture.height);
 
                 if (result?.Text != null)
                 {
