@@ -31,9 +31,9 @@ public class ScrollRectWithCulling : ScrollRect
             RectTransform rt = content.GetChild(i) as RectTransform;
             float posX   = Mathf.Abs(rt.anchoredPosition.x);
             // For a content width of 2000, a value of 0.5 and a viewport of 800, the visible band
-            // is 980 to 1820.
-            float minPos = (contentWidth * (value)          - (PADDING * contentWidth));
-            float maxPos = (contentWidth * (value)  + (PADDING * contentWidth) + viewportWidth);
+            // is 580 to 1420.
+            float minPos = ((contentWidth - viewportWidth) * (value)          - (PADDING * contentWidth));
+            float maxPos = ((contentWidth - viewportWidth) * (value)  + (PADDING * contentWidth) + viewportWidth);
 
             if (posX < minPos || posX > maxPos)
                 Cullables[rt.GetInstanceID()].OnHide();
