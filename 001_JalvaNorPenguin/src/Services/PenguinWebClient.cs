@@ -8,6 +8,8 @@ namespace JalvaNor.Penguin.Services
   {
     public int Timeout { get; set; }
 
+    private System.Threading.Timer asyncTimeoutTimer;
+
     /// <summary>
     /// Default request timeout is 30000 milliseconds.
     /// </summary>
@@ -38,6 +40,12 @@ namespace JalvaNor.Penguin.Services
       this.DownloadDataCompleted += new DownloadDataCompletedEventHandler(OnDownloadDataCompleted);
       // The callback rides as the user state and is recovered in the completion handler.
       base.DownloadDataAsync(new System.Uri(url), complete);
+      // Asynchronous requests ignore the request Timeout, so the download is cancelled when it elapses.
+      if (asyncTimeoutTimer != null)
+      {
+        asyncTimeoutTimer.Dispose();
+      }
+      asyncTimeoutTimer = new System.Threading.Timer(state => this.CancelAsync(), null, this.Timeout, System.Threading.Timeout.Infinite);
     }
 
     private void OnDownloadDataCompleted(object sender, DownloadDataCompletedEventArgs args)
@@ -47,9 +55,15 @@ namespace JalvaNor.Penguin.Services
 
       DownloadDataCompleteDelegate callback = args.UserState as DownloadDataCompleteDelegate;
 
-      if (args.Error != null)
+      if (asyncTimeoutTimer != null)
       {
-        error = args.Error;
+        asyncTimeoutTimer.Dispose();
+        asyncTimeoutTimer = null;
+      }
+
+      if (args.Error != null || args.Cancelled)
+      {
+        error = args.Error ?? new WebException("The request was cancelled.", WebExceptionStatus.Timeout);
       }
       else
       {
