@@ -26,7 +26,7 @@ namespace JalvaNor.Penguin.Services
         {
             try
             {
-                if (args.Result != null)
+                if (args.Error == null && !args.Cancelled && args.Result != null)
                 {
                     var result = ServiceResponseUtils.ProcessXmlResponse(args.Result);
 
