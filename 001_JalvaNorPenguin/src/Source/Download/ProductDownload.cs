@@ -116,7 +116,7 @@ namespace JalvaNor.Penguin.Source.Download
                 else
                 {
                     isXmlResponse = false;
-                    output = File.OpenWrite(tempSavePath);
+                    output = File.Create(tempSavePath);
                 }
 
                 // Total bytes to download, if known
