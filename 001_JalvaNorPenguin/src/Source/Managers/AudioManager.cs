@@ -27,6 +27,9 @@ namespace JalvaNor.Penguin.Source.Managers
 
         private bool mute;
 
+        // The running fade-stop of the background player, if any.
+        private Coroutine fadeStopRoutine;
+
         // Singleton-like
         public static AudioManager Instance
         {
@@ -150,6 +153,12 @@ namespace JalvaNor.Penguin.Source.Managers
             foreach (AudioObject audioObject in list)
             {
                 audioObject.OnStoppedPlaying = null;
+                if (audioObject.DelayRoutine != null)
+                {
+                    StopCoroutine(audioObject.DelayRoutine);
+                    audioObject.DelayRoutine = null;
+                }
+                audioObject.IsDelayed = false;
             }
         }
 
@@ -197,8 +206,13 @@ namespace JalvaNor.Penguin.Source.Managers
                 return null;
             }
 
-            // Any fade-stop coroutine already running keeps acting on the same backgroundPlayer
-            // and can stop or change the volume of this new clip when it finishes.
+            // Any fade-stop coroutine already running is cancelled, so it cannot stop or change
+            // the volume of this new clip.
+            if (fadeStopRoutine != null)
+            {
+                StopCoroutine(fadeStopRoutine);
+                fadeStopRoutine = null;
+            }
             StopBackgroundAudio();
 
             // SetNewClip resets volume to 1 and loop to false, so loop must be set again
@@ -217,7 +231,7 @@ namespace JalvaNor.Penguin.Source.Managers
             {
                 // Stops after fading over the given number of seconds. The volume is then
                 // restored, so the next Play starts at the original level.
-                StartCoroutine(FadeStopBackgroundAudio(duration));
+                fadeStopRoutine = StartCoroutine(FadeStopBackgroundAudio(duration));
             }
             else
             {
@@ -427,6 +441,13 @@ namespace JalvaNor.Penguin.Source.Managers
             // Pausing keeps the clip silent until FadeInRoutine starts it at volume 0 on the next
             // frame.
             source.Pause();
+            // While paused, a pooled source is kept waiting like a delayed one, so its stop
+            // callback does not fire and it is not reused.
+            AudioObject pausedObj = audioObjects.Find(audioObject => audioObject.Source == source);
+            if (pausedObj != null)
+            {
+                pausedObj.IsDelayed = true;
+            }
             StartCoroutine(FadeInRoutine(source, duration));
             return source;
         }
@@ -439,6 +460,11 @@ namespace JalvaNor.Penguin.Source.Managers
             yield return null;
             float endVolume = source.volume;
             source.Play();
+            AudioObject playingObj = audioObjects.Find(audioObject => audioObject.Source == source);
+            if (playingObj != null)
+            {
+                playingObj.IsDelayed = false;
+            }
             float progress = 0;
             // Runs while progress is at most 1, so the last frame may land just below the end
             // volume; the assignment after the loop settles it. A duration of 0 makes progress
@@ -540,7 +566,7 @@ namespace JalvaNor.Penguin.Source.Managers
 
             if (delay > 0)
             {
-                StartCoroutine(InternPlayDelayedAudio(audioObj, delay));
+                audioObj.DelayRoutine = StartCoroutine(InternPlayDelayedAudio(audioObj, delay));
             }
             else
             {
@@ -643,6 +669,7 @@ namespace JalvaNor.Penguin.Source.Managers
 
             public bool IsPrivate;
             public bool IsDelayed;
+            public Coroutine DelayRoutine;
             public System.Action<AudioSource> OnStoppedPlaying;
 
             public AudioSource Source
