@@ -205,9 +205,8 @@ namespace JalvaNor.Penguin.Source.Model
         {
             get
             {
-                // This is the source's own list, not a copy. Each read appends the tags again, so
-                // tags pile up on repeated access.
-                List<string> result = Product != null ? Product.Keywords : Bundle.Meta.Keywords;
+                // This is a copy of the source's list, so the tags added below stay off the source.
+                List<string> result = new List<string>(Product != null ? Product.Keywords : Bundle.Meta.Keywords);
 
                 switch (BookType)
                 {
