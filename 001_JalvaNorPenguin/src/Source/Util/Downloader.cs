@@ -60,10 +60,10 @@ namespace JalvaNor.Penguin.Source.Util
                             int readBuffer = 1024;
 
                             byte[] buffer = new byte[readBuffer];
-                            // OpenWrite does not truncate. A shorter file written over an older,
-                            // longer one leaves old bytes at the end. If an exception is thrown,
-                            // the stream is not closed.
-                            FileStream fileStream = File.OpenWrite(savePath);
+                            // Create truncates any existing file at savePath. The stream is
+                            // closed even if an exception is thrown.
+                            using(FileStream fileStream = File.Create(savePath))
+                            {
 
                             using(Stream inputStream = response.GetResponseStream())
                             {
@@ -97,6 +97,7 @@ namespace JalvaNor.Penguin.Source.Util
 
                             fileStream.Flush();
                             fileStream.Close();
+                            }
                         }
                         
                         // Called with a null error on success. It is also reached when the
