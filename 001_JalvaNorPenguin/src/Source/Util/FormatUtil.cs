@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace JalvaNor.Penguin.Source.Util
 {
@@ -21,7 +22,7 @@ namespace JalvaNor.Penguin.Source.Util
         {
             // No conversion happens here, so the caller must pass a UTC time for the "Z" suffix to
             // be true.
-            return dateTime.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return dateTime.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
     }
 }
