@@ -45,8 +45,7 @@ namespace JalvaNor.Penguin.Source.Util
                 return last;
             }
 
-            // With an amount of 0, or with the queue emptied by SetUsed, this throws because the
-            // queue is empty.
+            // With an amount of 0 this throws because the queue is empty.
             return randomQueue.Dequeue();
 		}
 
@@ -57,6 +56,14 @@ namespace JalvaNor.Penguin.Source.Util
         {
             List<int> newIndices = new List<int>(randomQueue);
             newIndices.Remove(index);
+            if (newIndices.Count == 0)
+            {
+                do
+                {
+                    indices.Shuffle();
+                } while (indices.Count > 1 && indices[0] == index);
+                newIndices = indices;
+            }
             randomQueue = new Queue<int>(newIndices);
         }
 	}
