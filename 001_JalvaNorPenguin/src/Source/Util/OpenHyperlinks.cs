@@ -102,6 +102,11 @@ namespace JalvaNor.Penguin.Source.Util
 				StopCoroutine(highlightRoutine);
 				highlightRoutine = null;
 			}
+			if (pCurrentLink != -1)
+			{
+				SetLinkToColor(pCurrentLink, (linkIdx, vertIdx) => this.RegularColor);
+				pCurrentLink = -1;
+			}
 		}
 
 		/// <summary>
