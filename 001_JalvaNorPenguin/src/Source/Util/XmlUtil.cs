@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using UnityEngine;
@@ -24,7 +25,7 @@ namespace JalvaNor.Penguin.Source.Util
 		public static float GetFloatAttribute(this XmlNode node, string attributeName, float defaultValue)
 		{
 			var xmlNode = node.SelectSingleNode("@" + attributeName);
-			if (!float.TryParse(xmlNode?.Value, out var value))
+			if (!float.TryParse(xmlNode?.Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
 				return defaultValue;
 			
 			return value;
