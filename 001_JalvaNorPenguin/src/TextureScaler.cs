@@ -14,6 +14,7 @@ public class TextureScaler {
         // ReadPixels reads the active render target, which _gpu_scale leaves set to its render
         // texture.
         tex.ReadPixels(texR, 0, 0, true);
+        _release_target();
         tex.Apply(true);        
     }
 
@@ -28,6 +29,8 @@ public class TextureScaler {
         Texture2D result = new Texture2D(width, height, TextureFormat.ARGB32, true);
         result.Reinitialize(width, height);
         result.ReadPixels(texR, 0, 0, true);
+        _release_target();
+        result.Apply(true);
         return result;
     }
 
@@ -48,5 +51,12 @@ public class TextureScaler {
         GL.Clear(true, true, new Color(0, 0, 0, 0));
 
         Graphics.DrawTexture(new Rect(0, 0, 1, 1), src);
+    }
+
+    static void _release_target() {
+        RenderTexture rt = RenderTexture.active;
+        RenderTexture.active = null;
+        rt.Release();
+        Object.DestroyImmediate(rt);
     }
 }
