@@ -46,6 +46,7 @@ namespace JalvaNor.Penguin.UI.Animation
 
 			private readonly System.Action onComplete;
 			private readonly IEnumerator<UiItemBase> enumerator;
+			private bool started;
 
 			#endregion
 
@@ -58,17 +59,17 @@ namespace JalvaNor.Penguin.UI.Animation
 
 			private void PlayNext()
 			{
-				if (this.enumerator.Current != null)
+				if (this.started && this.enumerator.Current != null)
 				{
 					// Unsubscribes from the item that just finished before moving on.
 					this.enumerator.Current.OnShowComplete -= this.PlayNext;
 				}
 				
-				// The result of MoveNext is not checked, so the sequence ends when Current is
+				// The sequence ends when MoveNext returns false or Current is
 				// null.
-				this.enumerator.MoveNext();
+				this.started = true;
 				// A null item ends the sequence early and fires onComplete.
-				if (this.enumerator.Current != null)
+				if (this.enumerator.MoveNext() && this.enumerator.Current != null)
 				{
 					this.enumerator.Current.OnShowComplete += this.PlayNext;
 					this.enumerator.Current.SetVisibility(true);
@@ -86,6 +87,7 @@ namespace JalvaNor.Penguin.UI.Animation
 
 			private readonly System.Action onComplete;
 			private readonly IEnumerator<UiItemBase> enumerator;
+			private bool started;
 
 			#endregion
 
@@ -98,13 +100,13 @@ namespace JalvaNor.Penguin.UI.Animation
 
 			private void PlayNext()
 			{
-				if (this.enumerator.Current != null)
+				if (this.started && this.enumerator.Current != null)
 				{
 					this.enumerator.Current.OnHideComplete -= this.PlayNext;
 				}
 				
-				this.enumerator.MoveNext();
-				if (this.enumerator.Current != null)
+				this.started = true;
+				if (this.enumerator.MoveNext() && this.enumerator.Current != null)
 				{
 					this.enumerator.Current.OnHideComplete += this.PlayNext;
 					this.enumerator.Current.SetVisibility(false);
