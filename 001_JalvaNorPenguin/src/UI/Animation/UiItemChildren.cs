@@ -74,7 +74,7 @@ namespace JalvaNor.Penguin.UI.Animation
 				this.OnHide?.Invoke();
 			}
 
-			// Counts every child, including null entries that are skipped below.
+			// Counts every child, including null entries, which report completion at once below.
 			this.currentCounter = this.children.Count;
 			if (this.currentCounter > 0)
 			{
@@ -82,6 +82,15 @@ namespace JalvaNor.Penguin.UI.Animation
 				{
 					if (child == null)
 					{
+						if (visibility)
+						{
+							this.ChildShowComplete();
+						}
+						else
+						{
+							this.ChildHideComplete();
+						}
+
 						continue;
 					}
 
