@@ -76,7 +76,7 @@ namespace JalvaNor.Penguin.UI.Animation
 					if (instant)
 					{
 						child.SetInstantVisibility(visibility);
-						if (this.disableOnHide)
+						if (this.disableOnHide && !visibility)
 						{
 							this.gameObject.SetActive(false);
 						}
