@@ -70,8 +70,15 @@ namespace JalvaNor.Penguin.UI.Animation
 			this.Animating = true;
 			if (instant)
 			{
-				// The instant path always writes the float, even when type is Color.
-				this.Material.SetFloat(this.materialProperty, visibility ? this.visibleFloat : this.hiddenFloat);
+				// The instant path writes the value matching the configured type.
+				if (this.type == Types.Color)
+				{
+					this.Material.SetColor(this.materialProperty, visibility ? this.visibleColor : this.hiddenColor);
+				}
+				else
+				{
+					this.Material.SetFloat(this.materialProperty, visibility ? this.visibleFloat : this.hiddenFloat);
+				}
 				this.gameObject.SetActive(visibility);
 				this.Visible = visibility;
 				this.Animating = false;
