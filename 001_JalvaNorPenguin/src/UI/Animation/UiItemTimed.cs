@@ -25,7 +25,7 @@ namespace JalvaNor.Penguin.UI.Animation
 
 		public override bool Visible
 		{
-			get => this.children.Find(item => item.UIItem.Visible) != null;
+			get => this.children.Find(item => item != null && item.UIItem != null && item.UIItem.Visible) != null;
 			protected set => base.Visible = value;
 		}
 
@@ -48,9 +48,8 @@ namespace JalvaNor.Penguin.UI.Animation
 				this.OnHide?.Invoke();
 			}
 
-			// The counter counts all entries, but null entries never report, so with any null
-			// entry completion is never reached.
-			this.currentCounter = this.children.Count;
+			// The counter counts only entries with an item, since null entries never report.
+			this.currentCounter = this.children.FindAll(child => child != null && child.UIItem != null).Count;
 			if (this.currentCounter > 0)
 			{
 				foreach (TimedUiItem child in this.children)
@@ -219,8 +218,10 @@ namespace JalvaNor.Penguin.UI.Animation
 				this.Animating = false;
 				foreach (TimedUiItem child in this.children)
 				{
-					// No null check here, unlike ChildShowComplete.
-					child.UIItem.OnHideComplete -= this.ChildHideComplete;
+					if (child != null && child.UIItem != null)
+					{
+						child.UIItem.OnHideComplete -= this.ChildHideComplete;
+					}
 				}
 
 				if (this.deactivateOnHide)
