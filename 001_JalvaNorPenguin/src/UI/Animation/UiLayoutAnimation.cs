@@ -79,7 +79,7 @@ namespace JalvaNor.Penguin.UI.Animation
     {
       // Kills every tween targeting this LayoutElement, which covers the two size tweens but not
       // the sequence wrapping them.
-      DOTween.KillAll(target.gameObject.GetComponent<LayoutElement>(true));
+      DOTween.Kill(target.gameObject.GetComponent<LayoutElement>(true));
     }
   }
 }
