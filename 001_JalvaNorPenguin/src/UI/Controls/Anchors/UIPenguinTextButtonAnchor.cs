@@ -81,11 +81,17 @@ namespace JalvaNor.Penguin.UI.Controls.Anchors
         }
 
         /// <summary>
-        /// Looks on the anchor first, then on the spawned button. The ?? check skips Unity's
+        /// Looks on the anchor first, then on the spawned button. The != null check uses Unity's
         /// destroyed-object test.
         /// </summary>
-        public UiItemBase UiItem =>
-            GetComponent<UiItemBase>() ?? GetPrefabObject().gameObject.GetComponent<UiItemBase>();
+        public UiItemBase UiItem
+        {
+            get
+            {
+                var item = GetComponent<UiItemBase>();
+                return item != null ? item : GetPrefabObject().gameObject.GetComponent<UiItemBase>();
+            }
+        }
 
         public PenguinTextButton GetPrefabObject()
         {
