@@ -129,8 +129,8 @@ namespace JalvaNor.Penguin.UI.Controls
                 SwipeData swipeData = new SwipeData()
                 {
                     Direction = direction,
-                    StartPosition = fingerDownPosition,
-                    EndPosition = fingerUpPosition
+                    StartPosition = fingerUpPosition,
+                    EndPosition = fingerDownPosition
                 };
                 print("swipe");
                 if (useStaticEvent)
