@@ -22,6 +22,8 @@ namespace JalvaNor.Penguin.UI.Controls
         /// </summary>
         private static readonly Navigation NoNavigation = new Navigation() { mode = Navigation.Mode.None };
 
+        private bool settingInstant;
+
         /// <summary>
         /// Set to false if you don't want to play a sound when toggling
         /// </summary>
@@ -145,9 +147,16 @@ namespace JalvaNor.Penguin.UI.Controls
         /// <param name="on"></param>
         public void SetValueInstant(bool on)
         {
-            // onValueChanged still fires here, so Toggled applies the animated style, and possibly
-            // a sound, before the instant apply.
-            isOn = on;
+            // onValueChanged still fires here for other listeners; Toggled skips the animated style.
+            settingInstant = true;
+            try
+            {
+                isOn = on;
+            }
+            finally
+            {
+                settingInstant = false;
+            }
             ApplyStyleInstant();
         }
 
@@ -168,7 +177,7 @@ namespace JalvaNor.Penguin.UI.Controls
 
         private void Toggled(bool on)
         {
-            if (style != null)
+            if (style != null && !settingInstant)
             {
                 style.ApplyStyle(this, false);
             }
