@@ -15,7 +15,7 @@ namespace JalvaNor.Penguin.UI.Controls
         public event Action Initialized;
         public bool webViewInitialized = false;
         /// <summary>
-        /// Filled by RegisterUrlScheme but not read in the code shown here.
+        /// Filled by RegisterUrlScheme and read when the web view URL changes.
         /// </summary>
         private List<string> registeredUrlSchemeList;
         private CanvasWebViewPrefab prefab;
@@ -35,6 +35,24 @@ namespace JalvaNor.Penguin.UI.Controls
             registeredUrlSchemeList.Add(urlScheme);
         }
 
+        private bool MatchesRegisteredScheme(string url)
+        {
+            if (registeredUrlSchemeList == null || url == null)
+            {
+                return false;
+            }
+
+            foreach (var scheme in registeredUrlSchemeList)
+            {
+                if (!string.IsNullOrEmpty(scheme) && url.StartsWith(scheme))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
         public bool IsInitialized { get { return webViewInitialized; } }
 
         private void Awake()
@@ -52,7 +70,7 @@ namespace JalvaNor.Penguin.UI.Controls
                     this.prefab.WebView.UrlChanged += (a, b) =>
                     {
                         PLog.Debug(TAG, "PenguinWebView webView url changed: " + b.Url, nameof(Awake));
-                        if (b.Url != this.lastUrl && b.Url.StartsWith("evrovo://"))
+                        if (b.Url != this.lastUrl && (b.Url.StartsWith("evrovo://") || this.MatchesRegisteredScheme(b.Url)))
                         {
                             if (this.OnURLScheme != null)
                             {
