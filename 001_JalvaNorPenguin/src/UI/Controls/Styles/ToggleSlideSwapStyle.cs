@@ -102,8 +102,8 @@ namespace JalvaNor.Penguin.UI.Controls.Styles
             // Toggle sound
             if (toggle.UseSound && Application.isPlaying)
             {
-                // As in the slide style, UseOnSoundOnly silences the switch to on.
-                if (toggle.UseOnSoundOnly && toggle.isOn) return;
+                // UseOnSoundOnly silences the switch to off.
+                if (toggle.UseOnSoundOnly && !toggle.isOn) return;
                 
                 // onAudio and offAudio are resolved by name through Sounds at play time.
                 AudioManager.Instance.PlayAudio(
