@@ -21,8 +21,9 @@ namespace JalvaNor.Penguin.UI.Scripts.Components
         {
             print(progress.x);
 
-            // Fraction of the normalized range one child spans; with 10 children, 0.1.
-            var width = 1f / scroll.content.childCount;
+            // Fraction of the normalized range one child spans; the range covers content width minus viewport width.
+            var viewRect = scroll.viewport != null ? scroll.viewport : (RectTransform)scroll.transform;
+            var width = scroll.content.rect.width / scroll.content.childCount / (scroll.content.rect.width - viewRect.rect.width);
 
             if(progress.x <= width * 2f) {
                 for (int i = 0; i < 3; i++)
