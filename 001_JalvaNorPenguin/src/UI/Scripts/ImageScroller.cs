@@ -190,7 +190,8 @@ namespace JalvaNor.Penguin.UI.Scripts
                 right = currentObjects[next];
             }
 
-            RectTransform far = f > 0f ? currentObjects[(current + 2) % currentObjects.Count] : currentObjects[(current + currentObjects.Count - 2) % currentObjects.Count];
+            int           farIndex = f > 0f ? (current + 2) % currentObjects.Count : (current + currentObjects.Count - 2) % currentObjects.Count;
+            RectTransform far      = farIndex != current ? currentObjects[farIndex] : null;
 
             if (left != null)
             {
@@ -205,17 +206,20 @@ namespace JalvaNor.Penguin.UI.Scripts
                 right.SetParent(currentComponents[2], false);
                 right.localPosition = Vector3.zero;
             }
-            far.SetParent(currentComponents[3], false);
-            far.localPosition = Vector3.zero;
+            if (far != null)
+            {
+                far.SetParent(currentComponents[3], false);
+                far.localPosition = Vector3.zero;
+            }
 
             if (!Loop)
             {
                 // Without looping, the left slot shows only after the first item, and the right
-                // slots only while the index is below 4.
+                // slots only while the index is below the last item.
                 currentComponents[0].gameObject.SetActive(current > 0);
                 currentComponents[1].gameObject.SetActive(true);
-                currentComponents[2].gameObject.SetActive(current < 4);
-                currentComponents[3].gameObject.SetActive(current > 0 && current < 4);
+                currentComponents[2].gameObject.SetActive(current < currentObjects.Count - 1);
+                currentComponents[3].gameObject.SetActive(current > 0 && current < currentObjects.Count - 1);
             }
 
             Vector3 offset = Vector3.left * Distance * f;
