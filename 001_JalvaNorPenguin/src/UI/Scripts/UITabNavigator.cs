@@ -23,10 +23,13 @@ namespace JalvaNor.Penguin.UI.Scripts
         {
             if (Input.GetKeyDown(KeyCode.Tab))
             {
-                // Assumes something is selected and that it has a Selectable.
-                Selectable next = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) 
-                    ? system.currentSelectedGameObject.GetComponent<Selectable>().FindSelectableOnUp() 
-                    : system.currentSelectedGameObject.GetComponent<Selectable>().FindSelectableOnDown();
+                // With nothing selected, or no Selectable on the selection, there is no neighbour.
+                GameObject selected = system.currentSelectedGameObject;
+                Selectable current = selected != null ? selected.GetComponent<Selectable>() : null;
+                Selectable next = current == null ? null
+                    : Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) 
+                    ? current.FindSelectableOnUp() 
+                    : current.FindSelectableOnDown();
                 if (next != null)
                 {
                     InputField inputfield = next.GetComponent<InputField>();
