@@ -45,7 +45,7 @@ namespace JalvaNor.Penguin.UI.Views
             foreach (var field in GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
             {
                 View view = field.GetValue(this) as View;
-                if (view != null)
+                if (view != null && view.GetType() == type)
                 {
                     return view;
                 }
