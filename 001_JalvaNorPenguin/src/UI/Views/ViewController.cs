@@ -245,7 +245,7 @@ namespace JalvaNor.Penguin.UI.Views
 
             if (viewToClose.DisableViewsUnderneath)
             {
-                foreach (var tempView in ViewStack)
+                foreach (var tempView in Enumerable.Reverse(ViewStack))
                 {
                     tempView.VisualShow();
                     if (tempView.DisableViewsUnderneath)
@@ -385,9 +385,9 @@ namespace JalvaNor.Penguin.UI.Views
         {
             if (ViewStack.Count > 1)
             {
-                // Every view except the top is destroyed; removing while counting up skips every
-                // second view, since the indices shift.
-                for (var i = 0; i < ViewStack.Count - 1; i++)
+                // Every view except the top is destroyed; counting down keeps the indices still to
+                // visit from shifting.
+                for (var i = ViewStack.Count - 2; i >= 0; i--)
                 {
                     var oldView = ViewStack[i];
                     DestroyViewInstance(oldView);
