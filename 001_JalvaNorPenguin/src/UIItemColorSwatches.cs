@@ -21,7 +21,7 @@ public class UIItemColorSwatches : UiItemBase
     /// Reports visible while any child is visible, whatever the base flag says.
     /// </summary>
     public override bool Visible {
-        get { return children.Find((uiItem) => { return uiItem.Visible; }) != null; }
+        get { return children.Find((uiItem) => { return uiItem != null && uiItem.Visible; }) != null; }
         protected set { base.Visible = value; }
     }
 
@@ -59,6 +59,8 @@ public class UIItemColorSwatches : UiItemBase
             {
                 if (child != null)
                 {
+                    child.OnShowComplete -= ChildShowComplete;
+                    child.OnHideComplete -= ChildHideComplete;
                     if (visibility)
                     {
                         child.OnShowComplete += ChildShowComplete;
@@ -144,6 +146,14 @@ public class UIItemColorSwatches : UiItemBase
         {
             if (uiItem == null)
             {
+                if (visible)
+                {
+                    ChildShowComplete();
+                }
+                else
+                {
+                    ChildHideComplete();
+                }
                 continue;
             }
             if (uiItem.IgnoreInSequence)
