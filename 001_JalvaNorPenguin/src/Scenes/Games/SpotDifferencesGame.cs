@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml;
 using JalvaNor.Penguin.Audio;
 using JalvaNor.Penguin.Scenes.Games.Components;
@@ -154,8 +155,8 @@ namespace JalvaNor.Penguin.Scenes.Games
 
             // reference-width and reference-height must be present and parse as floats, or
             // float.Parse throws.
-            float referenceWidth = float.Parse(areaList.GetAttribute("reference-width"));
-            float referenceHeight = float.Parse(areaList.GetAttribute("reference-height"));
+            float referenceWidth = float.Parse(areaList.GetAttribute("reference-width"), CultureInfo.InvariantCulture);
+            float referenceHeight = float.Parse(areaList.GetAttribute("reference-height"), CultureInfo.InvariantCulture);
             foreach (XmlElement node in areas)
             {
                 assignment.Differences.Add(new DifferenceData(referenceWidth,referenceHeight,node));
@@ -488,8 +489,8 @@ namespace JalvaNor.Penguin.Scenes.Games
             
             public DifferenceData(float referenceWidth, float referenceHeight, XmlElement node)
             {
-                float areaWidth = float.Parse(node.GetAttribute("w"));
-                float areaHeight = float.Parse(node.GetAttribute("h"));
+                float areaWidth = float.Parse(node.GetAttribute("w"), CultureInfo.InvariantCulture);
+                float areaHeight = float.Parse(node.GetAttribute("h"), CultureInfo.InvariantCulture);
                 float width = areaWidth / referenceWidth;
                 float height = areaHeight / referenceHeight;
                 
@@ -497,8 +498,8 @@ namespace JalvaNor.Penguin.Scenes.Games
                 {
                     width =  width,
                     height = height,
-                    x = float.Parse(node.GetAttribute("x"))/referenceWidth + width/2,
-                    y = 1-(float.Parse(node.GetAttribute("y"))/referenceHeight + height/2)
+                    x = float.Parse(node.GetAttribute("x"), CultureInfo.InvariantCulture)/referenceWidth + width/2,
+                    y = 1-(float.Parse(node.GetAttribute("y"), CultureInfo.InvariantCulture)/referenceHeight + height/2)
                 };
 
                 // Pivot is where the check mark settles inside the area, as a 0..1 fraction with y
