@@ -2,6 +2,7 @@
 
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using JalvaNor.Penguin.Scenes.Games.Components;
@@ -160,8 +161,8 @@ namespace JalvaNor.Penguin.Scenes.Games
 
             var imageList = assignmentNode["image-list"];
             // If "image-list" is missing, the null goes to float.Parse and it throws.
-            var referenceWidth = float.Parse(imageList?.GetAttribute("reference-width"));
-            var referenceHeight = float.Parse(imageList?.GetAttribute("reference-height"));
+            var referenceWidth = float.Parse(imageList?.GetAttribute("reference-width"), CultureInfo.InvariantCulture);
+            var referenceHeight = float.Parse(imageList?.GetAttribute("reference-height"), CultureInfo.InvariantCulture);
 
             foreach (XmlElement element in imageList?.ChildNodes)
             {
@@ -437,8 +438,8 @@ namespace JalvaNor.Penguin.Scenes.Games
 
             public PartData(float referenceWidth, float referenceHeight, XmlElement node)
             {
-                var width = float.Parse(node.GetAttribute("w")) / referenceWidth;
-                var height = float.Parse(node.GetAttribute("h")) / referenceHeight;
+                var width = float.Parse(node.GetAttribute("w"), CultureInfo.InvariantCulture) / referenceWidth;
+                var height = float.Parse(node.GetAttribute("h"), CultureInfo.InvariantCulture) / referenceHeight;
                 // The XML gives a top-left pixel box in reference-image units; this turns it into
                 // a normalized center with y flipped upward. Example: reference 1000x800, x=100
                 // w=200, y=0 h=400 gives width 0.2, height 0.5, x 0.1+0.1=0.2, y 1-(0+0.25)=0.75.
@@ -446,8 +447,8 @@ namespace JalvaNor.Penguin.Scenes.Games
                 {
                     width = width,
                     height = height,
-                    x = float.Parse(node.GetAttribute("x")) / referenceWidth + width / 2.0f,
-                    y = 1.0f - (float.Parse(node.GetAttribute("y")) / referenceHeight + height / 2.0f)
+                    x = float.Parse(node.GetAttribute("x"), CultureInfo.InvariantCulture) / referenceWidth + width / 2.0f,
+                    y = 1.0f - (float.Parse(node.GetAttribute("y"), CultureInfo.InvariantCulture) / referenceHeight + height / 2.0f)
                 };
                 ImagePath = node.InnerText;
             }
