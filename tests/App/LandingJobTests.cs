@@ -230,5 +230,21 @@ namespace Program.Tests.App
             Opened<CatalogView>();
             Assert.True(AppController.Instance.OfflineModus);
         }
+
+        [Fact]
+        public void ContinuingOfflineAtTheStartOpensTheLandingScreenOnce()
+        {
+            StartApp();
+            Server.Stop();
+
+            Assert.Null(StartApp(seconds: 3));
+            Opened<AlertView>();
+            Click(Find<AlertCard>(), "anchorBtnLeft");
+
+            // One pass of the init chain opens the landing screen; a second one would stack it on itself.
+            Opened<LandingView>();
+            Wait(1);
+            Assert.Empty(ViewController.Instance.ViewHistory);
+        }
     }
 }
