@@ -168,6 +168,7 @@ namespace Program.Tests.App
             var line = input.GetComponent<LineConfig>();
             Tap(brush.gameObject);
             Assert.True(brush.GetComponent<Toggle>().isOn && !brushes[0].GetComponent<Toggle>().isOn && sizes.IsVisible);
+            Assert.True(colour.Toggle.isOn); // the brush shares the first one's swatch, so the picked colour stays marked
             Assert.Same(brush.Brush, line.brush);
             List<Image> images = Field<List<Image>>(sizes, "scaleImages");
             Click(images[3].GetComponent<Button>());
