@@ -107,7 +107,7 @@ namespace JalvaNor.Penguin.Scenes.Games
             shadowZone.LayoutBehaviour = new CMGridLayout()
             {
                 Columns = 3,
-                Rows = shadowCount / 3,
+                Rows = (shadowCount + 2) / 3,
                 Rescale = true,
                 RelativeSpacing = 0.05f,
                 FitImages = true,
@@ -135,9 +135,9 @@ namespace JalvaNor.Penguin.Scenes.Games
                     FlipY = XmlUtil.GetBoolAttribute(xmlImage, "mirror-vertical", false)
                 });
             }
-            // Each round needs shadowCount - 1 distinct other options, so fewer images than
-            // shadowCount cannot fill the grid.
-            if (assetData.Count < shadowCount)
+            // Each round needs shadowCount - 1 distinct other options, so fewer distinct image
+            // paths than shadowCount cannot fill the grid.
+            if (new HashSet<string>(assetData.ConvertAll(data => data.AssetPath)).Count < shadowCount)
             {
                 throw new ArgumentException("Game needs more images than are provided");
             }
