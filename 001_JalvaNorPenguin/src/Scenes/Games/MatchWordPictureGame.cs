@@ -153,8 +153,8 @@ namespace JalvaNor.Penguin.Scenes.Games {
             var subAssignmentData = new HashSet<MatchWordPictureData>();
             // The HashSet keeps picked entries distinct, and because this data class does not
             // override equality, two entries only collide when they are the same object. The loop
-            // never ends if pictureCount exceeds the number of assignment entries.
-            while (subAssignmentData.Count < pictureCount) {
+            // ends at pictureCount entries or once every assignment entry is picked.
+            while (subAssignmentData.Count < pictureCount && subAssignmentData.Count < assignmentData.Count) {
                 subAssignmentData.Add(assignmentData.GetRandom());
             }
 
