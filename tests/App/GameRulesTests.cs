@@ -15,6 +15,7 @@ using JalvaNor.Penguin.Source.Assets;
 using JalvaNor.Penguin.UI.Animation;
 using JalvaNor.Penguin.UI.Controls;
 using JalvaNor.Platypus.Util;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -107,6 +108,25 @@ namespace Program.Tests.App
             RunUntil(HintVisible);
             Assert.Equal(4, cards.Count);
             Assert.All(cards, c => Assert.False(c.GetComponent<CMSwapCard>().IsFront));
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
+        public void AHintTappedWhileTheSecondCardTurnsUpLetsThatTurnCountAndTheRoundGoOn()
+        {
+            MemoryGame game = PlayMemory();
+            List<GameObject> cards = GameObject.Find("Group").GetComponent<CMGroup>().Items;
+            GameObject[] a = cards.Where(c => c.name == "a").ToArray(), b = cards.Where(c => c.name == "b").ToArray();
+
+            Tap(a[0]);
+            RunFor(0.5f);
+            Tap(a[1]);
+            RunUntil(() => a[1].GetComponent<CMSwapCard>().IsFront); // half way through its turn
+            Tap(((UiItem)Field(view, "hintButton")).gameObject);
+            RunFor(2);
+            Tap(b[0]);
+            Tap(b[1]);
+            RunUntil(() => game.CurrentRound == 1);
             Assert.Empty(EngineHost.Exceptions);
         }
 
@@ -428,6 +448,7 @@ namespace Program.Tests.App
             var doc = new XmlDocument { XmlResolver = null };
             doc.LoadXml(xml);
             T game = create(view, scene, new AssetBundleContentBundle(bundle), doc);
+            Wire(view, ("currentGame", game));
             game.OnGameFailed += failures.Add;
             bool setUp = false;
             scene.StartCoroutine(SetUp(game, () => setUp = true));
@@ -476,6 +497,7 @@ namespace Program.Tests.App
                 Wire(view, (item, uiItem));
             }
             ((UiItem)Field(view, "backButton")).gameObject.AddComponent<PenguinButton>();
+            UnityEventTools.AddVoidPersistentListener(((UiItem)Field(view, "hintButton")).gameObject.AddComponent<Button>().onClick, view.HintTapped);
             progressBar = new GameObject("progressBar", typeof(RectTransform)).GetComponent<RectTransform>();
             Wire(view, ("progressBar", progressBar));
             Wire(view, ("hintImage", new GameObject("hintImage", typeof(RectTransform)).AddComponent<Image>()));
