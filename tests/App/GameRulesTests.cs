@@ -131,6 +131,25 @@ namespace Program.Tests.App
         }
 
         [Fact]
+        public void APictureMatchedWhileTheHintDarkensTheOtherLeavesTheRoundOpenUntilThatOneIsMatched()
+        {
+            MatchShadowsGame game = PlayMatchShadows();
+            GameObject hint = ((UiItem)Field(view, "hintButton")).gameObject;
+            Tap(hint); // takes away the shadow that no picture has
+            RunFor(2);
+            Tap(hint); // darkens one of the pictures
+            GameObject darkened = Items(game, "imageGroup").Single(p => !p.GetComponent<CMInteractable>().Interactable);
+            GameObject other = Items(game, "imageGroup").Single(p => p != darkened);
+
+            Drag(other, GameObject.Find(other.name.Replace("image", "shadow")));
+            RunFor(3);
+            Assert.Equal(0, game.CurrentRound);
+            Drag(darkened, GameObject.Find(darkened.name.Replace("image", "shadow")));
+            RunUntil(() => game.CurrentRound == 1);
+            Assert.Empty(EngineHost.Exceptions);
+        }
+
+        [Fact]
         public void AGameWithTooFewImagesReportsTheFailureInsteadOfDealing()
         {
             PlayMemory(cards: 6);
