@@ -605,7 +605,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog
 								var selmerexColor = HolidayCollection.GetHolidayFromPeriod(periodString);
 								var holidayData = Control.holidayCollection.GetHolidayData(selmerexColor);
 
-								Control.bibIconBorrowed.color = holidayData.Color;
+								Control.bibIconBorrowed.color = holidayData != null ? holidayData.Color : Control.defaultSelmerexColor;
 							}
 							else
 							{
