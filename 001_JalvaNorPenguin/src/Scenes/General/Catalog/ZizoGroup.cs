@@ -33,7 +33,7 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog
             if (control != null)
             {
                 // The collection must be set before ProcessData runs, otherwise the tile stays
-                // blank and never reports loaded.
+                // blank.
                 control.SetCollection(zizoCollection);
                 control.OnClick += z =>
                 {
