@@ -51,11 +51,10 @@ namespace JalvaNor.Penguin.UI.Controls.Styles
 				}
             }
 
-            // Same sound rule as the radio button: with UseOnSoundOnly set, the on-state returns
-            // early and only the off-sound plays.
+            // With UseOnSoundOnly set, the off-state returns early and only the on-sound plays.
             if (toggle.UseSound && Application.isPlaying)
             {
-                if (toggle.UseOnSoundOnly && toggle.isOn)
+                if (toggle.UseOnSoundOnly && !toggle.isOn)
                 {
                     return;
                 }
