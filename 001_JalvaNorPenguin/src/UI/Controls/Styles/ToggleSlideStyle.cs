@@ -102,9 +102,9 @@ namespace JalvaNor.Penguin.UI.Controls.Styles
             // Toggle sound
             if (toggle.UseSound && Application.isPlaying)
             {
-                // With UseOnSoundOnly set, turning on is silent and only turning off plays a
+                // With UseOnSoundOnly set, turning off is silent and only turning on plays a
                 // sound.
-                if (toggle.UseOnSoundOnly && toggle.isOn) return;
+                if (toggle.UseOnSoundOnly && !toggle.isOn) return;
                 
                 AudioManager.Instance.PlayAudio(
                     toggle.isOn ? Sounds.Instance.ToggleOn : Sounds.Instance.ToggleOff);
