@@ -36,11 +36,11 @@ namespace JalvaNor.Penguin.UI.Controls
         public SwipeAction OnSwiped;
 
         /// <summary>
-        /// Despite the names, fingerUpPosition holds the touch-begin point and fingerDownPosition
-        /// the current or end point.
+        /// touchEndPosition holds the current point while the finger moves and the end point once
+        /// it is released.
         /// </summary>
-        private Vector2 fingerDownPosition = Vector2.zero;
-        private Vector2 fingerUpPosition = Vector2.zero;
+        private Vector2 touchEndPosition = Vector2.zero;
+        private Vector2 touchStartPosition = Vector2.zero;
 
         private bool swipeEventFired = false;
         private SwipeDirection previousDirection;
@@ -53,8 +53,8 @@ namespace JalvaNor.Penguin.UI.Controls
                 {
                     // Each new touch re-arms the single-fire guard.
                     swipeEventFired = false;
-                    fingerUpPosition = touch.position;
-                    fingerDownPosition = touch.position;
+                    touchStartPosition = touch.position;
+                    touchEndPosition = touch.position;
                 }
 
                 //Detects Swipe while finger is still moving on screen
@@ -62,7 +62,7 @@ namespace JalvaNor.Penguin.UI.Controls
                 {
                     if (touch.phase == TouchPhase.Moved)
                     {
-                        fingerDownPosition = touch.position;
+                        touchEndPosition = touch.position;
                         DetectSwipe();
                     }
                 }
@@ -72,7 +72,7 @@ namespace JalvaNor.Penguin.UI.Controls
                 {
                     // The end phase is checked even in live mode, so a short final move can still
                     // fire here.
-                    fingerDownPosition = touch.position;
+                    touchEndPosition = touch.position;
                     DetectSwipe();
                 }
             }
@@ -85,12 +85,12 @@ namespace JalvaNor.Penguin.UI.Controls
                 // A tie between vertical and horizontal counts as horizontal.
                 if (IsVerticalSwipe())
                 {
-                    var direction = fingerDownPosition.y - fingerUpPosition.y > 0 ? SwipeDirection.Up : SwipeDirection.Down;
+                    var direction = touchEndPosition.y - touchStartPosition.y > 0 ? SwipeDirection.Up : SwipeDirection.Down;
                     SendSwipe(direction);
                 }
                 else
                 {
-                    var direction = fingerDownPosition.x - fingerUpPosition.x > 0 ? SwipeDirection.Right : SwipeDirection.Left;
+                    var direction = touchEndPosition.x - touchStartPosition.x > 0 ? SwipeDirection.Right : SwipeDirection.Left;
                     SendSwipe(direction);
                 }
             }
@@ -111,12 +111,12 @@ namespace JalvaNor.Penguin.UI.Controls
         {
             // Both axes are normalised by screen size, so a 200-pixel move on a 2000-pixel-high
             // screen is 0.1.
-            return Mathf.Abs(fingerDownPosition.y / Screen.height - fingerUpPosition.y / Screen.height);
+            return Mathf.Abs(touchEndPosition.y / Screen.height - touchStartPosition.y / Screen.height);
         }
 
         float HorizontalMovementDistance()
         {
-            return Mathf.Abs(fingerDownPosition.x / Screen.width - fingerUpPosition.x / Screen.width);
+            return Mathf.Abs(touchEndPosition.x / Screen.width - touchStartPosition.x / Screen.width);
         }
 
         void SendSwipe(SwipeDirection direction)
@@ -129,8 +129,8 @@ namespace JalvaNor.Penguin.UI.Controls
                 SwipeData swipeData = new SwipeData()
                 {
                     Direction = direction,
-                    StartPosition = fingerUpPosition,
-                    EndPosition = fingerDownPosition
+                    StartPosition = touchStartPosition,
+                    EndPosition = touchEndPosition
                 };
                 print("swipe");
                 if (useStaticEvent)
