@@ -162,35 +162,35 @@ namespace JalvaNor.Penguin.Scenes.Games
 			StartHintPlaying();
 			// Wrong shadows are those whose id no drag picture carries. Removing one keeps every
 			// true shadow on the board.
-			List<GameObject> list = shadowGroup.Items.FindAll((GameObject o) => !correctAnswers.Contains(o.GetComponent<CMData>().GetData("matchshadows.image.id", -1)));
-			if (list.Count > 0)
+			List<GameObject> wrongShadows = shadowGroup.Items.FindAll((GameObject o) => !correctAnswers.Contains(o.GetComponent<CMData>().GetData("matchshadows.image.id", -1)));
+			if (wrongShadows.Count > 0)
 			{
-				GameObject gameObject = list[UnityEngine.Random.Range(0, list.Count)];
+				GameObject wrongShadow = wrongShadows[UnityEngine.Random.Range(0, wrongShadows.Count)];
 				// Removed from the group before animating so later layouts and hint searches skip
 				// it.
-				shadowGroup.Remove(gameObject);
-				if (gameObject.GetComponent<CMData>().GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
+				shadowGroup.Remove(wrongShadow);
+				if (wrongShadow.GetComponent<CMData>().GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
 				{
 					AudioManager.Instance.PlayAudio(Sounds.Instance.PopOut);
 					yield return shadowObject.AnimateOutAnimation().WaitForCompletion();
 				}
-				Destroy(gameObject);
+				Destroy(wrongShadow);
 			}
 			else
 			{
 				// With no wrong shadow left, the hint flashes an unplaced picture dark instead.
 				// Dragging is blocked while it plays so the tween cannot fight a drag.
-				List<GameObject> list2 = imageGroup.Items.FindAll((GameObject o) => !o.GetComponent<CMData>().GetData("matchshadows.image.complete", defaultValue: false));
-				if (list2.Count > 0)
+				List<GameObject> unplacedImages = imageGroup.Items.FindAll((GameObject o) => !o.GetComponent<CMData>().GetData("matchshadows.image.complete", defaultValue: false));
+				if (unplacedImages.Count > 0)
 				{
-					GameObject gameObject2 = list2[UnityEngine.Random.Range(0, list2.Count)];
-					CMInteractable component = gameObject2.GetComponent<CMInteractable>();
-					component.Interactable = false;
-					if (gameObject2.GetComponent<CMData>().GetData("matchshadows.image.dragobject") is DragObject dragObject)
+					GameObject unplacedImage = unplacedImages[UnityEngine.Random.Range(0, unplacedImages.Count)];
+					CMInteractable interactable = unplacedImage.GetComponent<CMInteractable>();
+					interactable.Interactable = false;
+					if (unplacedImage.GetComponent<CMData>().GetData("matchshadows.image.dragobject") is DragObject dragObject)
 					{
 						yield return dragObject.Blackout().WaitForCompletion();
 					}
-					component.Interactable = true;
+					interactable.Interactable = true;
 				}
 			}
 			StopHintPlaying(true);
@@ -198,25 +198,25 @@ namespace JalvaNor.Penguin.Scenes.Games
 
 		public override IEnumerator Setup()
 		{
-			GameObject gameObject = GetGameObject("shadows");
-			shadowGroup = gameObject.AddComponent<CMGroup>();
+			GameObject shadowsObject = GetGameObject("shadows");
+			shadowGroup = shadowsObject.AddComponent<CMGroup>();
 			shadowGroup.SortBehaviour = new CMRandomSort();
-			shadowZone = LayoutHelper.SetRelativeWidth(LayoutHelper.SetFullHeight(LayoutHelper.AddZone(gameObject), 0.1f), HorizontalAnchor.Right, 0.7f, 0.025f);
+			shadowZone = LayoutHelper.SetRelativeWidth(LayoutHelper.SetFullHeight(LayoutHelper.AddZone(shadowsObject), 0.1f), HorizontalAnchor.Right, 0.7f, 0.025f);
 			// Two columns when shadowCount is a multiple of 4, otherwise three. Rows round up,
 			// so a count divisible by neither, such as 5, still gets enough cells.
-			int result = ((shadowCount % 4 == 0) ? 2 : 3);
-			CMLayout value = new CMGridLayout
+			int columns = ((shadowCount % 4 == 0) ? 2 : 3);
+			CMLayout shadowLayout = new CMGridLayout
 			{
-				Columns = result,
-				Rows = (shadowCount + result - 1) / result,
+				Columns = columns,
+				Rows = (shadowCount + columns - 1) / columns,
 				RelativeSpacing = 0.05f,
 				Rescale = true,
 				MaxRelativeSize = 0.25f
 			};
-			shadowZone.LayoutBehaviour = value;
-			GameObject gameObject2 = GetGameObject("images");
-			imageGroup = gameObject2.AddComponent<CMGroup>();
-			imageZone = LayoutHelper.SetRelativeWidth(LayoutHelper.SetFullHeight(LayoutHelper.AddZone(gameObject2), 0.1f), HorizontalAnchor.Left, 0.2f, 0.025f);
+			shadowZone.LayoutBehaviour = shadowLayout;
+			GameObject imagesObject = GetGameObject("images");
+			imageGroup = imagesObject.AddComponent<CMGroup>();
+			imageZone = LayoutHelper.SetRelativeWidth(LayoutHelper.SetFullHeight(LayoutHelper.AddZone(imagesObject), 0.1f), HorizontalAnchor.Left, 0.2f, 0.025f);
 			imageZone.LayoutBehaviour = new CMLinearLayout
 			{
 				Direction = CMLinearLayout.LinearDirection.Down,
@@ -231,44 +231,43 @@ namespace JalvaNor.Penguin.Scenes.Games
 
 		protected override IEnumerator StartAssignmentRoutine()
 		{
-			XmlNodeList xmlNodeList = GetRandomAssignment()["image-list"]?.ChildNodes;
-			if (xmlNodeList == null)
+			XmlNodeList imageNodes = GetRandomAssignment()["image-list"]?.ChildNodes;
+			if (imageNodes == null)
 			{
 				throw new NullReferenceException("No images available");
 			}
-			assetData = new List<ImageData>(xmlNodeList.Count);
-			int num = 0;
-			foreach (XmlNode item in xmlNodeList)
+			assetData = new List<ImageData>(imageNodes.Count);
+			int position = 0;
+			foreach (XmlNode imageNode in imageNodes)
 			{
 				assetData.Add(new ImageData
 				{
-					Index = item.GetIntAttribute("index", ++num),
-					AssetPath = item.InnerText,
-					FlipX = item.GetBoolAttribute("mirror-horizontal"),
-					FlipY = item.GetBoolAttribute("mirror-vertical"),
-					ShadowOf = item.GetIntAttribute("shadow-of", -1)
+					Index = imageNode.GetIntAttribute("index", ++position),
+					AssetPath = imageNode.InnerText,
+					FlipX = imageNode.GetBoolAttribute("mirror-horizontal"),
+					FlipY = imageNode.GetBoolAttribute("mirror-vertical"),
+					ShadowOf = imageNode.GetIntAttribute("shadow-of", -1)
 				});
 			}
-			int count = assetData.FindAll((ImageData data) => data.ShadowOf < 0).Count;
-			foreach (ImageData item2 in assetData)
+			int nonShadowCount = assetData.FindAll((ImageData data) => data.ShadowOf < 0).Count;
+			foreach (ImageData imageData in assetData)
 			{
-				int num2 = 0;
-				ImageData imageData = item2;
-				num2 += assetData.FindAll((ImageData data) => data.ShadowOf == imageData.Index).Count;
-				if (item2.FlipX)
+				int possibleShadows = 0;
+				possibleShadows += assetData.FindAll((ImageData data) => data.ShadowOf == imageData.Index).Count;
+				if (imageData.FlipX)
 				{
-					num2++;
+					possibleShadows++;
 				}
-				if (item2.FlipY)
+				if (imageData.FlipY)
 				{
-					num2++;
+					possibleShadows++;
 				}
-				num2 += count;
+				possibleShadows += nonShadowCount;
 				// An image qualifies as a drag picture only if it is not itself a shadow and the
 				// shadows it can supply (its own shadow-of entries, one per mirror flag, plus
 				// every non-shadow image) reach shadowCount - (imageCount - 1). Example:
 				// shadowCount 6, imageCount 3 needs at least 4.
-				item2.CanBeAssignment = item2.ShadowOf < 0 && !(num2 < shadowCount - (imageCount - 1));
+				imageData.CanBeAssignment = imageData.ShadowOf < 0 && !(possibleShadows < shadowCount - (imageCount - 1));
 			}
 			if (assetData.FindAll((ImageData data) => data.CanBeAssignment).Count < imageCount)
 			{
@@ -281,18 +280,18 @@ namespace JalvaNor.Penguin.Scenes.Games
 		{
 			// Filled by SpawnDragImage, so it must exist before any picture is spawned.
 			correctAnswers = new List<int>(imageCount);
-			List<ImageData> list = assetData.FindAll((ImageData data) => data.CanBeAssignment);
-			if (list.Count < imageCount)
+			List<ImageData> assignableImages = assetData.FindAll((ImageData data) => data.CanBeAssignment);
+			if (assignableImages.Count < imageCount)
 			{
 				GameFailed("not enough assignment images");
 				yield break;
 			}
 			List<ImageData> assignmentImages = new List<ImageData>(imageCount);
 			// Draws with replacement until imageCount distinct indices are held. This ends only
-			// because list.Count >= imageCount was checked above.
+			// because assignableImages.Count >= imageCount was checked above.
 			do
 			{
-				ImageData random = list.GetRandom();
+				ImageData random = assignableImages.GetRandom();
 				if (assignmentImages.Find((ImageData data) => data.Index == random.Index) == null)
 				{
 					assignmentImages.Add(random);
@@ -328,44 +327,44 @@ namespace JalvaNor.Penguin.Scenes.Games
 			}
 			// Filler shadows go through a HashSet, and ImageData equality compares Index and flips
 			// only, so picking the same image twice adds one entry.
-			HashSet<ImageData> hashSet = new HashSet<ImageData>();
-			List<ImageData> list2 = assetData.FindAll((ImageData data) => data.ShadowOf < 0 && assignmentImages.Find((ImageData otherData) => otherData.Index == data.Index) == null);
-			if (list2.Count + shadowImages.Count + assignmentImages.Count < shadowCount)
+			HashSet<ImageData> fillerShadows = new HashSet<ImageData>();
+			List<ImageData> fillerCandidates = assetData.FindAll((ImageData data) => data.ShadowOf < 0 && assignmentImages.Find((ImageData otherData) => otherData.Index == data.Index) == null);
+			if (fillerCandidates.Count + shadowImages.Count + assignmentImages.Count < shadowCount)
 			{
-				GameFailed($"all possible shadows ({list2.Count}), assignments ({assignmentImages.Count}) " + $"and assignment-derived images ({shadowImages.Count}) aren't enough to make a game");
+				GameFailed($"all possible shadows ({fillerCandidates.Count}), assignments ({assignmentImages.Count}) " + $"and assignment-derived images ({shadowImages.Count}) aren't enough to make a game");
 				yield break;
 			}
-			// The earlier count check keeps this loop from spinning on an empty list2. It still
-			// assumes list2 holds enough distinct indices once duplicates collapse.
-			while (hashSet.Count + shadowImages.Count + assignmentImages.Count < shadowCount)
+			// The earlier count check keeps this loop from spinning on an empty fillerCandidates. It
+			// still assumes fillerCandidates holds enough distinct indices once duplicates collapse.
+			while (fillerShadows.Count + shadowImages.Count + assignmentImages.Count < shadowCount)
 			{
-				ImageData value = list2[UnityEngine.Random.Range(0, list2.Count)];
-				ImageData item = new ImageData
+				ImageData picked = fillerCandidates[UnityEngine.Random.Range(0, fillerCandidates.Count)];
+				ImageData filler = new ImageData
 				{
-					Index = value.Index,
-					AssetPath = value.AssetPath,
+					Index = picked.Index,
+					AssetPath = picked.AssetPath,
 					CanBeAssignment = false,
 					FlipX = false,
 					FlipY = false,
 					ShadowOf = -1
 				};
-				hashSet.Add(item);
+				fillerShadows.Add(filler);
 			}
 			// Caps shadowImages at shadowCount extras over its current size; the spawn loop below
 			// reads only the first shadowCount - imageCount entries.
-			int num = shadowCount + shadowImages.Count;
-			foreach (ImageData item2 in hashSet)
+			int maxShadowImages = shadowCount + shadowImages.Count;
+			foreach (ImageData fillerShadow in fillerShadows)
 			{
 				shadowImages.Add(new ImageData
 				{
-					AssetPath = item2.AssetPath,
+					AssetPath = fillerShadow.AssetPath,
 					CanBeAssignment = false,
 					FlipX = false,
 					FlipY = false,
-					Index = item2.Index,
-					ShadowOf = item2.ShadowOf
+					Index = fillerShadow.Index,
+					ShadowOf = fillerShadow.ShadowOf
 				});
-				if (shadowImages.Count >= num)
+				if (shadowImages.Count >= maxShadowImages)
 				{
 					break;
 				}
@@ -379,15 +378,15 @@ namespace JalvaNor.Penguin.Scenes.Games
 				PLog.Error("MatchShadowsGame - Too little round images found");
 				yield break;
 			}
-			foreach (ImageData item3 in assignmentImages)
+			foreach (ImageData assignmentImage in assignmentImages)
 			{
-				AssetRequest<Sprite> assetRequest = Bundle.LoadAsset<Sprite>(item3.AssetPath);
+				AssetRequest<Sprite> assetRequest = Bundle.LoadAsset<Sprite>(assignmentImage.AssetPath);
 				yield return assetRequest;
-				Sprite asset = assetRequest.Asset;
+				Sprite imageSprite = assetRequest.Asset;
 				// Each picture and its true shadow get the same counter value as id; OnDrop
 				// matches on that id, not on ImageData.Index.
-				imageGroup.Add(SpawnDragImage(asset, counter, flipX: false, flipY: false));
-				shadowGroup.Add(SpawnShadow(asset, counter, flipX: false, flipY: false));
+				imageGroup.Add(SpawnDragImage(imageSprite, counter, flipX: false, flipY: false));
+				shadowGroup.Add(SpawnShadow(imageSprite, counter, flipX: false, flipY: false));
 				counter++;
 			}
 			// Only the first shadowCount - imageCount extra shadows are spawned, so with
@@ -397,8 +396,8 @@ namespace JalvaNor.Penguin.Scenes.Games
 				ImageData imageData = shadowImages[i];
 				AssetRequest<Sprite> assetRequest = Bundle.LoadAsset<Sprite>(imageData.AssetPath);
 				yield return assetRequest;
-				Sprite asset2 = assetRequest.Asset;
-				shadowGroup.Add(SpawnShadow(asset2, counter, imageData.FlipX, imageData.FlipY));
+				Sprite shadowSprite = assetRequest.Asset;
+				shadowGroup.Add(SpawnShadow(shadowSprite, counter, imageData.FlipX, imageData.FlipY));
 				counter++;
 			}
 			shadowGroup.Sort();
@@ -406,20 +405,20 @@ namespace JalvaNor.Penguin.Scenes.Games
 			// Pictures take the laid-out shadow height so each matches its silhouette's size. This
 			// assumes at least one shadow was spawned.
 			float relativeHeight = shadowGroup.Items[0].transform.localScale.y / LayoutHelper.GetGameHeight();
-			foreach (GameObject item4 in imageGroup)
+			foreach (GameObject image in imageGroup)
 			{
-				LayoutHelper.SetRelativeSize(item4, relativeHeight);
+				LayoutHelper.SetRelativeSize(image, relativeHeight);
 			}
 			imageZone.Layout();
 			yield return DOTween.Sequence().InsertCustomAnimation(imageGroup, AnimationHelper.PlayAudioForEachPop(new PopAnimation(0f, Animation.AnimationSequence.Sequential, Animation.AnimationType.In), Sounds.Instance.PopIn, null)).AppendCustomAnimation(shadowGroup, new ShadowAnimation(0f, Animation.AnimationSequence.Sequential, Animation.AnimationType.In))
 				.WaitForCompletion();
 			// Start positions are recorded only after the zone layout and pop-in, so a bounced
 			// drop returns to the final resting spot.
-			foreach (GameObject item5 in imageGroup)
+			foreach (GameObject image in imageGroup)
 			{
-				DragHelper.RegisterStartPosition(item5);
-				(item5.GetComponent<CMData>().GetData("matchshadows.image.dragobject") as DragObject)?.DropCircle();
-				item5.GetComponent<CMInteractable>().Interactable = true;
+				DragHelper.RegisterStartPosition(image);
+				(image.GetComponent<CMData>().GetData("matchshadows.image.dragobject") as DragObject)?.DropCircle();
+				image.GetComponent<CMInteractable>().Interactable = true;
 			}
 			EnableHint();
 		}
@@ -439,19 +438,19 @@ namespace JalvaNor.Penguin.Scenes.Games
 			// Blocks further drags until the drop resolves. A correct drop never re-enables it.
 			image.GetComponent<CMInteractable>().Interactable = false;
 			CMData data = image.GetComponent<CMData>();
-			int data2 = data.GetData("matchshadows.image.id", -1);
+			int imageId = data.GetData("matchshadows.image.id", -1);
 			// The shadow defaults to -2 and the image to -1, so two pieces that both lack an id
 			// never compare equal.
-			int data3 = shadow.GetComponent<CMData>().GetData("matchshadows.image.id", -2);
-			if (data2 == data3)
+			int shadowId = shadow.GetComponent<CMData>().GetData("matchshadows.image.id", -2);
+			if (imageId == shadowId)
 			{
 				data.SetData("matchshadows.image.complete", value: true);
 				image.gameObject.DoShortMove(shadow.transform.position).OnComplete(delegate
 				{
 					ShowPositiveFeedback(image.gameObject);
-					CMData cMData = shadow.GetComponent<CMData>();
+					CMData shadowData = shadow.GetComponent<CMData>();
 					shadowGroup.Remove(shadow.gameObject);
-					if (!(cMData == null) && cMData.GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
+					if (!(shadowData == null) && shadowData.GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
 					{
 						AudioManager.Instance.PlayAudio(Sounds.Instance.SpotlightOff);
 						shadowObject.ShadowRenderer.enabled = false;
@@ -469,22 +468,22 @@ namespace JalvaNor.Penguin.Scenes.Games
 				shadow.GetComponent<Collider2D>().enabled = false;
 				// A picture not flagged complete counts as unplaced. With fewer than two left, no
 				// hint is needed, and with none left the round ends.
-				bool flag = true;
-				int num = 0;
+				bool allPlaced = true;
+				int unplacedCount = 0;
 				{
-					foreach (GameObject item in imageGroup)
+					foreach (GameObject picture in imageGroup)
 					{
-						if (!item.GetComponent<CMData>().GetData("matchshadows.image.complete", defaultValue: false))
+						if (!picture.GetComponent<CMData>().GetData("matchshadows.image.complete", defaultValue: false))
 						{
-							flag = false;
-							num++;
+							allPlaced = false;
+							unplacedCount++;
 						}
 					}
-					if (num < 2)
+					if (unplacedCount < 2)
 					{
 						DisableHint();
 					}
-					if (flag)
+					if (allPlaced)
 					{
 						CompleteRoundDelayed(2f);
 					}
@@ -513,52 +512,51 @@ namespace JalvaNor.Penguin.Scenes.Games
 
 		private GameObject SpawnShadow(Sprite sprite, int index, bool flipX, bool flipY)
 		{
-			GameObject gameObject = GamePieceHelper.CreateShadow(Scene, $"shadow_{index}", sprite, IMAGE_ORDER);
-			if (gameObject.GetComponent<CMData>().GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
+			GameObject shadow = GamePieceHelper.CreateShadow(Scene, $"shadow_{index}", sprite, IMAGE_ORDER);
+			if (shadow.GetComponent<CMData>().GetData("penguin.game.shadowobject") is ShadowObject shadowObject)
 			{
 				shadowObject.ShadowRenderer.flipX = flipX;
 				shadowObject.ShadowRenderer.flipY = flipY;
 			}
-			GameObject gameObject2 = gameObject;
-			gameObject2.AddComponent<CMDropTarget>().OnDropped.AddListener(OnDrop);
-			gameObject2.GetComponent<CMData>(createIfNecessary: true).SetData("matchshadows.image.id", index);
-			return gameObject;
+			shadow.AddComponent<CMDropTarget>().OnDropped.AddListener(OnDrop);
+			shadow.GetComponent<CMData>(createIfNecessary: true).SetData("matchshadows.image.id", index);
+			return shadow;
 		}
 
 		private GameObject SpawnDragImage(Sprite sprite, int index, bool flipX, bool flipY)
 		{
-			GameObject gameObject = GetGameObject($"image_{index}");
-			SpriteRenderer spriteRenderer = gameObject.AddComponent<SpriteRenderer>();
-			spriteRenderer.sprite = Scene.Assets.CircleOutlineNarrow;
+			GameObject image = GetGameObject($"image_{index}");
+			SpriteRenderer outlineRenderer = image.AddComponent<SpriteRenderer>();
+			outlineRenderer.sprite = Scene.Assets.CircleOutlineNarrow;
 			// The outline renderer stays hidden; it only sets the frame that the visual is
 			// letterboxed into and the collider size.
-			spriteRenderer.enabled = false;
+			outlineRenderer.enabled = false;
 			// The SortingGroup keeps the circle and visual layered together against other pieces.
-			gameObject.AddComponent<SortingGroup>().sortingOrder = 2;
-			GameObject gameObject2 = GetGameObject("circle");
-			gameObject2.transform.SetParent(gameObject.transform);
-			SpriteRenderer spriteRenderer2 = gameObject2.AddComponent<SpriteRenderer>();
-			spriteRenderer2.sprite = Scene.Assets.CircleOutlineNarrow;
-			spriteRenderer2.sortingOrder = 1;
-			spriteRenderer2.color = Scene.Assets.TransparentColor;
-			GameObject gameObject3 = GetGameObject("visual");
-			gameObject3.transform.SetParent(gameObject.transform);
-			SpriteRenderer spriteRenderer3 = gameObject3.AddComponent<SpriteRenderer>();
-			spriteRenderer3.sprite = sprite;
-			spriteRenderer3.sortingOrder = 2;
-			spriteRenderer3.flipX = flipX;
-			spriteRenderer3.flipY = flipY;
-			LayoutHelper.FitImageInParentLetterBox(spriteRenderer, spriteRenderer3, 0.6f);
-			gameObject.AddComponent<BoxCollider2D>().size = spriteRenderer.bounds.size;
-			gameObject.GetComponent<CMInteractable>(createIfNecessary: true).Interactable = false;
-			gameObject.AddComponent<CMDraggable>();
-			dragHelper.AddDragItem(gameObject);
-			gameObject.AddComponent<CMButtonAudio>().PlayUp = false;
-			CMData component = gameObject.GetComponent<CMData>(createIfNecessary: true);
-			component.SetData("matchshadows.image.id", index);
-			component.SetData("matchshadows.image.dragobject", new DragObject(gameObject, spriteRenderer3, gameObject2));
+			image.AddComponent<SortingGroup>().sortingOrder = 2;
+			GameObject circle = GetGameObject("circle");
+			circle.transform.SetParent(image.transform);
+			SpriteRenderer circleRenderer = circle.AddComponent<SpriteRenderer>();
+			circleRenderer.sprite = Scene.Assets.CircleOutlineNarrow;
+			circleRenderer.sortingOrder = 1;
+			circleRenderer.color = Scene.Assets.TransparentColor;
+			GameObject visual = GetGameObject("visual");
+			visual.transform.SetParent(image.transform);
+			SpriteRenderer visualRenderer = visual.AddComponent<SpriteRenderer>();
+			visualRenderer.sprite = sprite;
+			visualRenderer.sortingOrder = 2;
+			visualRenderer.flipX = flipX;
+			visualRenderer.flipY = flipY;
+			LayoutHelper.FitImageInParentLetterBox(outlineRenderer, visualRenderer, 0.6f);
+			image.AddComponent<BoxCollider2D>().size = outlineRenderer.bounds.size;
+			image.GetComponent<CMInteractable>(createIfNecessary: true).Interactable = false;
+			image.AddComponent<CMDraggable>();
+			dragHelper.AddDragItem(image);
+			image.AddComponent<CMButtonAudio>().PlayUp = false;
+			CMData data = image.GetComponent<CMData>(createIfNecessary: true);
+			data.SetData("matchshadows.image.id", index);
+			data.SetData("matchshadows.image.dragobject", new DragObject(image, visualRenderer, circle));
 			correctAnswers.Add(index);
-			return gameObject;
+			return image;
 		}
 	}
 }
