@@ -189,10 +189,10 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 			{
 				this.clickZoneBackground.OnClick.AddListener(new UnityAction(this.BackgroundTapped));
 			}
-			Button[] array = this.btnsIdleReset;
-			for (int i = 0; i < array.Length; i++)
+			Button[] idleResetButtons = this.btnsIdleReset;
+			for (int i = 0; i < idleResetButtons.Length; i++)
 			{
-				array[i].onClick.AddListener(new UnityAction(this.ResetUITimer));
+				idleResetButtons[i].onClick.AddListener(new UnityAction(this.ResetUITimer));
 			}
 		}
 
@@ -284,13 +284,13 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 
 		protected void SetLanguageList(XmlDocument indexDoc)
 		{
-			XmlNodeList xmlNodeList = indexDoc.SelectNodes("//language");
-			if (xmlNodeList != null)
+			XmlNodeList languageNodes = indexDoc.SelectNodes("//language");
+			if (languageNodes != null)
 			{
-				for (int i = 0; i < xmlNodeList.Count; i++)
+				for (int i = 0; i < languageNodes.Count; i++)
 				{
-					Language item = Language.ParseFromXmlNode(xmlNodeList[i]);
-					this.languageList.Add(item);
+					Language language = Language.ParseFromXmlNode(languageNodes[i]);
+					this.languageList.Add(language);
 				}
 			}
 			// Entries are appended, not replaced, so calling this twice duplicates languages.
@@ -326,21 +326,21 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 				{
 					return 1;
 				}
-				int num = Array.IndexOf<string>(LanguageComparer.localeOrder, x.Locale);
-				int num2 = Array.IndexOf<string>(LanguageComparer.localeOrder, y.Locale);
-				if (num < 0 && num2 < 0)
+				int xIndex = Array.IndexOf<string>(LanguageComparer.localeOrder, x.Locale);
+				int yIndex = Array.IndexOf<string>(LanguageComparer.localeOrder, y.Locale);
+				if (xIndex < 0 && yIndex < 0)
 				{
 					return 0;
 				}
-				if (num < 0)
+				if (xIndex < 0)
 				{
 					return -1;
 				}
-				if (num2 < 0)
+				if (yIndex < 0)
 				{
 					return 1;
 				}
-				return num.CompareTo(num2);
+				return xIndex.CompareTo(yIndex);
 			}
 		}
 
@@ -359,26 +359,27 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 
 		protected void CreatePlaceholderPages(bool startsUneven)
 		{
-			// flag is true when the image count, plus one for a book that starts uneven, is even.
-			bool flag = (this.pageImageNodeList.Count + ((!startsUneven) ? 0 : 1)) % 2 == 0;
-			int num = 0;
-			if (startsUneven && flag)
+			// evenTotal is true when the image count, plus one for a book that starts uneven, is even.
+			bool evenTotal = (this.pageImageNodeList.Count + ((!startsUneven) ? 0 : 1)) % 2 == 0;
+			int parityAdjustment = 0;
+			if (startsUneven && evenTotal)
 			{
-				num = -1;
+				parityAdjustment = -1;
 			}
-			else if (!startsUneven && !flag)
+			else if (!startsUneven && !evenTotal)
 			{
-				num = 1;
+				parityAdjustment = 1;
 			}
 			// Two extra pages are added, with a one-page adjustment so the total has the right
-			// parity. Example: 5 images, not uneven: flag is false, num is 1, so 8 pages.
-			int num2 = this.pageImageNodeList.Count + 2 + num;
-			for (int i = 0; i < num2; i++)
+			// parity. Example: 5 images, not uneven: evenTotal is false, parityAdjustment is 1, so
+			// 8 pages.
+			int pageCount = this.pageImageNodeList.Count + 2 + parityAdjustment;
+			for (int i = 0; i < pageCount; i++)
 			{
-				GameObject gameObject = this.bookViewComponent.CreateEmptyPage();
-				this.pages.Add(gameObject.GetComponent<BookPage>());
+				GameObject pageObject = this.bookViewComponent.CreateEmptyPage();
+				this.pages.Add(pageObject.GetComponent<BookPage>());
 			}
-			if (!flag)
+			if (!evenTotal)
 			{
 				// When the count is odd, the second-to-last page is shown as a black filler page.
 				this.pages[this.pages.Count - 2].Image.color = Color.black;
@@ -399,29 +400,29 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 			}
 			AssetBundleRequest imageLoader = this.assetBundle.LoadAssetAsync(pageNode.InnerText, typeof(Texture2D));
 			yield return imageLoader;
-			Texture2D texture2D = imageLoader.asset as Texture2D;
+			Texture2D texture = imageLoader.asset as Texture2D;
 			// Sprite pivot is the bottom-left corner. A failed load gives a null texture, and
-			// texture2D.width then throws.
-			Sprite sprite = Sprite.Create(texture2D, new Rect(0f, 0f, (float)texture2D.width, (float)texture2D.height), new Vector2(0f, 0f));
+			// texture.width then throws.
+			Sprite sprite = Sprite.Create(texture, new Rect(0f, 0f, (float)texture.width, (float)texture.height), new Vector2(0f, 0f));
 			bookPage.SetSprite(sprite);
 			yield break;
 		}
 
 		private IEnumerator SetContainerSize(XmlAttribute width, XmlAttribute height)
 		{
-			int num;
-			int num2;
+			int containerHeight;
+			int containerWidth;
 			try
 			{
-				num = int.Parse(height.Value);
-				num2 = int.Parse(width.Value);
+				containerHeight = int.Parse(height.Value);
+				containerWidth = int.Parse(width.Value);
 			}
 			catch (Exception)
 			{
 				PLog.Error("Failed to parse the reference-width or reference-height attribute of the page-list element.");
 				yield break;
 			}
-			this.bookViewComponent.SetContainerSize(num2, num);
+			this.bookViewComponent.SetContainerSize(containerWidth, containerHeight);
 			yield break;
 		}
 
@@ -436,14 +437,14 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 		{
 			// Arrow visibility comes from the current page: the left arrow is hidden at or before
 			// FirstPageForUIArrows, and the right arrow is swapped for replay at the last page.
-			bool flag = this.bookViewComponent.CurrentPage >= this.LastPageForUIArrows;
+			bool onLastPage = this.bookViewComponent.CurrentPage >= this.LastPageForUIArrows;
 			this.leftArrow.IgnoreInSequence = (this.bookViewComponent.CurrentPage <= this.FirstPageForUIArrows);
-			this.rightArrow.IgnoreInSequence = flag;
+			this.rightArrow.IgnoreInSequence = onLastPage;
 			if (!this.controlsUi.Visible)
 			{
 				// On the last page, hidden controls are forced visible so the replay arrow can be
 				// seen. Otherwise they stay hidden and only the flags are updated.
-				if (flag)
+				if (onLastPage)
 				{
 					this.controlsUi.SetVisibility(true);
 				}
@@ -453,7 +454,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 					return;
 				}
 			}
-			else if (flag)
+			else if (onLastPage)
 			{
 				// On the last page the controls stay up, so the idle hide is cancelled.
 				this.SafeStopHideRoutine();
@@ -463,7 +464,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 			{
 				this.ResetUIIdle();
 			}
-			this.replayArrow.IgnoreInSequence = !flag;
+			this.replayArrow.IgnoreInSequence = !onLastPage;
 			// Only one arrow sequence runs at a time; a new one replaces the old.
 			this.StopExistingArrowRoutine();
 			this.arrowRoutine = base.StartCoroutine(this.ToggleArrowsRoutine());
@@ -562,9 +563,9 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 		{
 			// A tap toggles the controls. Showing them restarts the idle countdown; hiding them
 			// cancels any pending hide.
-			bool flag = !this.controlsUi.Visible;
-			this.controlsUi.SetVisibility(flag);
-			if (flag)
+			bool showControls = !this.controlsUi.Visible;
+			this.controlsUi.SetVisibility(showControls);
+			if (showControls)
 			{
 				this.ResetUIIdle();
 			}
