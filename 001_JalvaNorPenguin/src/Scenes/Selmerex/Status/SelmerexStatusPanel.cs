@@ -154,21 +154,21 @@ namespace JalvaNor.Penguin.Scenes.Selmerex.Status
 				pictureCountDefaultLabel.color = pictureColor.Value;
 				noPictureSubscriptionLabel.gameObject.SetActive(value: false);
 				Dictionary<string, int> pictureMemberships = SelmerexManager.Instance.GetPictureMemberships();
-				foreach (string item in pictureMemberships.Keys)
+				foreach (string libraryId in pictureMemberships.Keys)
 				{
 					// Library data is loaded and unloaded for each key. Anything GetLibraryName
 					// keeps depends on that pairing.
 					LibraryDataManager.Instance.Load();
-					string text = LibraryDataManager.Instance.GetLibraryName(item);
+					string libraryName = LibraryDataManager.Instance.GetLibraryName(libraryId);
 					LibraryDataManager.Instance.Unload();
 					// Libraries without a known name still get an entry, under a generic label.
-					if (text == null)
+					if (libraryName == null)
 					{
-						text = LanguageManager.Instance.GetLocalisedString("selmerex.status.unknown_library");
+						libraryName = LanguageManager.Instance.GetLocalisedString("selmerex.status.unknown_library");
 					}
 					// worldPositionStays false makes the entry take the container's layout rather
 					// than keep its prefab world position.
-					Object.Instantiate(libraryListEntryPrefab, pictureLibrariesContainer, worldPositionStays: false).SetText(text, pictureMemberships[item]);
+					Object.Instantiate(libraryListEntryPrefab, pictureLibrariesContainer, worldPositionStays: false).SetText(libraryName, pictureMemberships[libraryId]);
 				}
 			}
 			else
@@ -210,16 +210,16 @@ namespace JalvaNor.Penguin.Scenes.Selmerex.Status
 				aviCountDefaultLabel.color = aviColor.Value;
 				noAviSubscriptionLabel.gameObject.SetActive(value: false);
 				Dictionary<string, int> aviMemberships = SelmerexManager.Instance.GetAviMemberships();
-				foreach (string item2 in aviMemberships.Keys)
+				foreach (string libraryId in aviMemberships.Keys)
 				{
 					LibraryDataManager.Instance.Load();
-					string text2 = LibraryDataManager.Instance.GetLibraryName(item2);
+					string libraryName = LibraryDataManager.Instance.GetLibraryName(libraryId);
 					LibraryDataManager.Instance.Unload();
-					if (text2 == null)
+					if (libraryName == null)
 					{
-						text2 = LanguageManager.Instance.GetLocalisedString("selmerex.status.unknown_library");
+						libraryName = LanguageManager.Instance.GetLocalisedString("selmerex.status.unknown_library");
 					}
-					Object.Instantiate(libraryListEntryPrefab, aviLibrariesContainer, worldPositionStays: false).SetText(text2, aviMemberships[item2]);
+					Object.Instantiate(libraryListEntryPrefab, aviLibrariesContainer, worldPositionStays: false).SetText(libraryName, aviMemberships[libraryId]);
 				}
 			}
 			else
