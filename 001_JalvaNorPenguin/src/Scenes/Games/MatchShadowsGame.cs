@@ -54,7 +54,7 @@ namespace JalvaNor.Penguin.Scenes.Games
 			{
 				// Half of BLACKOUT_DURATION per leg; two yoyo loops darken, then restore, in 0.8
 				// seconds total.
-				return dragImage.DOColor(ShadowObject.ShadowColor, 0.8f / 2f).SetEase(Ease.InOutSine).SetLoops(2, LoopType.Yoyo);
+				return dragImage.DOColor(ShadowObject.ShadowColor, BLACKOUT_DURATION / 2f).SetEase(Ease.InOutSine).SetLoops(2, LoopType.Yoyo);
 			}
 		}
 
@@ -162,7 +162,7 @@ namespace JalvaNor.Penguin.Scenes.Games
 			StartHintPlaying();
 			// Wrong shadows are those whose id no drag picture carries. Removing one keeps every
 			// true shadow on the board.
-			List<GameObject> wrongShadows = shadowGroup.Items.FindAll((GameObject o) => !correctAnswers.Contains(o.GetComponent<CMData>().GetData("matchshadows.image.id", -1)));
+			List<GameObject> wrongShadows = shadowGroup.Items.FindAll((GameObject o) => !correctAnswers.Contains(o.GetComponent<CMData>().GetData(IMAGE_ID_KEY, -1)));
 			if (wrongShadows.Count > 0)
 			{
 				GameObject wrongShadow = wrongShadows[UnityEngine.Random.Range(0, wrongShadows.Count)];
@@ -180,13 +180,13 @@ namespace JalvaNor.Penguin.Scenes.Games
 			{
 				// With no wrong shadow left, the hint flashes an unplaced picture dark instead.
 				// Dragging is blocked while it plays so the tween cannot fight a drag.
-				List<GameObject> unplacedImages = imageGroup.Items.FindAll((GameObject o) => !o.GetComponent<CMData>().GetData("matchshadows.image.complete", defaultValue: false));
+				List<GameObject> unplacedImages = imageGroup.Items.FindAll((GameObject o) => !o.GetComponent<CMData>().GetData(COMPLETED_KEY, defaultValue: false));
 				if (unplacedImages.Count > 0)
 				{
 					GameObject unplacedImage = unplacedImages[UnityEngine.Random.Range(0, unplacedImages.Count)];
 					CMInteractable interactable = unplacedImage.GetComponent<CMInteractable>();
 					interactable.Interactable = false;
-					if (unplacedImage.GetComponent<CMData>().GetData("matchshadows.image.dragobject") is DragObject dragObject)
+					if (unplacedImage.GetComponent<CMData>().GetData(DRAG_OBJECT_KEY) is DragObject dragObject)
 					{
 						yield return dragObject.Blackout().WaitForCompletion();
 					}
@@ -417,7 +417,7 @@ namespace JalvaNor.Penguin.Scenes.Games
 			foreach (GameObject image in imageGroup)
 			{
 				DragHelper.RegisterStartPosition(image);
-				(image.GetComponent<CMData>().GetData("matchshadows.image.dragobject") as DragObject)?.DropCircle();
+				(image.GetComponent<CMData>().GetData(DRAG_OBJECT_KEY) as DragObject)?.DropCircle();
 				image.GetComponent<CMInteractable>().Interactable = true;
 			}
 			EnableHint();
@@ -438,13 +438,13 @@ namespace JalvaNor.Penguin.Scenes.Games
 			// Blocks further drags until the drop resolves. A correct drop never re-enables it.
 			image.GetComponent<CMInteractable>().Interactable = false;
 			CMData data = image.GetComponent<CMData>();
-			int imageId = data.GetData("matchshadows.image.id", -1);
+			int imageId = data.GetData(IMAGE_ID_KEY, -1);
 			// The shadow defaults to -2 and the image to -1, so two pieces that both lack an id
 			// never compare equal.
-			int shadowId = shadow.GetComponent<CMData>().GetData("matchshadows.image.id", -2);
+			int shadowId = shadow.GetComponent<CMData>().GetData(IMAGE_ID_KEY, -2);
 			if (imageId == shadowId)
 			{
-				data.SetData("matchshadows.image.complete", value: true);
+				data.SetData(COMPLETED_KEY, value: true);
 				image.gameObject.DoShortMove(shadow.transform.position).OnComplete(delegate
 				{
 					ShowPositiveFeedback(image.gameObject);
@@ -458,7 +458,7 @@ namespace JalvaNor.Penguin.Scenes.Games
 						{
 							Destroy(shadow.gameObject);
 						});
-						(data.GetData("matchshadows.image.dragobject") as DragObject)?.RemoveCircle();
+						(data.GetData(DRAG_OBJECT_KEY) as DragObject)?.RemoveCircle();
 					}
 				});
 				// The collider and the drop target are switched off at once, not in the tween
@@ -473,7 +473,7 @@ namespace JalvaNor.Penguin.Scenes.Games
 				{
 					foreach (GameObject picture in imageGroup)
 					{
-						if (!picture.GetComponent<CMData>().GetData("matchshadows.image.complete", defaultValue: false))
+						if (!picture.GetComponent<CMData>().GetData(COMPLETED_KEY, defaultValue: false))
 						{
 							allPlaced = false;
 							unplacedCount++;
@@ -519,7 +519,7 @@ namespace JalvaNor.Penguin.Scenes.Games
 				shadowObject.ShadowRenderer.flipY = flipY;
 			}
 			shadow.AddComponent<CMDropTarget>().OnDropped.AddListener(OnDrop);
-			shadow.GetComponent<CMData>(createIfNecessary: true).SetData("matchshadows.image.id", index);
+			shadow.GetComponent<CMData>(createIfNecessary: true).SetData(IMAGE_ID_KEY, index);
 			return shadow;
 		}
 
@@ -553,8 +553,8 @@ namespace JalvaNor.Penguin.Scenes.Games
 			dragHelper.AddDragItem(image);
 			image.AddComponent<CMButtonAudio>().PlayUp = false;
 			CMData data = image.GetComponent<CMData>(createIfNecessary: true);
-			data.SetData("matchshadows.image.id", index);
-			data.SetData("matchshadows.image.dragobject", new DragObject(image, visualRenderer, circle));
+			data.SetData(IMAGE_ID_KEY, index);
+			data.SetData(DRAG_OBJECT_KEY, new DragObject(image, visualRenderer, circle));
 			correctAnswers.Add(index);
 			return image;
 		}
