@@ -82,8 +82,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 		private bool keepRaycasterDisabled;
 
 		/// <summary>
-		/// Idle compares against the literal 5f, so changing this constant alone does not change
-		/// the delay.
+		/// Seconds without input before Idle fades the controls out.
 		/// </summary>
 		private const float FADE_CONTROLS_DELAY = 5f;
 
@@ -269,10 +268,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 					foreach (CanvasGroup canvasGroup in groups)
 					{
 						canvasGroup.interactable = isOn;
-						// Dimmed items use 0.5 alpha, the same value as
-						// DISABLED_PENGUIN_TOGGLE_TRANSPARENCY, which is written here as a
-						// literal.
-						canvasGroup.alpha = (float)((!isOn) ? 0.5 : 1.0);
+						canvasGroup.alpha = (!isOn) ? DISABLED_PENGUIN_TOGGLE_TRANSPARENCY : 1f;
 					}
 				});
 			}
@@ -541,7 +537,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.ReadCorner
 		{
 			// Counts scaled frame time, so pausing via timeScale also pauses the fade.
 			// ResetUITimer sets the timer to zero and extends this wait.
-			while (this.fadeTimer < 5f)
+			while (this.fadeTimer < FADE_CONTROLS_DELAY)
 			{
 				this.fadeTimer += Time.deltaTime;
 				yield return null;
