@@ -134,7 +134,7 @@ namespace JalvaNor.Penguin.Scenes.Selmerex.Status
 				Penguin.Scenes.General.BackFlip.Holidays.Holiday holidayFromPeriod = Penguin.Scenes.General.BackFlip.Seasons.HolidayCollection.GetHolidayFromPeriod(SelmerexManager.Instance.Period);
 				Penguin.Scenes.General.BackFlip.Holidays.HolidayData holidayData = holidayCollection.GetHolidayData(holidayFromPeriod);
 				// The localised string needs a {0} placeholder for the holiday name.
-				periodDescriptionLabel.text = string.Format(LanguageManager.Instance.GetLocalisedString("selmerex.status.borrow.holiday"), holidayData.LocalizedName);
+				periodDescriptionLabel.text = string.Format(LanguageManager.Instance.GetLocalisedString(KEY_HOLIDAY), holidayData.LocalizedName);
 				periodTotalImage.color = holidayData.Color;
 				periodPictureImage.color = holidayData.Color;
 				periodAviImage.color = holidayData.Color;
