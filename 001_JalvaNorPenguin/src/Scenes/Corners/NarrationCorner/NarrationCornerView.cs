@@ -395,7 +395,7 @@ namespace JalvaNor.Penguin.Scenes.Corners.NarrationCorner
             var colorToggleGroupComponent = colorToggleGroup.GetComponent<ToggleGroup>();
             for (int i = 0; i < highlightColors.Length; i++)
             {
-                var colorToggleGameobject = (GameObject)Instantiate(colorTogglePrefab, colorToggleGroup);
+                var colorToggleGameobject = Instantiate(colorTogglePrefab, colorToggleGroup);
 
 
                 var color = (Color)highlightColors[i];
