@@ -112,7 +112,7 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
         /// </summary>
         public static Vector3 GetRelativePosition(float x, float y = .5f)
         {
-            return GetGameCenter() + (Vector3)(Vector2.Scale(GetGameSize(), (Vector3)new Vector3(x, y)) - GetGameSize() * .5f);
+            return GetGameCenter() + (Vector3)(Vector2.Scale(GetGameSize(), new Vector3(x, y)) - GetGameSize() * .5f);
         }
 
         /// <summary>
