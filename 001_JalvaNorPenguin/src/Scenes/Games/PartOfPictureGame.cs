@@ -157,7 +157,7 @@ namespace JalvaNor.Penguin.Scenes.Games
         protected override IEnumerator StartAssignmentRoutine()
         {
             var assignmentNode = GetRandomAssignment();
-            assignment = new Assignment {ImagePath = (assignmentNode["main-image"] as XmlElement)?.InnerText};
+            assignment = new Assignment {ImagePath = assignmentNode["main-image"]?.InnerText};
 
             var imageList = assignmentNode["image-list"];
             // If "image-list" is missing, the null goes to float.Parse and it throws.
