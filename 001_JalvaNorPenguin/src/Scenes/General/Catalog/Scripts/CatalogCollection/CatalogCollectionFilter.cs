@@ -173,13 +173,13 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog.Scripts.CatalogCollection {
 				animateList.Add(control.UiItem);
 			}
 
-			UIItemHelper.PlaySimultaneous(animateList, false, (Action)(() => {
+			UIItemHelper.PlaySimultaneous(animateList, false, () => {
 				foreach(CatalogItemControl control in controls) {
 					control.UiItem.DeactivateOnHide = true;
 					control.UiItem.SetInstantVisibility(false);
 				}
 				onComplete?.Invoke();
-			}));
+			});
 		}
 
 		private void AnimateIn(bool instant, Action onComplete) {
