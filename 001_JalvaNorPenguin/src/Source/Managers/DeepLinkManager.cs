@@ -66,11 +66,10 @@ namespace JalvaNor.Penguin.Source.Managers
 		private static void LogParams(Dictionary<string, object> parameters)
 		{
 			string s = "";
-			// Keys are cast to string, so every key in the dictionary is assumed to be a string.
-			Dictionary<string, object>.KeyCollection.Enumerator parAnimEnumerator = parameters.Keys.GetEnumerator();
-			while (parAnimEnumerator.MoveNext())
+			Dictionary<string, object>.KeyCollection.Enumerator keyEnumerator = parameters.Keys.GetEnumerator();
+			while (keyEnumerator.MoveNext())
 			{
-				var key = (string)parAnimEnumerator.Current;
+				var key = keyEnumerator.Current;
 				var value = parameters[key];
 				s += Environment.NewLine + "    " + $"'{key}' = '{value}'";
 			}
