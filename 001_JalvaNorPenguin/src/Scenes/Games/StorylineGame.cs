@@ -449,10 +449,10 @@ namespace JalvaNor.Penguin.Scenes.Games
                 .AddCollider()
                 .Complete();
 
-            CMDropTarget result2 = result.AddComponent<CMDropTarget>();
+            CMDropTarget dropTarget = result.AddComponent<CMDropTarget>();
             result.gameObject.AddComponent<CMData>().SetData(storyIndexKey, index);
 
-            return result2;
+            return dropTarget;
         }
 
         private CMInteractable CreateValidationButton()
