@@ -171,11 +171,10 @@ namespace JalvaNor.Penguin.Scenes.Games {
     }
 
     protected override IEnumerator CompleteRoundRoutine() {
-      Sequence sequence1 = DOTween.Sequence().AppendCustomAnimation(buttonGroup, new PopAnimation(0f, Helpers.Animation.AnimationSequence.Simultaneous, Helpers.Animation.AnimationType.Out) {Clip = Sounds.Instance.PopOut});
+      Sequence sequence = DOTween.Sequence().AppendCustomAnimation(buttonGroup, new PopAnimation(0f, Helpers.Animation.AnimationSequence.Simultaneous, Helpers.Animation.AnimationType.Out) {Clip = Sounds.Instance.PopOut});
       // Appends to the same sequence, so the sound tile pops out after the pictures rather than
       // alongside them.
-      Sequence sequence2 = sequence1.AppendCustomAnimation(soundGroup, new PopAnimation(0f, Helpers.Animation.AnimationSequence.Sequential, Helpers.Animation.AnimationType.Out) {Clip = Sounds.Instance.PopOut});
-      yield return sequence2.WaitForCompletion();
+      yield return sequence.AppendCustomAnimation(soundGroup, new PopAnimation(0f, Helpers.Animation.AnimationSequence.Sequential, Helpers.Animation.AnimationType.Out) {Clip = Sounds.Instance.PopOut}).WaitForCompletion();
       // Objects are destroyed only after the pop-out finishes, so the animation never targets
       // destroyed objects.
       soundGroup.DestroyAndClear();
@@ -214,8 +213,8 @@ namespace JalvaNor.Penguin.Scenes.Games {
         // Once the required number of correct pictures is found, everything stays locked and the
         // round completes after the animation.
         if (++roundCorrectCount >= correctImageCount) {
-          foreach (object obj in buttonGroup) {
-            ((GameObject) obj).GetComponentsInChildren<CMInteractable>().ForEach(intractable => intractable.Interactable = false);
+          foreach (GameObject go in buttonGroup) {
+            go.GetComponentsInChildren<CMInteractable>().ForEach(interactable => interactable.Interactable = false);
           }
 
           sequence.OnComplete(CompleteRound);
