@@ -279,9 +279,9 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
 
             PLog.Info($"Recordables: {recordables.Count}; Recordable AudioClips: {recordableAudioClips.Count}; Recordable WeatherEffects: {recordableWeatherEffects.Count}");
 
-            // Non-looping buffer of 120 seconds, the same as MaxDuration, so it cannot wrap before
+            // Non-looping buffer of MaxDuration seconds, so it cannot wrap before
             // the counter stops the show.
-            recordClip = Microphone.Start(null, false, 120, Frequency);
+            recordClip = Microphone.Start(null, false, MaxDuration, Frequency);
 
             counterRoutine = StartCoroutine(CounterRoutine());
             PenguinAnalytics.Custom("theatre_record_start", null);
