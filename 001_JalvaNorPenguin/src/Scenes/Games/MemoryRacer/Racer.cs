@@ -74,7 +74,7 @@ namespace JalvaNor.Penguin.Scenes.Games.MemoryRacer {
 
             tilt = Mathf.Clamp(tilt, -1f, 1f);
             // Tilt -1..1 maps to 5..-5 degrees about the z axis.
-            transform.localEulerAngles = Vector3.forward * Mathf.Lerp(5f, -5f, (tilt + 1f) / 2f);
+            transform.localEulerAngles = Vector3.forward * Mathf.Lerp(tiltAngle, -tiltAngle, (tilt + 1f) / 2f);
         }
 
         const float tiltAngle = 5f;
