@@ -21,7 +21,7 @@ namespace JalvaNor.Penguin.Scenes.Selmerex.Status
 			Action okOnClickAction = null;
 			if (ViewData != null)
 			{
-				okOnClickAction = ViewData.GetMeta("ok_on_click", okOnClickAction);
+				okOnClickAction = ViewData.GetMeta(VIEWDATA_KEY_OK_ON_CLICK, okOnClickAction);
 			}
 			btnOk.GetPrefabObject().SetOnClick(delegate
 			{
