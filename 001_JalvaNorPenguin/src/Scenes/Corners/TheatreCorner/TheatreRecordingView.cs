@@ -363,12 +363,12 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
 				}
 
 				// Create background item
-				TheatreBackground background1 = new TheatreBackground();
-				background1.BackgroundPath = sourcePath;
-				background1.Background = background;
-				background1.ThumbnailPath = thumbnailPath;
-				background1.Thumbnail = thumbnail;
-				theatreBackgrounds.Add(background1);
+				TheatreBackground backgroundItem = new TheatreBackground();
+				backgroundItem.BackgroundPath = sourcePath;
+				backgroundItem.Background = background;
+				backgroundItem.ThumbnailPath = thumbnailPath;
+				backgroundItem.Thumbnail = thumbnail;
+				theatreBackgrounds.Add(backgroundItem);
 			}
 		}
 
@@ -419,12 +419,12 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
 				}
 
 				// Create character item
-				TheatreObject character1 = new TheatreObject();
-				character1.ObjectPath = sourcePath;
-				character1.Object = character;
-				character1.ThumbnailPath = thumbnailPath;
-				character1.Thumbnail = thumbnail;
-				theatreCharacters.Add(character1);
+				TheatreObject characterItem = new TheatreObject();
+				characterItem.ObjectPath = sourcePath;
+				characterItem.Object = character;
+				characterItem.ThumbnailPath = thumbnailPath;
+				characterItem.Thumbnail = thumbnail;
+				theatreCharacters.Add(characterItem);
 			}
 		}
 		
@@ -451,9 +451,9 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
 				
 				AssetBundleRequest objectRequest = assetBundle.LoadAssetAsync<Texture2D>(sourcePath);
 				yield return objectRequest;
-				Texture2D obj = objectRequest.asset as Texture2D;
+				Texture2D objectTexture = objectRequest.asset as Texture2D;
 
-				if (obj == null)
+				if (objectTexture == null)
 				{
 					PLog.Error("Failed to get the object");
 					ShowLoadingState(false);
@@ -474,11 +474,11 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
 				}
 
 				// Create object item
-				TheatreObject object1 = new TheatreObject
+				TheatreObject objectItem = new TheatreObject
 				{
-					ObjectPath = sourcePath, Object = obj, ThumbnailPath = thumbnailPath, Thumbnail = thumbnail
+					ObjectPath = sourcePath, Object = objectTexture, ThumbnailPath = thumbnailPath, Thumbnail = thumbnail
 				};
-				theatreObjects.Add(object1);
+				theatreObjects.Add(objectItem);
 			}
 		}
 		
