@@ -122,8 +122,8 @@
             private SpreadThumbnail CreateSpreadThumbnail(int pageIndex)
             {
                 var                             go       = Instantiate(thumbnailPrefab);
-                var component = go.GetComponent<SpreadThumbnail>();
-                component.Set(toggleGroup, () =>
+                var thumbnail = go.GetComponent<SpreadThumbnail>();
+                thumbnail.Set(toggleGroup, () =>
                 {
                     StartCoroutine(SetPage(pageIndex));
                     AudioManager.Instance.PlayAudio(Sounds.Instance.ButtonTap);
@@ -134,9 +134,9 @@
                 pageTransform.localScale = Vector3.one;
                 // Registered by instance id so the culling scroll rect can hide the thumbnail when
                 // it is off-screen.
-                CulledScrollRect.Cullables.Add(((RectTransform) pageTransform).GetInstanceID(), component);
+                CulledScrollRect.Cullables.Add(((RectTransform) pageTransform).GetInstanceID(), thumbnail);
 
-                return component;
+                return thumbnail;
             }
 
 
