@@ -310,13 +310,13 @@ namespace JalvaNor.Penguin.Scenes.Games.Helpers
                             numberImage.AddShadow();
                         }
 
-                        var go1 = numberImage.Complete();
+                        var dot = numberImage.Complete();
 
-                        go1.transform.SetParent(go.transform);
+                        dot.transform.SetParent(go.transform);
                         // Dots fill column by column, top row first: i=0 is top-left, i=1
                         // bottom-left, i=2 top of column two. Offsets centre the grid on the
                         // parent.
-                        go1.transform.localPosition = new Vector3((columnWidth * (i / 2 + 0.5f)) - (renderer.size.x * 0.5f), (-rowHeight * ((i % 2) + 0.5f)) + (renderer.size.y * 0.5f), 0);
+                        dot.transform.localPosition = new Vector3((columnWidth * (i / 2 + 0.5f)) - (renderer.size.x * 0.5f), (-rowHeight * ((i % 2) + 0.5f)) + (renderer.size.y * 0.5f), 0);
                     }
 
                     break;
