@@ -78,13 +78,13 @@ namespace JalvaNor.Penguin.Scenes.Startup.NotificationsView
                 lastCard.SetMode(LastCard.LastCardMode.Normal);
             }
 
-            RectTransform container2 = GetContainer();
-            lastCard.transform.SetParent(container2, false);
+            RectTransform lastCardContainer = GetContainer();
+            lastCard.transform.SetParent(lastCardContainer, false);
         
             // Paging size must match carouselItems, which holds every notice plus the last card.
             pagingControl.Size = items.Count + 1;
             pagingControl.SelectedIndex = 0;
-            carouselItems.Add(container2);
+            carouselItems.Add(lastCardContainer);
 
             SetIndex(0);
         }
