@@ -37,11 +37,7 @@ namespace JalvaNor.Penguin.Source.Util
             if(randomQueue.Count == 1)
             {
                 int last = randomQueue.Dequeue();
-                do
-                { 
-                    indices.Shuffle(); 
-                } while (indices.Count > 1 && indices[0] == last);
-                randomQueue = new Queue<int>(indices);
+                Reshuffle(last);
                 return last;
             }
 
@@ -58,13 +54,23 @@ namespace JalvaNor.Penguin.Source.Util
             newIndices.Remove(index);
             if (newIndices.Count == 0)
             {
-                do
-                {
-                    indices.Shuffle();
-                } while (indices.Count > 1 && indices[0] == index);
-                newIndices = indices;
+                Reshuffle(index);
+                return;
             }
             randomQueue = new Queue<int>(newIndices);
+        }
+
+        /// <summary>
+        /// Starts the next round, shuffled so it does not start with the given index unless there
+        /// is only one index.
+        /// </summary>
+        private void Reshuffle(int last)
+        {
+            do
+            { 
+                indices.Shuffle(); 
+            } while (indices.Count > 1 && indices[0] == last);
+            randomQueue = new Queue<int>(indices);
         }
 	}
 }
