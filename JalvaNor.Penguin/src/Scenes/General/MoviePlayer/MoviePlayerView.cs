@@ -104,11 +104,7 @@ namespace JalvaNor.Penguin.Scenes.General.MoviePlayer
             int shortestScreenSize = Mathf.Min(Screen.height, Screen.width);
             float aspectRatio = longestScreenSize * 1.0f / shortestScreenSize;
 
-            if (renderTexture != null)
-            {
-                renderTexture.Release();
-                Destroy(renderTexture);
-            }
+            ReleaseRenderTexture();
             renderTexture = new RenderTexture(longestScreenSize, shortestScreenSize, 24);
             fitter.aspectRatio = aspectRatio;
             videoRenderView.texture = renderTexture;
@@ -132,6 +128,15 @@ namespace JalvaNor.Penguin.Scenes.General.MoviePlayer
         }
 
         private void OnDestroy()
+        {
+            ReleaseRenderTexture();
+        }
+
+        /// <summary>
+        /// Frees the render texture made for the last video, which the engine does not free with
+        /// the view.
+        /// </summary>
+        private void ReleaseRenderTexture()
         {
             if (renderTexture != null)
             {
