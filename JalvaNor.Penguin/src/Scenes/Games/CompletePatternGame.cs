@@ -199,7 +199,7 @@ namespace JalvaNor.Penguin.Scenes.Games
             //Add to the pattern group. This arranges the images/answer with the right index in the group.
             int counter = 0;
             // Each outer pass adds every distinct image in set order. The row therefore grows in
-            // whole cycles and can run past PATTERN_GROUP_LENGTH - 1. With two images A and B, the
+            // whole cycles and can run past PATTERN_GROUP_LENGTH. With two images A and B, the
             // row is A B A B A B, and the default gap at index 5 makes B the answerKey.
             while (counter < PATTERN_GROUP_LENGTH)
             {

@@ -65,8 +65,7 @@ namespace JalvaNor.Penguin.UI.Animation
 					this.enumerator.Current.OnShowComplete -= this.PlayNext;
 				}
 				
-				// The sequence ends when MoveNext returns false or Current is
-				// null.
+				// The sequence ends when MoveNext returns false or Current is null.
 				this.started = true;
 				// A null item ends the sequence early and fires onComplete.
 				if (this.enumerator.MoveNext() && this.enumerator.Current != null)

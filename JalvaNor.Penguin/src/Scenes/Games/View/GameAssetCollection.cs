@@ -112,8 +112,9 @@ namespace JalvaNor.Penguin.Scenes.Games.View
             AssetCollections.Find(collection => collection is T) as T;
 
         /// <summary>
-        /// When count is larger than the number of distinct palette colours, colours are repeated and the result holds exactly
-        /// count entries. Otherwise count distinct colours are drawn at random.
+        /// When count is larger than the number of distinct palette colours, colours are repeated
+        /// and the result holds exactly count entries. Otherwise count distinct colours are drawn
+        /// at random.
         /// </summary>
         public IEnumerable<Color> GetUniqueDigitColors(int count)
         {
@@ -134,8 +135,8 @@ namespace JalvaNor.Penguin.Scenes.Games.View
             {
                 HashSet<Color> result = new();
                 // Loops until count distinct colours are found. The check above ensures the palette
-                // holds at least count distinct colours. An
-                // empty palette with count 0 returns an empty set.
+                // holds at least count distinct colours. An empty palette with count 0 returns an
+                // empty set.
                 while (result.Count < count)
                     result.Add(digitColors[UnityEngine.Random.Range(0, digitColors.Count)]);
 

@@ -62,8 +62,8 @@ namespace JalvaNor.Penguin.Scenes.General.Catalog
         public override IEnumerator ProcessData(string zizo, Action onComplete = null)
         {
             currentZizo = zizo;
-            // Returns early, still calling onComplete, when no collection is set or the key is unknown,
-            // so the group's loading count still reaches zero for this tile.
+            // Returns early, still calling onComplete, when no collection is set or the key is
+            // unknown, so the group's loading count still reaches zero for this tile.
             if (zizoCollection == null)
             {
                 onComplete?.Invoke();
