@@ -37,20 +37,7 @@ namespace JalvaNor.Penguin.UI.Controls
 
         private bool MatchesRegisteredScheme(string url)
         {
-            if (registeredUrlSchemeList == null || url == null)
-            {
-                return false;
-            }
-
-            foreach (var scheme in registeredUrlSchemeList)
-            {
-                if (!string.IsNullOrEmpty(scheme) && url.StartsWith(scheme))
-                {
-                    return true;
-                }
-            }
-
-            return false;
+            return registeredUrlSchemeList != null && registeredUrlSchemeList.Exists(scheme => !string.IsNullOrEmpty(scheme) && url.StartsWith(scheme));
         }
 
         public bool IsInitialized { get { return webViewInitialized; } }
