@@ -21,7 +21,8 @@ namespace JalvaNor.Penguin.UI.Scripts.Components
         {
             print(progress.x);
 
-            // Fraction of the normalized range one child spans; the range covers content width minus viewport width.
+            // Fraction of the normalized range one child spans; the range covers the content width
+            // minus the viewport width.
             var viewRect = scroll.viewport != null ? scroll.viewport : (RectTransform)scroll.transform;
             var width = scroll.content.rect.width / scroll.content.childCount / (scroll.content.rect.width - viewRect.rect.width);
 
