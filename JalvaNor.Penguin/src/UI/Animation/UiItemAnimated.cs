@@ -18,6 +18,11 @@ namespace JalvaNor.Penguin.UI.Animation
 			if (visibility)
 			{
 				gameObject.SetActive(visibility);
+				this.OnShow?.Invoke();
+			}
+			else
+			{
+				this.OnHide?.Invoke();
 			}
 			
 			// Animator parameters are only set while its object is active and initialized.
@@ -32,6 +37,17 @@ namespace JalvaNor.Penguin.UI.Animation
 			if (!visibility && instant)
 			{
 				gameObject.SetActive(false);
+			}
+
+			// The clips are the animator's, so completion is reported once it has been told.
+			this.Visible = visibility;
+			if (visibility)
+			{
+				this.OnShowComplete?.Invoke();
+			}
+			else
+			{
+				this.OnHideComplete?.Invoke();
 			}
 		}
 

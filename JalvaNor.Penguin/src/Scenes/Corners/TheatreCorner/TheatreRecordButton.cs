@@ -30,16 +30,16 @@ namespace JalvaNor.Penguin.Scenes.Corners.TheatreCorner
         [SerializeField] private Color circleReadyColor = Color.white;
 
         /// <summary>
-        /// SetState runs before the button fallback lookup. Every state but Prepared assigns
-        /// button.TapAudio, so a default other than Prepared needs button set in the inspector.
+        /// The button fallback lookup runs before SetState, as every state but Prepared assigns
+        /// button.TapAudio.
         /// </summary>
         private void Awake()
         {
-            SetState(defaultState);
             if(button == null)
             {
                 button = GetComponent<PenguinButton>();
             }
+            SetState(defaultState);
         }
 
         public void TimeUpdate(float currentTime, float maxTime)
